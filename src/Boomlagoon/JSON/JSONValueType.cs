@@ -1,0 +1,15 @@
+namespace Boomlagoon.JSON
+{
+	/// <summary>
+	/// Kinds of JSON value that a parsed node can hold.
+	/// </summary>
+	public enum JSONValueType
+	{
+		String,
+		Number,
+		Object,
+		Array,
+		Boolean,
+		Null
+	}
+}

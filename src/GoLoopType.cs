@@ -1,0 +1,8 @@
+/// <summary>
+/// RestartFromBeginning jumps back to the start; PingPong reverses direction each loop.
+/// </summary>
+public enum GoLoopType
+{
+	RestartFromBeginning,
+	PingPong
+}

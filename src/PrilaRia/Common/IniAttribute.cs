@@ -1,0 +1,18 @@
+namespace PrilaRia.Common
+{
+    using System;
+
+    /// <summary>
+    /// Field attribute that carries a configuration path.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Field)]
+    public class IniAttribute : Attribute
+    {
+        public readonly String Path;
+
+        public IniAttribute(String path)
+        {
+            this.Path = path;
+        }
+    }
+}

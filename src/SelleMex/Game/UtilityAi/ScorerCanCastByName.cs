@@ -1,0 +1,45 @@
+using Artemis;
+using System;
+using SelleMex.Data;
+using SelleMex.Game.Helpers;
+using SelleMex.Game.Skills;
+
+namespace SelleMex.Game.UtilityAi
+{
+    public class ScorerCanCastByName : ASUtilityAi.Scorer
+    {
+        private string tag = "";
+        private bool isDisabler = false;
+        private float points = 50f;
+
+        public ScorerCanCastByName() : base("ScorerCanCastByName") { }
+
+        public override float GetScore(WorldRuntime world, SkillGameInterface sgi, Entity e)
+        {
+            var aiComp = e.GetComponent<ACUtilityAi>();
+            if (aiComp == null)
+            {
+                return 0;
+            }
+
+            // The field named tag is matched against skill names. Unlike the tag scorer, a success
+            // returns the raw points without passing them through the linear curve.
+            if (Helper.CanCastByName(world, sgi, e, aiComp.PrioSkillIds, tag))
+            {
+                return points;
+            }
+
+            return ReturnDisabler(isDisabler);
+        }
+
+        public override void Init(string s)
+        {
+            base.Init(s);
+            Boomlagoon.JSON.JSONObject jsonObj = Boomlagoon.JSON.JSONObject.Parse(s);
+            // "tag", "points" and "isDisabler" must all be present in the JSON.
+            tag = jsonObj.GetValue("tag").Str;
+            points = (float)jsonObj.GetValue("points").Number;
+            isDisabler = jsonObj.GetValue("isDisabler").Boolean;
+        }
+    }
+}

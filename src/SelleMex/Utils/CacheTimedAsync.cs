@@ -1,0 +1,93 @@
+using System;
+using System.Collections.Generic;
+
+namespace SelleMex.Utils {
+/// <summary>
+/// call receives this cache so it can store results through Set or Patch.
+/// </summary>
+public class CacheTimedAsync<TKey,TVal> {
+	Action<TKey,CacheTimedAsync<TKey,TVal>> call;
+	Dictionary<TKey,UKTuple<TVal,int>> map;
+	int timeout;
+	object syncRoot = new object();
+
+	public CacheTimedAsync(Action<TKey,CacheTimedAsync<TKey,TVal>> call, int timeout) {
+		this.timeout = timeout;
+		this.call = call;
+		this.map = new Dictionary<TKey, UKTuple<TVal,int>>();
+	}
+
+	public void Set(TKey key, TVal val) {
+		lock (this.syncRoot) {
+			this.map[key] = new UKTuple<TVal, int>(val, TimeUtils.UnixTimestamp());
+		}
+	}
+
+	public void Patch(TKey key, TVal val) {
+		lock (this.syncRoot) {
+			UKTuple<TVal,int> pt = default(UKTuple<TVal,int>);
+			int t = TimeUtils.UnixTimestamp();
+			if (this.map.TryGetValue(key, out pt))
+				t = pt.b;
+			this.map[key] = new UKTuple<TVal,int>(val, t);
+		}
+	}
+
+	public TVal GetCachedOrDefault(TKey key) {
+		lock (this.syncRoot) {
+			UKTuple<TVal,int> pt = default(UKTuple<TVal,int>);
+			if (this.map.TryGetValue(key, out pt)) {
+				return pt.a;	
+			} else {
+				return default(TVal);
+			}
+		}
+	}
+
+	public TVal Get(TKey key) {
+		// call runs inside this reentrant lock. A Set from the same thread proceeds; one from
+		// another thread waits until Get returns.
+		lock (this.syncRoot) {
+			if (this.map.ContainsKey(key)) {
+				var pt = this.map[key];
+				// A stale value is still returned. Its timestamp is unchanged, so every Get calls
+				// again until a Set lands.
+				if (TimeUtils.UnixTimestamp() - pt.b > this.timeout) {
+					this.call(key, this);
+				}
+				return pt.a;
+			} else {
+				this.call(key, this);
+				// Default is stored with the current time, so later Gets return it without calling
+				// until the timeout passes.
+				this.Set(key, default(TVal));
+				return default(TVal);
+			}
+		}
+	}
+
+	public void Renew(TKey key) {
+		lock (this.syncRoot) {
+			if (this.map.ContainsKey(key)) {
+				var pt = this.map[key];
+				// Timestamp 0 makes the entry stale, so Gets keep calling until a new Set.
+				pt.b = 0;
+				this.map[key] = pt;
+			}
+			this.call(key, this);
+		}
+	}
+
+	public IEnumerable<UKTuple<TKey,TVal>> Enum() {
+		if (this.map != null) {
+			foreach (KeyValuePair<TKey,UKTuple<TVal,int>> kvp in this.map) {
+				yield return new UKTuple<TKey, TVal>(kvp.Key, kvp.Value.a);
+			}
+		}
+	}
+
+	public void Clear() {
+		this.map.Clear();
+	}
+}
+}

@@ -1,0 +1,4 @@
+/// <summary>
+/// Callback that takes no arguments.
+/// </summary>
+public delegate void UKCallback();
