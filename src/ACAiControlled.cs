@@ -5,7 +5,7 @@ using System.Linq;
 using ProtoBuf;
 using Artemis.Attributes;
 using SelleMex.Data.Map;
-using SelleMex.Utils.BackgroundJob;
+using static SelleMex.Utils.BackgroundJob;
 using SelleMex.Data.Core;
 
 /// <summary>

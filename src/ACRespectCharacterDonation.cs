@@ -6,7 +6,6 @@ using Artemis.Attributes;
 using UnityEngine;
 using SelleMex.Utils;
 using System;
-using SelleMex.Events.Judgement;
 
 [ProtoContract]
 [ArtemisComponentPool(InitialSize = 5, IsResizable = true, ResizeSize = 20, IsSupportMultiThread = false)]

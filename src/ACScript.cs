@@ -25,7 +25,7 @@ public class ACScript : ComponentSerializable
 	[ProtoMember(5)]
 	public double LastTickTime;
 	[ProtoMember(6)]
-	public Context Context;
+	public SelleMex.Data.Scripting.Context Context;
 	[ProtoMember(7)]
 	public string CallbackGetInteraction;
 	[ProtoMember(8)]
@@ -85,7 +85,7 @@ public class ACScript : ComponentSerializable
     public void CreatePostProcess(EntityWorld world, Entity e, ACScript scr, IniParser.Model.SectionData section)
 	{
 		if(Context == null) {
-			Context = new Context();
+			Context = new SelleMex.Data.Scripting.Context();
 		}
 		if(InitialContextTableMap != null) {
 			foreach(var kv in InitialContextTableMap){

@@ -17,7 +17,7 @@ using SelleMex.Utils;
 /// If an entity with a ASArea component enters an area,
 /// script functions are executed.
 /// </summary>
-[ArtemisEntitySystemAttribute(ExecutionType = ExecutionType.Synchronous, GameLoopType = GameLoopType.Update, Layer = 1)]
+[ArtemisEntitySystem(ExecutionType = ExecutionType.Synchronous, GameLoopType = GameLoopType.Update, Layer = 1)]
 public class ASArea : EntityProcessingSystem
 {
     /// <summary>

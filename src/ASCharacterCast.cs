@@ -3,13 +3,10 @@ using Artemis.Attributes;
 using Artemis.Manager;
 using Artemis.System;
 using Assets.Code.Common;
-using Assets.Code.Common.Data.Attribute;
-using Assets.Code.Common.Data.Character;
 using log4net;
 using System;
 using System.Collections.Generic;
 using SelleMex.Data;
-using SelleMex.Data.Attribute;
 using SelleMex.Data.Core;
 using SelleMex.Data.Skill;
 using SelleMex.Game;
@@ -254,7 +251,7 @@ public class ASCharacterCast : EntityProcessingSystem
     /// <summary>
     /// A dead character's cast is only interrupted when evenIfDead is true.
     /// </summary>
-    public void InterruptCast(Entity entity, ACCharacter cha, WorldRuntime world, bool evenIfDead)
+    public void InterruptCast(Entity entity, ACCharacter cha, WorldRuntime world, bool evenIfDead = false)
     {
         if (evenIfDead || !cha.IsDead)
         {

@@ -483,7 +483,7 @@ public class ASCharacterEffects : EntityProcessingSystem
     /// Adding an effect counts as combat and always breaks normal invisibility first, even when the
     /// new effect is itself invisibility.
     /// </summary>
-    public static void AddEffect( WorldRuntime world, Entity e, ACCharacter cha, EffectType type, double untilTime, float factor, SkillInstance skillInstance, string onTriggered, ASGameEvent gameEvent, bool endsOnCast, int param )
+    public static void AddEffect( WorldRuntime world, Entity e, ACCharacter cha, EffectType type, double untilTime, float factor, SkillInstance skillInstance, string onTriggered, ASGameEvent gameEvent, bool endsOnCast = false, int param = 0 )
     {
         if ( cha.IsAdminInvul )
             return;

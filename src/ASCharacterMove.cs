@@ -7,7 +7,7 @@ using log4net;
 using SelleMex.Data;
 using SelleMex.Data.Core;
 using SelleMex.Data.Map;
-using SelleMex.Data.GameEvent;
+using static SelleMex.Data.GameEvent;
 using SelleMex.Game;
 using SelleMex.Game.Helpers;
 using SelleMex.Utils;
@@ -319,7 +319,7 @@ public class ASCharacterMove : ThreadedEntityProcessingSystem
 
                 // The accumulated step is cut back to the first hard collision so a client cannot
                 // move through walls by batching commands.
-                if (fs.SphereCast(VisibilityHelper.GetDimension(entity), far.Position, far.Position + ste.AccumulatedMovement, far.Radius, entity, CollisionCategories.CharacterCollidesWithHard, out hitPosition))
+                if (fs.SphereCast(VisibilityHelper.GetDimension(entity), far.Position, far.Position + ste.AccumulatedMovement, far.Radius, entity, CollisionCategories.CharacterCollidesWithHard, ref hitPosition))
                 {
                     ste.AccumulatedMovement = hitPosition.Position - far.Position;
                 }

@@ -18,7 +18,7 @@ using SelleMex.Utils;
 using SelleMex.Data.Clan;
 using SelleMex.Game;
 using SelleMex.Game.Helpers;
-using SelleMex.Data.GameEvent;
+using static SelleMex.Data.GameEvent;
 using UnityEngine;
 
 [ArtemisEntitySystem(ExecutionType=ExecutionType.Sequential, GameLoopType=GameLoopType.Update, Layer=1)]

@@ -4,8 +4,6 @@ using Artemis.Attributes;
 using System.Linq;
 using Artemis.Manager;
 using Assets.Code.Common;
-using Assets.Code.Data.Assets;
-using Assets.Code.Helpers;
 using FarseerPhysics.Collision;
 using FarseerPhysics.Common;
 using FarseerPhysics.Common.Decomposition;
@@ -15,14 +13,10 @@ using FarseerPhysics.Dynamics.Contacts;
 using FarseerPhysics.Factories;
 using log4net;
 using Microsoft.Xna.Framework;
-using Shared.Code.Common;
-using Shared.Code.Data;
-using Shared.Code.Helpers;
 using SelleMex.Data;
 using SelleMex.Data.Core;
 using SelleMex.Data.Map;
 using SelleMex.Data.Physics;
-using SelleMex.Data.WorldEvents;
 using SelleMex.Game;
 using SelleMex.Game.Helpers;
 using SelleMex.Game.Spatial;
@@ -130,7 +124,7 @@ public class ASFarseer : Artemis.System.EntitySystem
                     Vertices convexv = ConvexHullToVertices(tri.ConvexHull.ToArray());
                     // Trigger hulls are passed as given and treated as convex polygons, with no
                     // decomposition.
-                    Body body = BodyFactory.CreatePolygon(farseerWorld, convexv, 1f);
+                    FarseerPhysics.Dynamics.Body body = BodyFactory.CreatePolygon(farseerWorld, convexv, 1f);
 
                     body.BodyType = BodyType.Static;
                     body.FixedRotation = true;
@@ -340,7 +334,7 @@ public class ASFarseer : Artemis.System.EntitySystem
                 if (at.HasCollision == false)
                     continue;
 
-                Body body = BodyFactory.CreateCircle(farseerWorld, collInfo.CollisionRadius, 1);
+                FarseerPhysics.Dynamics.Body body = BodyFactory.CreateCircle(farseerWorld, collInfo.CollisionRadius, 1);
                 body.BodyType = BodyType.Static;
                 body.FixedRotation = true;
 
@@ -372,7 +366,7 @@ public class ASFarseer : Artemis.System.EntitySystem
 
                 // The body is created at its position first because the fixtures are defined
                 // relative to the body origin.
-                Body staticBody = BodyFactory.CreateBody(farseerWorld, pos2);
+                FarseerPhysics.Dynamics.Body staticBody = BodyFactory.CreateBody(farseerWorld, pos2);
 
                 staticCountConvexHull += CreateAndAttachPolygonFixturesToBody(staticBody,
                     collInfo.CollisionHull, collInfo.IsHullConvex);
@@ -482,7 +476,7 @@ public class ASFarseer : Artemis.System.EntitySystem
         }
     }
 
-    private int CreateAndAttachPolygonFixturesToBody(Body body, Vec2[] hull, bool isConvex, object userData = null)
+    private int CreateAndAttachPolygonFixturesToBody(FarseerPhysics.Dynamics.Body body, Vec2[] hull, bool isConvex, object userData = null)
     {
         int createdPolygons = 0;
         if (isConvex)
@@ -701,7 +695,7 @@ public class ASFarseer : Artemis.System.EntitySystem
         return r;
     }
 
-    private Fixture AttachFixtureFromShape(Body body, Shape shape)
+    private Fixture AttachFixtureFromShape(FarseerPhysics.Dynamics.Body body, Shape shape)
     {
         if (shape is ShapeCircle)
         {
@@ -777,7 +771,7 @@ public class ASFarseer : Artemis.System.EntitySystem
 
     private void SetupTrigger(Artemis.Entity entity, ACTrigger tri)
     {
-        Body body = BodyFactory.CreateCircle(farseerWorld, tri.Radius, 1);
+        FarseerPhysics.Dynamics.Body body = BodyFactory.CreateCircle(farseerWorld, tri.Radius, 1);
         body.BodyType = BodyType.Static;
             
         body.Mass = 1;
@@ -1101,7 +1095,7 @@ public class ASFarseer : Artemis.System.EntitySystem
     /// <param name="radius">radius</param>
     /// <param name="dimension">dimension for query</param>
     /// <param name="ignoreEntity">an entity to ignore (normally a subject query)</param>
-    public IEnumerable<Artemis.Entity> Query(Vec2 pos, float radius, int dimension, Artemis.Entity ignoreEntity)
+    public IEnumerable<Artemis.Entity> Query(Vec2 pos, float radius, int dimension, Artemis.Entity ignoreEntity = null)
     {
         Vector2 center = new Vector2(pos.X, pos.Y);
         HashSet<Artemis.Entity> entities = new HashSet<Artemis.Entity>();
@@ -1186,7 +1180,7 @@ public class ASFarseer : Artemis.System.EntitySystem
     /// <param name="collidesWith">farseer collision category to affect</param>
     /// <param name="hitInfo">the computed infos, if return true we have some info to rely on (a.k.a the values are useless if no collision is returned)</param>
     /// <returns>true if a collision was found</returns>
-    public bool RayCast(int dimension, Vec2 start, Vec2 end, Artemis.Entity ignoreEntity, Category collidesWith, ref FarseerHelper.RayCastHitInfo hitInfo, bool ignoreFarseerCollision, bool ignoreGridCollision)
+    public bool RayCast(int dimension, Vec2 start, Vec2 end, Artemis.Entity ignoreEntity, Category collidesWith, ref FarseerHelper.RayCastHitInfo hitInfo, bool ignoreFarseerCollision = false, bool ignoreGridCollision = false)
     {
         ACFarseer far = null;
         if (ignoreEntity != null)

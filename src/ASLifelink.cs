@@ -8,7 +8,6 @@ using Artemis.System;
 using log4net;
 using SelleMex.Data.Map;
 using SelleMex.Game;
-using UKMath;
 using Assets.Code.Common;
 using SelleMex;
 using SelleMex.Data;

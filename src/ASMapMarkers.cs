@@ -6,7 +6,6 @@ using Artemis.Manager;
 using Artemis.System;
 using SelleMex.Data;
 using SelleMex.Data.Map;
-using SelleMex.Enums;
 using SelleMex.Game;
 using SelleMex.Game.Helpers;
 using SelleMex;

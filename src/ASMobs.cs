@@ -10,8 +10,6 @@ using SelleMex.Data;
 using SelleMex.Data.Core;
 using Assets.Code.Common;
 using SelleMex.Game;
-using UKCockpit.Simulation;
-using SelleMex.Utilities;
 using SelleMex.Game.Helpers;
 
 [ArtemisEntitySystem(GameLoopType = GameLoopType.Update, ExecutionType = ExecutionType.Synchronous, Layer = 0)]

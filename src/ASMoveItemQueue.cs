@@ -1,12 +1,12 @@
 using System.Collections.Generic;
 using Artemis;
 using Artemis.Attributes;
+using Artemis.Manager;
+using Artemis.System;
 using log4net;
 using SelleMex.Data;
-using SelleMex.Enums;
 using SelleMex.Game;
 using SelleMex.Game.Helpers;
-using SelleMex.Utilities;
 using Assets.Code.Common;
 using SelleMex;
 using System.Linq;

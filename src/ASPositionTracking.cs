@@ -6,7 +6,6 @@ using Artemis.System;
 using SelleMex.Data;
 using log4net;
 using Artemis.Attributes;
-using SelleMex.Data.Message;
 using SelleMex.Game;
 using Assets.Code.Common;
 using SelleMex.Game.Helpers;

@@ -9,7 +9,6 @@ using Artemis.Attributes;
 using Artemis.System;
 using Artemis.Manager;
 using Artemis.Utils;
-using Artemis.Core;
 
 using SelleMex.Data;
 using SelleMex.Game;
@@ -22,7 +21,6 @@ using Assets.Code.Common;
 using SelleMex.Game.Helpers;
 using SelleMex.Utils;
 using SelleMex.Data.Clan;
-using Assets.Plugins.Assets.Code.Common;
 
 using SelleMex.Data.Core;
 

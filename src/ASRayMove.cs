@@ -48,7 +48,7 @@ public class ASRayMove : EntityProcessingSystem {
 
         var oldP = ray.Position;
         var hitInfo = new SelleMex.Game.Helpers.FarseerHelper.RayCastHitInfo();
-        var hasHit = farseer.RayCast(dim, ray.Position, nextP, ignoreEntity, ray.CollidesWith, out hitInfo, returnAllHits: false, debugDrawRay: false);
+        var hasHit = farseer.RayCast(dim, ray.Position, nextP, ignoreEntity, ray.CollidesWith, ref hitInfo);
         if (hasHit) {
             ray.Position = hitInfo.Position;
             ray.HasCollisionWithEntity = hitInfo.Entity;
@@ -63,14 +63,14 @@ public class ASRayMove : EntityProcessingSystem {
             // The offset is perpendicular to the velocity. For example, a width of 1 gives 0.5
             // units on each side.
             var widthOff = ray.Velocity.Perpendicular.NormalizeOrZero * ray.Width / 2.0f;
-            hasHit = farseer.RayCast(dim, oldP + widthOff, nextP + widthOff, ignoreEntity, ray.CollidesWith, out hitInfo, returnAllHits: false, debugDrawRay: false);
+            hasHit = farseer.RayCast(dim, oldP + widthOff, nextP + widthOff, ignoreEntity, ray.CollidesWith, ref hitInfo);
             if (hasHit) {
                 ray.Position = hitInfo.Position;
                 ray.HasCollisionWithEntity = hitInfo.Entity;
                 ray.HasCollision = true;
             }
             else {
-                hasHit = farseer.RayCast(dim, oldP - widthOff, nextP - widthOff, ignoreEntity, ray.CollidesWith, out hitInfo, returnAllHits: false, debugDrawRay: false);
+                hasHit = farseer.RayCast(dim, oldP - widthOff, nextP - widthOff, ignoreEntity, ray.CollidesWith, ref hitInfo);
                 if (hasHit) {
                     ray.Position = hitInfo.Position;
                     ray.HasCollisionWithEntity = hitInfo.Entity;

@@ -5,7 +5,7 @@ using Artemis.Manager;
 using Artemis.System;
 using log4net;
 
-[ArtemisEntitySystem(GameLoopType = GameLoopType.Render, ExecutionType = ExecutionType.Synchronous, Layer = 0)]
+[ArtemisEntitySystem(GameLoopType = GameLoopType.Draw, ExecutionType = ExecutionType.Synchronous, Layer = 0)]
 public class ASRender : EntityProcessingSystem {
     private static readonly ILog log = LogManager.GetLogger(typeof(ASRender));
 

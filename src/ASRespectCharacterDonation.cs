@@ -8,9 +8,9 @@ using Artemis.Manager;
 using Artemis.System;
 using SelleMex.Data;
 using SelleMex.Data.Clan;
-using SelleMex.Data.GameEvent;
+using static SelleMex.Data.GameEvent;
 using SelleMex.Game;
-using SelleMex.Game.DataStore;
+using static SelleMex.Game.DataStore;
 using SelleMex.Game.Helpers;
 using Assets.Code.Common;
 using UnityEngine;
@@ -125,7 +125,7 @@ public class ASRespectCharacterDonation : EntityProcessingSystem
 			return;
 		}
 		List<long> allCharacterUids = new List<long>();
-		world.VisitEntities(online: true, offline: true, delegate(bool isOnline, long uid, IEnumerable<IComponent> components)
+		world.VisitEntities(visitOnline: true, visitOffline: true, delegate(bool isOnline, long uid, IEnumerable<IComponent> components)
 		{
 			if (components == null)
 			{
@@ -169,7 +169,7 @@ public class ASRespectCharacterDonation : EntityProcessingSystem
 				// and the round, and no message is sent.
 				if (points > 0)
 				{
-					acd.GiveRespectToCharacter(donorUid, targetUid, points, world.Clock.UnixTimestamp(), logAsRandomDonation: true);
+					acd.GiveRespectToCharacter(donorUid, targetUid, points, world.Clock.UnixTimestamp(), isRandom: true);
 					// The received points go to the same "char_respect" counter as manual gifts,
 					// so the data store value above includes random ones.
 					ASStatistics.NotifyCharacterInc(targetUid, "char_respect", points);
@@ -343,8 +343,8 @@ public class ASRespectCharacterDonation : EntityProcessingSystem
 	{
 		try
 		{
-			ACAccount accountA = world.FindEntityComponent<ACAccount>(online: true, offline: true, entityUidA);
-			ACAccount accountB = world.FindEntityComponent<ACAccount>(online: true, offline: true, entityUidB);
+			ACAccount accountA = world.FindEntityComponent<ACAccount>(searchOnline: true, searchOffline: true, entityUidA);
+			ACAccount accountB = world.FindEntityComponent<ACAccount>(searchOnline: true, searchOffline: true, entityUidB);
 			// Any failure during the lookup, such as a missing account component, counts as
 			// different accounts and lets the gift through.
 			return accountA.Id == accountB.Id;

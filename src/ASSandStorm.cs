@@ -17,7 +17,7 @@ using Vec2 = SelleMex.Data.Core.Vec2;
 /// Runs once per DURATION of game time for entities that have either a character or a
 /// storm-reaction component, and only while a sandstorm entity exists.
 /// </summary>
-[ArtemisEntitySystem(ExecutionType = ExecutionType.Synchron,
+[ArtemisEntitySystem(ExecutionType = ExecutionType.Synchronous,
     GameLoopType = GameLoopType.Update,
     Layer = 0)]
 public class ASSandStorm : GameTimeIntervalEntityProcessingSystem {

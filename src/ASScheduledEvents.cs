@@ -9,7 +9,7 @@ using SelleMex.Data;
 using SelleMex.Game;
 using SelleMex.Game.Helpers;
 
-[ArtemisEntitySystem(ExecutionType = ExecutionType.Synchron,
+[ArtemisEntitySystem(ExecutionType = ExecutionType.Synchronous,
     GameLoopType = GameLoopType.Update,
     Layer = 10)]
 public class ASScheduledEvents : EntitySystem {

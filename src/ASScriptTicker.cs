@@ -36,8 +36,8 @@ public class ASScriptTicker : EntitySystem
 		{
 			log.Debug("ASScriptTicker");
 		}
-		world = base.BlackBoard.GetWorld();
-		balancing = base.BlackBoard.GetBalancing();
+		world = BlackBoard.GetWorld();
+		balancing = BlackBoard.GetBalancing();
 	}
 
 	protected override void Begin()

@@ -12,7 +12,6 @@ using log4net;
 using Priority_Queue;
 using SelleMex.Data;
 using SelleMex.Data.Core;
-using SelleMex.Data.Game;
 using SelleMex.Data.Item;
 using SelleMex.Data.Scripting;
 using SelleMex.Data.Skill;
@@ -84,8 +83,8 @@ public class ASScripts : EntitySystem
 			randoms[i] = UnityEngine.Random.value;
 		}
 		nextQuickRandom = 0;
-		world = base.BlackBoard.GetWorld();
-		balancing = base.BlackBoard.GetBalancing();
+		world = BlackBoard.GetWorld();
+		balancing = BlackBoard.GetBalancing();
 		// The heap is created with a fixed capacity taken from balancing. Enqueuing more scripted
 		// tickers than this limit overflows it.
 		onTickPrioQueue = new HeapPriorityQueue<PriorityQueueNode>(balancing.ScriptSystemOnTickMaxEntityCount);

@@ -6,7 +6,6 @@ using SelleMex.Data;
 using Artemis;
 using SelleMex.Game;
 using Artemis.Interface;
-using SelleMex.Game.Components;
 using log4net;
 
 /// <summary>

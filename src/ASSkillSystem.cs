@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Artemis;
 using Artemis.System;
 using Assets.Code.Common;
-using SelleMex.Game.Attributes;
 using SelleMex.Data;
 using SelleMex.Game.Skills;
 using Artemis.Attributes;

@@ -8,7 +8,7 @@ using Artemis.System;
 using Enyim.Collections;
 using log4net;
 using SelleMex.Data.Core;
-using SelleMex.Data.GameEvent;
+using static SelleMex.Data.GameEvent;
 using SelleMex.Game;
 using SelleMex.Game.Helpers;
 using SelleMex.Game.Spatial;

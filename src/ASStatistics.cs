@@ -8,13 +8,9 @@ using SelleMex.Data.Statistics;
 using SelleMex.Data;
 using SelleMex.Game;
 using SelleMex.Utils;
-using SelleMex.Data.MapChunk;
 using Artemis.Attributes;
 using Assets.Code.Common;
 using Artemis.System;
-using SelleMex.Game.MimedorRandom;
-using SelleMex.Game.Protocol;
-using SelleMex.Data.Metrics;
 
 using SelleMex.Game.Helpers;
 
@@ -685,7 +681,7 @@ public class ASStatistics : EntitySystem
 	private CacheTimedAsync<int, List<UKTuple<long, float>>> cacheTop;
 	private Balancing balancing;
 
-	public float GetCharacterValueCached(long characterUniqueId, string key, float defaultVal)
+	public float GetCharacterValueCached(long characterUniqueId, string key, float defaultVal = 0f)
 	{
 		return GetValueCached(characterUniqueId, key, defaultVal);
 	}
@@ -707,7 +703,7 @@ public class ASStatistics : EntitySystem
 		return cacheMap[intKey].Get(uniq);
 	}
 
-	public float GetClanValueCached(int clanId, string key, float defaultVal)
+	public float GetClanValueCached(int clanId, string key, float defaultVal = 0f)
 	{
 		return GetValueCached(clanId, key, defaultVal);
 	}
@@ -833,7 +829,7 @@ public class ASStatistics : EntitySystem
 					log.DebugFormat("recalc clan values for {0}", clan);
 				}
 
-				world.ScriptSystem.ExecuteScriptFunction((long)0, currentMainStatistics.CallbackOnClan, (int)clan.Id, (int)clan.MemberUniqueIds.Count, character, clanStats);
+				world.ScriptSystem.ExecuteScriptFunction(0, currentMainStatistics.CallbackOnClan, (int)clan.Id, (int)clan.MemberUniqueIds.Count, character, clanStats);
 			}
 			else
 			{
@@ -869,7 +865,7 @@ public class ASStatistics : EntitySystem
 					log.DebugFormat("recalc character values for {0}", character);
 				}
 
-				world.ScriptSystem.ExecuteScriptFunction((long)0, currentMainStatistics.CallbackOnCharacter, (Entity)character, charIdString, dict);
+				world.ScriptSystem.ExecuteScriptFunction(0, currentMainStatistics.CallbackOnCharacter, (Entity)character, charIdString, dict);
 			}
 			else
 			{

@@ -10,7 +10,6 @@ using SelleMex.Data;
 using SelleMex.Data.Core;
 using SelleMex.Data.Map;
 using SelleMex.Game.Helpers;	
-using SelleMex.Game.Telemetry;	
 using Assets.Code.Common;
 
 /// <summary>

@@ -15,7 +15,6 @@ using SelleMex.Game;
 using SelleMex.Game.Skills;
 using Boomlagoon.JSON;
 using FarseerPhysics.Factories;
-using Assets.Code.Resources;
 using Assets.Code.Common;
 using FarseerPhysics.Dynamics;
 using FarseerPhysics.Collision.Shapes;
@@ -115,7 +114,7 @@ public class ASUtilityAi : EntityProcessingSystem
             behaviorMap["test"] = test;
 
             // FILE
-            IBalancingFileService fileService = BlackBoard.GetBalancingFileService();
+            SelleMex.Services.IBalancingFileService fileService = BlackBoard.GetBalancingFileService();
             if (fileService.ExistsFile(balancing.UtilityAiBehaviourFile))
             {
                 // Parsed entries are added into the same map and overwrite built-ins with the same

@@ -7,7 +7,6 @@ using Artemis.Interface;
 using Artemis.Manager;
 using Artemis.System;
 using Assets.Code.Common;
-using Assets.Code.ART_components;
 using log4net;
 using SelleMex.Data;
 using SelleMex.Data.Core;

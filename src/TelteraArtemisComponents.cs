@@ -271,7 +271,7 @@ public class ACFarseer : ComponentSerializable
         }
     }
 
-    public Body Body;
+    public FarseerPhysics.Dynamics.Body Body;
     private UKList<FarseerPhysics.Dynamics.Contacts.Contact> currentCollisions = new UKList<FarseerPhysics.Dynamics.Contacts.Contact>();
     private int currentCollisionTick;
 

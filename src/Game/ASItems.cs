@@ -11,7 +11,6 @@ using log4net;
 using Assets.Code.Common;
 using SelleMex.Data.Core;
 using SelleMex.Data.Item;
-using SelleMex.Data.Level;
 using SelleMex.Data.Skill;
 using SelleMex.Game;
 using SelleMex.Game.Helpers;
@@ -619,7 +618,7 @@ namespace Game
         }
 
         public bool MoveItem(Artemis.Entity moverEntity, Item it, ItemContainer fromContainer,
-                ItemContainer toContainer, Item dstItem, int? tryStacksToMove = null) {
+                ItemContainer toContainer, Item dstItem = null, int? tryStacksToMove = null) {
             if (toContainer == null || fromContainer == null || it == null) {
                 // cant move nothing
                 return false;
@@ -1006,9 +1005,9 @@ namespace Game
                     // this code is a bit more complicated than it should be because of client\server code
                     // and how body changes are detected there
                     if (cha.TryToReEquipOnGetup != null && cha.TryToReEquipOnGetup.Count > 0) {
-                        var itemContainer = GetContainer(linkedItemContainerComponent);
-                        if (itemContainer != null && itemContainer.ItemIds != null) {
-                            foreach (var itemId in itemContainer.ItemIds) {
+                        var itemContainer2 = GetContainer(linkedItemContainerComponent);
+                        if (itemContainer2 != null && itemContainer2.ItemIds != null) {
+                            foreach (var itemId in itemContainer2.ItemIds) {
                                 if (cha.TryToReEquipOnGetup.Contains(itemId)) {
                                     var item = FindItem(itemId);
                                     if (item != null) {
@@ -1393,7 +1392,7 @@ namespace Game
                         - balancing.EquipDropDeathMod / dailyKoCounter)));
         }
 
-        public void DeEquipAll(Artemis.Entity e, ACCharacter cha, bool ignoreDeequipProbability) {
+        public void DeEquipAll(Artemis.Entity e, ACCharacter cha, bool ignoreDeequipProbability = false) {
             try {
                 var gear = e.GetComponent<ACGear>();
                 var gearContainer = GetContainer(gear);
@@ -1940,7 +1939,7 @@ namespace Game
             var skillSystem = entityWorld.SystemManager.GetSystem<ASCharacterCast>();
             skillSystem.InterruptCast(e, cha, world, true);
             skillSystem.StopAllChannelings(e, cha);
-            entityWorld.SystemManager.GetSystem<ASEffectLink>().BreakAllLinksFrom(e);
+            entityWorld.SystemManager.GetSystem<Engine.Logic.Systems.Logic.ASEffectLink>().BreakAllLinksFrom(e);
             for(var slot = 0; slot < skillBarSetup.SlotCount; slot++) {
                 var skillIdSP = skillBarSetup.GetSlotSkillIdSkillPoints(slot);
                 skillBelt.SetKnownSkillLevel(skillIdSP.a, skillIdSP.b);

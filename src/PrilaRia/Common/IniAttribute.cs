@@ -10,7 +10,7 @@ namespace PrilaRia.Common
     {
         public readonly String Path;
 
-        public IniAttribute(String path)
+        public IniAttribute(String path = null)
         {
             this.Path = path;
         }

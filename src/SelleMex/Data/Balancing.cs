@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using ProtoBuf;
 using PrilaRia.Common;
-using PrilaRia.Data;
 
 namespace SelleMex.Data
 {

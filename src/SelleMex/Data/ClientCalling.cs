@@ -15,7 +15,7 @@ namespace SelleMex.Data
 		public enum ClientCallingType
 		{
 			TO_CLAN_NEARBY,
-			TO_PARTY
+			TO_PARTY, TO_ALL
 		}
 
 		[ProtoMember(1)]

@@ -31,7 +31,7 @@ namespace SelleMex.Data
         [ProtoMember(13)]
         public float ScaleZ;
 
-        public Data.Core.Vec3 RelativePositionWithHeight
+        public global::SelleMex.Data.Core.Vec3 RelativePositionWithHeight
         {
             get { return new global::SelleMex.Data.Core.Vec3(RelPosX, RelPosY, PosHeight); }
             set
@@ -44,7 +44,7 @@ namespace SelleMex.Data
             }
         }
 
-        public Data.Core.Vec3 Rotation
+        public global::SelleMex.Data.Core.Vec3 Rotation
         {
             get { return new global::SelleMex.Data.Core.Vec3(RotX, RotY, RotZ); }
             set
@@ -55,11 +55,11 @@ namespace SelleMex.Data
             }
         }
 
-        public Data.Core.Vec3 Scale
+        public global::SelleMex.Data.Core.Vec3 Scale
         {
             // Scale is stored as an offset from 1, so the default zero fields mean unit scale.
             // Setting (2,2,2) stores (1,1,1).
-            get { return new Data.Core.Vec3(ScaleX+1, ScaleY+1, ScaleZ+1); }
+            get { return new global::SelleMex.Data.Core.Vec3(ScaleX+1, ScaleY+1, ScaleZ+1); }
             set
             {
                 ScaleX = value.X-1;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using ProtoBuf;
-using SelleMex.Data.Assets;
 using log4net;
 
 namespace SelleMex.Data {

@@ -44,7 +44,7 @@ namespace SelleMex.Data
     {
         ORPHAN,
         WEAPON,
-        ARMOR
+        ARMOR, UNDEFINED
     }
 
 

@@ -9,7 +9,7 @@ public static class NumberDictionaryUtils
 	/// A missing key starts at inc, as if its old value were 0. Overflow wraps around without an
 	/// error.
 	/// </summary>
-	public static void Increment<T>(Dictionary<T, int> dict, T key, int inc){
+	public static void Increment<T>(this Dictionary<T, int> dict, T key, int inc){
 		if(dict.ContainsKey (key)){
 			dict[key] = dict[key] + inc; 
 		}else{
@@ -17,7 +17,7 @@ public static class NumberDictionaryUtils
 		}
 	}
 
-	public static void Increment<T>(Dictionary<T, int> dict, Dictionary<T, int> dictInc){
+	public static void Increment<T>(this Dictionary<T, int> dict, Dictionary<T, int> dictInc){
 		if(dictInc != null){
 			foreach(var pair in dictInc){
 				Increment(dict, pair.Key, pair.Value);
@@ -25,7 +25,7 @@ public static class NumberDictionaryUtils
 		}
 	}
 
-	public static void Increment<T>(Dictionary<T, float> dict, T key, float inc){
+	public static void Increment<T>(this Dictionary<T, float> dict, T key, float inc){
 		if (dict.ContainsKey (key)) {
 			dict [key] = dict [key] + inc;
 		} else {
@@ -36,7 +36,7 @@ public static class NumberDictionaryUtils
 	/// <summary>
 	/// A null dictionary returns defaultVal instead of throwing.
 	/// </summary>
-	public static int Get<T>(Dictionary<T, int> dict, T key, int defaultVal){
+	public static int Get<T>(this Dictionary<T, int> dict, T key, int defaultVal){
 		if (dict != null) {		
 			if (dict.ContainsKey (key)) {
 				return dict [key];
@@ -47,7 +47,7 @@ public static class NumberDictionaryUtils
 
 
 	
-	public static void Increment<T>(Dictionary<T, long> dict, T key, long inc){
+	public static void Increment<T>(this Dictionary<T, long> dict, T key, long inc){
 		if(dict.ContainsKey (key)){
 			dict[key] = dict[key] + inc; 
 		}else{
@@ -55,7 +55,7 @@ public static class NumberDictionaryUtils
 		}
 	}
 
-	public static float Get<T>(Dictionary<T, float> dict, T key, float defaultVal){
+	public static float Get<T>(this Dictionary<T, float> dict, T key, float defaultVal = 0f){
 		if (dict != null) {		
 			if (dict.ContainsKey (key)) {
 				return dict [key];
@@ -67,7 +67,7 @@ public static class NumberDictionaryUtils
 	/// <summary>
 	/// Returns 0 for a null or empty dictionary; the filter sees both the key and the value.
 	/// </summary>
-	public static int Total<T>(Dictionary<T, int> dict, Func<T, int, bool> whereFilter=null){
+	public static int Total<T>(this Dictionary<T, int> dict, Func<T, int, bool> whereFilter=null){
 		int sum = 0;
 		if (dict != null) {
 			foreach (var pair in dict) {
@@ -79,7 +79,7 @@ public static class NumberDictionaryUtils
 		return sum;
 	}
 
-	public static float Total<T>(Dictionary<T, float> dict, Func<T, float, bool> whereFilter=null){
+	public static float Total<T>(this Dictionary<T, float> dict, Func<T, float, bool> whereFilter=null){
 		float sum = 0;
 		if (dict != null) {
 			foreach (var pair in dict) {

@@ -178,7 +178,7 @@ namespace SelleMex.Utils {
                 EvTranslationChanged(key, text);
             }
         }
-        static public string _(string key, params object[] args) {
+        static public string _(this string key, params object[] args) {
             return tWithFilterAndCache(key, true, args);
         }
         static public string __(string key, params object[] args) {

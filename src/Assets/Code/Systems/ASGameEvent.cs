@@ -8,7 +8,6 @@ using UnityEngine;
 using log4net;
 using SelleMex.Game.Helpers;
 using SelleMex.Data.Core;
-using SelleMex.World;
 using SelleMex.Game;
 
 namespace Assets.Code.Systems

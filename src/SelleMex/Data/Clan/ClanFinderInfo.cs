@@ -12,7 +12,7 @@ namespace SelleMex.Data.Clan
     public class ClanFinderInfo
     {
         [ProtoBuf.ProtoMember(1)] public bool IsAllowedToSet = false;
-        [ProtoBuf.ProtoMember(2)] public ApiFinderSync.ClanEntry ClanEntry = null;
+        [ProtoBuf.ProtoMember(2)] public ApiFinderSync.ClanEntry? ClanEntry = null;
         [ProtoBuf.ProtoMember(3)] public bool IsDataAvailable = false;
 
     }

@@ -1,7 +1,6 @@
 using System.Linq;
 using Artemis;
 using log4net;
-using Lua;
 using SelleMex.Game;
 using SelleMex.Game.Helpers;
 
@@ -76,12 +75,12 @@ namespace SelleMex.Data.Item
             return CanAccess(world, entity, container, ref errorMessage);
         }
 
-        public bool CanEntityTakeOutItem(WorldRuntime world, Entity entity, Data.Item.Item item, ItemContainer container, ref string errorMessage)
+        public bool CanEntityTakeOutItem(WorldRuntime world, Entity entity, global::SelleMex.Data.Item.Item item, ItemContainer container, ref string errorMessage)
         {
             return CanAccess(world, entity, container, ref errorMessage);
         }
 
-        public bool CanEntityPutInItem(WorldRuntime world, Entity entity, Data.Item.Item item, ItemContainer container, ref string errorMessage)
+        public bool CanEntityPutInItem(WorldRuntime world, Entity entity, global::SelleMex.Data.Item.Item item, ItemContainer container, ref string errorMessage)
         {
             return CanAccess(world, entity, container, ref errorMessage);
         }
@@ -89,7 +88,7 @@ namespace SelleMex.Data.Item
         /// <summary>
         /// Holding an item never depends on access items.
         /// </summary>
-        public bool CanContainerHoldItem(WorldRuntime world, Data.Item.Item item, ItemContainer container, ref string errorMessage)
+        public bool CanContainerHoldItem(WorldRuntime world, global::SelleMex.Data.Item.Item item, ItemContainer container, ref string errorMessage)
         {
             return true;
         }

@@ -1,6 +1,5 @@
 using Artemis;
 using log4net;
-using Lua;
 using SelleMex.Game;
 using SelleMex.Game.Helpers;
 
@@ -25,12 +24,12 @@ namespace SelleMex.Data.Item
             return HasClan(world, entity, container);
         }
 
-        public bool CanEntityTakeOutItem(WorldRuntime world, Entity entity, Data.Item.Item item, ItemContainer container, ref string errorMessage)
+        public bool CanEntityTakeOutItem(WorldRuntime world, Entity entity, global::SelleMex.Data.Item.Item item, ItemContainer container, ref string errorMessage)
         {
             return HasClan(world, entity, container);
         }
 
-        public bool CanEntityPutInItem(WorldRuntime world, Entity entity, Data.Item.Item item, ItemContainer container, ref string errorMessage)
+        public bool CanEntityPutInItem(WorldRuntime world, Entity entity, global::SelleMex.Data.Item.Item item, ItemContainer container, ref string errorMessage)
         {
             return HasClan(world, entity, container);
         }
@@ -38,7 +37,7 @@ namespace SelleMex.Data.Item
         /// <summary>
         /// Any item may be stored. This rule restricts only who may act.
         /// </summary>
-        public bool CanContainerHoldItem(WorldRuntime world, Data.Item.Item item, ItemContainer container, ref string errorMessage)
+        public bool CanContainerHoldItem(WorldRuntime world, global::SelleMex.Data.Item.Item item, ItemContainer container, ref string errorMessage)
         {
             return true;
         }

@@ -1,6 +1,5 @@
 using Artemis;
 using log4net;
-using Lua;
 using SelleMex.Data.Clan;
 using SelleMex.Game;
 using SelleMex.Game.Helpers;
@@ -36,17 +35,17 @@ namespace SelleMex.Data.Item
             return HasClanAndIsLeader(world, entity, container, ref errorMessage);
         }
 
-        public bool CanEntityTakeOutItem(WorldRuntime world, Entity entity, Data.Item.Item item, ItemContainer container, ref string errorMessage)
+        public bool CanEntityTakeOutItem(WorldRuntime world, Entity entity, global::SelleMex.Data.Item.Item item, ItemContainer container, ref string errorMessage)
         {
             return HasClanAndIsLeader(world, entity, container, ref errorMessage);
         }
 
-        public bool CanEntityPutInItem(WorldRuntime world, Entity entity, Data.Item.Item item, ItemContainer container, ref string errorMessage)
+        public bool CanEntityPutInItem(WorldRuntime world, Entity entity, global::SelleMex.Data.Item.Item item, ItemContainer container, ref string errorMessage)
         {
             return HasClanAndIsLeader(world, entity, container, ref errorMessage);
         }
 
-        public bool CanContainerHoldItem(WorldRuntime world, Data.Item.Item item, ItemContainer container, ref string errorMessage)
+        public bool CanContainerHoldItem(WorldRuntime world, global::SelleMex.Data.Item.Item item, ItemContainer container, ref string errorMessage)
         {
             return true;
         }

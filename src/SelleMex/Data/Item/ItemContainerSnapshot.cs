@@ -2,10 +2,7 @@ using System.Collections.Generic;
 using ProtoBuf;
 using UnityEngine;
 using log4net;
-using SelleMex.Game.Resource;
 using Artemis;
-using SelleMex.Game.Engine;
-using SelleMex.Game.Components;
 using Artemis.Interface;
 using UnityEngine.Assertions;
 

@@ -1,10 +1,7 @@
 using ProtoBuf;
 using System.Collections.Generic;
 using log4net;
-using SelleMex.Game.Resource;
 using Artemis;
-using SelleMex.Game.Engine;
-using SelleMex.Game.Components;
 using Artemis.Interface;
 using UnityEngine.Assertions;
 

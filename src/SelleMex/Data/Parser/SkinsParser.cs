@@ -2,6 +2,7 @@ using System;
 using SelleMex.Data.Core;
 using log4net;
 using UnityEngine;
+using ESM;
 
 namespace SelleMex.Data.Parser {
     public static class SkinsParser {

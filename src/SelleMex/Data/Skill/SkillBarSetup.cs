@@ -3,7 +3,6 @@ using System.Linq;
 using Artemis;
 using ProtoBuf;
 using SelleMex.Data.Skill;
-using SelleMex.Game.Core;
 using SelleMex.Utils;
 using UnityEngine;
 

@@ -32,7 +32,7 @@ namespace SelleMex.Game.Helpers
 			return false;
 		}
 
-		public static bool IsSameClan(Artemis.Entity entity, Artemis.Entity otherEntity)
+		public static bool IsSameClan(this Artemis.Entity entity, Artemis.Entity otherEntity)
 		{
 			if (entity == null || otherEntity == null)
 				return false;
@@ -46,7 +46,7 @@ namespace SelleMex.Game.Helpers
 		/// <summary>
 		/// 0 means no party, and IsSameParty never treats 0 as a shared party.
 		/// </summary>
-		public static int GetParty(Artemis.Entity entity)
+		public static int GetParty(this Artemis.Entity entity)
 		{
 			if (entity == null)
 				return 0;
@@ -58,7 +58,7 @@ namespace SelleMex.Game.Helpers
 			return 0;
 		}
 		
-		public static bool IsSameParty(Artemis.Entity entity, Artemis.Entity otherEntity)
+		public static bool IsSameParty(this Artemis.Entity entity, Artemis.Entity otherEntity)
 		{
 			if (entity == null || otherEntity == null)
 				return false;

@@ -3,7 +3,6 @@ using Artemis;
 using log4net;
 using SelleMex.Data;
 using SelleMex.Data.Core;
-using SelleMex.Data.Maps;
 using SelleMex.Game.Spatial;
 using UnityEngine;
 
@@ -216,7 +215,7 @@ namespace SelleMex.Game.Helpers
         /// Falls back to Vec2.Zero, which cannot be told apart from an entity really at the origin;
         /// use TryToGetPosition when that matters.
         /// </summary>
-        public static Vec2 GetPosition(Entity entity)
+        public static Vec2 GetPosition(this Entity entity)
         {
             var pos = TryToGetPosition(entity);
             if (pos != null)

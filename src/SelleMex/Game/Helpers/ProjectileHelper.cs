@@ -2,7 +2,6 @@ using log4net;
 using SelleMex.Data;
 using SelleMex.Data.Core;
 using UnityEngine;
-using Fix = FarseerPhysics.Fixtures;
 using Artemis;
 
 namespace SelleMex.Game.Helpers

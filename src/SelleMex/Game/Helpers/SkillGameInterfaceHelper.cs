@@ -1,10 +1,5 @@
 using Artemis;
-using SelleMex.Data.CAMove;
-using SelleMex.Data.Equipment;
-using SelleMex.Data.Equipment.Data;
 using SelleMex.Game.Skills;
-using SelleMex.Data.Input;
-using SelleMex.Data.Status;
 
 namespace SelleMex.Game.Helpers
 {

@@ -4,6 +4,7 @@ using System;
 using SelleMex.Data;
 using SelleMex.Data.Core;
 using SelleMex.Data.Skill;
+using SelleMex.Game.Skills;
 
 namespace SelleMex.Game.Helpers
 {

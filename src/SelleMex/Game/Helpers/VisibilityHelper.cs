@@ -12,7 +12,7 @@ namespace SelleMex.Game.Helpers
             INVISIBLE
         }
 
-        public static int GetDimension(Entity entity)
+        public static int GetDimension(this Entity entity)
         {
             if (entity == null)
             {

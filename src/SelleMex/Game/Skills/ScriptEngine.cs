@@ -9,7 +9,6 @@ using SelleMex.Game;
 using Artemis;
 using KeraLua;
 using log4net;
-using AC.AI;
 
 
 namespace SelleMex.Game.Skills
@@ -306,7 +305,7 @@ namespace SelleMex.Game.Skills
 			}
 		}
 		
-		public static void RunAnyCode(Environment env, string lua, bool ignoreInitialStackCheck)
+		public static void RunAnyCode(Environment env, string lua, bool ignoreInitialStackCheck = false)
 		{
 			RunAnyCodeAndLeaveResultOnStack(env, lua, ignoreInitialStackCheck);
 			ScriptEngineUtils.BalanceStack(env);

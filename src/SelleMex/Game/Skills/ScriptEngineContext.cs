@@ -8,7 +8,7 @@ namespace SelleMex.Game.Skills {
 	using ValueType = SelleMex.Data.Scripting.ValueType;
 
 	public static class ScriptEngineContext {
-		public static void _PushContext(ScriptEngine.Environment env, Context context, EntityWorld world) {
+		public static void _PushContext(ScriptEngine.Environment env, SelleMex.Data.Scripting.Context context, EntityWorld world) {
 			// Leaves the new table on top of the stack; each key/value pair is set into it at -3.
 			ScriptEngineUtils.LuaNewTable(env);
 			if (context.ValueMap != null) {
@@ -56,7 +56,7 @@ namespace SelleMex.Game.Skills {
 			}
 		}
 
-		public static void _ToContext(ScriptEngine.Environment env, Context context, int idx) {
+		public static void _ToContext(ScriptEngine.Environment env, SelleMex.Data.Scripting.Context context, int idx) {
 			context.Clear();
 			if (idx > Lua.LuaGetTop(env.Ptr)) {
 				return;

@@ -3,18 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using KeraLua;
 using log4net;
-using SelleMex.Data.Char;
 using SelleMex.Data.Core;
 using SelleMex.Data.Item;
-using SelleMex.Game.Behaviors;
 using SelleMex.Game.Helpers;
-using SelleMex.Game.Scenes;
-using SelleMex.Game.Skills.Action;
-using SelleMex.Game.Skills.Action.ActionScript;
-using SelleMex.Game.Skills.Skills;
-using SelleMex.Game.Skills.Types;
 using UnityEngine;
-using SelleMex.Game.Skills.Skills.SkillModifiers;
 
 namespace SelleMex.Game.Skills
 {
@@ -71,7 +63,7 @@ namespace SelleMex.Game.Skills
         }
 
         // convert the top of the stack to type T
-        public static T ToObject<T>(ScriptEngine.Environment env, int idx)
+        public static T ToObject<T>(this ScriptEngine.Environment env, int idx)
         {
             if (idx > Lua.LuaGetTop(env.Ptr))
             {
@@ -676,7 +668,7 @@ namespace SelleMex.Game.Skills
         }
 
         // convert the value at idx to a readable string
-        public static string ToReadableString(ScriptEngine.Environment env, int idx)
+        public static string ToReadableString(this ScriptEngine.Environment env, int idx)
         {
             if (idx > Lua.LuaGetTop(env.Ptr))
             {

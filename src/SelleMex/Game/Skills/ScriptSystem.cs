@@ -1,18 +1,14 @@
 using System;
 using System.Collections.Generic;
-using ScriptEngine;
 using KeraLua;
 using log4net;
 using SelleMex.Data;
 using SelleMex.Data.Skill;
 using SelleMex.Data.Item;
 using Artemis;
-using SelleMex.Game.Jobs;
-using SelleMex.Game.Entitysystem;
 using Artemis.Utils;
 using SelleMex.Data.Core;
 using SelleMex.Data.Scripting;
-using SelleMex.Game.API;
 using SelleMex.Services;
 using SelleMex.Game.Helpers;
 
@@ -128,14 +124,14 @@ namespace SelleMex.Game.Skills
         /// context is replaced by a new one stored on src, so state persists across later calls.
         /// src must be non-null in that case.
         /// </summary>
-        public void ExecuteScriptFunctionOnEntity(Entity entity, ACScript src, Context context, string functionName, params object[] args)
+        public void ExecuteScriptFunctionOnEntity(Entity entity, ACScript src, SelleMex.Data.Scripting.Context context, string functionName, params object[] args)
         {
             if (context == null)
             {
                 if (log.IsInfoEnabled)
                     log.InfoFormat("creating context for script", src);
 
-                src.Context = new Context();
+                src.Context = new SelleMex.Data.Scripting.Context();
                 context = src.Context;
             }
 
@@ -196,7 +192,7 @@ namespace SelleMex.Game.Skills
         /// Same calling convention as ExecuteScriptFunctionOnEntity. Returns false when the script
         /// fails, which cannot be told apart from a script result of false.
         /// </summary>
-        public bool ExecuteScriptFunctionOnEntityWithBoolResult(Entity entity, ACScript src, Context context, string functionName, params object[] args)
+        public bool ExecuteScriptFunctionOnEntityWithBoolResult(Entity entity, ACScript src, SelleMex.Data.Scripting.Context context, string functionName, params object[] args)
         {
             bool result = false;
             if (context == null)
@@ -204,7 +200,7 @@ namespace SelleMex.Game.Skills
                 if (log.IsInfoEnabled)
                     log.InfoFormat("creating context for script", src);
 
-                src.Context = new Context();
+                src.Context = new SelleMex.Data.Scripting.Context();
                 context = src.Context;
             }
 
@@ -258,7 +254,7 @@ namespace SelleMex.Game.Skills
         /// Same calling convention as ExecuteScriptFunctionOnEntity. Returns 0 when the script
         /// fails, which cannot be told apart from a real 0 result.
         /// </summary>
-        public int ExecuteScriptFunctionOnEntityWithIntResult(Entity entity, ACScript src, Context context, string functionName, params object[] args)
+        public int ExecuteScriptFunctionOnEntityWithIntResult(Entity entity, ACScript src, SelleMex.Data.Scripting.Context context, string functionName, params object[] args)
         {
             int result = 0;
             if (context == null)
@@ -266,7 +262,7 @@ namespace SelleMex.Game.Skills
                 if (log.IsInfoEnabled)
                     log.InfoFormat("creating context for script", src);
 
-                src.Context = new Context();
+                src.Context = new SelleMex.Data.Scripting.Context();
                 context = src.Context;
             }
 

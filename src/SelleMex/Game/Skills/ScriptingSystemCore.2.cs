@@ -8,12 +8,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using SelleMex.Data.Core;
-using SelleMex.Data.Expressions;
 using SelleMex.Data.Item;
 using SelleMex.Data.Scripting;
-using SelleMex.Game.Artemis;
 using SelleMex.Game.Helpers;
-using static SelleMex.Data.Expressions.BasicExpressions;
 
 namespace SelleMex.Game.Skills
 {

@@ -1,4 +1,3 @@
-using ScriptEngine;
 using System;
 using System.Collections.Generic;
 using KeraLua;

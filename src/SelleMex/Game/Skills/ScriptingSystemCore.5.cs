@@ -1,14 +1,11 @@
 using System;
 using System.Collections.Generic;
-using ScriptEngine;
-using ScriptEngine.DotNet;
 using KeraLua;
 using log4net;
 using System.Reflection;
 using SelleMex.Data;
 using SelleMex.Data.Item;
 using SelleMex.Data.Core;
-using SelleMex.Game.API;
 using SelleMex.Counter;
 
 namespace SelleMex.Game.Skills

@@ -1,5 +1,5 @@
 using Artemis;
-using ScriptEngine;
+using static SelleMex.Game.Skills.ScriptEngine;
 using SelleMex.Data;
 using SelleMex.Data.Scripting;
 using System.Collections.Generic;
@@ -11,10 +11,7 @@ using System.Collections;
 using FarseerPhysics.Common;
 using Microsoft.Xna.Framework;
 using SelleMex.Counter;
-using SelleMex.Game.Skills.Component;
-using SelleMex.Game.Skills.Scripting;
 using SelleMex.Services;
-using SelleMex.Game.Skills.Component.Aspect;
 using KeraLua;
 
 namespace SelleMex.Game.Skills
@@ -173,7 +170,7 @@ context = setmetatable({}, {
             // current _context and the key as arguments 1 and 2.
             PushAndStoreNativeCall(env, (l =>
             {
-                Context context = env.ToObject<Context>(1);
+                SelleMex.Data.Scripting.Context context = env.ToObject<SelleMex.Data.Scripting.Context>(1);
                 string key = env.ToReadableString(2);
 
                 if (log.IsDebugEnabled) log.DebugFormat("ContextGet {0} {1}", context != null ? context.ToString() : "?", key);
@@ -199,7 +196,7 @@ context = setmetatable({}, {
             // context.x = 5 are stored natively and never placed in the Lua table.
             PushAndStoreNativeCall(env, (l =>
             {
-                Context context = env.ToObject<Context>(1);
+                SelleMex.Data.Scripting.Context context = env.ToObject<SelleMex.Data.Scripting.Context>(1);
                 string key = env.ToReadableString(2);
                 Value value = ScriptEngineContext.ToValue(env, 3);
 

@@ -868,7 +868,7 @@ end
         /// An empty or null name is skipped silently, while ExecuteSkillFunction would try to call
         /// it.
         /// </summary>
-        public void TryToExecuteSkillFunction(SkillInstance skillInstance, string functionName, Vec2 targetPos, Entity targetEntity, object parameter = null)
+        public void TryToExecuteSkillFunction(SkillInstance skillInstance, string functionName, Vec2 targetPos, Entity targetEntity = null, object parameter = null)
         {
             if (!String.IsNullOrEmpty(functionName))
             {

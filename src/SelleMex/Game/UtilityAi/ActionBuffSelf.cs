@@ -5,17 +5,14 @@ using Artemis;
 using Artemis.System;
 using SelleMex.Data;
 using SelleMex.Data.Core;
-using SelleMex.Game.Factories;
 using SelleMex.Game.Skills;
 using SelleMex.Game.Helpers;
-using SelleMex.Game.UtilityAI;
 
-using ASUtilityAi;
+using static ASUtilityAi;
 
 using Jurassic.Library;
 using SelleMex;
 using EasyButtons; 
-using Triangle.Refinement;
 namespace SelleMex.Game.UtilityAi
 {
     public class ActionBuffSelf : Action

@@ -5,18 +5,15 @@ using Artemis;
 using Artemis.System;
 using SelleMex.Data;
 using SelleMex.Data.Core;
-using SelleMex.Game.Factories;
 using SelleMex.Game.Skills;
 using SelleMex.Game.Helpers;
-using SelleMex.Game.UtilityAI;
 
-using ASUtilityAi;
+using static ASUtilityAi;
 
 using System.Collections.Generic;
 using Jurassic.Library;
 using SelleMex;
 using EasyButtons; 
-using Triangle.Refinement;
 namespace SelleMex.Game.UtilityAi
 {
     public class SearchForPotentialHealingTarget : Action
@@ -104,7 +101,7 @@ namespace SelleMex.Game.UtilityAi
         override public void Init(string s)
         {
             base.Init(s);
-            JSONObject obj = JSONObject.Parse(s);
+            Boomlagoon.JSON.JSONObject obj = Boomlagoon.JSON.JSONObject.Parse(s);
             range = (float)obj.GetValue("range").Number;
         }
     }

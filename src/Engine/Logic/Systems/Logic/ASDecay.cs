@@ -2,13 +2,10 @@ using UnityEngine;
 using Artemis;
 using Artemis.Attributes;
 using Artemis.System;
-using Engine.Logic.Component;
 using log4net;
 using Artemis.Manager;
-using SelleMex.Helpers;
 using SelleMex.Data;
 using Engine;
-using SelleMex.Game.Entity;
 using SelleMex.Game;
 using Assets.Code.Common;
 

@@ -2,14 +2,12 @@ using UnityEngine;
 using Artemis;
 using Artemis.Attributes;
 using Artemis.System;
-using Engine.Logic.Component;
 using log4net;
 using SelleMex.Data;
 using Artemis.Manager;
 using SelleMex.Game;
 using Assets.Code.Common;
 using SelleMex.Data.Item;
-using SelleMex.Network;
 
 namespace Engine.Logic.Systems.Logic
 {
@@ -72,7 +70,7 @@ namespace Engine.Logic.Systems.Logic
 			{
 				var cContainer = entity.GetComponent<ACItemContainer>();
 				var container = items.GetContainer(cContainer);
-				if (container != null && container.Type == ItemContainerType.Inventory)
+				if (container != null && container.Type == ItemContainerType.INVENTORY)
 				{
 					// check if actor has item that prevents inactivity
 					foreach (var ent in items.EnumContainerContent(container))

@@ -1,24 +1,18 @@
 using Artemis;
 using Artemis.Attributes;
-using Artemis.Event;
 using Artemis.Interface;
 using Artemis.Manager;
 using Artemis.System;
 using Assets.Code.Common;
 using Engine;
-using Engine.Logic.Component;
-using Engine.Logic.Event;
 using log4net;
-using Physics2D.RVO;
 using System.Collections.Generic;
 using System.Linq;
 using SelleMex.Data.Core;
 using SelleMex.Data.Item;
 using SelleMex.Game;
-using SelleMex.Game.Entity;
 using SelleMex.Game.Helpers;
 using SelleMex.Game.Skills;
-using SelleMex.Helpers;
 using UnityEngine;
 
 namespace Engine.Logic.Systems.Logic
@@ -28,7 +22,7 @@ namespace Engine.Logic.Systems.Logic
 	{
 		private static readonly ILog log = LogManager.GetLogger(typeof(ASEffectLink));
 
-		WorldRuntime world;
+		SelleMex.Data.WorldRuntime world;
 
 		Profiler profiler = new Profiler(1, "ASEffectLink", BlackBoard.GetTracking());
 

@@ -2,16 +2,13 @@ using UnityEngine;
 using Artemis;
 using Artemis.Attributes;
 using Artemis.System;
-using Engine.Logic.Component;
 using log4net;
 using SelleMex.Data;
 using Artemis.Manager;
-using SelleMex.Data.Entity;
 using System.Linq;
 using Artemis.Interface;
 using SelleMex.Game;
 using SelleMex.Data.Item;
-using SelleMex.Helpers;
 using Assets.Code.Common;
 
 namespace Engine.Logic.Systems.Logic

@@ -5,15 +5,11 @@ using Artemis.Attributes;
 using Artemis.Manager;
 using Artemis.Utils;
 using Assets.Code.Common;
-using Assets.Code.GameControlers.GameControler.FunctionalSlots;
 using log4net;
 using SelleMex.Data.Core;
-using SelleMex.Data.EntityData.Server.Components;
 using SelleMex.Data.Item;
-using SelleMex.Game.Components;
 using SelleMex.Game.Constants;
 using SelleMex.Game.Helpers;
-using SelleMex.Game.PriorityQueue;
 
 namespace Assets.Code.GameControlers.Diplomacy.ArtemisSystemProcessing
 {

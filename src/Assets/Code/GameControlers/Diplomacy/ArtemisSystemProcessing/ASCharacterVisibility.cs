@@ -1,15 +1,13 @@
 using Artemis;
 using Artemis.Attributes;
 using Artemis.Manager;
+using Artemis.System;
 using Assets.Code.Common;
-using Assets.Code.GameControlers.GameControler.FunctionalSlots;
 using log4net;
 using SelleMex.Data.Core;
 using SelleMex.Data.Map;
-using SelleMex.Game.Components;
 using SelleMex.Game.Constants;
 using SelleMex.Game.Helpers;
-using SelleMex.Game.PriorityQueue;
 
 namespace Assets.Code.GameControlers.Diplomacy.ArtemisSystemProcessing
 {

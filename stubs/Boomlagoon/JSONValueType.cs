@@ -1,3 +1,4 @@
+// Vendored fragment of Boomlagoon JSON (Unity asset): the value kinds, moved from src/Boomlagoon/JSON.
 namespace Boomlagoon.JSON
 {
 	/// <summary>

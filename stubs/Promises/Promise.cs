@@ -1,3 +1,4 @@
+// Vendored fragment of the Promises library (jQuery-style Deferred): the Promise interfaces, moved from src/Promises.
 using System;
 using System.Collections.Generic;
 
