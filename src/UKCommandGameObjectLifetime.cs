@@ -53,10 +53,10 @@ public class UKCommandGameObjectLifetime : IUKCommand
 
 
     /// <summary>
-    /// Checking the object too means a destroyed object already reads as not executing before Step
-    /// records the success.
+    /// Stays executing after the object is destroyed until Step records the success, so a queue or
+    /// runner holding this command sees it finish.
     /// </summary>
-    public bool IsExecuting() { return this.isExecuting && this.linkedGameObject != null; }
+    public bool IsExecuting() { return this.isExecuting; }
     public bool IsFinishedSuccessful() { return this.isFinishedSuccessful; }
     public bool IsFinishedError() { return this.isFinishedError; }
 }

@@ -274,7 +274,7 @@ public static class UKImageVectorization {
     /// <summary>
     /// Maps every pixel to a negative colour index (-1, -2, …) in order of first appearance, so
     /// flood fill can tell unvisited pixels from its positive region ids. Channels are quantised to
-    /// colorResolution steps and packed as digits of base colorResolution.
+    /// 0..colorResolution and packed as digits of base colorResolution + 1.
     /// </summary>
     public static int[] ColorIndexPixels(
         Color[] pixels, int w, int h, int colorResolution = 100, bool alphaCancelsColor = true) {
@@ -282,9 +282,9 @@ public static class UKImageVectorization {
         Dictionary<int, int> uniqueColors = new Dictionary<int, int>();
 
         int cr_pow0 = 1;
-        int cr_pow1 = colorResolution;
-        int cr_pow2 = colorResolution * colorResolution;
-        int cr_pow3 = colorResolution * colorResolution * colorResolution;
+        int cr_pow1 = colorResolution + 1;
+        int cr_pow2 = cr_pow1 * cr_pow1;
+        int cr_pow3 = cr_pow2 * cr_pow1;
         
         int[] result = new int[w*h];
         for (int i = 0; i < result.Length; i++) {
@@ -299,8 +299,8 @@ public static class UKImageVectorization {
             int ccb = (int) (c.b * colorResolution);
             int cca = (int) (c.a * colorResolution);
 
-            // Example with resolution 100 and colour (0.5, 0.2, 0, 1): 50 + 20·100 + 0 +
-            // 100·1000000 = 100002050.
+            // Example with resolution 100 and colour (0.5, 0.2, 0, 1): 50 + 20·101 + 0 +
+            // 100·1030301 = 103032170.
             int id = ccr * cr_pow0 + ccg * cr_pow1 + ccb * cr_pow2 + cca * cr_pow3;
             int colorIndex = 0;
             if (!uniqueColors.TryGetValue(id, out colorIndex)) {
@@ -544,7 +544,7 @@ public static class UKImageVectorization {
         }
 
         var connections = new List<Connection>();
-        for (int i = 0; i < lines.Count; i++) {
+        for (int i = 0; lines.Count > 1 && i < lines.Count; i++) {
             var l = lines[i];
             var fa = FindLineInDist(lines, i, l[0]);
             float dista = Vector2.Distance(lines[fa.a][fa.b], l[0]);

@@ -292,20 +292,20 @@ Func<string, string, string, IResult> createRecord = (c, type, unique) =>
 Func<string, string, int, Record> record = (c, type, id) => db.Records.FirstOrDefault(x => x.Cluster == c && x.Type == type && x.Id == id);
 keyed.MapGet("/id/{c}/data/type/{type}", (HttpContext h, string c) => createRecord(c, Db.FormSegment(h, 5), null));
 keyed.MapGet("/id/{c}/data/type/{type}/uniq/{unique}", (HttpContext h, string c) => createRecord(c, Db.FormSegment(h, 5), Db.FormSegment(h, 7)));
-keyed.MapGet("/id/{c}/data/type/{type}/id/{id}", (string c, string type, int id) =>
-    record(c, type, id) is Record x ? Db.Ok(new { id = x.Id, version = x.Version, data = x.Payload, unique = x.Unique }) : Db.Error(404, "no such record"));
-keyed.MapPost("/id/{c}/data/type/{type}/id/{id}/ver/{ver}", async (HttpRequest r, string c, string type, int id, int ver) =>
+keyed.MapGet("/id/{c}/data/type/{type}/id/{id}", (HttpContext h, string c, int id) =>
+    record(c, Db.FormSegment(h, 5), id) is Record x ? Db.Ok(new { id = x.Id, version = x.Version, data = x.Payload, unique = x.Unique }) : Db.Error(404, "no such record"));
+keyed.MapPost("/id/{c}/data/type/{type}/id/{id}/ver/{ver}", async (HttpRequest r, string c, int id, int ver) =>
 {
-    var x = record(c, type, id);
+    var x = record(c, Db.FormSegment(r.HttpContext, 5), id);
     if (x == null) return Db.Error(404, "no such record");
     if (x.Version != ver) return Db.Error(409, "version is " + x.Version);
     x.Payload = (await Db.Body(r)).GetValueOrDefault("data");
     x.Version++;
     return Db.Ok("ok");
 });
-keyed.MapDelete("/id/{c}/data/type/{type}/id/{id}/ver/{ver}", (string c, string type, int id, int ver) =>
+keyed.MapDelete("/id/{c}/data/type/{type}/id/{id}/ver/{ver}", (HttpContext h, string c, int id, int ver) =>
 {
-    var x = record(c, type, id);
+    var x = record(c, Db.FormSegment(h, 5), id);
     if (x == null) return Db.Error(404, "no such record");
     if (x.Version != ver) return Db.Error(409, "version is " + x.Version);
     db.Records.Remove(x);

@@ -63,7 +63,8 @@ namespace SelleMex.Utils {
                         } else {
                             // Wakes on a pulse from Enqueue or Stop, or when the next timed call
                             // is due, and after 100 ms at most.
-                            Monitor.Wait(this.syncRoot, Math.Min(this.scheduledCalls.GetMillisecondsTillNextCall(), maxScheduledCallsWaitingTime));
+                            int waitMs = this.scheduledCalls.GetMillisecondsTillNextCall();
+                            Monitor.Wait(this.syncRoot, waitMs > 0 || this.scheduledCalls.HasDueCalls ? Math.Min(waitMs, maxScheduledCallsWaitingTime) : maxScheduledCallsWaitingTime);
                         }
                         // Timed calls are updated on every pass while the lock is held, so a slow
                         // timed call holds up Enqueue.

@@ -112,16 +112,14 @@ namespace PrilaRia.Common.Api
 			return d;
 		}
 
-		public Promise<string> GetCharacterName(string sessionId, long entityUid)
+		public Promise<string> GetCharacterName(string sessionId, string clusterId, long entityUid)
 		{
 			var d = new Deferred<string>();
 			new Thread(() =>
 				{
 					try
 					{
-						// The sessionId argument is passed through as the first parameter of the
-						// sync GetCharacterName, which takes a clusterId there.
-						var result = this.api.GetCharacterName(sessionId, entityUid);
+						var result = this.api.GetCharacterName(clusterId, entityUid);
 						UKUnityThread.Run(() =>
 							{
 								try

@@ -185,7 +185,7 @@ namespace PrilaRia.Common.Api
                     {"slow_tick_perc_1000", server.SlowTickPercentage1000.ToString()},
                     {"ccu24_avg", server.Ccu24Avg.ToString()},
                     {"ccu24_max", server.Ccu24Max.ToString()},
-                    {"primetime", server.PrimeTime.ToString()},
+                    {"primetime", server.PrimeTime},
                     {"gametime", server.GameTime.ToString()},
                     {"region", server.Region},
                     {"donation_cur", server.DonationCurrent.ToString()},

@@ -418,9 +418,9 @@ namespace SelleMex.Game.Helpers
             if (float.IsInfinity(f) || float.IsNaN(f) || float.IsNegativeInfinity(f) || float.IsPositiveInfinity(f))
                 return "";
 
-            // A negative fraction is below 0 here, so -1.5 prints as "-2" and 1.25 prints as
-            // "1.3".
-            bool isFloat = f - (float)global::System.Math.Truncate(f) > 0;
+            // Any fraction, negative too, prints with one decimal: -1.5 prints as "-1.5" and 1.25
+            // prints as "1.3".
+            bool isFloat = f - (float)global::System.Math.Truncate(f) != 0;
             if (isFloat)
                 return string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0.0}", f);
             else
