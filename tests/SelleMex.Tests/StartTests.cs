@@ -39,4 +39,31 @@ public class StartTests
         var unknown = Assert.Throws<ArgumentException>(() => host.World.EntityFactory.CreateFromTemplate(host.World.EntityWorld, "Nobody"));
         Assert.Contains("Nobody", unknown.Message);
     }
+
+    [Fact]
+    public void InactiveCharacterGoesOfflineAndComesBackAndMovesWithItsItems()
+    {
+        string data = WorldData.Copy();
+        string balancing = Path.Combine(data, "balancing.ini");
+        File.WriteAllText(balancing, File.ReadAllText(balancing).Replace("InactivityTimeout = 600", "InactivityTimeout = 1"));
+        File.WriteAllText(Path.Combine(data, "templates", "Carrier.ini"),
+            "[ACItemContainer]\nInitialItemContainerType = INVENTORY\nInitialContentItemIds = water\n[ACLastActive]\n");
+        var host = new ServerHost(data, Path.Combine(data, "world.sav"));
+        var player = host.World.EntityWorld.EntityManager.ActiveEntities.Single(e => e.GetComponent<ACTemplate>()?.Template == "Character");
+        for (int i = 0; i < 15; i++) host.Tick();
+
+        Assert.Null(host.World.EntityWorld.EntityManager.GetEntityByUniqueId(player.UniqueId));
+        var back = ASSerialization.TakeEntityOnline(host.World, host.World.EntitiesOffline[player.UniqueId]);
+        Assert.Equal(player.UniqueId, back.UniqueId);
+        Assert.False(host.World.EntitiesOffline.ContainsKey(player.UniqueId));
+
+        var carrier = host.World.EntityFactory.CreateFromTemplate(host.World.EntityWorld, "Carrier");
+        var moved = SelleMex.Data.Cluster.ClusterCharacter.Create(host.World.EntityWorld, "c1", carrier);
+        string other = WorldData.Copy();
+        var target = new ServerHost(other, Path.Combine(other, "world.sav"));
+        var spawned = SelleMex.Data.Cluster.ClusterCharacter.Spawn(moved, target.World.EntityWorld);
+        var items = target.World.EntityWorld.SystemManager.GetSystem<Game.ASItems>();
+        var content = items.EnumContainerContent(items.GetContainer(spawned.GetComponent<ACItemContainer>())).ToList();
+        Assert.Equal("water", Assert.Single(content).b.IniFileId);
+    }
 }
