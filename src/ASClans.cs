@@ -1047,22 +1047,19 @@ public class ASClans : EntitySystem {
 				fiberBackground.Enqueue(() => {
 					storage.Change(clan.Id,
 						(c) => { 
-							// This mutator edits the captured cached clan, not the storage copy c,
-							// so any cleared state reaches storage only if the two are the same
-							// object.
-							if (clan.MemberUniqueIds != null)
+							if (c.MemberUniqueIds != null)
 							{
-								formerMembersUids.AddRange(clan.MemberUniqueIds);
-								clan.MemberUniqueIds.Clear();
+								formerMembersUids.AddRange(c.MemberUniqueIds);
+								c.MemberUniqueIds.Clear();
 							}
-							clan.LeaderUniqueId = 0;
-							if (clan.MemberUniqueIdLeaderVoteMap != null)
-			                    clan.MemberUniqueIdLeaderVoteMap.Clear();
-					        if (clan.ManagerUids != null)
-					            clan.ManagerUids.Clear();
-					        if (clan.RecruiterUids != null)
-					            clan.RecruiterUids.Clear();
-					        clan.Name += " (deleted)";
+							c.LeaderUniqueId = 0;
+							if (c.MemberUniqueIdLeaderVoteMap != null)
+			                    c.MemberUniqueIdLeaderVoteMap.Clear();
+					        if (c.ManagerUids != null)
+					            c.ManagerUids.Clear();
+					        if (c.RecruiterUids != null)
+					            c.RecruiterUids.Clear();
+					        c.Name += " (deleted)";
 						},
 						(c) => {
 							fiberForeground.Enqueue(() => {
@@ -1102,8 +1099,7 @@ public class ASClans : EntitySystem {
 	}
 
     /// <summary>
-    /// Needs PERMIT_KICK, and the current leader can never be kicked. If the removal fails, d is
-    /// never settled.
+    /// Needs PERMIT_KICK, and the current leader can never be kicked.
     /// </summary>
     public Promise PromKick(Entity e, ACOwner own, long memberUniqueId)
 	{
@@ -1128,7 +1124,7 @@ public class ASClans : EntitySystem {
                             }
 							d.Resolve();
                         });
-					});
+					}).Fail(() => { d.Reject(); });
 				} else {
 					if (log.IsWarnEnabled) log.WarnFormat("entity {0} cant kick, nobody can kick the leader in clan {1}", e, own.ClanId);
                     d.Reject();
@@ -1147,8 +1143,7 @@ public class ASClans : EntitySystem {
     public void ExtendClanInfoWithMemberInfos(ClanInfo info, Clan clan, long requestingMemberUid, Func<Entity, bool> callIsOnline)
 	{
 		info.Rights = GetRights(clan, requestingMemberUid);
-	    // The vote map indexer throws when the requesting uid has no vote entry.
-	    info.VotedForMemberUniqueId = clan.MemberUniqueIdLeaderVoteMap != null ? clan.MemberUniqueIdLeaderVoteMap[requestingMemberUid] : 0;
+	    info.VotedForMemberUniqueId = clan.MemberUniqueIdLeaderVoteMap != null ? clan.MemberUniqueIdLeaderVoteMap.GetValueOrDefault(requestingMemberUid) : 0;
 		// The member list is cached per clan for ClanMembersCacheTimeout of world time.
 		// SetClanData and deletion invalidate it sooner.
 		info.Members = timedObjectCacheMemberInfo.Get(clan.Id, world.Clock.Time, 

@@ -766,7 +766,7 @@ public class ASRespectClanDonation : EntityProcessingSystem
 
 			if (donationSort.Count > 0)
 			{
-				clanIdWinner = donationSort[donationSort.Count - 1].Key;
+				clanIdWinner = donationSort[0].Key;
 			}
 
 			log.InfoFormat("{0} still existing clans donated something", donationSort.Count);

@@ -1153,9 +1153,7 @@ public class ASStatistics : EntitySystem
 			TrackChallengesClan("Respect", "top3_clan", "top10_clan");
 			TrackChallengesClan("Elegance", "top3_elegance", "top10_elegance");
 			TrackChallengesClan("Efficiency", "top3_efficiency", "top10_efficiency");
-			// The same counter name is passed for both tiers. A character ranked 1 to 3 therefore
-			// gets +2 on "top3_solo" per refresh, and ranks 4 to 10 get +1.
-			TrackChallengesCharacter("Respect (Solo)", "top3_solo", "top3_solo");
+			TrackChallengesCharacter("Respect (Solo)", "top3_solo", "top10_solo");
 		}
 	}
 

@@ -23,9 +23,7 @@ namespace SelleMex.Utils {
 
         public void Execute() {
             bool running = true;
-            // The loop runs only while scheduledCalls reports due calls, so queued jobs wait until
-            // some timed call is due.
-            while (running && this.scheduledCalls.HasDueCalls) {
+            while (running) {
                 Action action = null;
                 lock (this.syncRoot) {
                     if (running) {        
