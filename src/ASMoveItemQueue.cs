@@ -232,6 +232,7 @@ public class ASMoveItemQueue : EntityProcessingSystem
 
                         if (miq.Actions != null && miq.Actions.Count > 0)
                         {
+                            miq.ActiveAction = null;
                             TryToStartNextAction(entity, cha, miq);
                         }
                         else

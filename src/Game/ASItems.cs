@@ -1529,7 +1529,7 @@ namespace Game
 
         public bool IsContainerEmtpy(Artemis.Entity entity) {
             var container = GetContainer(entity.GetComponent<ACItemContainer>());
-            return container != null && container.ItemIds != null && container.ItemIds.Count > 0;
+            return container != null && container.IsEmpty;
         }
 
         public bool HasItemsInContainerOfType(ItemContainerType itemContainerType, Artemis.Entity entity) {
