@@ -797,6 +797,7 @@ public class ASFarseer : Artemis.System.EntitySystem
             log.DebugFormat("remove component {0} from {1}", component, entity);
 
         ACFarseer far = component as ACFarseer;
+        Vec2 lastPosition = far != null ? far.Position : Vec2.Zero;
         if (far != null && far.Body != null)
         {
             // The body is disposed before the reference is cleared, so it also leaves the physics
@@ -808,7 +809,7 @@ public class ASFarseer : Artemis.System.EntitySystem
         // The footprint is cleared at the last known position, which matches what was stamped on
         // add or on the last move.
         if (far != null)
-            PatchPathfndingPatchGridForEntity(entity, far, false, far.Position);
+            PatchPathfndingPatchGridForEntity(entity, far, false, lastPosition);
 
         ACTrigger tri = component as ACTrigger;
         if (tri != null && tri.Body != null)
@@ -959,7 +960,7 @@ public class ASFarseer : Artemis.System.EntitySystem
             {
                 ACFarseer far = e.GetComponent<ACFarseer>();
 
-                if ((far == null) || far.IsStatic || (e.GetComponent<ACCharacter>() == null) || (e.GetComponent<ACSpectator>() == null))
+                if ((far == null) || far.IsStatic || (e.GetComponent<ACCharacter>() == null) || (e.GetComponent<ACSpectator>() != null))
                     continue;
 
                 // Only position changes made since the last static resolve are checked. A zero

@@ -386,6 +386,7 @@ public class ASSpatialIndex : EntitySystem
 
     protected override void ProcessEntities(IDictionary<int, ArtemisEntity> entities)
     {
+        FootstepIndex.Decay(BlackBoard.GetWorld().TicksSinceLastRestart);
         // Only dynamic components are refreshed each frame; static objects move only on teleport
         // or component changes.
         foreach (var entity in ActiveEntities)

@@ -27,6 +27,22 @@ public class StartTests
     }
 
     [Fact]
+    public void DefinitionsAndSettingsComeFromTheDataFolder()
+    {
+        string data = WorldData.Copy();
+        File.AppendAllText(Path.Combine(data, "items.ini"), "[stone]\nId = 2\nCosts = water=3, stone=1\n");
+        new ServerHost(data, Path.Combine(data, "world.sav"));
+        var bb = Artemis.System.EntitySystem.BlackBoard;
+
+        var bite = bb.GetSkillDefinitions().FindByReadableId("bite");
+        Assert.Equal(1, bite.Id);
+        Assert.Equal(1.5f, bite.AdditionalValues["Range"]);
+        Assert.Equal(3, bb.GetItemDefinitions().FindByReadableId("stone").Costs["water"]);
+        Assert.Equal(600, bb.GetBalancing().InactivityTimeout);
+        Assert.Equal(3, bb.GetProgression().MaxLevel);
+    }
+
+    [Fact]
     public void BrokenBalancingValueAndUnknownTemplateAreReported()
     {
         string data = WorldData.Copy();

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 using IniParser.Model;
@@ -12,8 +13,8 @@ namespace SelleMex.Data
 {
 	/// <summary>
 	/// Fills settings and definitions from INI text: a key names a public field and its value is
-	/// parsed into the field's type (StringUtil.ParseString). A value that does not parse throws a
-	/// FormatException naming the section and key.
+	/// parsed into the field's type (StringUtil.ParseString; a dictionary as "key=value, key=value").
+	/// A value that does not parse throws a FormatException naming the section and key.
 	/// </summary>
 	public static class IniLoader
 	{
@@ -42,6 +43,18 @@ namespace SelleMex.Data
 		{
 			try
 			{
+				if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Dictionary<,>))
+				{
+					// "key=value, key=value"
+					var dictionary = (IDictionary)Activator.CreateInstance(type);
+					Type[] types = type.GetGenericArguments();
+					foreach (string pair in StringUtil.CannonicalSplit(literal))
+					{
+						string[] parts = pair.Split(new[] { '=' }, 2);
+						dictionary[StringUtil.ParseString(types[0], parts[0].Trim(), true)] = StringUtil.ParseString(types[1], parts[1].Trim(), true);
+					}
+					return dictionary;
+				}
 				return StringUtil.ParseString(type, literal, true);
 			}
 			catch (Exception e)

@@ -12,8 +12,8 @@ namespace SelleMex.Game
 	/// Builds entities by template name: an [ArtemisEntityTemplate] class of that name, else the
 	/// data template templates/NAME.ini, whose sections name components (class names), whose keys
 	/// set the component's fields, and whose section then goes to the component's
-	/// CreatePostProcess(world, entity, component, section), in the order of the file. The name is
-	/// recorded in ACTemplate.
+	/// CreatePostProcess(world, entity, component, section) before the component is added (so the
+	/// systems see it complete); sections in the order of the file. The name is recorded in ACTemplate.
 	/// </summary>
 	public class EntityFactory : IEntityFactory
 	{
@@ -56,7 +56,6 @@ namespace SelleMex.Game
 			}
 
 			Entity entity = entityWorld.CreateEntity();
-			var created = new List<KeyValuePair<ComponentSerializable, SectionData>>();
 			foreach (var section in ini.Sections)
 			{
 				Type type = Type.GetType(section.SectionName + ",SelleMex");
@@ -69,16 +68,12 @@ namespace SelleMex.Game
 				{
 					IniLoader.SetField(component, section.SectionName, key.KeyName, key.Value);
 				}
-				entity.AddComponent(component);
-				created.Add(new KeyValuePair<ComponentSerializable, SectionData>(component, section));
-			}
-			foreach (var pair in created)
-			{
-				MethodInfo postProcess = pair.Key.GetType().GetMethod("CreatePostProcess");
+				MethodInfo postProcess = type.GetMethod("CreatePostProcess");
 				if (postProcess != null)
 				{
-					postProcess.Invoke(pair.Key, new object[] { entityWorld, entity, pair.Key, pair.Value });
+					postProcess.Invoke(component, new object[] { entityWorld, entity, component, section });
 				}
+				entity.AddComponent(component);
 			}
 			return entity;
 		}

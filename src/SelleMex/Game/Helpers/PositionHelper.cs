@@ -31,9 +31,7 @@ namespace SelleMex.Game.Helpers
         {
             for (var i = 0; i < maxTries; i++)
             {
-                // Random.value is in [0,1], so both components are non-negative and the direction
-                // is always in the upper-right quadrant, never around the full circle.
-                var rand = new Vec2(Random.value, Random.value);
+                var rand = new Vec2(Random.Range(-1f, 1f), Random.Range(-1f, 1f));
                 // With rand at zero, NormalizeOrZero yields zero and the candidate is pos itself.
                 // Distance is value*scanRadius, e.g. 0.5*4 = 2 units out.
                 rand = pos + rand.NormalizeOrZero * Random.value * scanRadius;
@@ -78,8 +76,7 @@ namespace SelleMex.Game.Helpers
                 // step 0 they all test pos itself.
                 for (var j = 0; j < subTriesInRadius; j++)
                 {
-                    // Range(-1,1) on both axes gives a full-circle direction, unlike the
-                    // one-quadrant sampling above.
+                    // Range(-1,1) on both axes gives a full-circle direction.
                     var randX = Random.Range(-1f, 1f);
                     var randY = Random.Range(-1f, 1f);
                     var tryPos = pos + new Vec2(randX, randY).NormalizeOrZero * searchRadiusThisStep;
