@@ -548,7 +548,7 @@ public class ASCharacterRegs : EntityProcessingSystem
                     BodyChangeHelper.Notify(EntityWorld, true, false, entity.UniqueId);
                 }
             }
-            if (currentBindPoint != null)
+            if (currentBindPoint != null && IsValidBindPoint(entity, cha, currentBindPoint))
             {
                 Vec2 bindPointPosition = PositionHelper.GetPosition(currentBindPoint);
                 Vec2 charPos = PositionHelper.GetPosition(entity);

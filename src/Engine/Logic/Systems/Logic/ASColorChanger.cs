@@ -30,7 +30,7 @@ namespace Engine.Logic.Systems.Logic
 		{
 			log.Debug("COLORCHANGER");
 
-			clock = BlackBoard.GetEntry<WorldClock>("clock");
+			clock = BlackBoard.GetWorld().Clock;
 		}
 
 		public override void Process(Entity entity)
