@@ -154,10 +154,8 @@ public class ASArea : EntityProcessingSystem
                         are.tmpObserver.NotifyContent(e);
                     }
                 }
-                // Update runs after each matching map area, so with several matching areas one
-                // observer is updated several times per check.
-                are.tmpObserver.Update();
             }
+            are.tmpObserver.Update();
         }
     }
 

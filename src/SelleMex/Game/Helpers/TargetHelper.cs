@@ -94,17 +94,15 @@ namespace SelleMex.Game.Helpers
 
             ACCharacter cha = entity.GetComponent<ACCharacter>();
 
-            // A target without ACCharacter returns 0 here, so the NON_CHARACTER group is never
-            // reached.
-            if (caster == null || cha == null)
+            if (caster == null)
                 return 0.0f;
 
             bool isSameClan = caster.IsSameClan(entity);
             bool isSameParty = caster.IsSameParty(entity);
-            bool isNoPlayerCharacter = !cha.IsPlayerCharacter;
+            bool isNoPlayerCharacter = cha != null && !cha.IsPlayerCharacter;
             bool isSelf = caster.Id == entity.Id;
             // OTHER means a player character that is not self, clan or party.
-            bool isOther = !isSelf && !isSameClan && !isSameParty && !isNoPlayerCharacter;
+            bool isOther = cha != null && !isSelf && !isSameClan && !isSameParty && !isNoPlayerCharacter;
             bool isNotCharacter = cha == null;
 
             for (int i = 0; i < groupOrder.Length; ++i)

@@ -961,6 +961,7 @@ end
                 ScriptEngine.Call(env, functionName, targetPos, targetEntity, parameter);
 
                 ctxPushed = true;
+                PopDimension();
                 
                 // restore old state before call scope
                 ScriptEngine.Call(env, "PopContext");
