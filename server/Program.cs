@@ -54,6 +54,7 @@ public static class Program
             if (wait > 0) Thread.Sleep(wait);
         }
         host.Save();
+        host.Stop();
         Console.WriteLine("saved tick {0} with {1} entities to {2}", host.World.Clock.Ticks, host.World.EntityWorld.EntityManager.ActiveEntities.Count, saveFile);
         return 0;
     }

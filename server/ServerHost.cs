@@ -163,6 +163,14 @@ public class ServerHost
     }
 
     /// <summary>
+    /// Unloads the systems, which stops their background threads.
+    /// </summary>
+    public void Stop()
+    {
+        World.EntityWorld.UnloadContent();
+    }
+
+    /// <summary>
     /// The event's type followed by every field that is set.
     /// </summary>
     public static string Describe(GameEvent ev)

@@ -172,10 +172,10 @@ namespace SelleMex.Game.UtilityAi
                             }
                             else
                             {
-                                // This branch sets up the cast but neither speaks nor returns, so
-                                // the loop keeps going and the method still returns false.
                                 var t = aiComp.HealingTargetEntity;
                                 AiSetCast_Once(e, t, aiComp.CastRange, new List<int>() { skillDef.Id });
+                                sgi.Say(VisibilityHelper.GetDimension(e), e, words);
+                                return true;
                             }
                         }
                     }
