@@ -153,4 +153,100 @@ public class AiTests
         Assert.Throws<NullReferenceException>(() => BehaviourParser.ParseInto("BEHAVIOUR b\nLIST l 5\nACTION ActionStandStill {}\nSCORER ScorerHasTarget {\"points\": 5}\n", map));
         Assert.True(map.ContainsKey("b"));
     }
+
+    private static MapArea Square(string name, string type, float x, float y)
+    {
+        return new MapArea { Name = name, Type = type, Bounds = new Rect2(x, y, x + 4, y + 4),
+            Points = new List<Vec2> { new Vec2(x, y), new Vec2(x + 4, y), new Vec2(x + 4, y + 4), new Vec2(x, y + 4) } };
+    }
+
+    [Fact]
+    public void MobsWalkAreasSpheresPathsAndBackOffWhenStuck()
+    {
+        string data = Data();
+        var host = new ServerHost(data, Path.Combine(data, "world.sav"));
+        host.Map.Areas = new List<MapArea> { Square("pen", "x", 20, 70), Square("m1", "meadow", 60, 80), Square("m2", "meadow", 10, 10) };
+        host.Map.Paths = new List<MapPath> { new MapPath { Name = "lane", Points = new List<Vec2> { new Vec2(30, 30), new Vec2(36, 30), new Vec2(36, 36) } } };
+        Entity Mob(float x, float y, ACAiControlled.AiMovementType type, string name = null)
+        {
+            var e = Place(host, "Gozomb", x, y);
+            var ai = e.GetComponent<ACAiControlled>();
+            ai.MovementType = type;
+            ai.MovementJitter = 0;
+            ai.MovementTargetPosition = new Vec2(x + 10, y);
+            ai.MovementInRange = 1;
+            ai.MovementArea = ai.MovementAreaType = ai.MovementPath = name;
+            return e;
+        }
+        var area = Mob(30, 72, ACAiControlled.AiMovementType.AI_MOVE_AREA, "pen");
+        // outside every "meadow" the mob heads for the nearest one
+        var type = Mob(55, 80, ACAiControlled.AiMovementType.AI_MOVE_AREA_TYPE, "meadow");
+        var sphere = Mob(65, 20, ACAiControlled.AiMovementType.AI_MOVE_SPHERE);
+        var path = Mob(29, 30, ACAiControlled.AiMovementType.AI_MOVE_PATH, "lane");
+        var stuck = Mob(80, 60, ACAiControlled.AiMovementType.AI_MOVE_POSITION);
+        Run(host, 20);
+        // walking east (+x) it gets stuck: with one unstuck try it backs off AiUnstuckDistance (3) west, then idles
+        var stuckAt = PositionHelper.GetPosition(stuck);
+        stuck.GetComponent<ACMovementDirectional>().IsStuck = true;
+        stuck.GetComponent<ACAiControlled>().MovementType = ACAiControlled.AiMovementType.AI_MOVE_IDLE;
+
+        Run(host, 130);
+        Assert.True(PositionHelper.GetPosition(area).DistTo(new Vec2(22, 72)) < 3);
+        Assert.True(PositionHelper.GetPosition(type).DistTo(new Vec2(62, 82)) < 3);
+        Assert.True(PositionHelper.GetPosition(sphere).DistTo(new Vec2(75, 20)) < 1.5f);
+        Assert.True(PositionHelper.GetPosition(path).DistTo(new Vec2(36, 36)) < 0.5f);
+        Assert.True(PositionHelper.GetPosition(stuck).DistTo(stuckAt - new Vec2(3, 0)) < 0.5f);
+    }
+
+    [Fact]
+    public void UtilityActionsFleeKeepRangeStandBuffDebuffHealAndPickRangedTargets()
+    {
+        string data = Data();
+        File.AppendAllText(Path.Combine(data, "skills.ini"), "[rage]\nId = 3\nName = Rage\nCastTime = 0\nCooldown = 1\nEnergyCost = 0\nRange = 5\nAchievesGoal = POSBUFF\n"
+            + "[curse]\nId = 4\nName = Curse\nCastTime = 0\nCooldown = 1\nEnergyCost = 0\nRange = 5\nAchievesGoal = NEGBUFF\n"
+            + "[maul]\nId = 5\nName = Maul\nCastTime = 0\nCooldown = 1\nEnergyCost = 0\nRange = 1.5\nAchievesGoal = MAXDPS\n");
+        string search = "ACTION ActionSearchForTarget {\"range\": 12}\nSCORER ScorerDefaultPoint {\"maxValue\": 100, \"steepness\": 1, \"points\": 10}\nLIST m 5\n";
+        var behaviours = new Dictionary<string, string> {
+            ["flee"] = search + "ACTION ActionFlee {}", ["keep"] = search + "ACTION ActionKeepRange {\"targetRange\": 4}",
+            ["still"] = search + "ACTION ActionStandStill {}", ["debuff"] = search + "ACTION ActionDebuffTarget {}",
+            ["dps"] = search + "ACTION ActionMaximizeDPS {}", ["spike"] = search + "ACTION ActionDamageSpike {\"range\": 2}",
+            ["buff"] = "ACTION ActionBuffSelf {}", ["heal"] = "ACTION ActionHealSelf {}", ["ranged"] = "ACTION ActionSearchForRangedTarget {\"range\": 10}",
+        };
+        File.AppendAllText(Path.Combine(data, "utility_ai_behaviour.txt"), string.Concat(behaviours.Select(b => "BEHAVIOUR " + b.Key + "\nLIST s 5\n" + b.Value
+            + "\nSCORER ScorerDefaultPoint {\"maxValue\": 100, \"steepness\": 1, \"points\": 10}\n")));
+        foreach (string b in behaviours.Keys)
+        {
+            File.WriteAllText(Path.Combine(data, "templates", "U" + b + ".ini"), Npc.Replace("1,2", "*") + b + "\n");
+        }
+        var host = new ServerHost(data, Path.Combine(data, "world.sav"));
+        var said = new List<string>();
+        EventBus.AddListener<int, Entity, string>(EventBusEvent.SEND_LOCAL_CHAT, (d, e, text) => said.Add(e.Id + " " + text));
+        var player = All(host, "Character")[0];
+        var p = PositionHelper.GetPosition(player);
+        var u = new Dictionary<string, Entity> {
+            ["flee"] = Place(host, "Uflee", p.X + 3, p.Y), ["keep"] = Place(host, "Ukeep", p.X - 8, p.Y), ["still"] = Place(host, "Ustill", p.X, p.Y + 6),
+            ["debuff"] = Place(host, "Udebuff", p.X, p.Y - 3), ["dps"] = Place(host, "Udps", p.X + 1, p.Y + 1), ["spike"] = Place(host, "Uspike", p.X - 1, p.Y - 1),
+            ["buff"] = Place(host, "Ubuff", 20, 20), ["heal"] = Place(host, "Uheal", 20, 25), ["ranged"] = Place(host, "Uranged", 20, 80),
+        };
+        u["heal"].GetComponent<ACCharacter>().HealthCurrent = 100;
+        Place(host, "Character", 21, 80);
+        var archer = Place(host, "Character", 24, 80);
+        archer.GetComponent<ACCharacter>().Weapon = WeaponType.BOW;
+
+        var events = Run(host, 120);
+        float Dist(string b) => PositionHelper.GetPosition(u[b]).DistTo(p);
+        Assert.True(Dist("flee") > 10);
+        Assert.True(Math.Abs(Dist("keep") - 4) < 0.5f);
+        Assert.True(Math.Abs(Dist("still") - 6) < 0.1f);
+        Assert.True(Dist("spike") < 2.2f);
+        var casts = new Dictionary<string, int> { ["buff"] = 3, ["debuff"] = 4, ["heal"] = 2, ["dps"] = 5, ["spike"] = 1 };
+        foreach (var c in casts)
+        {
+            Assert.Equal(new[] { c.Value }, events.Where(e => e.Type == GameEvent.GameEventType.START_SKILL && e.EntityId == u[c.Key].Id).Select(e => e.SkillId).Distinct());
+        }
+        Assert.Contains(u["debuff"].Id + " Debuffs!", said);
+        Assert.Contains(u["heal"].Id + " I need healing...", said);
+        Assert.Contains(u["dps"].Id + " Gotcha!", said);
+        Assert.Same(archer, u["ranged"].GetComponent<ACUtilityAi>().AttackTargetEntity);
+    }
 }

@@ -325,7 +325,7 @@ public class SocialTests : IClassFixture<BackendFixture>
 
         // the top-10 pages are cached for whole seconds of wall time
         SelleMex.Data.Statistics.StatisticsAll all = null;
-        for (int i = 0; i < 40 && (all == null || all.Pages["Respect (Solo)"].Entries.Count == 0); i++)
+        for (int i = 0; i < 100 && (all == null || all.Pages["Respect (Solo)"].Entries.Count == 0 || all.Pages["Respect"].Entries.Count == 0); i++)
         {
             all = null;
             stats.GetStatsAllForCharacterAndClan(a.UniqueId, clanId, r => all = r);
