@@ -94,6 +94,7 @@ InitialContentItemIds = stone[Stacks=30], spear, banner
 
     ServerHost host;
     ASItems items;
+    System.Action<string> prepare;
 
     // A world on a copy of the shipped data with the test's items and templates, and text added to
     // (or files made in) the copy.
@@ -107,6 +108,7 @@ InitialContentItemIds = stone[Stacks=30], spear, banner
         {
             File.AppendAllText(Path.Combine(data, nameAndText[i]), nameAndText[i + 1]);
         }
+        prepare?.Invoke(data);
         host = new ServerHost(data, Path.Combine(data, "world.sav"));
         items = host.World.EntityWorld.SystemManager.GetSystem<ASItems>();
         host.Tick();
@@ -343,5 +345,62 @@ InitialContentItemIds = stone[Stacks=30], spear, banner
 
         items.TryToForgetSkill(student, cha, dojo, 2);
         Assert.Null(cha.SkillBelt.GetKnownSkillLevel(2));
+    }
+
+    [Fact]
+    public void NamedRuleSetsAndStacksMovedInSteps()
+    {
+        Start("balancing.ini", "SpecialClanIds = 7\nSpecialClanNames = Foxes\nItemMoveQueueStepWeight = 10\n",
+            "templates/Member.ini", Carrier + "[ACOwner]\nClanId = 7\n",
+            "templates/Locker.ini", "[ACItemContainer]\nInitialRuleSet = owner_in_distance\nInitialContentItemIds = stone\n[ACOwner]\nClanId = 7\n" + Body,
+            "templates/ClanBox.ini", "[ACItemContainer]\nInitialRuleSet = actor_has_clan_in_distance\nInitialContentItemIds = stone\n" + Body,
+            "templates/Heap.ini", "[ACItemContainer]\nInitialContentItemIds = stone[Stacks=25]\n" + Body);
+        var carrier = Make("Carrier", 30);
+        var member = Make("Member", 30.2f);
+        ItemContainer locker = Inv(Make("Locker", 30.4f)), clanBox = Inv(Make("ClanBox", 30.3f)), heap = Inv(Make("Heap", 30.1f));
+        string error = null;
+        bool Can(Entity mover, Item item, ItemContainer from, ItemContainer to) => items.CanEntityMoveItemFromTo(host.World, mover, item, from, to, null, ref error);
+
+        // rule sets named by the templates: the owning clan opens the locker, any clan the clan
+        // box, which takes in only resources
+        Assert.True(Can(member, Find(locker, "stone"), locker, Inv(member)));
+        Assert.False(Can(carrier, Find(locker, "stone"), locker, Inv(carrier)));
+        Assert.True(Can(member, Find(clanBox, "stone"), clanBox, Inv(member)));
+        Assert.False(Can(carrier, Find(clanBox, "stone"), clanBox, Inv(carrier)));
+        var banner = items.CreateItem(items.FindItemDefinitionByReadableId("banner"), 1);
+        items.AddItemIntoContainer(Inv(member), banner);
+        Assert.False(Can(member, banner, Inv(member), clanBox));
+
+        // 25 stones are moved 10 a step (the step weight) into the carrier's stack up to its weight
+        // limit of 20; the step that finds no room ends the move as failed
+        var miq = carrier.GetComponent<ACMoveItemQueue>();
+        host.World.EntityWorld.SystemManager.GetSystem<ASMoveItemQueue>().QueueMoveAction(carrier, miq, Find(heap, "stone"), heap, Inv(carrier), null);
+        var events = Run(60);
+        Assert.Equal(new[] { 25, 15, 10 }, events.Where(e => e.Type == GameEvent.GameEventType.MOVE_ITEM_OVER_TIME).Select(e => e.Count));
+        Assert.Equal(new[] { true, true, false }, events.Where(e => e.Type == GameEvent.GameEventType.MOVE_ITEM_OVER_TIME_END).Select(e => e.Bool));
+        Assert.Equal(20, Find(Inv(carrier), "stone").Stacks);
+        Assert.Single(Inv(carrier).ItemIds);
+        Assert.Equal(10, Stacks(heap, "stone"));
+        Assert.Null(miq.ActiveAction);
+    }
+
+    [Fact]
+    public void AreaDropOMatFillsOnlyContainersInsideTheArea()
+    {
+        prepare = data =>
+        {
+            string file = Path.Combine(data, "map.bin");
+            var map = SelleMex.Data.Data.Deserialize<SelleMex.Data.Map.Map>(File.ReadAllBytes(file));
+            map.Areas = new List<SelleMex.Data.Map.MapArea> { new SelleMex.Data.Map.MapArea { Name = "quarry1", Type = "quarry",
+                Bounds = new Rect2(new Vec2(31, 30), new Vec2(1, 1)), Points = new List<Vec2> { new Vec2(30, 29), new Vec2(32, 29), new Vec2(32, 31), new Vec2(30, 31) } } };
+            File.WriteAllBytes(file, SelleMex.Data.Data.Serialize(map));
+        };
+        Start("drop_areas.csv", "Area;DropOMat;Amount\nquarry1;stone;3\nquarry1;spear[Count=2];1\n",
+            "templates/QuarryCrate.ini", "[ACItemContainer]\n[ACDropTableSpawner]\nDrawFromDropOMats = area:quarry\n" + Body);
+        ItemContainer inside = Inv(Make("QuarryCrate", 31)), outside = Inv(Make("QuarryCrate", 35));
+        Run(5);
+        Assert.Equal(3, Stacks(inside, "stone"));
+        Assert.Equal(2, Find(inside, "spear").Stacks);
+        Assert.Empty(outside.ItemIds);
     }
 }
