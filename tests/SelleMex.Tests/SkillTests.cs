@@ -287,4 +287,145 @@ end
         host.World.SkillSystem.LoadScript("Chat('after')", false);
         Assert.Equal(new[] { "after" }, chat);
     }
+
+    [Fact]
+    public void J14_WardsAreUsedUpAndLinksRelaysPopupsAndCleanupRunTheirHooks()
+    {
+        var said = new List<string>();
+        var host = Start(@"
+[negward]
+Id = 2
+Name = NegWard
+EnergyCost = 0
+OnCast = negward_cast
+OnRemoveEffect = ward_removed
+[refward]
+Id = 3
+Name = RefWard
+EnergyCost = 0
+OnCast = refward_cast
+OnRemoveEffect = ward_removed
+[shot]
+Id = 4
+Name = Shot
+EnergyCost = 0
+OnCast = shot_cast
+[bind]
+Id = 5
+Name = Bind
+EnergyCost = 0
+OnCast = bind_cast
+", $@"
+function negward_cast(pos) AddEffectWithCallback(caster, {(int)EffectType.NEGATE}, 1, 30, 'ward_negate') end
+function refward_cast(pos) AddEffectWithCallback(caster, {(int)EffectType.REFLECT}, 1, 30, 'ward_reflect') end
+function ward_negate(pos, target) Say(caster, 'negate ' .. tostring(IsCharacter(instance.negated_entity))) end
+function ward_reflect(pos, target) Say(caster, 'reflect') end
+function ward_removed(pos, target) Say(caster, 'removed') end
+function shot_cast(pos)
+    shots = (shots or 0) + 1
+    SpawnProjectile(shots == 1, 0.1, 'dart', {{caster_pos[1] + 0.5, caster_pos[2]}}, pos, 4, 8, 'shot_hit', 1)
+end
+function shot_hit(pos, target) Say(caster, 'hit ' .. tostring(target)) end
+function bind_cast(pos)
+    local b = QueryEntitySphere(pos, 0.5)[1][1]
+    local c = QueryEntitySphere({{pos[1], pos[2] + 1}}, 0.5)[1][1]
+    CreateLink(caster, b, 2, 'chain', 'bind_break', 3, 'fx')
+    CreateLink(caster, c, 2, 'chain', 'bind_break', 3, 'fx')
+    RelaySkillTargetsTo(b, c)
+    Lifelink(c, b)
+    ShowPopup(b, 'Bind?', 'bind_answer', {{'no', 'yes'}})
+    InvokeLater(pos, b, 0.2, 'bind_later')
+end
+function bind_break(pos, from, to) Say(to, 'break'); ShowPopup(to, 'Again?', 'bind_answer', {{'no', 'yes'}}) end
+function bind_answer(pos, who, option) Say(who, 'answer ' .. option) end
+function bind_later(pos, target) Say(target, 'later') end
+", said);
+        var speakers = new List<int>();
+        EventBus.AddListener<int, Entity, string>(EventBusEvent.SEND_LOCAL_CHAT, (d, e, text) => speakers.Add(e == null ? 0 : e.Id));
+        var cast = host.World.EntityWorld.SystemManager.GetSystem<ASCharacterCast>();
+        var a = Spawn(host, "Fighter", 20, 20);
+        var b = Spawn(host, "Fighter", 22, 20);
+        var c = Spawn(host, "Fighter", 22, 21);
+        var ca = a.GetComponent<ACCharacter>();
+        ca.LookAt = new Vec2(22, 20);
+        ca.SkillBelt.Skills.AddRange(new[] { new SkillCastStatus { Id = 4 }, new SkillCastStatus { Id = 5 } });
+        b.GetComponent<ACCharacter>().SkillBelt.Skills.AddRange(new[] { new SkillCastStatus { Id = 2 }, new SkillCastStatus { Id = 3 } });
+        Run(host, 2);
+
+        // b's NEGATE eats a ray (its hook gets the shooter), its REFLECT turns a projectile back;
+        // each runs instead of the hit, and the removed effects call OnRemoveEffect
+        var events = new List<GameEvent>();
+        foreach (int ward in new[] { 2, 3 })
+        {
+            cast.RequestCastStart(b, ward, 0, new SkillTargetInfo());
+            events.AddRange(Run(host, 10));
+            cast.RequestCastStart(a, 4, 0, new SkillTargetInfo());
+            events.AddRange(Run(host, 20));
+        }
+        Assert.Equal(new[] { "negate true", "removed", "reflect", "removed", "hit nil" }, said);
+        Assert.DoesNotContain(events, e => e.Type == GameEvent.GameEventType.DAMAGE);
+        Assert.DoesNotContain(host.World.EntityWorld.EntityManager.ActiveEntities, e => e.HasComponent<ACProjectile>());
+
+        // a links b and c (instances now cleaned up each tick unless a link holds them); targets
+        // given as b reach c; only b answers b's popup
+        said.Clear();
+        speakers.Clear();
+        var balancing = EntitySystem.BlackBoard.GetBalancing();
+        balancing.SkillInstanceCleanupEachNthTick = 1;
+        balancing.SkillInstanceCleanupTimeout = 0.1;
+        cast.RequestCastStart(a, 5, 0, new SkillTargetInfo());
+        events = Run(host, 5);
+        var popup = SelleMex.Data.Data.Deserialize<Popup>(events.Single(e => e.Type == GameEvent.GameEventType.SHOW_POPUP_WITH_ANSWERS).Payload);
+        var skills = host.World.EntityWorld.SystemManager.GetSystem<ASSkillSystem>();
+        skills.AnswerSkillPopupByEntityAndPopupId(a, popup.Id, 1);
+        skills.AnswerSkillPopupByEntityAndPopupId(b, popup.Id, 1);
+        // c's death breaks its link, b's distance the other (its new popup answers c's with 0); with
+        // no link left the instance is cleaned up, answering b's popup with 0
+        c.GetComponent<ACCharacter>().HealthCurrent = 0;
+        Run(host, 3);
+        PositionHelper.TeleportToPosition(b, new Vec2(27, 20), 0, host.World.EntityWorld.SystemManager.GetSystem<ASFarseer>(), false, true);
+        Run(host, 3);
+        Assert.Empty(host.World.SkillInstances.SkillInstanceMap);
+        // without b, c (lifelinked to it) goes
+        b.Delete();
+        Run(host, 5);
+        Assert.Null(host.World.EntityWorld.EntityManager.GetEntityByUniqueId(c.UniqueId));
+        Assert.Equal(new[] { "later", "answer 1.0", "break", "break", "answer 0.0", "answer 0.0" }, said);
+        Assert.Equal(new[] { c.Id, c.Id, c.Id, b.Id, c.Id, c.Id }, speakers);
+    }
+
+    [Fact]
+    public void J15_LabelTickerAndItemMoveCallEntityScripts()
+    {
+        var said = new List<string>();
+        var host = Start("", "", said, @"
+function bell_spawn(e) AddLabel('bell', e) end
+function bell_ring(e) Say(e, 'ring') end
+function well_moved(e, from, fromc, to, toc, src, dst, final, stacks, mover) Say(e, 'moved ' .. stacks .. ' ' .. tostring(to == mover)) end
+", prepare: data =>
+        {
+            File.WriteAllText(Path.Combine(data, "templates", "Bell.ini"), "[ACScript]\nCallbackSpawn = bell_spawn\n");
+            File.WriteAllText(Path.Combine(data, "templates", "Ringer.ini"),
+                "[ACScriptTicker]\nLabel = bell\nNumberPerTick = 1\nTimeoutBetweenTicks = 0.2\nCallbackTick = bell_ring\n");
+            File.WriteAllText(Path.Combine(data, "templates", "Well.ini"),
+                "[ACItemContainer]\nInitialContentItemIds = water\n[ACScript]\nCallbackOnMoveItem = well_moved\n[ACFarseer]\nInitialRadius = 0.125\n");
+        });
+        var speakers = new List<int>();
+        EventBus.AddListener<int, Entity, string>(EventBusEvent.SEND_LOCAL_CHAT, (d, e, text) => speakers.Add(e == null ? 0 : e.Id));
+        var world = host.World.EntityWorld;
+        var bells = new[] { "Bell", "Bell", "Ringer" }.Select(t => host.World.EntityFactory.CreateFromTemplate(world, t)).ToList();
+        // the ticker rings the labelled entities in turn, one each 0.2 s
+        Run(host, 8);
+        Assert.Equal(new[] { "ring", "ring", "ring", "ring" }, said);
+        Assert.Equal(new[] { bells[0].Id, bells[1].Id, bells[0].Id, bells[1].Id }, speakers);
+
+        // moving an item out of a scripted container tells its script
+        var items = world.SystemManager.GetSystem<ASItems>();
+        var well = Spawn(host, "Well", 20, 20);
+        var mover = Spawn(host, "Fighter", 20.5f, 20);
+        var from = items.GetContainer(well.GetComponent<ACItemContainer>());
+        Assert.True(items.MoveItem(mover, items.EnumContainerContent(from).First().a, from, items.CreateItemContainer(ItemContainerType.INVENTORY, mover)));
+        Assert.Equal("moved 1.0 true", said.Last());
+        Assert.Equal(well.Id, speakers.Last());
+    }
 }
