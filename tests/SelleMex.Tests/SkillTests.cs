@@ -346,6 +346,7 @@ function bind_later(pos, target) Say(target, 'later') end
         var a = Spawn(host, "Fighter", 20, 20);
         var b = Spawn(host, "Fighter", 22, 20);
         var c = Spawn(host, "Fighter", 22, 21);
+        Spawn(host, "Fighter", 23.5f, 20); // behind b: a reflected projectile must not fly on to it
         var ca = a.GetComponent<ACCharacter>();
         ca.LookAt = new Vec2(22, 20);
         ca.SkillBelt.Skills.AddRange(new[] { new SkillCastStatus { Id = 4 }, new SkillCastStatus { Id = 5 } });

@@ -47,10 +47,19 @@ namespace SelleMex.Game.Helpers
                 pro.TimeEnd = pro.TimeStart;
             }
 
+            // The flight keeps its speed and turns toward the new end.
+            var velocity = Vec2.FromTo(pro.Start, pro.End).NormalizeOrZero * speed;
+            var far = entity.GetComponent<ACFarseer>();
+            if (far != null && far.Body != null)
+            {
+                far.Velocity = velocity;
+            }
+
             if (acRay != null)
             {
                 acRay.Start = pro.Start;
                 acRay.End = pro.End;
+                acRay.Velocity = velocity;
             }
 
             // Clients must be told because start, end and timing all changed.
