@@ -10,6 +10,7 @@ using SelleMex.Game;
 using SelleMex.Game.Helpers;
 using SelleMex.Game.UtilityAi;
 using Xunit;
+using static WorldData;
 
 [Collection("world")]
 public class AiTests
@@ -26,11 +27,6 @@ public class AiTests
         File.WriteAllText(Path.Combine(data, "skills.ini"), "[bite]\nId = 1\nName = Bite\nCastTime = 0\nCooldown = 1\nEnergyCost = 0\nRange = 1.5\n"
             + "AchievesGoal = ATTACK\nOnCast = bite_on_cast\n[mend]\nId = 2\nName = Mend\nCastTime = 0\nCooldown = 1\nEnergyCost = 0\nRange = 5\nAchievesGoal = HEAL\n");
         return data;
-    }
-
-    private static List<GameEvent> Run(ServerHost host, int ticks)
-    {
-        return Enumerable.Range(0, ticks).SelectMany(i => host.Tick()).ToList();
     }
 
     private static List<Entity> All(ServerHost host, string template)

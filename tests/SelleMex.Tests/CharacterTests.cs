@@ -10,6 +10,7 @@ using SelleMex.Data.Skill;
 using SelleMex.Game.Helpers;
 using Xunit;
 using T = SelleMex.Data.GameEvent.GameEventType;
+using static WorldData;
 
 [Collection("world")]
 public class CharacterTests
@@ -31,11 +32,6 @@ public class CharacterTests
         PositionHelper.TeleportToPosition(e, new Vec2(x, y), host.World.TicksSinceLastRestart,
             host.World.EntityWorld.SystemManager.GetSystem<ASFarseer>(), false, true);
         return e;
-    }
-
-    private static List<GameEvent> Run(ServerHost host, int ticks)
-    {
-        return Enumerable.Range(0, ticks).SelectMany(i => host.Tick()).ToList();
     }
 
     private static bool Has(List<GameEvent> events, T type, Entity e)

@@ -13,6 +13,7 @@ using SelleMex.Game;
 using SelleMex.Game.Helpers;
 using SelleMex.Game.Skills;
 using Xunit;
+using static WorldData;
 
 [Collection("world")]
 public class SkillTests
@@ -42,11 +43,6 @@ public class SkillTests
         var e = host.World.EntityFactory.CreateFromTemplate(host.World.EntityWorld, template);
         PositionHelper.TeleportToPosition(e, new Vec2(x, y), 0, host.World.EntityWorld.SystemManager.GetSystem<ASFarseer>(), false, true);
         return e;
-    }
-
-    static List<GameEvent> Run(ServerHost host, int ticks)
-    {
-        return Enumerable.Range(0, ticks).SelectMany(i => host.Tick()).ToList();
     }
 
     [Fact]

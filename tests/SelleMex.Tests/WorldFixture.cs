@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using Xunit;
 
@@ -34,5 +36,13 @@ public static class WorldData
             File.Copy(file, target);
         }
         return folder;
+    }
+
+    /// <summary>
+    /// Runs the world for some ticks and returns their game events.
+    /// </summary>
+    public static List<SelleMex.Data.GameEvent> Run(ServerHost host, int ticks)
+    {
+        return Enumerable.Range(0, ticks).SelectMany(i => host.Tick()).ToList();
     }
 }
