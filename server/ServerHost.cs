@@ -55,6 +55,7 @@ public class ServerHost
         bb.SetMap(Map);
         bb.SetSkillDefinitions(skillDefinitions);
         bb.SetItemDefinitions(itemDefinitions);
+        bb.SetAdditionaItemContainerRuleSets(IniLoader.LoadItemContainerRuleSets(ReadOr(files, "container_rules.ini", "")));
         bb.SetItemDropTables(ItemDropTablesParser.ParseCsv(ReadOr(files, "drop_tables.csv", "Id;Item;Amount;Weight"), itemDefinitions));
         bb.SetItemDropAreas(DropAreaTableParser.ParseCsv(ReadOr(files, "drop_areas.csv", "Area;DropOMat;Amount"), itemDefinitions));
         bb.SetItemRecipes(ReadJson(files, "recipes.json", new ItemRecipes { Recipes = new ItemRecipe[0] }));

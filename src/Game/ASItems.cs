@@ -1353,7 +1353,7 @@ namespace Game
                 }
                 var gearContainer = GetContainer(gear);
                 if (gearContainer != null) {
-                    var backpack = FindItemContainer(gearContainer.LinkedItemContainerId);
+                    var backpack = FindItemContainer(gearContainer.LinkedItemContainerId) ?? GetContainer(e.GetComponent<ACItemContainer>());
                     if (backpack != null) {
                         var itemsToDeEquip = EnumContainerContent(gearContainer).ToList();
                         foreach(var it in itemsToDeEquip) {
@@ -1404,7 +1404,7 @@ namespace Game
                 if (gear.DoNotDropEquipmentOnKo) {
                     return;
                 }
-                var backpack = FindItemContainer(gearContainer.LinkedItemContainerId);
+                var backpack = FindItemContainer(gearContainer.LinkedItemContainerId) ?? GetContainer(e.GetComponent<ACItemContainer>());
                 // Replacing the list forgets any items remembered from an earlier knockout.
                 cha.TryToReEquipOnGetup = new List<int>();
                 var itemsToDeEquip = EnumContainerContent(gearContainer).ToList();

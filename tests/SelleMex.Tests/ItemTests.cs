@@ -179,7 +179,6 @@ InitialContentItemIds = stone[Stacks=30], spear, banner
         var bench = Make("Bench", 30.5f);
         var cha = carrier.GetComponent<ACCharacter>();
         ItemContainer inv = Inv(carrier), gear = items.GetContainer(carrier.GetComponent<ACGear>()), table = Inv(bench);
-        gear.LinkedItemContainerId = inv.Id;
 
         // crafting: 6 stones by the recipe and 1 by the blueprint, paid from the inventory first
         items.FindItemDefinitionByReadableId("spear_plan").Costs = new Dictionary<string, int> { { "stone", 1 } };
@@ -354,10 +353,13 @@ InitialContentItemIds = stone[Stacks=30], spear, banner
             "templates/Member.ini", Carrier + "[ACOwner]\nClanId = 7\n",
             "templates/Locker.ini", "[ACItemContainer]\nInitialRuleSet = owner_in_distance\nInitialContentItemIds = stone\n[ACOwner]\nClanId = 7\n" + Body,
             "templates/ClanBox.ini", "[ACItemContainer]\nInitialRuleSet = actor_has_clan_in_distance\nInitialContentItemIds = stone\n" + Body,
-            "templates/Heap.ini", "[ACItemContainer]\nInitialContentItemIds = stone[Stacks=25]\n" + Body);
+            "templates/Heap.ini", "[ACItemContainer]\nInitialContentItemIds = stone[Stacks=25]\n" + Body,
+            "templates/Shelf.ini", "[ACItemContainer]\nInitialRuleSet = read_only\nInitialContentItemIds = stone\n" + Body,
+            "templates/Vault.ini", "[ACItemContainer]\nInitialRuleSet = clan_leader_or_access_items\nInitialContentItemIds = stone\n[ACOwner]\nClanId = 7\n" + Body);
         var carrier = Make("Carrier", 30);
         var member = Make("Member", 30.2f);
         ItemContainer locker = Inv(Make("Locker", 30.4f)), clanBox = Inv(Make("ClanBox", 30.3f)), heap = Inv(Make("Heap", 30.1f));
+        ItemContainer shelf = Inv(Make("Shelf", 30.6f)), vault = Inv(Make("Vault", 30.7f));
         string error = null;
         bool Can(Entity mover, Item item, ItemContainer from, ItemContainer to) => items.CanEntityMoveItemFromTo(host.World, mover, item, from, to, null, ref error);
 
@@ -370,6 +372,17 @@ InitialContentItemIds = stone[Stacks=30], spear, banner
         var banner = items.CreateItem(items.FindItemDefinitionByReadableId("banner"), 1);
         items.AddItemIntoContainer(Inv(member), banner);
         Assert.False(Can(member, banner, Inv(member), clanBox));
+
+        // rule sets of the shipped container_rules.ini: a read-only shelf is opened and its items
+        // used, but nothing goes in or out; the clan vault opens to its clan's leader alone
+        var cha = carrier.GetComponent<ACCharacter>();
+        Assert.True(items.CanCharacterOpenContainer(carrier, cha, shelf));
+        Assert.True(items.CanCharacterUseItems(carrier, cha, shelf));
+        Assert.False(Can(carrier, Find(shelf, "stone"), shelf, Inv(carrier)));
+        Assert.False(Can(carrier, Find(Inv(carrier), "stone"), Inv(carrier), shelf));
+        host.World.EntityWorld.SystemManager.GetSystem<ASClans>().FindClan(7).LeaderUniqueId = member.UniqueId;
+        Assert.True(Can(member, Find(vault, "stone"), vault, Inv(member)));
+        Assert.False(Can(carrier, Find(vault, "stone"), vault, Inv(carrier)));
 
         // 25 stones are moved 10 a step (the step weight) into the carrier's stack up to its weight
         // limit of 20; the step that finds no room ends the move as failed

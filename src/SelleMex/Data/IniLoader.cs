@@ -144,5 +144,32 @@ namespace SelleMex.Data
 			}
 			return new ItemDefinitions { Definitions = definitions.ToArray() };
 		}
+
+		/// <summary>
+		/// One rule set a section, its name the set's name; each key names a rule class of
+		/// SelleMex.Data.Item and its value is handed to the rule's Init. A set allows only what all
+		/// of its rules allow.
+		/// </summary>
+		public static ItemContainerRuleSets LoadItemContainerRuleSets(string ini)
+		{
+			var ruleSets = new ItemContainerRuleSets(new ItemContainerRuleFixed(false));
+			foreach (var section in Parse(ini).Sections)
+			{
+				var ruleSet = new ItemContainerRuleAllTrue();
+				foreach (var key in section.Keys)
+				{
+					Type type = Type.GetType("SelleMex.Data.Item." + key.KeyName + ",SelleMex");
+					if (type == null || !typeof(IItemContainerRule).IsAssignableFrom(type))
+					{
+						throw new FormatException(string.Format("[{0}] {1}: no such container rule", section.SectionName, key.KeyName));
+					}
+					var rule = (IItemContainerRule)Activator.CreateInstance(type);
+					rule.Init(key.Value);
+					ruleSet.AddRule(rule);
+				}
+				ruleSets.Set(section.SectionName, ruleSet);
+			}
+			return ruleSets;
+		}
 	}
 }
