@@ -163,9 +163,14 @@ public class ASProgression : EntityProcessingSystem
 		return progression.GetByLevel(level).MaxTotalSkillPoints;
 	}
 
+	/// <summary>
+	/// At the last level the window is the one of Process's max-level branch: from the previous
+	/// level to this one, as there is no next level.
+	/// </summary>
 	private void RefreshTmpValues(Entity entity, ACExperience exp, float? thisLevelXp, float? nextLevelXp) {
-		thisLevelXp = thisLevelXp ?? CalculateXpForLevel(exp.Level);
-		nextLevelXp = nextLevelXp ?? CalculateXpForLevel(exp.Level+1);
+		bool isMaxLevel = exp.Level >= progression.MaxLevel;
+		thisLevelXp = thisLevelXp ?? (isMaxLevel ? (exp.Level > 1 ? CalculateXpForLevel(exp.Level-1) : 0f) : CalculateXpForLevel(exp.Level));
+		nextLevelXp = nextLevelXp ?? CalculateXpForLevel(isMaxLevel ? exp.Level : exp.Level+1);
 		exp.XpCurrentLevelStartTmp = thisLevelXp.Value;
 		exp.XpNextLevelTmp = nextLevelXp.Value;
 		exp.XpActivitiesTmp.Set(0, exp.XpAcitivities, CalculateXpTypeLimit(XpType.ACTIVITIES));

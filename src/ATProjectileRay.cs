@@ -11,27 +11,24 @@ public class ATProjectileRay : IEntityTemplate
 
     /// <summary>
     /// Same argument layout as the projectile template, but with no hit limit set and no spatial
-    /// grid component.
+    /// grid component. Instead of a physics body the ray has an ACRay, which ASRayMove moves by ray
+    /// casts, so it hits the first entity on its line.
     /// </summary>
     public Entity BuildEntity(Entity entity, EntityWorld entityWorld, params object[] args)
     {
         entity.Group = "PROJECTILES";
 
-        float projectileHitboxRadius = 0.1f;
-
         Vec2 position = (Vec2)args[0];
         Vec2 velocity = (Vec2)args[1];
         Entity ignored = (Entity)args[2];
 
-        entity.AddComponent<ACFarseer>(new ACFarseer()
+        entity.AddComponent<ACRay>(new ACRay()
         {
-            InitialRadius = projectileHitboxRadius,
-            InitialPosition = position,
-            InitialVelocity = velocity,
-            InitialIgnoreCollisionWithEntity = ignored.UniqueId,
-
-            CollisionCategory = CollisionCategories.ProjectileCategory,
-            CollidesWithCategory = CollisionCategories.ProjectileCollidesWith
+            Position = position,
+            Start = position,
+            Velocity = velocity,
+            InitialIgnoreCollisionWithEntityUniqueId = ignored.UniqueId,
+            CollidesWith = CollisionCategories.ProjectileCollidesWith
         });
         // Drawn in blue.
         entity.AddComponent<ACColor>(new ACColor { Color = Col4.Blue });

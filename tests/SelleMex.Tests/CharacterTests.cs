@@ -221,6 +221,15 @@ public class CharacterTests
         Assert.InRange(exp.XpTotal - before, 30, 60);
         Assert.InRange(friend.GetComponent<ACExperience>().XpTotal, 30, 60);
         Assert.Equal(0, stranger.GetComponent<ACExperience>().XpTotal);
+
+        // the last level (3) is reached, and XP gained after it keeps the last level's window
+        progression.GainXp(player, exp, ASProgression.XpType.ACTIVITIES, 200);
+        Assert.True(Has(Run(host, 1), T.LEVELUP, player));
+        Assert.Equal(3, exp.Level);
+        progression.GainXp(player, exp, ASProgression.XpType.ACTIVITIES, 50);
+        Run(host, 1);
+        Assert.Equal(3, exp.Level);
+        Assert.Equal(300, exp.XpNextLevelTmp);
     }
 
     [Fact]

@@ -392,6 +392,26 @@ function bind_later(pos, target) Say(target, 'later') end
     }
 
     [Fact]
+    public void FastRayStopsAtTheFirstCharacterOnItsLine()
+    {
+        var said = new List<string>();
+        var host = Start("[beam]\nId = 2\nName = Beam\nEnergyCost = 0\nOnCast = beam_cast\n",
+            "function beam_cast(pos) SpawnProjectile(true, 0.1, 'beam', {caster_pos[1] + 0.5, caster_pos[2]}, pos, 20, 8, 'beam_hit', 1) end\n"
+            + "function beam_hit(pos, target) Damage(target, 10) end\n", said);
+        var a = Spawn(host, "Fighter", 20, 20);
+        var b = Spawn(host, "Fighter", 22, 20);
+        Spawn(host, "Fighter", 23.5f, 20);
+        var ca = a.GetComponent<ACCharacter>();
+        ca.SkillBelt.Skills.Add(new SkillCastStatus { Id = 2 });
+        Run(host, 2);
+        ca.LookAt = new Vec2(26, 20);
+        host.World.EntityWorld.SystemManager.GetSystem<ASCharacterCast>().RequestCastStart(a, 2, 0, new SkillTargetInfo());
+        var hit = Assert.Single(Run(host, 10), e => e.Type == GameEvent.GameEventType.DAMAGE);
+        Assert.Equal(b.Id, hit.EntityId);
+        Assert.DoesNotContain(host.World.EntityWorld.EntityManager.ActiveEntities, e => e.HasComponent<ACRay>());
+    }
+
+    [Fact]
     public void J15_LabelTickerAndItemMoveCallEntityScripts()
     {
         var said = new List<string>();
