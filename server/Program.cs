@@ -11,18 +11,24 @@ using log4net.Core;
 /// </summary>
 public static class Program
 {
+    const string Usage = "usage: server DATA_FOLDER [--ticks N] [--save FILE]";
+
     public static int Main(string[] args)
     {
         if (args.Length == 0)
         {
-            Console.Error.WriteLine("usage: server DATA_FOLDER [--ticks N] [--save FILE]");
+            Console.Error.WriteLine(Usage);
             return 2;
         }
         long ticks = -1;
         string saveFile = "world.sav";
         for (int i = 1; i + 1 < args.Length; i += 2)
         {
-            if (args[i] == "--ticks") ticks = long.Parse(args[i + 1]);
+            if (args[i] == "--ticks" && !long.TryParse(args[i + 1], out ticks))
+            {
+                Console.Error.WriteLine(Usage);
+                return 2;
+            }
             else if (args[i] == "--save") saveFile = args[i + 1];
         }
         var repository = LogManager.GetRepository(typeof(Program).Assembly);

@@ -81,18 +81,27 @@ public class ServerHost
         bb.SetWorld(World);
         World.EntityWorld.InitializeAll(typeof(WorldRuntime).Assembly);
 
-        var gameInterface = new SkillGameInterface(World, Map);
-        World.SkillSystem = new SkillSystem(gameInterface, files, skillDefinitions.Definitions, itemDefinitions.Definitions);
-        World.ScriptSystem = new ScriptSystem(gameInterface, files, skillDefinitions.Definitions, itemDefinitions.Definitions);
-        World.ItemSystem = new ItemSystem(gameInterface, files, skillDefinitions.Definitions, itemDefinitions.Definitions);
-        LoadLua(files, "skills.lua", World.SkillSystem);
-        LoadLua(files, "scripts.lua", World.ScriptSystem);
-        LoadLua(files, "items.lua", World.ItemSystem);
-
-        if (World.IsWorldSetupNecessary)
+        // a failure from here on unloads the systems, so that their threads end with the start
+        try
         {
-            MapHelper.SpawnPhase(Map, World, null, false);
-            World.IsWorldSetupNecessary = false;
+            var gameInterface = new SkillGameInterface(World, Map);
+            World.SkillSystem = new SkillSystem(gameInterface, files, skillDefinitions.Definitions, itemDefinitions.Definitions);
+            World.ScriptSystem = new ScriptSystem(gameInterface, files, skillDefinitions.Definitions, itemDefinitions.Definitions);
+            World.ItemSystem = new ItemSystem(gameInterface, files, skillDefinitions.Definitions, itemDefinitions.Definitions);
+            LoadLua(files, "skills.lua", World.SkillSystem);
+            LoadLua(files, "scripts.lua", World.ScriptSystem);
+            LoadLua(files, "items.lua", World.ItemSystem);
+
+            if (World.IsWorldSetupNecessary)
+            {
+                MapHelper.SpawnPhase(Map, World, null, false);
+                World.IsWorldSetupNecessary = false;
+            }
+        }
+        catch
+        {
+            Stop();
+            throw;
         }
     }
 

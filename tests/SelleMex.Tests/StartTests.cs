@@ -57,6 +57,32 @@ public class StartTests
     }
 
     [Fact]
+    public void StartEndsWithItsErrorCodeOnAFailureOrABadOption()
+    {
+        string data = WorldData.Copy();
+        File.Delete(Path.Combine(data, "templates", "Traveller.ini"));
+        int Start(params string[] args)
+        {
+            var info = new System.Diagnostics.ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
+                { RedirectStandardOutput = true, RedirectStandardError = true };
+            info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "SelleMexServer.dll"));
+            foreach (var a in args) info.ArgumentList.Add(a);
+            using var process = System.Diagnostics.Process.Start(info);
+            process.StandardError.ReadToEndAsync();
+            process.StandardOutput.ReadToEndAsync();
+            if (!process.WaitForExit(30000))
+            {
+                process.Kill(true);
+                Assert.Fail("the start did not end");
+            }
+            return process.ExitCode;
+        }
+        // the map names a template the data lacks: the systems, loaded by then, are unloaded again
+        Assert.Equal(1, Start(data, "--ticks", "5", "--save", Path.Combine(data, "world.sav")));
+        Assert.Equal(2, Start(data, "--ticks", "abc"));
+    }
+
+    [Fact]
     public void InactiveCharacterGoesOfflineAndComesBackAndMovesWithItsItems()
     {
         string data = WorldData.Copy();
