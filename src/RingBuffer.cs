@@ -2,7 +2,8 @@ using System.Collections;
 using System.Collections.Generic;
 
 /// <summary>
-/// Keeps the last Capacity items added; once full, each Add drops the oldest. Index 0 is the oldest.
+/// Keeps the last Capacity items added; once full, each Add drops the oldest. Index 0 is the oldest;
+/// enumeration runs from the newest to the oldest.
 /// </summary>
 public class RingBuffer<T> : IEnumerable<T>
 {
@@ -38,7 +39,7 @@ public class RingBuffer<T> : IEnumerable<T>
 
     public IEnumerator<T> GetEnumerator()
     {
-        for (int i = 0; i < Count; i++)
+        for (int i = Count - 1; i >= 0; i--)
         {
             yield return this[i];
         }

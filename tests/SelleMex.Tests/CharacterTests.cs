@@ -40,7 +40,7 @@ public class CharacterTests
     }
 
     [Fact]
-    public void J5_KnockOutTakesALifeAndGetsUpOnlyWithLivesLeft()
+    public void KnockOutTakesALifeAndGetsUpOnlyWithLivesLeft()
     {
         var host = Start("scripts.lua", "function on_dead(killer) context.dead = true end\nfunction on_up(ko) context.ko = ko end\n");
         var e = Place(host, "Character", 20, 20);
@@ -71,7 +71,7 @@ public class CharacterTests
     }
 
     [Fact]
-    public void J6_EffectChangesStatsUntilItExpiresAndStunInterruptsACast()
+    public void EffectChangesStatsUntilItExpiresAndStunInterruptsACast()
     {
         var host = Start("skills.ini", "[brew]\nId = 2\nName = Brew\nCastTime = 5\nCooldown = 1\nEnergyCost = 0\n");
         var e = Place(host, "Character", 20, 20);
@@ -97,7 +97,7 @@ public class CharacterTests
     }
 
     [Fact]
-    public void J7_ThirstComesWhenTheTimerRunsOutAndGoesWhenRefilled()
+    public void ThirstComesWhenTheTimerRunsOutAndGoesWhenRefilled()
     {
         var host = Start();
         var e = host.World.EntityWorld.EntityManager.ActiveEntities.Single(it => it.GetComponent<ACTemplate>()?.Template == "Traveller");
@@ -121,7 +121,7 @@ public class CharacterTests
     }
 
     [Fact]
-    public void J8_SandStormShrinksTheSafeAreaAndHitsWhatIsOutside()
+    public void SandStormShrinksTheSafeAreaAndHitsWhatIsOutside()
     {
         var host = Start("templates/Storm.ini", "[ACSandStorm]\nSafeAreaMax = 0,0,100,100\nSafeAreaMin = 40,40,60,60\nDuration = 4\nEffectFactor = 5\n",
             "templates/Ruin.ini", "[ACReactToSandStorm]\nDeleteWhenInStorm = true\n[ACFarseer]\nInitialRadius = 0.5\n",
@@ -143,7 +143,7 @@ public class CharacterTests
     }
 
     [Fact]
-    public void J9_ObjectHealthDiesAtZeroAndRevivesAtItsPercentage()
+    public void ObjectHealthDiesAtZeroAndRevivesAtItsPercentage()
     {
         var host = Start("templates/Crate.ini", "[ACHealth]\nHealthMax = 100\nHealthCurrent = 100\nReviveAtPercentageHp = 0.5\n[ACFarseer]\nInitialRadius = 0.5\n");
         var e = Place(host, "Crate", 30, 30);
@@ -162,7 +162,7 @@ public class CharacterTests
     }
 
     [Fact]
-    public void J10_DecayLifetimeEnforcedLivesAndColourChange()
+    public void DecayLifetimeEnforcedLivesAndColourChange()
     {
         var host = Start("templates/Bones.ini", "[ACDecay]\nDeathAgeEmpty = 0.3\n[ACFarseer]\nInitialRadius = 0.5\n",
             "templates/Spark.ini", "[ACLifetime]\nTimeLeft = 0.3\n",
@@ -191,7 +191,7 @@ public class CharacterTests
     private const string Mob = "[ACCharacter]\nHealthBaseMax = 100\nHealthCurrent = 100\n[ACXpGain]\nXpPerDamageFactor = 1\nXpPerLastHit = 30\n[ACDamageStats]\n[ACFarseer]\nInitialRadius = 0.5\n";
 
     [Fact]
-    public void J11_DamageAndKillGiveXpLevelUpAndShareWithTheParty()
+    public void DamageAndKillGiveXpLevelUpAndShareWithTheParty()
     {
         var host = Start("templates/Mob.ini", Mob);
         var progression = host.World.EntityWorld.SystemManager.GetSystem<ASProgression>();
@@ -233,7 +233,7 @@ public class CharacterTests
     }
 
     [Fact]
-    public void J12_PlaytimeCountsMinutesAndRankOrdersPlayers()
+    public void PlaytimeCountsMinutesAndRankOrdersPlayers()
     {
         var host = Start();
         var players = new[] { 20000, 10000, 100 }.Select((playtime, i) =>

@@ -130,7 +130,7 @@ InitialContentItemIds = stone[Stacks=30], spear, banner
     List<GameEvent> Run(int ticks) => Enumerable.Range(0, ticks).SelectMany(i => host.Tick()).ToList();
 
     [Fact]
-    public void J21_ContainersFromTemplatesMoveItemsNowAndOverTime()
+    public void ContainersFromTemplatesMoveItemsNowAndOverTime()
     {
         Start();
         Assert.Single(host.World.EntityWorld.EntityManager.ActiveEntities, e => e.GetComponent<ACItemDatabase>() != null);
@@ -166,7 +166,7 @@ InitialContentItemIds = stone[Stacks=30], spear, banner
     }
 
     [Fact]
-    public void J22_EquipmentKoCraftingAndItemCommands()
+    public void EquipmentKoCraftingAndItemCommands()
     {
         Start("balancing.ini", "EquipDropTierMod = 1\n",
             "empty_character_stats.json", "{\"WeaponMap\":{\"SWORD\":{\"HealthMax\":10}},\"ArmorMap\":{\"LEATHER\":{\"HealthMax\":20}}}",
@@ -213,7 +213,7 @@ InitialContentItemIds = stone[Stacks=30], spear, banner
     }
 
     [Fact]
-    public void J23_DropTablesResourcesEmptyContainersAndStashes()
+    public void DropTablesResourcesEmptyContainersAndStashes()
     {
         Start("drop_tables.csv", "Id;Item;Amount;Weight\nloot;stone;7;1\n",
             "templates/Crate.ini", "[ACItemContainer]\n[ACDropTableSpawner]\nDrawFromDropTableIds = loot\n"

@@ -11,7 +11,7 @@ using SelleMex.Game.Helpers;
 using Xunit;
 
 /// <summary>
-/// Physics, movement and space (J16-J18) on a 64 x 64 map of one zone written into the data copy:
+/// Physics, movement and space on a 64 x 64 map of one zone written into the data copy:
 /// a wall at x 31..33, y 22..42, slow ground (speed x0.5) at x 16..24 and a bush (visibility group 1)
 /// at x 0..8, y 0..8, a road along y 60. "Walker" is a data template moved by ACMovementDirectional (the AI way);
 /// "Rock" a static body (categories as numbers: StaticsHigh, colliding with characters, statics
@@ -82,7 +82,7 @@ public class MovementTests
     }
 
     [Fact]
-    public void J16_PhysicsWorldFromMapHoldsBackCastsAndFindsPaths()
+    public void PhysicsWorldFromMapHoldsBackCastsAndFindsPaths()
     {
         var host = Start();
         var fs = Farseer(host);
@@ -119,7 +119,7 @@ public class MovementTests
     }
 
     [Fact]
-    public void J17_AiAndPlayerMoveWithSpeedModifiersAndSpeedHackIsPenalised()
+    public void AiAndPlayerMoveWithSpeedModifiersAndSpeedHackIsPenalised()
     {
         var host = Start("SpeedHackPenaltyIsActive = true\nSpeedHackMinDetectionsToGetActive = 0\nSpeedHackPenaltyTime = 0.5\n");
         int cancels = 0;
@@ -167,7 +167,7 @@ public class MovementTests
     }
 
     [Fact]
-    public void J18_SpaceIndexFootprintsUnstuckVisibilityAndTracking()
+    public void SpaceIndexFootprintsUnstuckVisibilityAndTracking()
     {
         var host = Start("WatcherRadius = 5\nWatcherGridCellsSize = 8\n");
         var index = host.World.EntityWorld.SystemManager.GetSystem<ASSpatialIndex>();
@@ -196,6 +196,7 @@ public class MovementTests
         cha.UnstuckRequested = true;
         host.Tick();
         Assert.True(Farseer(host).IsPositionSphereEmpty(player.GetPosition(), 0.125f, player, Hard, 0));
+        Assert.InRange(player.GetPosition().X, 15.5f, 16.5f);   // the newest footprint (at 16) before the older ones
 
         var marker = Spawn(host, "Marker", new Vec2(50, 50));
         var walker = Spawn(host, "Walker", new Vec2(4, 4));

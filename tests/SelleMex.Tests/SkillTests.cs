@@ -46,7 +46,7 @@ public class SkillTests
     }
 
     [Fact]
-    public void J13_CastRunsLuaHooksThatActOnTheWorld()
+    public void CastRunsLuaHooksThatActOnTheWorld()
     {
         var said = new List<string>();
         var host = Start(@"
@@ -127,7 +127,7 @@ function aura_toggle(pos) Say(caster, 'toggle'); StopChanneling() end
     }
 
     [Fact]
-    public void J14_ProjectileTickerInvokeLaterAndTriggerCallBack()
+    public void ProjectileTickerInvokeLaterAndTriggerCallBack()
     {
         var said = new List<string>();
         var host = Start(@"
@@ -167,7 +167,7 @@ function volley_enter(pos, who) Say(caster, 'enter') end
     }
 
     [Fact]
-    public void J15_EntityScriptSpawnsTicksInteractsTakesDamageAndDespawns()
+    public void EntityScriptSpawnsTicksInteractsTakesDamageAndDespawns()
     {
         var said = new List<string>();
         var host = Start("", "", said, prepare: data => File.WriteAllText(Path.Combine(data, "templates", "Shrine.ini"),
@@ -285,7 +285,7 @@ end
     }
 
     [Fact]
-    public void J14_WardsAreUsedUpAndLinksRelaysPopupsAndCleanupRunTheirHooks()
+    public void WardsAreUsedUpAndLinksRelaysPopupsAndCleanupRunTheirHooks()
     {
         var said = new List<string>();
         var host = Start(@"
@@ -412,7 +412,7 @@ function bind_later(pos, target) Say(target, 'later') end
     }
 
     [Fact]
-    public void J15_LabelTickerAndItemMoveCallEntityScripts()
+    public void LabelTickerAndItemMoveCallEntityScripts()
     {
         var said = new List<string>();
         var host = Start("", "", said, @"

@@ -5,7 +5,7 @@ using System.Threading;
 using UnityEngine;
 using Xunit;
 
-// J30: the command kit, stepped by UKCommandRunner.Update as Unity's frame loop would.
+// The command kit, stepped by UKCommandRunner.Update as Unity's frame loop would.
 public class UKCommandTests
 {
     static readonly MethodInfo RunnerUpdate = typeof(UKCommandRunner).GetMethod("Update", BindingFlags.Instance | BindingFlags.NonPublic);

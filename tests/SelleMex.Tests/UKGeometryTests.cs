@@ -4,7 +4,7 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-// J31: polygon math, image vectorization, the Hermite path and the small kit helpers.
+// Polygon math, image vectorization, the Hermite path and the small kit helpers.
 public class UKGeometryTests
 {
     static readonly List<Vector2> LShape = new List<Vector2> { new Vector2(0, 0), new Vector2(2, 0), new Vector2(2, 1), new Vector2(1, 1), new Vector2(1, 2), new Vector2(0, 2) };

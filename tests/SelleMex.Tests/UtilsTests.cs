@@ -12,7 +12,7 @@ using SelleMex.Game.Helpers;
 using SelleMex.Utils;
 using Xunit;
 
-// J32: the utilities of SelleMex.Utils and PrilaRia.Common that the jobs rest on.
+// The utilities of SelleMex.Utils and PrilaRia.Common that the jobs rest on.
 public class UtilsTests
 {
     [Fact]
@@ -182,7 +182,8 @@ public class UtilsTests
         var first = channel.Subscribe(i => { received.Add(i); if (i == 1) channel.Publish(2); });
         channel.Subscribe(i => received.Add(10 * i));
         Assert.True(channel.Publish(1));
-        Assert.Equal(new[] { 1, 2, 10, 20 }, received.OrderBy(i => i));
+        // the message published from inside a callback waits until every receiver has had the first
+        Assert.Equal(new[] { 1, 10, 2, 20 }, received);
         first.Dispose();
         channel.Publish(3);
         channel.ClearSubscribers();

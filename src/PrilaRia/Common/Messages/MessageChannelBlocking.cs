@@ -26,6 +26,7 @@ namespace PrilaRia.Common.Messages {
         private List<Action<T>> subscribers = new List<Action<T>>();
         private Queue<T> queuedMessages = new Queue<T>();
         private object syncRoot = new object();
+        private bool isDelivering;
 
         public override IDisposable Subscribe(Action<T> receive) {
             lock (syncRoot) {
@@ -52,11 +53,19 @@ namespace PrilaRia.Common.Messages {
         public override bool Publish(T msg) {
             lock (syncRoot) {
                 // A receiver that publishes from inside its callback re-enters the same lock on
-                // the same thread, so the message is queued and delivered by this loop rather than
-                // recursively.
+                // the same thread, so the message is only queued there and delivered by the
+                // outermost Publish's loop rather than recursively.
                 queuedMessages.Enqueue(msg);
-                while (queuedMessages.Count > 0) {
-                    DeliverOne();
+                if (isDelivering) {
+                    return true;
+                }
+                isDelivering = true;
+                try {
+                    while (queuedMessages.Count > 0) {
+                        DeliverOne();
+                    }
+                } finally {
+                    isDelivering = false;
                 }
                 return true;
             }
