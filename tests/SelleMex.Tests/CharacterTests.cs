@@ -176,16 +176,23 @@ public class CharacterTests
         var lamp = Place(host, "Lamp", 25, 25);
         lamp.GetComponent<ACDestinationColor>().DestinationColor = new Col4(1, 0.5f, 0);
 
+        int Particles() => host.World.EntityWorld.EntityManager.ActiveEntities.Count(e => e.HasComponent<ACColor>() && !e.HasComponent<ACDestinationColor>());
         Run(host, 1);
+        // a tick of 0.1 s moves the colour 0.01 toward its target
         var color = lamp.GetComponent<ACColor>().Color;
-        Assert.InRange(color.R, 0.01f, 1);
-        Assert.InRange(color.G, 0.005f, 0.5f);
+        Assert.InRange(color.R, 0.008f, 0.01f);
+        Assert.InRange(color.G, 0.004f, 0.005f);
         Assert.True(player.GetComponent<ACCharacter>().HasLimitedLives);
         Assert.Equal(3, player.GetComponent<ACCharacter>().LivesLeft);
 
         Run(host, 5);
         Assert.Null(host.World.EntityWorld.EntityManager.GetEntityByUniqueId(bones.UniqueId));
         Assert.Null(host.World.EntityWorld.EntityManager.GetEntityByUniqueId(spark.UniqueId));
+        // no fade has completed yet, so no particle; one that completes spawns one
+        Assert.Equal(0, Particles());
+        lamp.GetComponent<ACDestinationColor>().DestinationColor = lamp.GetComponent<ACColor>().Color;
+        Run(host, 1);
+        Assert.Equal(1, Particles());
     }
 
     private const string Mob = "[ACCharacter]\nHealthBaseMax = 100\nHealthCurrent = 100\n[ACXpGain]\nXpPerDamageFactor = 1\nXpPerLastHit = 30\n[ACDamageStats]\n[ACFarseer]\nInitialRadius = 0.5\n";

@@ -42,9 +42,10 @@ namespace Engine.Logic.Systems.Logic
 			UnityEngine.Vector3 currentColor = new UnityEngine.Vector3(cColor.Color.R, cColor.Color.G, cColor.Color.B);
 			UnityEngine.Vector3 destColor = new UnityEngine.Vector3(cDestColor.DestinationColor.R, cDestColor.DestinationColor.G, cDestColor.DestinationColor.B);
 
-			// Step size is the clock delta times the world delta times 0.1, so at 0.5 and 1 each
-			// channel moves at most 0.05 per update and MoveTowards never overshoots the target.
-			UnityEngine.Vector3 newColor = UnityEngine.Vector3.MoveTowards(currentColor, destColor, clock.Delta * entityWorld.Delta * 0.1f);
+			// Step size is the clock delta times 0.1 (a world delta of one update), so at a clock
+			// delta of 0.5 each channel moves at most 0.05 per update and MoveTowards never
+			// overshoots the target.
+			UnityEngine.Vector3 newColor = UnityEngine.Vector3.MoveTowards(currentColor, destColor, clock.Delta * 0.1f);
 
 			// Only RGB is carried through the vector, so the alpha of the current colour is not
 			// kept by this constructor call.
