@@ -36,6 +36,7 @@ public class ServerHost
     public Map Map;
     public string SaveFile;
     private IniData settings;
+    private ClusterMessageService clusterMessages;
 
     public ServerHost(string dataFolder, string saveFile)
     {
@@ -68,7 +69,8 @@ public class ServerHost
         bb.SetServerId(Setting("ServerId"));
         bb.SetServerCluster(Setting("ServerCluster"));
         bb.SetServerClusterApi(new ApiClusterSync(Setting("BackendUrl"), Setting("BackendApiKey")));
-        bb.SetServerClusterMessageService(new ClusterMessageService());
+        clusterMessages = GetClusterMessageService();
+        bb.SetServerClusterMessageService(clusterMessages);
         bb.SetServerList(GetServers());
         bb.SetSerializationFile(saveFile);
 
@@ -137,6 +139,24 @@ public class ServerHost
     }
 
     /// <summary>
+    /// The cluster's message service over the broker of server.ini; without the broker it only
+    /// keeps subscriptions locally and drops what is sent.
+    /// </summary>
+    private ClusterMessageService GetClusterMessageService()
+    {
+        var service = new ClusterMessageService(Setting("ServerCluster"), Setting("BrokerHost"), int.Parse(Setting("BrokerPort")));
+        try
+        {
+            service.Connect();
+        }
+        catch (Exception e)
+        {
+            log.WarnFormat("message broker not available, cluster messages are dropped: {0}", e.Message);
+        }
+        return service;
+    }
+
+    /// <summary>
     /// One tick: the clock, the Update and Draw loops, the Manual systems; returns the tick's game
     /// events, which are then marked processed.
     /// </summary>
@@ -163,11 +183,13 @@ public class ServerHost
     }
 
     /// <summary>
-    /// Unloads the systems, which stops their background threads.
+    /// Unloads the systems, which stops their background threads, then closes the connection to
+    /// the message broker.
     /// </summary>
     public void Stop()
     {
         World.EntityWorld.UnloadContent();
+        clusterMessages.Dispose();
     }
 
     /// <summary>

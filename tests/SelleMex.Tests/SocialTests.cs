@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -14,22 +15,26 @@ using SelleMex.Data.Core;
 using SelleMex.Data.Map;
 using SelleMex.Game;
 using SelleMex.Game.Helpers;
+using SelleMex.Services;
 using SelleMex.Utils;
 using Xunit;
 using GE = SelleMex.Data.GameEvent.GameEventType;
 
 /// <summary>
 /// Clans, parties, respect, statistics and the other social jobs (J24-J28), run through a world
-/// whose cluster storage is the backend stand-in (one per class, each test in its own cluster).
+/// whose cluster storage is the backend stand-in and whose cluster messages go through the broker
+/// stand-in (one each per class, each test in its own cluster).
 /// </summary>
 [Collection("world")]
-public class SocialTests : IClassFixture<BackendFixture>
+public class SocialTests : IClassFixture<BackendFixture>, IClassFixture<BrokerFixture>
 {
     readonly BackendFixture backend;
+    readonly BrokerFixture broker;
 
-    public SocialTests(BackendFixture backend)
+    public SocialTests(BackendFixture backend, BrokerFixture broker)
     {
         this.backend = backend;
+        this.broker = broker;
     }
 
     ServerHost Start(Action<string> change = null, string cluster = null)
@@ -37,7 +42,7 @@ public class SocialTests : IClassFixture<BackendFixture>
         string data = WorldData.Copy();
         string ini = Path.Combine(data, "server.ini");
         File.WriteAllText(ini, File.ReadAllText(ini).Replace("http://127.0.0.1:5080", backend.Url).Replace("stand-in-key", BackendFixture.Key)
-            .Replace("ServerCluster = 1", "ServerCluster = " + (cluster ?? Guid.NewGuid().ToString("N"))));
+            .Replace("BrokerPort = 1883", "BrokerPort = " + broker.Port).Replace("ServerCluster = 1", "ServerCluster = " + (cluster ?? Guid.NewGuid().ToString("N"))));
         change?.Invoke(data);
         return new ServerHost(data, Path.Combine(data, "world.sav"));
     }
@@ -112,9 +117,10 @@ public class SocialTests : IClassFixture<BackendFixture>
         Assert.True(clans.IsInvited(id, b.UniqueId));
         clans.RemoveInvite(id, b.UniqueId);
         Assert.False(clans.IsInvited(id, b.UniqueId));
-        Assert.Equal(new[] { "storage", "storage", "storage", "SEND_INVITE" }, told);
+        for (int i = 0; i < 200 && !told.Contains("SEND_INVITE"); i++) Thread.Sleep(10);
+        Assert.Equal(new[] { "storage", "storage", "storage", "SEND_INVITE" }, told.Where(t => t != "REQUEST_CLAN_HELLOS"));
         bus.SendBuffer("clan", SelleMex.Data.Data.Serialize(new ASClans.Message { Type = ASClans.Message.MessageType.SEND_INVITE, ServerId = "local-2", ClanId = id, EntityUid = c.UniqueId }));
-        events.AddRange(host.Tick());
+        for (int i = 0; i < 200 && !clans.IsInvited(id, c.UniqueId); i++) Tick(host, 1, events);
         Assert.True(clans.IsInvited(id, c.UniqueId));
 
         Settle(host, clans.PromJoinClan(b, b.GetComponent<ACOwner>(), clans.FindClan(id)), true, events);
@@ -179,6 +185,33 @@ public class SocialTests : IClassFixture<BackendFixture>
         Assert.True(Api.SetData(cluster, "clan", id, Api.GetData(cluster, "clan", id)));
         Settle(host, clans.PromKick(a, a.GetComponent<ACOwner>(), b.UniqueId), false);
         Assert.Equal(id, b.GetComponent<ACOwner>().ClanId);
+    }
+
+    [Fact]
+    public void ClanInviteForACharacterOnAnotherServerGoesThroughTheBrokerToItsClusterOnly()
+    {
+        string cluster = Guid.NewGuid().ToString("N");
+        var host = Start(cluster: cluster);
+        var clans = host.World.EntityWorld.SystemManager.GetSystem<ASClans>();
+        var a = Player(host, "Ann");
+        host.Tick();
+        Settle(host, clans.PromCreateAndJoinClan(a, "Stoats"));
+        int id = a.GetComponent<ACOwner>().ClanId;
+        using var otherServer = new ClusterMessageService(cluster, BrokerFixture.Host, broker.Port);
+        using var otherCluster = new ClusterMessageService(Guid.NewGuid().ToString("N"), BrokerFixture.Host, broker.Port);
+        otherServer.Connect();
+        otherCluster.Connect();
+        var received = new BlockingCollection<ASClans.Message>();
+        var strays = new BlockingCollection<byte[]>();
+        otherServer.SubscribeBuffer("clan", m => received.Add(SelleMex.Data.Data.Deserialize<ASClans.Message>(m)));
+        otherCluster.SubscribeBuffer("clan", m => strays.Add(m));
+
+        // 4242 is no entity of this world: a character online on another server
+        clans.Invite(a, id, 4242);
+        Assert.False(clans.IsInvited(id, 4242));
+        Assert.True(received.TryTake(out var invite, 5000));
+        Assert.Equal((ASClans.Message.MessageType.SEND_INVITE, 4242L, id, EntitySystem.BlackBoard.GetServerId()), (invite.Type, invite.EntityUid, invite.ClanId, invite.ServerId));
+        Assert.False(strays.TryTake(out _, 300));
     }
 
     [Fact]
