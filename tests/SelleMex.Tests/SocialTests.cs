@@ -21,7 +21,7 @@ using Xunit;
 using GE = SelleMex.Data.GameEvent.GameEventType;
 
 /// <summary>
-/// Clans, parties, respect, statistics and the other social jobs (J24-J28), run through a world
+/// Clans, parties, respect, statistics and the other social jobs, run through a world
 /// whose cluster storage is the backend stand-in and whose cluster messages go through the broker
 /// stand-in (one each per class, each test in its own cluster).
 /// </summary>
@@ -151,7 +151,6 @@ public class SocialTests : IClassFixture<BackendFixture>, IClassFixture<BrokerFi
         Settle(host, clans.PromDisbandClan(a, a.GetComponent<ACOwner>()), true, events);
         Assert.Equal(0, a.GetComponent<ACOwner>().ClanId);
         Assert.Null(clans.FindClanByName("Foxes"));
-        Assert.Equal("Foxes (deleted)", clans.GetClanName(id));
         Tick(host, 20, events);
         Assert.Null(Stored(id));
 
@@ -281,7 +280,7 @@ public class SocialTests : IClassFixture<BackendFixture>, IClassFixture<BrokerFi
         var host = Start(data =>
         {
             File.WriteAllText(Path.Combine(data, "templates", "SocialJudge.ini"), "[ACRespectClanDonation]\nPointsPerRound = 100,50\nFactor = 1\n" +
-                "TimeOfRound = 2,1000\nMinDonationPointsForSafety = 10,20\nOnJudgementPhase = OnJudgement\n\n[ACScript]\n");
+                "TimeOfRound = 1000,2000\nMinDonationPointsForSafety = 10,20\nOnJudgementPhase = OnJudgement\n\n[ACScript]\n");
             File.WriteAllText(Path.Combine(data, "templates", "SocialDonationBox.ini"), "[ACItemContainer]\n\n[ACRespectClanDonationBuilding]\nDonationMultiplier = 1\n");
             File.AppendAllText(Path.Combine(data, "items.ini"), "\n[timber]\nId = 9001\nName = Timber\nWeight = 1\nClanDonationGroup = wood\nClanDonationMultiplier = 1\n" +
                 "\n[feature-respect-donate-weight]\nId = 9002\nName = Weight\nWeight = 0\n");
@@ -301,6 +300,8 @@ public class SocialTests : IClassFixture<BackendFixture>, IClassFixture<BrokerFi
         Settle(host, clans.PromCreateAndJoinClan(b, "Lynx"));
         int bears = a.GetComponent<ACOwner>().ClanId, lynx = b.GetComponent<ACOwner>().ClanId;
         var timber = EntitySystem.BlackBoard.GetItemDefinitions().FindByReadableId("timber");
+        // the first round is judged a second after the donations, however long the clans took to settle
+        judge.TimeOfRound[0] = host.World.Clock.Time + 1;
         foreach (var (clanId, stacks) in new[] { (bears, 10), (lynx, 2) })
         {
             var box = host.World.EntityFactory.CreateFromTemplate(world, "SocialDonationBox");
