@@ -22,25 +22,37 @@ public sealed class BackendFixture : IDisposable
 
     public BackendFixture()
     {
+        process = StartStandIn("backend", "http://127.0.0.1:", out string port, "Backend.dll", "--port", "0", "--api-key", Key);
+        Url = "http://127.0.0.1:" + port;
+    }
+
+    /// <summary>
+    /// Starts a stand-in built beside the tests (its DLL and arguments) as a child process and waits
+    /// for the first output line that holds marker; found is the rest of that line.
+    /// </summary>
+    internal static Process StartStandIn(string name, string marker, out string found, params string[] args)
+    {
         var dir = AppContext.BaseDirectory;
         var info = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
         {
             WorkingDirectory = dir, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
         };
-        foreach (var a in new[] { Path.Combine(dir, "Backend.dll"), "--port", "0", "--api-key", Key }) info.ArgumentList.Add(a);
-        var url = new TaskCompletionSource<string>();
-        process = new Process { StartInfo = info, EnableRaisingEvents = true };
+        info.ArgumentList.Add(Path.Combine(dir, args[0]));
+        for (int i = 1; i < args.Length; i++) info.ArgumentList.Add(args[i]);
+        var line = new TaskCompletionSource<string>();
+        var process = new Process { StartInfo = info, EnableRaisingEvents = true };
         process.OutputDataReceived += (_, e) =>
         {
-            var i = e.Data?.IndexOf("http://127.0.0.1:") ?? -1;
-            if (i >= 0) url.TrySetResult(e.Data.Substring(i).Trim());
+            var i = e.Data?.IndexOf(marker) ?? -1;
+            if (i >= 0) line.TrySetResult(e.Data.Substring(i + marker.Length).Trim());
         };
-        process.Exited += (_, e) => url.TrySetException(new Exception("backend stand-in exited with " + process.ExitCode));
+        process.Exited += (_, e) => line.TrySetException(new Exception(name + " stand-in exited with " + process.ExitCode));
         process.Start();
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
-        if (!url.Task.Wait(TimeSpan.FromSeconds(60))) throw new TimeoutException("backend stand-in did not start");
-        Url = url.Task.Result;
+        if (!line.Task.Wait(TimeSpan.FromSeconds(60))) throw new TimeoutException(name + " stand-in did not start");
+        found = line.Task.Result;
+        return process;
     }
 
     public void Dispose()
