@@ -428,12 +428,11 @@ public class ACCharacter : ComponentSerializable
     /// <summary>
     /// While dead, health regenerates fast enough to reach ReviveAtPercentageHp of HealthMax in
     /// ReviveTime seconds. For example, HealthMax 200, ReviveAtPercentageHp 0.5 and ReviveTime 10
-    /// give 10 per second. A negative ReviveTime falls back to HealthRegAlive.
+    /// give 10 per second. A ReviveTime of 0 or less falls back to HealthRegAlive.
     /// </summary>
     public float HealthRegDead { get {
-        // A ReviveTime of exactly 0 still takes this branch, and the float division then yields
-        // infinity (or NaN when the numerator is 0).
-        if (ReviveTime >= 0) {
+        // A ReviveTime of exactly 0 takes the fallback branch, so the division never sees 0.
+        if (ReviveTime > 0) {
             return HealthMax * ReviveAtPercentageHp / ReviveTime;
         } else {
             return HealthRegAlive;

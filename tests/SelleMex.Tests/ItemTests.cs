@@ -69,6 +69,7 @@ InitialCollidesWithCategory = CharacterCollidesWithSoft
 [ACCharacter]
 HealthCurrent = 300
 HealthBaseMax = 300
+ReviveAtPercentageHp = 0.75
 EnergyCurrent = 300
 EnergyBaseMax = 300
 MoveSpeedBase = 5
