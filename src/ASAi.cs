@@ -317,7 +317,7 @@ public class ASAi : GameTimeIntervalEntityProcessingSystem
                         {
                             cha.LookAt = targetPos;
                             cha.PreferredTargetEntityId = (target != null) ? target.Id : 0;
-                            cha.RequestCastStart(skillId, world.TicksSinceLastRestart, new SkillTargetInfo() { IsSelf = entity == target, Position = cha.LookAt, UniqueEntityId = target.UniqueId });
+                            cha.RequestCastStart(skillId, world.TicksSinceLastRestart, new SkillTargetInfo() { IsSelf = entity == target, Position = cha.LookAt, UniqueEntityId = (target != null) ? target.UniqueId : 0 });
                             cha.IsCastOntoSelf = entity == target;
 
                             if (isIdleAfterCasting)
