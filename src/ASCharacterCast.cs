@@ -537,6 +537,7 @@ public class ASCharacterCast : EntityProcessingSystem
             }
         }
 
+        cha.IsCastingRooting = false;
         cha.IsCasting = false;
         cha.CastingSkillInstanceId = 0;
         cha.tmpCastingSkillInstance = null;
