@@ -337,9 +337,8 @@ public class ASCharacterMove : ThreadedEntityProcessingSystem
                 fs.MoveSphereBodyWithCollision(entity, far, ste.AccumulatedMovement, CollisionCategories.CharacterCollidesWithHard);
             }
 
-            // The check has to come after the velocity is set so it measures this tick's movement.
-            // On the collision-move path the velocity is zero, so any sample there falls at or
-            // below the speed limit.
+            // The check has to come before the accumulation is cleared so it measures this tick's movement.
+            // On both paths the sample is taken from this tick's accumulated step.
             AntiSpeedHack(entity, cha, far, ste);
 
             // Cleared only after the anti-cheat check, because the command loop compares new
@@ -360,7 +359,7 @@ public class ASCharacterMove : ThreadedEntityProcessingSystem
 
         // Each sample is how far the actual speed went over the allowed maximum; negative values
         // mean the character was slower than allowed.
-        ste.VelocityHistoryOver.Add(far.Velocity.Magnitude - cha.CurrentMaxSpeed);
+        ste.VelocityHistoryOver.Add((ste.AccumulatedMovement / world.Clock.Delta).Magnitude - cha.CurrentMaxSpeed);
 
         if (ste.VelocityAverageOver > balancing.SpeedHackVelocityOverLimit)
         {

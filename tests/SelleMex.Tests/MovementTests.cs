@@ -164,6 +164,12 @@ public class MovementTests
         Assert.Equal(held, player.GetPosition());   // commands are void during the penalty
         events.AddRange(Walk(host, player, new Vec2(2, 0), 8));
         Assert.Contains(events, e => e.Type == GameEvent.GameEventType.SHOW_POPUP_TO_ENTITY && e.Text == new Balancing().SpeedHackPopupText);
+
+        // bodies moved by collision instead of velocity are measured by their steps too
+        Artemis.System.EntitySystem.BlackBoard.GetBalancing().CharacterMovementBasedOnVelocity = false;
+        var mover = Spawn(host, "Character", new Vec2(10, 14));
+        Walk(host, mover, new Vec2(2, 0), 4);
+        Assert.Equal(1, mover.GetComponent<ACMovementStepped>().SpeedHackDetectedCount);
     }
 
     [Fact]
