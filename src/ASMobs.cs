@@ -96,6 +96,7 @@ public class ASMobs : EntityProcessingSystem
                 // A failed placement still resets the timer, so the camp waits a full SpawnTimeout
                 // before retrying instead of looping this frame.
                 mob.TimeLastSpawn = world.Clock.Time;
+                break;
             }
         }
     }

@@ -71,6 +71,14 @@ public class AiTests
         Assert.Null(host.World.EntityWorld.EntityManager.GetEntityByUniqueId(mobs[1].UniqueId));
         Assert.Equal(2, All(host, "Gozomb").Count);
         Assert.DoesNotContain(mobs[1].UniqueId, camp.SpawnedUniqueIds);
+
+        // a camp without spawn timeout whose only spot is taken (by the player) tries once a tick
+        camp.MaxEntities = 3;
+        camp.SpawnTimeout = 0;
+        camp.SpawnRadius = 0;
+        camp.Position = PositionHelper.GetPosition(player);
+        Assert.True(System.Threading.Tasks.Task.Run(() => Run(host, 40)).Wait(10000));
+        Assert.Equal(2, All(host, "Gozomb").Count);
     }
 
     [Fact]
