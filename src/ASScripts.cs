@@ -120,6 +120,7 @@ public class ASScripts : EntitySystem
 			{
 				return;
 			}
+			RemoveFromTickerQueue(entity, script);
 			AddToTickerQueue(entity, script);
 		}
 		else
@@ -278,10 +279,13 @@ public class ASScripts : EntitySystem
 						onTickPrioQueue.UpdatePriority(myPriorityQueueNode, myPriorityQueueNode.Script.NextTickTime);
 						continue;
 					}
-					// If the component is null here, this dereference throws.
-					if (component2.tmpOnTickPrioQueueNode == null)
+					// The component may be gone here if the callback removed it.
+					if (component2 == null || component2.tmpOnTickPrioQueueNode == null)
 					{
-						onTickPrioQueue.Remove(myPriorityQueueNode);
+						if (onTickPrioQueue.Contains(myPriorityQueueNode))
+						{
+							onTickPrioQueue.Remove(myPriorityQueueNode);
+						}
 					}
 					else
 					{
