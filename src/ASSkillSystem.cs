@@ -253,10 +253,11 @@ public class ASSkillSystem : EntitySystem
         Vec2 position = (e != null) ? PositionHelper.GetPosition(e) : Vec2.Zero;
         if (log.IsDebugEnabled)
             log.DebugFormat("answer skill popup {0} with {1}", skillInstance, option);
-        world.SkillSystem.TryToExecuteSkillFunction(skillInstance, skillInstance.ActivePopupContext.OnAnswer, position, e, option);
-        // The context is cleared after the callback, so each popup is answered only once through
+        SkillPopupAndContext answeredContext = skillInstance.ActivePopupContext;
+        // The context is cleared before the callback, so each popup is answered only once through
         // this method.
         skillInstance.ActivePopupContext = null;
+        world.SkillSystem.TryToExecuteSkillFunction(skillInstance, answeredContext.OnAnswer, position, e, option);
     }
 
     public void AnswerSkillPopupByEntityAndPopupId(Entity answeringEntity, string id, int option)

@@ -333,7 +333,7 @@ function bind_cast(pos)
     InvokeLater(pos, b, 0.2, 'bind_later')
 end
 function bind_break(pos, from, to) Say(to, 'break'); ShowPopup(to, 'Again?', 'bind_answer', {{'no', 'yes'}}) end
-function bind_answer(pos, who, option) Say(who, 'answer ' .. option) end
+function bind_answer(pos, who, option) Say(who, 'answer ' .. option); if option == 1 then ShowPopup(who, 'Sure?', 'bind_answer', {{'no', 'sure'}}) end end
 function bind_later(pos, target) Say(target, 'later') end
 ", said);
         var speakers = new List<int>();
@@ -364,7 +364,7 @@ function bind_later(pos, target) Say(target, 'later') end
         Assert.DoesNotContain(host.World.EntityWorld.EntityManager.ActiveEntities, e => e.HasComponent<ACProjectile>());
 
         // a links b and c (instances now cleaned up each tick unless a link holds them); targets
-        // given as b reach c; only b answers b's popup
+        // given as b reach c; only b answers b's popup, whose answer asks c once more
         said.Clear();
         speakers.Clear();
         var balancing = EntitySystem.BlackBoard.GetBalancing();
@@ -376,6 +376,7 @@ function bind_later(pos, target) Say(target, 'later') end
         var skills = host.World.EntityWorld.SystemManager.GetSystem<ASSkillSystem>();
         skills.AnswerSkillPopupByEntityAndPopupId(a, popup.Id, 1);
         skills.AnswerSkillPopupByEntityAndPopupId(b, popup.Id, 1);
+        skills.AnswerSkillPopupByEntityAndPopupId(c, popup.Id, 2);
         // c's death breaks its link, b's distance the other (its new popup answers c's with 0); with
         // no link left the instance is cleaned up, answering b's popup with 0
         c.GetComponent<ACCharacter>().HealthCurrent = 0;
@@ -387,8 +388,8 @@ function bind_later(pos, target) Say(target, 'later') end
         b.Delete();
         Run(host, 5);
         Assert.Null(host.World.EntityWorld.EntityManager.GetEntityByUniqueId(c.UniqueId));
-        Assert.Equal(new[] { "later", "answer 1.0", "break", "break", "answer 0.0", "answer 0.0" }, said);
-        Assert.Equal(new[] { c.Id, c.Id, c.Id, b.Id, c.Id, c.Id }, speakers);
+        Assert.Equal(new[] { "later", "answer 1.0", "answer 2.0", "break", "break", "answer 0.0", "answer 0.0" }, said);
+        Assert.Equal(new[] { c.Id, c.Id, c.Id, c.Id, b.Id, c.Id, c.Id }, speakers);
     }
 
     [Fact]
