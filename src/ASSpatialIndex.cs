@@ -106,22 +106,24 @@ public class ASSpatialIndex : EntitySystem
 
         // A teleport moves the indexed object at once instead of waiting for the next update, and
         // static entities also raise a position event.
-        EventBus.AddListener<ArtemisEntity, Vec2>(EventBusEvent.TELEPORT, (entity, newPos) =>
-        {
-            var c1 = entity.GetComponent<ACSpatialGridStatic>();
-            if (c1 != null && c1.SpatialObject != null)
-            {
-                NotifyPositionChange(c1.SpatialObject, newPos);
-                if (entity.HasComponent<ACStatic>())
-                {
-                    gameEvent.AddEntityCentered(CGE.STATIC_POSITION, entity).Dimension(entity);
-                }
-            }
+        EventBus.AddListener<ArtemisEntity, Vec2>(EventBusEvent.TELEPORT, OnTeleport);
+    }
 
-            var c2 = entity.GetComponent<ACSpatialGridDynamic>();
-            if (c2 != null && c2.SpatialObject != null)
-                NotifyPositionChange(c2.SpatialObject, newPos);
-        });
+    private void OnTeleport(ArtemisEntity entity, Vec2 newPos)
+    {
+        var c1 = entity.GetComponent<ACSpatialGridStatic>();
+        if (c1 != null && c1.SpatialObject != null)
+        {
+            NotifyPositionChange(c1.SpatialObject, newPos);
+            if (entity.HasComponent<ACStatic>())
+            {
+                gameEvent.AddEntityCentered(CGE.STATIC_POSITION, entity).Dimension(entity);
+            }
+        }
+
+        var c2 = entity.GetComponent<ACSpatialGridDynamic>();
+        if (c2 != null && c2.SpatialObject != null)
+            NotifyPositionChange(c2.SpatialObject, newPos);
     }
 
     /**
@@ -276,7 +278,16 @@ public class ASSpatialIndex : EntitySystem
                 // failed earlier stays empty.
                 if (c1 != null && c1.SpatialObject != null)
                 {
-                    c1.SpatialObject = so;
+                    if (c2 != null && c2.SpatialObject != null)
+                    {
+                        RemoveObjectFromIndex(c1.SpatialObject);
+                        c1.SpatialObject = PositionHelper.TryToGetSpatialObject(entity);
+                        AddObjectToIndex(c1.SpatialObject);
+                    }
+                    else
+                    {
+                        c1.SpatialObject = so;
+                    }
                 }
 
                 if (c2 != null && c2.SpatialObject != null)
@@ -330,6 +341,7 @@ public class ASSpatialIndex : EntitySystem
         entityWorld.EntityManager.AddedComponentEvent -= EntityManager_AddedComponentEvent;
         EventBus.RemoveListener<ArtemisEntity, ACSpatialRadius>(EventBusEvent.NOTIFY_CHANGE_ANY_COMPONENT,
             OnSpatialRadiusChange);
+        EventBus.RemoveListener<ArtemisEntity, Vec2>(EventBusEvent.TELEPORT, OnTeleport);
     }
 
     private void OnSpatialRadiusChange(ArtemisEntity e, ACSpatialRadius spa)
