@@ -694,7 +694,9 @@ public class ASStatistics : EntitySystem
 	private void RenewCachedValue(long uniq, string key)
 	{
 		var intKey = KeyString2Int(key);
-		cacheMap[intKey].Renew(uniq);
+		CacheTimedAsync<long, float> cache;
+		if (cacheMap.TryGetValue(intKey, out cache))
+			cache.Renew(uniq);
 	}
 
 	private float GetValueCached(long uniq, string key, float defaultVal)
