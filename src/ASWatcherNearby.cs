@@ -91,7 +91,8 @@ public class ASWatcherNearby : EntityProcessingSystem {
 				if(x >= 0 && x < cellsMaxSide && y >= 0 && y < cellsMaxSide) {
 					int idx = this.CalculateIndex(x, y);
 					if(idx >= 0) {
-						this.grid[idx] = world.TicksSinceLastRestart;
+						// Stored as tick + 1 so that 0 means the cell was never marked.
+						this.grid[idx] = world.TicksSinceLastRestart + 1;
 					}
 				}
 			}
@@ -130,8 +131,8 @@ public class ASWatcherNearby : EntityProcessingSystem {
 			if(idx >= 0) {
 				int val = this.grid[idx];
 				// A cell counts as nearby while fewer than WatcherTickTimeout ticks have passed
-				// since a watcher last marked it.
-				return world.TicksSinceLastRestart - val < balancing.WatcherTickTimeout;
+				// since a watcher last marked it; a cell never marked holds 0.
+				return val != 0 && world.TicksSinceLastRestart + 1 - val < balancing.WatcherTickTimeout;
 			}
 		}
 		return false;

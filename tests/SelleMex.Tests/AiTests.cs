@@ -94,19 +94,19 @@ public class AiTests
         ai.MovementJitter = 0;
         ai.MovementTargetPosition = new Vec2(60, 55);
         var sleeper = Place(host, "Gozomb", 40, 45);
-        // the path comes from a background job; every grid cell counts as watched for the first
-        // WatcherTickTimeout ticks
-        var clock = System.Diagnostics.Stopwatch.StartNew();
-        while ((ai.tmpGraphPath == null || host.World.Clock.Ticks < 20) && clock.ElapsedMilliseconds < 10000)
-        {
-            host.Tick();
-            System.Threading.Thread.Sleep(5);
-        }
         var sai = sleeper.GetComponent<ACAiControlled>();
         sai.IsInactiveIfNoPlayerIsAround = true;
         sai.MovementType = ACAiControlled.AiMovementType.AI_MOVE_POSITION;
         sai.MovementTargetPosition = new Vec2(35, 40);
         var frozenAt = PositionHelper.GetPosition(sleeper);
+        // the path comes from a background job; no cell counts as watched before a watcher marks
+        // it, from the first tick on
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        while (ai.tmpGraphPath == null && clock.ElapsedMilliseconds < 10000)
+        {
+            host.Tick();
+            System.Threading.Thread.Sleep(5);
+        }
 
         Run(host, 100);
         Assert.True(PositionHelper.GetPosition(walker).DistTo(new Vec2(60, 55)) < 1.5f);
