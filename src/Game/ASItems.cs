@@ -722,6 +722,9 @@ namespace Game
             } else {
                 this.SetItemStacksInContainer(finalItem,
                         finalItem.Stacks + stacksToMove, toContainer);
+                if (moveEntity) {
+                    this.DestroyItem(it);
+                }
             }
             // callbacks
             this.OnMoveItemCallback(fromContainer, it, fromContainer,
@@ -1167,6 +1170,7 @@ namespace Game
                 return null;
             }
             var newitem = CopyItemAndAssignNewId(item);
+            itemDatabase.ItemMap[newitem.Id] = newitem;
             newitem.Stacks = stacksToSplit;
             this.AddItemIntoContainer(container, newitem);
             this.SetItemStacksInContainer(item, item.Stacks - stacksToSplit, container);

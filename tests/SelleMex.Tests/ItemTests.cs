@@ -164,6 +164,12 @@ InitialContentItemIds = stone[Stacks=30], spear, banner
         Assert.True(inv.Contains(spear));
         Assert.Equal(26, Stacks(box, "stone"));
         Assert.Null(miq.ActiveAction);
+
+        // all the carrier's stones go back onto the chest's stack, and their item is gone
+        var stones = Find(inv, "stone");
+        Assert.True(items.MoveItem(carrier, stones, inv, box));
+        Assert.Equal(35, Stacks(box, "stone"));
+        Assert.Null(items.FindItem(stones.Id));
     }
 
     [Fact]
