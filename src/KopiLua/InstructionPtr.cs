@@ -61,11 +61,11 @@ namespace KopiLua
         }
         public static Boolean operator <=(InstructionPtr p1, InstructionPtr p2)
         {
-            return (p1.pc < p2.pc);
+            return (p1.pc <= p2.pc);
         }
         public static Boolean operator >=(InstructionPtr p1, InstructionPtr p2)
         {
-            return (p1.pc > p2.pc);
+            return (p1.pc >= p2.pc);
         }
     }
     public class FilePtr
