@@ -337,9 +337,10 @@ namespace PrilaRia.Common.Api
 					{
 						try
 						{
-							// Resolves as soon as any response arrives, without looking at the
-							// status code or body, so a server-side refusal still counts as
-							// success here.
+							// Resolves only when the request completed with a success status code;
+							// the body is not inspected.
+							if (response.ResponseStatus != ResponseStatus.Completed || (int)response.StatusCode < 200 || (int)response.StatusCode >= 300)
+								throw new Exception("set status returned " + response.ResponseStatus + " / " + response.StatusCode);
 							d.Resolve();
 						}
 						catch (Exception e) 
@@ -564,8 +565,10 @@ namespace PrilaRia.Common.Api
 					{
 						try
 						{
-							// Like SetStatus, this resolves on any response; only an exception
-							// thrown inside the callback leads to a rejection.
+							// Like SetStatus, this resolves only on a completed request with a
+							// success status code; anything else leads to a rejection.
+							if (response.ResponseStatus != ResponseStatus.Completed || (int)response.StatusCode < 200 || (int)response.StatusCode >= 300)
+								throw new Exception("fillup returned " + response.ResponseStatus + " / " + response.StatusCode);
 							d.Resolve();
 						}
 						catch (Exception e) 
