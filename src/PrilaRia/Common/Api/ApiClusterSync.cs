@@ -383,7 +383,7 @@ namespace PrilaRia.Common.Api
             var request = PrepareRequest("/id/" + SanitizeId(clusterId) + "/dataNumber/type/" + type + "/uniq/" + uniq, Method.POST);
             request.AddBody(new Dictionary<string, string>
             {
-                {"number", val.ToString()},
+                {"number", val.ToString(CultureInfo.InvariantCulture)},
             });
             var response = c.Execute(request);
             BackOffSleepIfNecessary(response);
@@ -462,14 +462,14 @@ namespace PrilaRia.Common.Api
             {
                 request.AddBody(new Dictionary<string, string>
                 {
-                    {"number", incVal.ToString()},
+                    {"number", incVal.ToString(CultureInfo.InvariantCulture)},
                 });
             }
             else
             {
                 request.AddBody(new Dictionary<string, string>
                 {
-                    {"number", incVal.ToString()},
+                    {"number", incVal.ToString(CultureInfo.InvariantCulture)},
                     {"uuid", uuid},
                 });
             }

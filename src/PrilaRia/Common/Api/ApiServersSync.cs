@@ -186,7 +186,7 @@ namespace PrilaRia.Common.Api
                     {"ccu24_avg", server.Ccu24Avg.ToString()},
                     {"ccu24_max", server.Ccu24Max.ToString()},
                     {"primetime", server.PrimeTime},
-                    {"gametime", server.GameTime.ToString()},
+                    {"gametime", server.GameTime.ToString(System.Globalization.CultureInfo.InvariantCulture)},
                     {"region", server.Region},
                     {"donation_cur", server.DonationCurrent.ToString()},
                     {"donation_max", server.DonationMax.ToString()},
