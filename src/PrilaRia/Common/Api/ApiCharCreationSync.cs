@@ -38,9 +38,8 @@ namespace PrilaRia.Common.Api
                 log.InfoFormat("can use name {0} on {1}?", name, serverId);
             }
             RestClient c = PrepareClient();
-            // The name and server id are concatenated into the path unencoded, unlike the Sanitize
-            // or UrlEncode calls in ApiClusterSync.
-            var request = PrepareRequest("/can/server/" + serverId + "/name/" + name, Method.GET, sessionId);
+            // The name is escaped as a single path segment; the server id goes in unencoded.
+            var request = PrepareRequest("/can/server/" + serverId + "/name/" + System.Uri.EscapeDataString(name).Replace(".", "%2E"), Method.GET, sessionId);
             var response = c.Execute(request);
             // Only the exact body true, with or without quotes, counts as available. Any other
             // body or error response gives false.

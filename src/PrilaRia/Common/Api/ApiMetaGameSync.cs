@@ -61,8 +61,8 @@ namespace PrilaRia.Common.Api {
         log.InfoFormat("can account {0} use clan name {1}", accountId, clanName);
       }
       var client = this.PrepareClient();
-      // clanName is placed into the path without escaping by this code.
-      var req = this.PrepareRequest(string.Format("/canUseClanName/{0}/{1}", accountId, clanName), RestSharp.Method.GET);
+      // clanName is escaped as a single path segment before it is placed into the path.
+      var req = this.PrepareRequest(string.Format("/canUseClanName/{0}/{1}", accountId, System.Uri.EscapeDataString(clanName).Replace(".", "%2E")), RestSharp.Method.GET);
       RestSharp.IRestResponse response = client.Execute(req);
       try {
         // Only exactly "OK", case-sensitive, counts as allowed. Any exception, including a null
