@@ -23,7 +23,7 @@ namespace PrilaRia.Common.Validators
 
         /// <summary>
         /// Only ValidatorException is caught; any other exception reaches the caller. Failures are
-        /// logged together with the input, which for Password is the password itself.
+        /// logged together with the input, except that Password input is masked.
         /// </summary>
         public static bool IsValid(string validateMe, IValidator<string> validator)        
         {
@@ -36,7 +36,7 @@ namespace PrilaRia.Common.Validators
             {
                 if (log.IsWarnEnabled)
                 {
-                    log.WarnFormat("string '{0}' is not valid: {1}", validateMe, ex.Message);
+                    log.WarnFormat("string '{0}' is not valid: {1}", validator == Password ? "***" : validateMe, ex.Message);
                 }
                 return false;
             }
