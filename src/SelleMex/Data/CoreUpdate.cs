@@ -235,7 +235,7 @@ namespace SelleMex.Data
                 tmp.EnergyCurrent = r.ReadInt16();
                 tmp.EnergyReg = r.ReadInt16();
 
-                tmp.DeterminationCurrent = FloatFixed.ToFloat(r.ReadInt16(), 8);
+                tmp._DeterminationCurrent = Mathf.RoundToInt(FloatFixed.ToFloat(r.ReadInt16(), 8) * DETERMINATION_FACTOR);
                 // This trailing byte exists only when flag bit 3 was set.
                 tmp.SecondsUntilDeterminationImmunityEnds = (dataOne & (1 << 3)) > 0 ? r.ReadByte() : 0;
                 tmp.IsCCImmunityActive = (dataOne & (1 << 4)) > 0;
