@@ -26,20 +26,21 @@ namespace SelleMex.Data.Item {
         private void Prepare() {
             if (deniedItemDefIds != null) return;
             
-            // The set is assigned before the loop. If a lookup throws, the partly filled set
-            // stays, and later calls return early with only the ids resolved so far.
-            deniedItemDefIds = new HashSet<int>();
+            // The set is assigned only after every id resolves. If a lookup throws, nothing is
+            // cached, and the next call tries again.
+            var resolved = new HashSet<int>();
 
             var itemDefinitions = BlackBoardExtension.GetItemDefinitions(EntitySystem.BlackBoard);
             foreach (var deniedItem in tmpUnpreparedDeniedItems) {
                 try {
-                    deniedItemDefIds.Add(itemDefinitions.FindByReadableId(deniedItem).Id);
+                    resolved.Add(itemDefinitions.FindByReadableId(deniedItem).Id);
                 } catch (System.Exception e) {
                     // Wraps the failure so the message names the readable id that could not be
                     // resolved.
                     throw new System.Exception(string.Format("failed to resolve item {0}", deniedItem), e);
                 }
             }
+            deniedItemDefIds = resolved;
         }
         
         public bool CanEntityOpen(WorldRuntime world, Entity entity, ItemContainer container) {
