@@ -9,10 +9,10 @@ namespace SelleMex.Data.Item {
     /// </summary>
     public class ItemContainerRuleInventory : IItemContainerRule {
         bool CanAccess(WorldRuntime world, Entity entity, ItemContainer container, ref string errorMessage) {
-            // isOwner is worked out null-safely, but the lookup on the next line reads
-            // container.EntityUniqueId without a check, so container must not be null.
+            // isOwner and the lookup on the next line are both worked out null-safely,
+            // so a null container is simply refused.
             var isOwner = entity != null && container != null && entity.UniqueId == container.EntityUniqueId;
-            var entityOfContainer = world.EntityWorld.EntityManager.GetEntityByUniqueId(container.EntityUniqueId);
+            var entityOfContainer = container != null ? world.EntityWorld.EntityManager.GetEntityByUniqueId(container.EntityUniqueId) : null;
             var character = entityOfContainer != null ? entityOfContainer.GetComponent<ACCharacter>() : null;
             // A missing entity or an entity without ACCharacter counts as not dead.
             var isDead = character != null ? character.IsDead : false;

@@ -15,6 +15,7 @@ namespace SelleMex.Data.Item {
         float distanceLimit => BlackBoardExtension.GetBalancing(EntitySystem.BlackBoard).ItemContainerDistanceLimit;
 
         bool IsWithinDistance(WorldRuntime world, Entity entity, ItemContainer container, ref string errorMessage) {
+            if (container == null) return false;
             // An entity using its own container needs no distance check.
             if (entity.UniqueId == container.EntityUniqueId) return true; 
             
