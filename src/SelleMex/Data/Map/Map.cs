@@ -71,8 +71,7 @@ namespace SelleMex.Data.Map {
             // The grid is built lazily from GetZoneQuick; the lock covers the build itself, but
             // GetZoneQuick checks zoneGrid outside it.
             lock (this) {
-                // With no zones the grid stays null, and GetZoneQuick then reads zoneGrid.Length
-                // on null.
+                // With no zones the grid stays null, and GetZoneQuick then returns null.
                 if (Zones.Count == 0)
                     return;
                 zoneGridBounds = Zones[0].AABB;
@@ -88,12 +87,12 @@ namespace SelleMex.Data.Map {
                 zoneGrid = new Zone[zoneGridSize];
                 foreach (var zone in Zones) {
                     var idx = ZoneGridIndex (zone.AABB.Min);
-                    // An out-of-range index is only logged; the assignment below still runs and
-                    // throws for it.
+                    // An out-of-range index is logged and the zone is left out of the grid.
                     if (idx < 0 || idx >= zoneGrid.Length) {
                         if (log.IsErrorEnabled) {
                             log.ErrorFormat ("broken idx {0} for {1}", idx, zone.AABB.Min);
                         }
+                        continue;
                     }
                     zoneGrid[idx] = zone;
                 }
@@ -103,6 +102,8 @@ namespace SelleMex.Data.Map {
         public Zone GetZoneQuick (Vec2 pos) {
             if (zoneGrid == null)
                 SetupGrid ();
+            if (zoneGrid == null)
+                return null;
             var i = ZoneGridIndex (pos);
             if ((0 <= i) && (i < zoneGrid.Length))
                 return zoneGrid[i];
@@ -211,6 +212,9 @@ namespace SelleMex.Data.Map {
         public MapArea FindNearestAreaByType (string areaType, Vec2 pos) {
             var minDist = float.MaxValue;
             MapArea result = null;
+            if (Areas == null) {
+                return null;
+            }
             foreach (var area in Areas.Where (it => it.Type == areaType)) {
                 var dist = pos.DistTo (area.Bounds.Center);
                 if (dist < minDist) {
