@@ -246,7 +246,7 @@ namespace SelleMex.Data.Scripting {
         }
 
         public override string AsString() {
-            return Value.ToString();
+            return Value.ToString(CultureInfo.InvariantCulture);
         }
 
         public override bool AsBoolean() {
@@ -288,7 +288,7 @@ namespace SelleMex.Data.Scripting {
         }
 
         public override string ToString() {
-            return Value.ToString();
+            return Value;
         }
     }
 
