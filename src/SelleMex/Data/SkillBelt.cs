@@ -139,12 +139,17 @@ namespace SelleMex.Data
 		}
 
 		/// <summary>
-		/// Takes the first slot that already holds this skill or is empty and accepts its tag, so
+		/// Takes the slot that already holds this skill, else the first slot that accepts its tag, so
 		/// an already-slotted skill may be overwritten at a new level.
 		/// </summary>
 		public bool TryToAddSkillWithLevelAtFittingSlot(SkillDefinition skillDef, int skillLevel)
 		{
 			if (Skills != null) {
+				int existing = FindIndexOfId (skillDef.Id);
+				if (existing >= 0) {
+					Skills [existing].SkillPointsSpent = skillLevel;
+					return true;
+				}
 				for (int i = 0; i < Skills.Count; i++) {
 					if (Skills [i].CanTake (skillDef)) {
 						Skills [i].Id = skillDef.Id;
