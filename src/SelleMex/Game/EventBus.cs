@@ -30,6 +30,9 @@ namespace SelleMex.Game {
         static Queue<Action> delayedRemoves = new Queue<Action>();
 
         static void RunDelayedRemoves() {
+            if (numberOfRunningBroadcasts > 0) {
+                return;
+            }
             while (delayedRemoves.Count > 0) {
                 var f = delayedRemoves.Dequeue();
                 f();
@@ -50,7 +53,7 @@ namespace SelleMex.Game {
                     }
                 }
                 numberOfRunningBroadcasts++;
-                foreach (var pair in os) {
+                foreach (var pair in new List<KeyValuePair<Delegate, ListenerInfo>>(os)) {
                     // Listeners of another delegate type registered under this event are skipped
                     // without an error.
                     var callback = pair.Value.Listener as EventBusCallback;
@@ -67,8 +70,8 @@ namespace SelleMex.Game {
                 // Not inside a finally; the catch above keeps this line reachable.
                 numberOfRunningBroadcasts--;
             }
-            // Deferred removals run even when the event has no listeners, and also after nested
-            // broadcasts end.
+            // Deferred removals run even when the event has no listeners, once no broadcast is
+            // still running.
             RunDelayedRemoves();
         }
 
@@ -85,7 +88,7 @@ namespace SelleMex.Game {
                     }
                 }
                 numberOfRunningBroadcasts++;
-                foreach (var pair in os) {
+                foreach (var pair in new List<KeyValuePair<Delegate, ListenerInfo>>(os)) {
                     var callback = pair.Value.Listener as EventBusCallback<T0>;
                     if (callback != null) {
                         try {
@@ -116,7 +119,7 @@ namespace SelleMex.Game {
                     }
                 }
                 numberOfRunningBroadcasts++;
-                foreach (var pair in os) {
+                foreach (var pair in new List<KeyValuePair<Delegate, ListenerInfo>>(os)) {
                     var callback = pair.Value.Listener as EventBusCallback<T0, T1>;
                     if (callback != null) {
                         try {
@@ -146,7 +149,7 @@ namespace SelleMex.Game {
                     }
                 }
                 numberOfRunningBroadcasts++;
-                foreach (var pair in os) {
+                foreach (var pair in new List<KeyValuePair<Delegate, ListenerInfo>>(os)) {
                     var callback = pair.Value.Listener as EventBusCallback<T0, T1, T2>;
                     if (callback != null) {
                         try {
@@ -171,8 +174,8 @@ namespace SelleMex.Game {
             if (!eventTable.ContainsKey(messageName)) {
                 eventTable[messageName] = new EventListeners();
             }
-            // Adding while a broadcast is running changes the map being iterated and makes the
-            // loop throw.
+            // Adding while a broadcast is running changes the map; broadcasts iterate over a
+            // copy of it.
             eventTable[messageName].ListenerMap[handler] = new ListenerInfo() {
                 Listener = handler,
             };
