@@ -30,7 +30,7 @@ namespace SelleMex.Game
         private static int numberOfRunningBroadcasts = 0;
 
         /// <summary>
-        /// Delayed remove operations.
+        /// Delayed add and remove operations.
         /// </summary>
         private static Queue<Action> delayedRemoves = new Queue<Action>();
 
@@ -70,9 +70,8 @@ namespace SelleMex.Game
                     // would throw.
                     numberOfRunningBroadcasts++;
                     
-                    // Adding a listener for the same message and id inside a callback changes this
-                    // set during the foreach and throws InvalidOperationException, which the try
-                    // block below does not catch.
+                    // Adding a listener for the same message and id inside a callback is queued
+                    // like a removal, so this set does not change during the foreach.
                     foreach (Delegate d in idListeners)
                     {
                         // Handlers registered with a different argument count share this set but
@@ -96,14 +95,11 @@ namespace SelleMex.Game
                         }
                     }
 
-                    // There is no finally here, so an exception thrown outside the per-callback
-                    // try would leave the counter raised and every later removal would stay
-                    // queued.
                     numberOfRunningBroadcasts--;
                 }
 
-                // Removals queued by callbacks are applied here, after the loop is done, whether
-                // or not any listener was found.
+                // Changes queued by callbacks are applied here once no broadcast is running,
+                // whether or not any listener was found.
                 RunDelayedRemoves();
             }
         }
@@ -298,9 +294,9 @@ namespace SelleMex.Game
         {
             lock (syncRoot)
             {
-                // Actions are applied in the order they were queued; each removes from the set it
-                // captured when it was queued.
-                while (delayedRemoves.Count > 0)
+                // Actions are applied in the order they were queued, only once no broadcast is
+                // running; each changes the set it captured when it was queued.
+                while (numberOfRunningBroadcasts == 0 && delayedRemoves.Count > 0)
                 {
                     Action action = delayedRemoves.Dequeue();
                     action();
@@ -341,7 +337,17 @@ namespace SelleMex.Game
 
                 // HashSet keeps a handler only once, so adding the same delegate twice registers
                 // it once and one remove takes it out.
-                delegateList.Add(handler);
+                if (numberOfRunningBroadcasts == 0)
+                {
+                    delegateList.Add(handler);
+                }
+                else
+                {
+                    delayedRemoves.Enqueue(delegate
+                    {
+                        delegateList.Add(handler);
+                    });
+                }
             }
         }
 
