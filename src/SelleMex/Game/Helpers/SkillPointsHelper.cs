@@ -153,7 +153,7 @@ namespace SelleMex.Game.Helpers
             foreach (KeyValuePair<int, int> skill in skillIdPointMap)
             {
                 SkillDefinition skillDef = skillDefs.FindById(skill.Key);
-                if (!IsSkillValidForCharacter(cha, skillDef))
+                if (skillDef == null || skill.Value < 0 || !IsSkillValidForCharacter(cha, skillDef))
                 {
                     if (log.IsWarnEnabled)
                     {
