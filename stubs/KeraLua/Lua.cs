@@ -98,6 +98,8 @@ return fail, function(f) return function(...) return check(f(...)) end end";
 
         public static void LuaPushNil(IntPtr luaState) { Get(luaState).PushNil(); }
 
+        public static void LuaPushValue(IntPtr luaState, int index) { Get(luaState).PushCopy(index); }
+
         public static void LuaPushNumber(IntPtr luaState, double number) { Get(luaState).PushNumber(number); }
 
         public static void LuaPushBoolean(IntPtr luaState, int value) { Get(luaState).PushBoolean(value != 0); }

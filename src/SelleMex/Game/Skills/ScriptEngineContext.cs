@@ -63,12 +63,15 @@ namespace SelleMex.Game.Skills {
 			}
 
 			if (Lua.LuaType(env.Ptr, idx) == LuaNatives.LUA_TTABLE) {
+				if (idx < 0) idx = Lua.LuaGetTop(env.Ptr) + idx + 1;
 				Lua.LuaPushNil(env.Ptr);
 				// lua_next pops the previous key and pushes the next key/value pair; the key must
 				// stay untouched on the stack for iteration to continue.
 				while (Lua.LuaNext(env.Ptr, idx) != 0) {
 					//获取 key 到栈中
-					var key = Lua.LuaToLString(env.Ptr, -2, out strlen).ToString();
+					Lua.LuaPushValue(env.Ptr, -2);
+					var key = Lua.LuaToLString(env.Ptr, -1, out strlen).ToString();
+					ScriptEngineUtils.LuaPop(env, 1);
 					//获取 value 到栈中
 					context.Set(key, ToValue(env, -1));
 					//弹出 value, 保留 key, 下次循环继续
@@ -133,9 +136,14 @@ namespace SelleMex.Game.Skills {
 		public static Value ParseTableFromLuaString(string luaTable) {
 			ScriptEngineUtils.BalanceStack(parsingEnv);
 			// Assigns the text to a global so the evaluated table can be read back; if the script
-			// fails, whatever the global already holds is read instead.
+			// fails, the global is left nil and null is returned.
+			ScriptEngineUtils.ProtectedDoString(parsingEnv, "t = nil");
 			ScriptEngineUtils.ProtectedDoString(parsingEnv, "t = " + luaTable);
 			Lua.LuaNetGetGlobal(parsingEnv.Ptr, "t");
+			if (Lua.LuaType(parsingEnv.Ptr, 1) != LuaNatives.LUA_TTABLE) {
+				ScriptEngineUtils.LuaPop(parsingEnv, 1);
+				return null;
+			}
 			// Index 1 holds the global just fetched because the stack was balanced first.
 			var tab = ToTable(parsingEnv, 1);
 			ScriptEngineUtils.LuaPop(parsingEnv, 1);
