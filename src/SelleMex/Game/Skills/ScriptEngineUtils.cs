@@ -145,9 +145,9 @@ namespace SelleMex.Game.Skills
                 case (int)LuaType.Number:
                     return (float)Lua.LuaNetToNumber(env.Ptr, idx);
                 case (int)LuaType.String:
-                    // float.Parse uses the current culture, so "1.5" may fail or misread on a
-                    // machine whose decimal separator is a comma.
-                    return float.Parse(Lua.LuaToLString(env.Ptr, idx, out strlen).ToString());
+                    // float.Parse uses the invariant culture, so "1.5" reads the same whatever the
+                    // machine's decimal separator is.
+                    return float.Parse(Lua.LuaToLString(env.Ptr, idx, out strlen).ToString(), System.Globalization.CultureInfo.InvariantCulture);
                 default:
                     return 0;
             }
@@ -359,9 +359,9 @@ namespace SelleMex.Game.Skills
         public static string GetGlobalString(ScriptEngine.Environment env, string name)
         {
             Lua.LuaNetGetGlobal(env.Ptr, name);
-            // Index 1 is the bottom of the stack, so this reads the global only when the stack was
-            // empty before the call; otherwise it reads whatever was already at slot 1.
-            string ret = Lua.LuaToLString(env.Ptr, 1, out strlen).ToString();
+            // Index -1 is the top of the stack, where the global was just pushed, so values
+            // already on the stack do not matter.
+            string ret = Lua.LuaToLString(env.Ptr, -1, out strlen).ToString();
             LuaPop(env, 1);
             return ret;
         }
@@ -369,8 +369,7 @@ namespace SelleMex.Game.Skills
         // this only works with simple types
         public static T GetGlobalObject<T>(ScriptEngine.Environment env, string name)
         {
-            // Like the other global getters, this reads slot 1 and so expects an empty stack on
-            // entry.
+            // This reads slot 1 and so expects an empty stack on entry.
             Lua.LuaNetGetGlobal(env.Ptr, name);
             T o = ToObject<T>(env, 1);
             LuaPop(env, 1);
@@ -814,8 +813,8 @@ namespace SelleMex.Game.Skills
             foreach (System.Text.RegularExpressions.Match match in new System.Text.RegularExpressions.Regex("%([^%]+)%", System.Text.RegularExpressions.RegexOptions.Multiline).Matches(text))
             {
                 string globalName = match.Groups[1].Value;
-                // GetGlobalString reads slot 1, so this substitution needs an empty stack on
-                // entry.
+                // GetGlobalString reads the top of the stack, so this substitution works with
+                // values already on the stack.
                 string globalValue = GetGlobalString(env, globalName);
                 replaced = replaced.Replace("%" + globalName + "%", globalValue);
             }
