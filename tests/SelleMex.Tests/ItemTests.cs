@@ -180,7 +180,9 @@ InitialContentItemIds = stone[Stacks=30], spear, banner
             "recipes.json", "{\"Recipes\":[{\"Id\":1,\"VariableParts\":[{\"Name\":\"health_max\",\"Value\":{\"Min\":0,\"Max\":100},"
                 + "\"Costs\":{\"Min\":2,\"Max\":10},\"Balancing\":{\"Min\":0,\"Max\":0},\"CostsItemDefinitionId\":2}]}]}",
             "items.lua", "function open_bag(actor, holder, container, item, stacks, id, param)\n"
-                + "  CreateItem('stone', tonumber(param), container)\n  DestroyItem(item, container)\nend\n",
+                + "  CreateItem('stone', tonumber(param), container)\n  DestroyItem(item, container)\nend\n"
+                + "function pay_half(actor, holder, container, item, stacks, id, param)\n"
+                + "  if HasInventoryOrContainerCosts(actor, container, 'spear_plan', 0.5) then RemoveCostFromInventoryOrContainer(actor, container, 'spear_plan', 0.5) end\nend\n",
             "templates/Bench.ini", "[ACItemContainer]\nInitialMergeInventoryIntoThis = true\nInitialContentItemIds = spear_plan, stone[Stacks=3], bag\n" + Body);
         var carrier = Make("Carrier", 30);
         var bench = Make("Bench", 30.5f);
@@ -217,6 +219,14 @@ InitialContentItemIds = stone[Stacks=30], spear, banner
         items.TryToExecuteItemContextCommand(carrier, cha, bag, table, "open", "4");
         Assert.Null(Find(table, "bag"));
         Assert.Equal(5, Stacks(table, "stone"));
+
+        // a stone's command pays half the plan's cost of four stones
+        items.FindItemDefinitionByReadableId("spear_plan").Costs = new Dictionary<string, int> { { "stone", 4 } };
+        var stone = items.FindItemDefinitionByReadableId("stone");
+        stone.ContextMenuCommands = new List<string> { "pay" };
+        stone.OnContextMenuCommands = new Dictionary<string, string> { { "pay", "pay_half" } };
+        items.TryToExecuteItemContextCommand(carrier, cha, Find(table, "stone"), table, "pay", "");
+        Assert.Equal(3, Stacks(table, "stone"));
     }
 
     [Fact]

@@ -327,10 +327,9 @@ namespace SelleMex.Game.Skills
                     Dictionary<string, int> costs = new Dictionary<string, int>();
                     foreach (var kvp in costDef.Costs)
                     {
-                        // The multiplier is cast to int before multiplying, so its fraction is
-                        // dropped: a multiplier of 2.7 on a cost of 5 gives 2 * 5 = 10, and any
-                        // multiplier below 1 gives a cost of 0 for every entry.
-                        costs[kvp.Key] = (int)costMultiplier * kvp.Value;
+                        // The scaled cost is cast to int after multiplying, so only the fraction of
+                        // the product is dropped: a multiplier of 2.7 on a cost of 5 gives 13.
+                        costs[kvp.Key] = (int)(costMultiplier * kvp.Value);
                     }
 
                     bool enough = gameInterface.HasInventoryOrContainerCosts(actingEntity, container, costs);
@@ -374,11 +373,11 @@ namespace SelleMex.Game.Skills
                     Dictionary<string, int> costs = new Dictionary<string, int>();
                     foreach (var kvp in costDef.Costs)
                     {
-                        // Same truncation as the cost check above: the multiplier is cast to int
-                        // first, so 1.9 times a cost of 3 removes 3, not 5. Keep both bindings
+                        // Same scaling as the cost check above: the product is cast to int, so 1.9
+                        // times a cost of 3 removes 5. Keep both bindings
                         // computing costs identically or a check could pass for a different amount
                         // than is removed.
-                        costs[kvp.Key] = kvp.Value * (int)costMultiplier;
+                        costs[kvp.Key] = (int)(kvp.Value * costMultiplier);
                     }
 
                     gameInterface.RemoveCostsInventoryOrContainer(actingEntity, container, costs);
