@@ -2180,9 +2180,9 @@ namespace SelleMex.Game.Skills
 									{
 										float groupPrio = TargetHelper.SmartCalculateGroupPrio(caster, it, groupOrder);
 										var otherChar = it.GetComponent<ACCharacter>();
-										// This part is 100 only when the candidate shares the
-										// caster's preferred target id, and 0 otherwise.
-										float preferredPrio = (otherChar != null && otherChar.PreferredTargetEntityId == casterResult.PreferredTargetEntityId) ? TARGET_PRIO_SCALE : 0f;
+										// This part is 100 only when the candidate is the
+										// caster's preferred target, and 0 otherwise.
+										float preferredPrio = (otherChar != null && it.Id == casterResult.PreferredTargetEntityId) ? TARGET_PRIO_SCALE : 0f;
 										// Distance falls linearly from 100 at the centre to 0 at
 										// the rim. At half the radius it is 100 - 0.5*100 = 50. A
 										// zero radius gives 0, which also avoids dividing by zero.
