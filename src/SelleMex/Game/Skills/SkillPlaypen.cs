@@ -13,13 +13,17 @@ namespace SelleMex.Game.Skills
 	{
 		public ScriptEngine.Environment Env;
 
+		// Held here so native Lua keeps valid callbacks for the lifetime of this playpen.
+		private KeraLua.LuaNativeFunction setFunction;
+		private KeraLua.LuaNativeFunction getFunction;
+
 		public SkillPlaypen()
 		{
 			Env = ScriptEngine.CreateEnvironment();
 
 			// Lua "set"(dict, key, value): reads all three arguments before clearing the stack,
 			// then stores value under key and returns nothing.
-			Lua.LuaPushStdCallCFunction(Env.Ptr, delegate (KeraLua.LuaState L) {
+			Lua.LuaPushStdCallCFunction(Env.Ptr, setFunction = delegate (KeraLua.LuaState L) {
 				Dictionary <string, string>d = ScriptEngineUtils.ToObject<Dictionary<string,string>>(Env, 1);
 				string k = ScriptEngineUtils.ToReadableString(Env, 2);
 				string v = ScriptEngineUtils.ToReadableString(Env, 3);
@@ -33,7 +37,7 @@ namespace SelleMex.Game.Skills
 
 			// Lua "get"(dict, key): clears the stack and pushes the stored value as its single
 			// result; an unknown key throws KeyNotFoundException.
-			Lua.LuaPushStdCallCFunction(Env.Ptr, delegate (KeraLua.LuaState L) {
+			Lua.LuaPushStdCallCFunction(Env.Ptr, getFunction = delegate (KeraLua.LuaState L) {
 				Dictionary<string, string> d = ScriptEngineUtils.ToObject<Dictionary<string, string>>(Env, 1);
 				string k = ScriptEngineUtils.ToReadableString(Env, 2);
 				// pop all of them!
