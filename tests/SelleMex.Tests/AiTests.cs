@@ -156,6 +156,10 @@ public class AiTests
         Assert.Throws<ArgumentNullException>(() => BehaviourParser.ParseInto("BEHAVIOUR b\nLIST l 5\nACTION ActionNoSuch {}\n", map));
         Assert.Throws<NullReferenceException>(() => BehaviourParser.ParseInto("BEHAVIOUR b\nLIST l 5\nACTION ActionStandStill {}\nSCORER ScorerHasTarget {\"points\": 5}\n", map));
         Assert.True(map.ContainsKey("b"));
+
+        // an ACTION line without parameters still takes the SCORER after it
+        BehaviourParser.ParseInto("BEHAVIOUR bare\nLIST l 5\nACTION ActionStandStill\nSCORER ScorerDefaultPoint {\"maxValue\": 100, \"steepness\": 1, \"points\": 10}\n", map);
+        Assert.Single(map["bare"].ActionListAndTimeouts[0].a._actions);
     }
 
     private static MapArea Square(string name, string type, float x, float y)

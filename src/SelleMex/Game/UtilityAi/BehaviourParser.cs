@@ -22,8 +22,8 @@ namespace SelleMex.Game.UtilityAi
             // The text after the name is optional in the regex, but LIST parses it with int.Parse,
             // so a LIST line without an integer throws.
             var listRX = new Regex("^\\s*LIST\\s+([^\\s]+)\\s+([^\\s].*){0,1}$");
-            var actionRX = new Regex("^\\s*ACTION\\s+([^\\s]+)\\s+([^\\s].*){0,1}$");
-            var scorerRX = new Regex("^\\s*SCORER\\s+([^\\s]+)\\s+([^\\s].*){0,1}$");
+            var actionRX = new Regex("^\\s*ACTION\\s+([^\\s]+)\\s*([^\\s].*){0,1}$");
+            var scorerRX = new Regex("^\\s*SCORER\\s+([^\\s]+)\\s*([^\\s].*){0,1}$");
 
             // Splitting on '\n' alone leaves any '\r' on the line; the trailing \s* and Trim allow
             // for it.
