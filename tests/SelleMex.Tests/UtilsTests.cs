@@ -35,6 +35,9 @@ public class UtilsTests
         Assert.Equal("one", timed.Get(1));
         timed.Renew(1);
         Assert.Equal(new[] { 1, 1 }, started);
+        // A call that stores its value at once has it returned by the first Get and kept.
+        var direct = new CacheTimedAsync<int, string>((k, c) => c.Set(k, "now"), 60);
+        Assert.Equal(new[] { "now", "now" }, new[] { direct.Get(1), direct.Get(1) });
 
         // Waiters for one key share one call; Clear rejects the waiters of a call still running.
         var pending = new List<Deferred<int>>();

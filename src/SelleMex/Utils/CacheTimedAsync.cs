@@ -57,11 +57,11 @@ public class CacheTimedAsync<TKey,TVal> {
 				}
 				return pt.a;
 			} else {
-				this.call(key, this);
 				// Default is stored with the current time, so later Gets return it without calling
 				// until the timeout passes.
 				this.Set(key, default(TVal));
-				return default(TVal);
+				this.call(key, this);
+				return this.GetCachedOrDefault(key);
 			}
 		}
 	}
@@ -80,14 +80,23 @@ public class CacheTimedAsync<TKey,TVal> {
 
 	public IEnumerable<UKTuple<TKey,TVal>> Enum() {
 		if (this.map != null) {
-			foreach (KeyValuePair<TKey,UKTuple<TVal,int>> kvp in this.map) {
-				yield return new UKTuple<TKey, TVal>(kvp.Key, kvp.Value.a);
+			List<UKTuple<TKey,TVal>> items;
+			lock (this.syncRoot) {
+				items = new List<UKTuple<TKey,TVal>>(this.map.Count);
+				foreach (KeyValuePair<TKey,UKTuple<TVal,int>> kvp in this.map) {
+					items.Add(new UKTuple<TKey, TVal>(kvp.Key, kvp.Value.a));
+				}
+			}
+			foreach (UKTuple<TKey,TVal> item in items) {
+				yield return item;
 			}
 		}
 	}
 
 	public void Clear() {
-		this.map.Clear();
+		lock (this.syncRoot) {
+			this.map.Clear();
+		}
 	}
 }
 }
