@@ -185,6 +185,7 @@ namespace SelleMex.Utils {
 
 				bool success = false;
 
+				try{
 				switch (processingUpdate.UpdateType) {
 				case UpdateType.SET:
 					success = api.SetDataNumber (clusterId, processingUpdate.Type, processingUpdate.Uniq, processingUpdate.Val);
@@ -192,6 +193,9 @@ namespace SelleMex.Utils {
 				case UpdateType.INC:
 					success = api.IncDataNumber (clusterId, processingUpdate.Type, processingUpdate.Uniq, processingUpdate.Val, processingUpdate.UUID);
 					break;
+				}
+				}catch(Exception){
+					success = false;
 				}
 
 				if(success){
