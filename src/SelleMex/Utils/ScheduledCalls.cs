@@ -141,14 +141,16 @@ namespace SelleMex.Utils
 		}
 
 		/// <summary>
-		/// Called without the lock; disposing a handle from another thread while Update runs can
-		/// change the list during the loop.
+		/// Takes the lock, so disposing a handle from another thread waits while Update runs
+		/// instead of changing the list during the loop.
 		/// </summary>
 		private void RemoveScheduledCall(int id){
-			for(int i = 0; i < scheduledCalls.Count; ++i){
-				if(scheduledCalls[i].id == id){
-					scheduledCalls.RemoveAt(i);
-					return;
+			lock (syncRoot) {
+				for(int i = 0; i < scheduledCalls.Count; ++i){
+					if(scheduledCalls[i].id == id){
+						scheduledCalls.RemoveAt(i);
+						return;
+					}
 				}
 			}
 		}
