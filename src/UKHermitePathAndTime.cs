@@ -144,7 +144,7 @@ public class UKHermitePathAndTime<T>
     {
         // 最低でも4つは残す<= !!
 
-        while (points.Count > 5 && points[0].Time < time)
+        while (points.Count > 5 && points[1].Time < time)
         {
             // The loop stops at five points, so up to five old points can remain.
             points.RemoveAt(0);
