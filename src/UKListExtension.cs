@@ -27,7 +27,7 @@ public static class UKListExtension
         // prints "[]".
         foreach (var e in l)
         {
-            builder.Append(e.ToString());
+            builder.Append(e == null ? "NULL" : e.ToString());
             builder.Append(", ");
         }
 
