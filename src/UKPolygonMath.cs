@@ -413,7 +413,7 @@ public static class UKPolygonMath {
 		var result = new List<Polygon>();
 
 		// line must be longer than triangle!
-		var dir = l1 - l0;
+		var dir = (l1 - l0).normalized;
 		// The cut line is stretched by ten enclosing radii along its own direction in each
 		// direction, so a short segment still crosses the whole triangle when intersections are
 		// tested as segments.
@@ -569,7 +569,7 @@ public static class UKPolygonMath {
 			// a new one.
 			if(mergeableTri == null) {
 				result.Add(currentPoly);
-				currentPoly = freeTris[0];
+				currentPoly = new Polygon(freeTris[0].Points);
 				freeTris.RemoveAt(0);
 				continue;
 			}
