@@ -56,9 +56,9 @@ public class ASScriptTicker : EntitySystem
 
 	protected override void ProcessEntities(IDictionary<int, Entity> entities)
 	{
-		foreach (Entity value in entities.Values)
+		foreach (Entity entity in entities.Values)
 		{
-			ProcessScriptTicker(value);
+			ProcessScriptTicker(entity);
 		}
 	}
 
@@ -79,7 +79,7 @@ public class ASScriptTicker : EntitySystem
 		// some entities are ticked more than once.
 		for (int i = 0; i < component.NumberPerTick; i++)
 		{
-			int num = 0;
+			int nextIndex = 0;
 			// The label bag is read again on every step, because a script may add or remove
 			// labelled entities.
 			Bag<Entity> entities = base.EntityWorld.LabelManager.GetEntities(component.Label);
@@ -92,23 +92,23 @@ public class ASScriptTicker : EntitySystem
 						// Moves to the entity after the last one ticked and wraps at the end. For
 						// example, with 3 entities and the last at j=2, the next is 0. If the last
 						// entity is gone, ticking restarts at index 0.
-						num = (j + 1) % entities.Count;
+						nextIndex = (j + 1) % entities.Count;
 						break;
 					}
 				}
-				Entity entity2 = entities[num];
+				Entity tickedEntity = entities[nextIndex];
 				// A null slot stores 0, so the next step starts from index 0.
-				component.LastTicketEntityUniqueId = entity2?.UniqueId ?? 0;
-				ACScript component2 = entity2?.GetComponent<ACScript>();
-				if (entity2 != null && component2 != null)
+				component.LastTicketEntityUniqueId = tickedEntity?.UniqueId ?? 0;
+				ACScript script = tickedEntity?.GetComponent<ACScript>();
+				if (tickedEntity != null && script != null)
 				{
 					profilerTickCalls.Begin(component.CallbackTick);
-					world.ScriptSystem.ExecuteScriptFunctionOnEntity(entity2, component2, component2.Context, component.CallbackTick);
+					world.ScriptSystem.ExecuteScriptFunctionOnEntity(tickedEntity, script, script.Context, component.CallbackTick);
 					profilerTickCalls.End();
 				}
 				else if (log.IsWarnEnabled)
 				{
-					log.WarnFormat("failed to tick {0}, missing script component", entity2);
+					log.WarnFormat("failed to tick {0}, missing script component", tickedEntity);
 				}
 			}
 			else if (log.IsWarnEnabled)

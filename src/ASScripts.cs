@@ -51,14 +51,14 @@ public class ASScripts : EntitySystem
 
 	private float Random()
 	{
-		float num = randoms[nextQuickRandom];
+		float value = randoms[nextQuickRandom];
 		nextQuickRandom++;
 		// Wraps after the 128th value, so the same sequence repeats every 128 calls.
 		if (nextQuickRandom >= randoms.Length)
 		{
 			nextQuickRandom = 0;
 		}
-		return num;
+		return value;
 	}
 
 	/// <summary>
@@ -129,10 +129,10 @@ public class ASScripts : EntitySystem
 			{
 				return;
 			}
-			ACScript script2 = entity?.GetComponent<ACScript>();
-			if (script2 != null)
+			ACScript script = entity?.GetComponent<ACScript>();
+			if (script != null)
 			{
-				RemoveFromTickerQueue(entity, script2);
+				RemoveFromTickerQueue(entity, script);
 			}
 		}
 	}
@@ -182,26 +182,26 @@ public class ASScripts : EntitySystem
 
 	private void EntityManager_AddedComponentEvent(Entity entity, IComponent component)
 	{
-		ACScript aCScript = component as ACScript;
+		ACScript script = component as ACScript;
 		// The spawn callback needs a context, so one is created first when a component arrives
 		// without one.
-		if (aCScript != null && aCScript.Context == null)
+		if (script != null && script.Context == null)
 		{
-			aCScript.Context = new Context();
+			script.Context = new Context();
 		}
-		if (aCScript != null)
+		if (script != null)
 		{
-			if (!string.IsNullOrEmpty(aCScript.CallbackSpawn))
+			if (!string.IsNullOrEmpty(script.CallbackSpawn))
 			{
-				world.ScriptSystem.ExecuteScriptFunctionOnEntity(entity, aCScript, aCScript.Context, aCScript.CallbackSpawn);
+				world.ScriptSystem.ExecuteScriptFunctionOnEntity(entity, script, script.Context, script.CallbackSpawn);
 			}
-			if (!string.IsNullOrEmpty(aCScript.CallbackSpawnLater))
+			if (!string.IsNullOrEmpty(script.CallbackSpawnLater))
 			{
 				// Deferred to the next Begin, so the later callback runs after the entity's other
 				// components have been added.
 				queuedCallbackSpawnLater.Enqueue(entity);
 			}
-			AddToTickerQueue(entity, aCScript);
+			AddToTickerQueue(entity, script);
 		}
 	}
 
@@ -227,12 +227,12 @@ public class ASScripts : EntitySystem
 
 	private void EntityManager_RemovedComponentEvent(Entity entity, IComponent component)
 	{
-		ACScript aCScript = component as ACScript;
-		if (aCScript != null && !string.IsNullOrEmpty(aCScript.CallbackDespawn))
+		ACScript script = component as ACScript;
+		if (script != null && !string.IsNullOrEmpty(script.CallbackDespawn))
 		{
-			world.ScriptSystem.ExecuteScriptFunctionOnEntity(entity, aCScript, aCScript.Context, aCScript.CallbackDespawn);
+			world.ScriptSystem.ExecuteScriptFunctionOnEntity(entity, script, script.Context, script.CallbackDespawn);
 		}
-		RemoveFromTickerQueue(entity, aCScript);
+		RemoveFromTickerQueue(entity, script);
 	}
 
 	protected override void ProcessEntities(IDictionary<int, Entity> entities)
@@ -245,15 +245,15 @@ public class ASScripts : EntitySystem
 				ACScript component = entity.Value.GetComponent<ACScript>();
 				if (component != null && component.IdActivePopupMap != null)
 				{
-					string[] array = component.IdActivePopupMap.Keys.ToArray();
-					foreach (string popupId in array)
+					string[] openPopupIds = component.IdActivePopupMap.Keys.ToArray();
+					foreach (string popupId in openPopupIds)
 					{
 						AnswerPopupByScriptEntity(entity.Value, popupId, 0);
 					}
 				}
 			}
 		}
-		int num = 0;
+		int processedCount = 0;
 		Stopwatch stopwatch = new Stopwatch();
 		stopwatch.Start();
 		long scriptOnTickProcessingTimePerTickInMs = balancing.ScriptOnTickProcessingTimePerTickInMs;
@@ -269,9 +269,9 @@ public class ASScripts : EntitySystem
 				if (myPriorityQueueNode.EntityUid == myPriorityQueueNode.Entity.UniqueId)
 				{
 					ProcessScript(myPriorityQueueNode.Entity);
-					num++;
-					ACScript component2 = myPriorityQueueNode.Entity.GetComponent<ACScript>();
-					if (component2 != null && !component2.IsTickerDisabled && !string.IsNullOrEmpty(component2.CallbackTick))
+					processedCount++;
+					ACScript script = myPriorityQueueNode.Entity.GetComponent<ACScript>();
+					if (script != null && !script.IsTickerDisabled && !string.IsNullOrEmpty(script.CallbackTick))
 					{
 						// Rescheduling at NextTickTime keeps the same node. If NextTickTime has
 						// not moved past the clock, the node stays due and runs again in this
@@ -280,7 +280,7 @@ public class ASScripts : EntitySystem
 						continue;
 					}
 					// The component may be gone here if the callback removed it.
-					if (component2 == null || component2.tmpOnTickPrioQueueNode == null)
+					if (script == null || script.tmpOnTickPrioQueueNode == null)
 					{
 						if (onTickPrioQueue.Contains(myPriorityQueueNode))
 						{
@@ -289,7 +289,7 @@ public class ASScripts : EntitySystem
 					}
 					else
 					{
-						RemoveFromTickerQueue(myPriorityQueueNode.Entity, component2);
+						RemoveFromTickerQueue(myPriorityQueueNode.Entity, script);
 					}
 					if (log.IsInfoEnabled)
 					{
@@ -320,7 +320,7 @@ public class ASScripts : EntitySystem
 		stopwatch.Stop();
 		if (log.IsDebugEnabled)
 		{
-			log.DebugFormat("processed {0} ontick calls in {1} ms", num, stopwatch.ElapsedMilliseconds);
+			log.DebugFormat("processed {0} ontick calls in {1} ms", processedCount, stopwatch.ElapsedMilliseconds);
 		}
 		stopwatch.Reset();
 	}
@@ -382,18 +382,18 @@ public class ASScripts : EntitySystem
 
 	public void OnDamageWhileSafeContainerIsOpen(Entity scriptEntity, ACScript scr, Entity sourceEntity, float dmg, int causingSkillDefinitionId)
 	{
-		ACOpenContainerTracker aCOpenContainerTracker = scriptEntity?.GetComponent<ACOpenContainerTracker>();
-		if (aCOpenContainerTracker != null && aCOpenContainerTracker.IsSafeContainerOpen)
+		ACOpenContainerTracker openContainerTracker = scriptEntity?.GetComponent<ACOpenContainerTracker>();
+		if (openContainerTracker != null && openContainerTracker.IsSafeContainerOpen)
 		{
-			ACCharacter aCCharacter = scriptEntity.GetComponent<ACCharacter>();
+			ACCharacter character = scriptEntity.GetComponent<ACCharacter>();
 			// A missing character component counts as not in combat.
-			bool flag = aCCharacter?.IsInCombatMode ?? false;
-			ACRank aCRank = scriptEntity.GetComponent<ACRank>();
+			bool isInCombat = character?.IsInCombatMode ?? false;
+			ACRank rank = scriptEntity.GetComponent<ACRank>();
 			// The callback fires only for rank B or C entities that are out of combat while a safe
 			// container is open.
-			if (aCRank?.Rank == ACRank.RankType.RANK_B || aCRank?.Rank == ACRank.RankType.RANK_C)
+			if (rank?.Rank == ACRank.RankType.RANK_B || rank?.Rank == ACRank.RankType.RANK_C)
 			{
-				if (!flag)
+				if (!isInCombat)
 				{
 					world.ScriptSystem.ExecuteScriptFunctionOnEntity(scriptEntity, scr, scr.Context, scr.CallbackOnDamageWhileSafeContainerIsOpen, sourceEntity, dmg, causingSkillDefinitionId);
 				}
@@ -426,10 +426,10 @@ public class ASScripts : EntitySystem
 		{
 			popupIdScriptEntityUidMap.Remove(popupId);
 		}
-		ScriptPopupAndContext value = null;
-		if (component.IdActivePopupMap.TryGetValue(popupId, out value))
+		ScriptPopupAndContext popupContext = null;
+		if (component.IdActivePopupMap.TryGetValue(popupId, out popupContext))
 		{
-			Entity entityByUniqueId = world.EntityWorld.EntityManager.GetEntityByUniqueId(value.CharacterThatAnswersEntityUniqueId);
+			Entity entityByUniqueId = world.EntityWorld.EntityManager.GetEntityByUniqueId(popupContext.CharacterThatAnswersEntityUniqueId);
 			// If the answering entity no longer exists, the answer callback gets Vec2.Zero and a
 			// null entity.
 			Vec2 position = ((entityByUniqueId != null) ? entityByUniqueId.GetPosition() : Vec2.Zero);
@@ -437,7 +437,7 @@ public class ASScripts : EntitySystem
 			{
 				log.DebugFormat("answer script popup {0} with {1}", scriptEntity, option);
 			}
-			world.ScriptSystem.TryToExecuteScriptFunctionOnEntity(scriptEntity, value.OnAnswer, position, entityByUniqueId, option);
+			world.ScriptSystem.TryToExecuteScriptFunctionOnEntity(scriptEntity, popupContext.OnAnswer, position, entityByUniqueId, option);
 			component.IdActivePopupMap.Remove(popupId);
 			if (component.IdActivePopupMap.Count == 0)
 			{
@@ -458,21 +458,21 @@ public class ASScripts : EntitySystem
 		{
 			return;
 		}
-		long value = 0L;
-		if (popupIdScriptEntityUidMap.TryGetValue(popupId, out value))
+		long scriptEntityUid = 0L;
+		if (popupIdScriptEntityUidMap.TryGetValue(popupId, out scriptEntityUid))
 		{
-			Entity entityByUniqueId = world.EntityWorld.EntityManager.GetEntityByUniqueId(value);
-			ACScript aCScript = entityByUniqueId?.GetComponent<ACScript>();
-			if (aCScript != null && entityByUniqueId != null)
+			Entity entityByUniqueId = world.EntityWorld.EntityManager.GetEntityByUniqueId(scriptEntityUid);
+			ACScript script = entityByUniqueId?.GetComponent<ACScript>();
+			if (script != null && entityByUniqueId != null)
 			{
-				if (aCScript.IdActivePopupMap != null)
+				if (script.IdActivePopupMap != null)
 				{
-					ScriptPopupAndContext value2 = null;
-					if (aCScript.IdActivePopupMap.TryGetValue(popupId, out value2))
+					ScriptPopupAndContext popupContext = null;
+					if (script.IdActivePopupMap.TryGetValue(popupId, out popupContext))
 					{
 						// Only the entity recorded as the popup's answerer may answer through this
 						// path.
-						if (answeringEntity.UniqueId == value2.CharacterThatAnswersEntityUniqueId)
+						if (answeringEntity.UniqueId == popupContext.CharacterThatAnswersEntityUniqueId)
 						{
 							AnswerPopupByScriptEntity(entityByUniqueId, popupId, option);
 						}
@@ -483,13 +483,13 @@ public class ASScripts : EntitySystem
 					}
 					else if (log.IsWarnEnabled)
 					{
-						log.WarnFormat("failed to answer script popup id {0} because script entity {1} does not contain popup id", popupId, value);
+						log.WarnFormat("failed to answer script popup id {0} because script entity {1} does not contain popup id", popupId, scriptEntityUid);
 					}
 				}
 			}
 			else if (log.IsWarnEnabled)
 			{
-				log.WarnFormat("failed to answer script popup id {0} because script entity {1} not found or no ACScript", popupId, value);
+				log.WarnFormat("failed to answer script popup id {0} because script entity {1} not found or no ACScript", popupId, scriptEntityUid);
 			}
 		}
 		else if (log.IsWarnEnabled)
@@ -502,24 +502,24 @@ public class ASScripts : EntitySystem
 	{
 		ACScript component = scriptEntity.GetComponent<ACScript>();
 		// A null answerer is stored as 0, and any older popups with answerer 0 are then replaced.
-		long num = answeringEntity?.UniqueId ?? 0;
+		long answererUid = answeringEntity?.UniqueId ?? 0;
 		if (component.IdActivePopupMap != null && component.IdActivePopupMap.Count > 0)
 		{
 			// Ids are collected before answering, because answering removes entries from the
 			// dictionary being enumerated.
-			List<string> list = new List<string>();
+			List<string> popupIdsToClose = new List<string>();
 			foreach (KeyValuePair<string, ScriptPopupAndContext> item in component.IdActivePopupMap)
 			{
-				if (item.Value.CharacterThatAnswersEntityUniqueId == num)
+				if (item.Value.CharacterThatAnswersEntityUniqueId == answererUid)
 				{
-					list.Add(item.Key);
+					popupIdsToClose.Add(item.Key);
 				}
 			}
-			foreach (string item2 in list)
+			foreach (string popupId in popupIdsToClose)
 			{
 				// Each earlier popup for the same answerer is closed with option 0 before the new
 				// one is shown.
-				AnswerPopupByScriptEntity(scriptEntity, item2, 0);
+				AnswerPopupByScriptEntity(scriptEntity, popupId, 0);
 			}
 		}
 		Popup popup = new Popup
@@ -535,7 +535,7 @@ public class ASScripts : EntitySystem
 		}
 		component.IdActivePopupMap[popup.Id] = new ScriptPopupAndContext
 		{
-			CharacterThatAnswersEntityUniqueId = num,
+			CharacterThatAnswersEntityUniqueId = answererUid,
 			ScriptEntityUniqueId = scriptEntity.UniqueId,
 			OnAnswer = onAnswer,
 			Popup = popup
