@@ -467,7 +467,7 @@ public class ASAi : GameTimeIntervalEntityProcessingSystem
                             // The point sits on the line from the target through the creature,
                             // exactly MovementInRange away from the target, so the creature moves
                             // closer or backs off.
-                            Vec2 dircPos = targetPos + dirToTarget.NormalizeOrZero * aic.MovementInRange;
+                            Vec2 inRangePos = targetPos + dirToTarget.NormalizeOrZero * aic.MovementInRange;
                             // entities with higher perception (eg. fox head) may get extra jitter for the cast
                             float jitter = aic.MovementJitter;
                             if (!isTargetVisible)
@@ -475,7 +475,7 @@ public class ASAi : GameTimeIntervalEntityProcessingSystem
                                 jitter += aic.MovementJitterAddInvisTarget;
                             }
 
-                            SetMovementTarget(entity, aic, dir, cha, dircPos, 0, CalculateNormalMovementDuration(entity, aic, cha, dircPos), jitter);
+                            SetMovementTarget(entity, aic, dir, cha, inRangePos, 0, CalculateNormalMovementDuration(entity, aic, cha, inRangePos), jitter);
                             tryOtherJobOnNextTick = false; // just skip the next ai job - this is given as a move command
                         }
                     }

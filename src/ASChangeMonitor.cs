@@ -77,7 +77,7 @@ public class ASChangeMonitor : EntityProcessingSystem
         return vec.NormalizeOrZero  * cha.CurrentMaxSpeed;
     }
 
-    private float GetLootAtInDeg(ACCharacter cha, ACFarseer far)
+    private float GetLookAtInDeg(ACCharacter cha, ACFarseer far)
     {
         var lookat = Vec2.FromTo(far.Position, cha.LookAt);
         return lookat.AngleInDeg;
@@ -92,7 +92,7 @@ public class ASChangeMonitor : EntityProcessingSystem
         chn.LastIsUnableToMove = cha.IsUnableToMove;
         chn.LastLastRelativeTeleportTick = far.LastRelativeTeleportTick;
         chn.LastVelocity = GetVelocity(cha, far, ste, dir);
-        chn.LastViewDirectionInDeg = GetLootAtInDeg(cha, far);
+        chn.LastViewDirectionInDeg = GetLookAtInDeg(cha, far);
 
         chn.LastHealthCurrent = UnityEngine.Mathf.FloorToInt(cha.HealthCurrent);
         chn.LastHealthMax = UnityEngine.Mathf.FloorToInt(cha.HealthMax);
@@ -157,7 +157,7 @@ public class ASChangeMonitor : EntityProcessingSystem
             return true;
         }
 
-        var lookat = GetLootAtInDeg(cha, far);
+        var lookat = GetLookAtInDeg(cha, far);
         // The plain angle difference does not wrap, so a turn from 359 to 1 degree counts as 358.
         if (UnityEngine.Mathf.Abs(chn.LastViewDirectionInDeg - lookat) >= balancing.ChangeMonitorLookAtThresholdInDeg)
         {

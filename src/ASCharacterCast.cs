@@ -347,9 +347,9 @@ public class ASCharacterCast : EntityProcessingSystem
             // Cast progress is the elapsed fraction of the cast window. For example, a cast from
             // 10.0 to 12.0 cancelled at 11.5 gives 1.5 / 2.0 = 0.75. A zero-length window gives
             // progress 0, which avoids dividing by zero and means a full refund with no cooldown.
-            float tmpMax = (float)(cha.CastingSkillUntilTime - cha.CastingSkillStartTime);
-            float tmpCur = (float)(world.Clock.Time - cha.CastingSkillStartTime);
-            float castProgress = tmpMax > 0 ? (tmpCur / tmpMax) : 0;
+            float castDuration = (float)(cha.CastingSkillUntilTime - cha.CastingSkillStartTime);
+            float castElapsed = (float)(world.Clock.Time - cha.CastingSkillStartTime);
+            float castProgress = castDuration > 0 ? (castElapsed / castDuration) : 0;
 
             if (log.IsDebugEnabled)
             {

@@ -104,10 +104,9 @@ public class ASCharacterEffects : EntityProcessingSystem
         float snareFactor = 0f;
         float runFactor = 0f;
         // These start true and are cleared by STUN, ROOT, POWERBLOCK or MEZZ, then stored inverted
-        // below, so "false" here means the effect blocks. Keep the inversion at the assignments if
-        // a new blocking type is added.
-        bool movementBlocked = true;
-        bool castingBlocked = true;
+        // below as the blocked flags.
+        bool canMove = true;
+        bool canCast = true;
         bool isInvulnerable = false;
         bool ignoreMove = false;
         float regHealth = 0f;
@@ -186,21 +185,21 @@ public class ASCharacterEffects : EntityProcessingSystem
                         runFactor = Math.Max( runFactor, effect.Factor );
                         break;
                     case EffectType.STUN:
-                        movementBlocked = false;
-                        castingBlocked = false;
+                        canMove = false;
+                        canCast = false;
                         break;
                     case EffectType.INVUL:
                         isInvulnerable = true;
                         break;
                     case EffectType.ROOT:
-                        movementBlocked = false;
+                        canMove = false;
                         break;
                     case EffectType.POWERBLOCK:
-                        castingBlocked = false;
+                        canCast = false;
                         break;
                     case EffectType.MEZZ:
-                        movementBlocked = false;
-                        castingBlocked = false;
+                        canMove = false;
+                        canCast = false;
                         break;
 
                     case EffectType.HEALTH_REG:
@@ -343,8 +342,8 @@ public class ASCharacterEffects : EntityProcessingSystem
 
         // Snare is passed negated so it slows the speed while run raises it.
         cha.MoveSpeedEffectiveWithoutDirection = GameMathHelper.CalculateSpeed( cha.MoveSpeed, 0, 0, -snareFactor, runFactor, 1, cha.AfterCastSlowDown );
-        cha.IsMovementBlockedByEffect = !movementBlocked;
-        cha.IsCastingBlockedByEffect = !castingBlocked;
+        cha.IsMovementBlockedByEffect = !canMove;
+        cha.IsCastingBlockedByEffect = !canCast;
         cha.IsInvulnerableByEffect = isInvulnerable;
         cha.IgnoreMovementDirectionSectorModifiersByEffect = ignoreMove;
 

@@ -315,13 +315,13 @@ public class ASCharacterMove : ThreadedEntityProcessingSystem
 
             if (spectator == null && balancing.PhysicsUseAdditionalAntiChecks)
             {
-                FarseerHelper.RayCastHitInfo hitPosition = default(FarseerHelper.RayCastHitInfo);
+                FarseerHelper.RayCastHitInfo hitInfo = default(FarseerHelper.RayCastHitInfo);
 
                 // The accumulated step is cut back to the first hard collision so a client cannot
                 // move through walls by batching commands.
-                if (fs.SphereCast(VisibilityHelper.GetDimension(entity), far.Position, far.Position + ste.AccumulatedMovement, far.Radius, entity, CollisionCategories.CharacterCollidesWithHard, ref hitPosition))
+                if (fs.SphereCast(VisibilityHelper.GetDimension(entity), far.Position, far.Position + ste.AccumulatedMovement, far.Radius, entity, CollisionCategories.CharacterCollidesWithHard, ref hitInfo))
                 {
-                    ste.AccumulatedMovement = hitPosition.Position - far.Position;
+                    ste.AccumulatedMovement = hitInfo.Position - far.Position;
                 }
             }
 

@@ -61,14 +61,14 @@ public class ASCharacterRegs : EntityProcessingSystem
     public override void Process(Entity entity)
     {
         ACCharacter cha = entity.GetComponent<ACCharacter>();
-        ACFarseer pos = entity.GetComponent<ACFarseer>();
+        ACFarseer far = entity.GetComponent<ACFarseer>();
         ACRank rank = entity.GetComponent<ACRank>();
-        ACAudio ida = entity.GetComponent<ACAudio>();
+        ACAudio audio = entity.GetComponent<ACAudio>();
         ACLimitedLives lim = entity.GetComponent<ACLimitedLives>();
         ACAccount acc = entity.GetComponent<ACAccount>();
 
         float dt = world.Clock.Delta;
-        ResetOfNecessaryDailyKoCounter(entity, cha);
+        ResetDailyKoCounterIfNecessary(entity, cha);
         CalculateTmpDeterminationValues(entity, cha);
         RefillLifes(entity, cha, lim, acc);
 
@@ -90,7 +90,7 @@ public class ASCharacterRegs : EntityProcessingSystem
                     case ACRank.RankType.RANK_C: cha.ReviveTime = cha.ReviveTime_RANK_C; break;
                 }
             }
-            // Counts toward the daily knock-out limit. ResetOfNecessaryDailyKoCounter above clears
+            // Counts toward the daily knock-out limit. ResetDailyKoCounterIfNecessary above clears
             // it on each window boundary.
             cha.DailyKoCounter++;
             PositionHelper.NotifyPositionChange(entity);
@@ -98,9 +98,9 @@ public class ASCharacterRegs : EntityProcessingSystem
             // negative and delay getting up.
             cha.HealthCurrent = 0;
             log.InfoFormat("character {0} is dead", entity.UniqueId);
-            if (null != pos)
+            if (null != far)
             {
-                pos.Velocity = Vec2.Zero;
+                far.Velocity = Vec2.Zero;
             }
             cha.LastDeathTime = world.Clock.Time;
             ASCharacterCast cast = entityWorld.SystemManager.GetSystem<ASCharacterCast>();
@@ -109,21 +109,21 @@ public class ASCharacterRegs : EntityProcessingSystem
             ASCharacterEffects.RemoveAllEffects(world, entity, cha, gameEventSystem);
             entityWorld.SystemManager.GetSystem<ASItems>().DeEquipAll(entity, cha);
             GameEvent ev = gameEventSystem.AddEntityCentered(GameEvent.GameEventType.KO_CHARACTER, entity).Dimension(entity);
-            if (null != ida)
+            if (null != audio)
             {
-                if (!String.IsNullOrEmpty(ida.KoSound))
+                if (!String.IsNullOrEmpty(audio.KoSound))
                 {
-                    ev.Name = ida.KoSound;
+                    ev.Name = audio.KoSound;
                 }
             }
-            if (null != pos)
+            if (null != far)
             {
-                GameEvent ev2 = new GameEvent();
-                ev2.Type = GameEvent.GameEventType.SOUND_PLAY;
-                ev2.Position = pos.Position;
-                ev2.LocalEventPostion = pos.Position;
-                ev2.Name = "ko";
-                gameEventSystem.Events.Add(ev2.Dimension(entity));
+                GameEvent soundEvent = new GameEvent();
+                soundEvent.Type = GameEvent.GameEventType.SOUND_PLAY;
+                soundEvent.Position = far.Position;
+                soundEvent.LocalEventPostion = far.Position;
+                soundEvent.Name = "ko";
+                gameEventSystem.Events.Add(soundEvent.Dimension(entity));
             }
             
             ASCharacterEffects.TryToBreakInvisibility(world, entity, cha, gameEventSystem);
@@ -323,7 +323,7 @@ public class ASCharacterRegs : EntityProcessingSystem
     /// <summary>
     /// check if daily ko counter has to be reset because enough time is passed by
     /// </summary>
-    private void ResetOfNecessaryDailyKoCounter(Entity entity, ACCharacter cha)
+    private void ResetDailyKoCounterIfNecessary(Entity entity, ACCharacter cha)
     {
         var t = world.Clock.UnixTimestamp();
         if ((t - cha.DailyKoCounterUnixTimestampOfLastReset) > balancing.DailyKoTimeoutInSec)
@@ -453,17 +453,17 @@ public class ASCharacterRegs : EntityProcessingSystem
     private bool CanAccess(Entity entityInteractor, ACCharacter chaInteractor, Entity entityAccessed, string overrideContainerRuleset = null)
     {
         ACItemContainer ci = entityAccessed.GetComponent<ACItemContainer>();
-        ItemContainer cas = (ci == null) ? null : this.items.GetContainer(ci);
-        if (cas != null)
+        ItemContainer container = (ci == null) ? null : this.items.GetContainer(ci);
+        if (container != null)
         {
             if (overrideContainerRuleset == null)
             {
-                return this.items.CanCharacterOpenContainer(entityInteractor, chaInteractor, cas);
+                return this.items.CanCharacterOpenContainer(entityInteractor, chaInteractor, container);
             }
             else
             {
                 var ruleset = items.GetRuleSet(overrideContainerRuleset);
-                return ruleset.CanEntityOpen(world, entityInteractor, cas);
+                return ruleset.CanEntityOpen(world, entityInteractor, container);
             }
         }
         return OwnerHelper.IsOwnerOfOrPublic(entityAccessed, entityInteractor);
@@ -522,14 +522,14 @@ public class ASCharacterRegs : EntityProcessingSystem
                     // old entity still exists. Otherwise the choice is random.
                     if (currentBindPoint != null && bal.FallbackBindPointIsNearest)
                     {
-                        float prevDist = float.MaxValue;
+                        float nearestDist = float.MaxValue;
                         foreach (var bp in availBindPoints)
                         {
                             float dist = currentBindPos.DistTo(PositionHelper.GetPosition(bp));
-                            if (currentBindPoint == null || dist < prevDist)
+                            if (currentBindPoint == null || dist < nearestDist)
                             {
                                 currentBindPoint = bp;
-                                prevDist = dist;
+                                nearestDist = dist;
                             }
                         }
                     } 

@@ -398,13 +398,12 @@ public class ASClans : EntitySystem {
 	{
         if (db.ClanIdsQueuedForDeletion != null && db.ClanIdsQueuedForDeletion.Count > 0)
         {
-            foreach (var todelid in db.ClanIdsQueuedForDeletion)
+            foreach (var id in db.ClanIdsQueuedForDeletion)
             {
-				if (!clanIdsQueuedForDeletionInProgress.Contains(todelid))
+				if (!clanIdsQueuedForDeletionInProgress.Contains(id))
 				{
 					// directly remove from background thread
-					var id = todelid;
-					clanIdsQueuedForDeletionInProgress.Add(todelid);
+					clanIdsQueuedForDeletionInProgress.Add(id);
                 	fiberBackground.Enqueue(() => {
 						if (log.IsInfoEnabled) log.InfoFormat("deleting clan {0}", id);
 						if (storage.Delete(id)) {
@@ -961,25 +960,25 @@ public class ASClans : EntitySystem {
 			}
 		}
 
-        // m.a maps a candidate uid to its vote count, and m.b is the top candidate. An m.b of 0 or
+        // votes.a maps a candidate uid to its vote count, and votes.b is the top candidate. A votes.b of 0 or
         // below is treated as no votes.
-        var m = clan.CountLeaderVotesAndLeaderUid();
+        var votes = clan.CountLeaderVotesAndLeaderUid();
 		newLeaderUid = null;
         // no votes at all and members there -> select first
-        if (m.b <= 0L && clan.MemberUniqueIds != null && clan.MemberUniqueIds.Count > 0) // nobody voted, but members -> select one
+        if (votes.b <= 0L && clan.MemberUniqueIds != null && clan.MemberUniqueIds.Count > 0) // nobody voted, but members -> select one
             newLeaderUid = clan.MemberUniqueIds[0];
 
         if (newLeaderUid == null)
-		if (m.b != clan.LeaderUniqueId) {
+		if (votes.b != clan.LeaderUniqueId) {
             // someone has more votes than the actual leader
             // if the actual leader is removed from the clan it will get no votes and so the leader has to change
-			var votesForCurrentLeader = m.a.Get(clan.LeaderUniqueId, 0);
-			var votesForNewCandidate = m.a.Get(m.b, 0);
+			var votesForCurrentLeader = votes.a.Get(clan.LeaderUniqueId, 0);
+			var votesForNewCandidate = votes.a.Get(votes.b, 0);
 			// A strictly greater count is required, so a tie keeps the current leader. For
 			// example, a leader with 2 votes facing a candidate with 2 stays leader, and the
 			// candidate needs 3.
 			if (votesForNewCandidate > votesForCurrentLeader)
-				newLeaderUid = m.b;
+				newLeaderUid = votes.b;
 		}
 
         // if old leader is not in the clan anymore, select a new one by other metrics
@@ -1153,17 +1152,17 @@ public class ASClans : EntitySystem {
             var votes = clan.CountLeaderVotesAndLeaderUid();
             if (clan.MemberUniqueIds != null)
                 foreach(long uid in clan.MemberUniqueIds) {
-                    var e2 = world.EntityWorld.EntityManager.GetEntityByUniqueId(uid);
+                    var memberEntity = world.EntityWorld.EntityManager.GetEntityByUniqueId(uid);
 					// Members found locally or through NameHelper are reported with this server's
 					// id. A null ServerId means the member's server is unknown.
 					string name = "???"; string serverId = BlackBoard.GetServerId();
 					bool isOnline = false;
-					if (e2 != null) {
-						var acName = e2.GetComponent<ACName>();
+					if (memberEntity != null) {
+						var acName = memberEntity.GetComponent<ACName>();
                         if (acName != null)
                             name = acName.Name;
 						if (callIsOnline != null)
-	                    	isOnline = callIsOnline(e2);
+	                    	isOnline = callIsOnline(memberEntity);
 						externalCharacterNameMap[uid] = name;
 					} else {
                         name = NameHelper.GetName(world, uid, null);
@@ -1184,7 +1183,7 @@ public class ASClans : EntitySystem {
                         Name = name,
                         IsOnline = isOnline,
                         Votes = Mathf.FloorToInt(votes.a.Get(uid, 0)),
-                        EntityId = (e2 != null) ? e2.Id : 0,
+                        EntityId = (memberEntity != null) ? memberEntity.Id : 0,
                         ServerId = serverId
                     });
                 }

@@ -269,8 +269,8 @@ public class ASFarseer : Artemis.System.EntitySystem
             {
                 // The old footprint is cleared before the new one is stamped. In the reverse
                 // order, a move that overlaps its old cells would wipe part of the new footprint.
-                PatchPathfndingPatchGridForEntity(e, far, false, so.Position);
-                PatchPathfndingPatchGridForEntity(e, far, true, newPos);
+                PatchPathfindingPatchGridForEntity(e, far, false, so.Position);
+                PatchPathfindingPatchGridForEntity(e, far, true, newPos);
             }
         }
     }
@@ -747,7 +747,7 @@ public class ASFarseer : Artemis.System.EntitySystem
         }
 
         if (far != null)
-            PatchPathfndingPatchGridForEntity(entity, far, true, far.Position);
+            PatchPathfindingPatchGridForEntity(entity, far, true, far.Position);
 
         if (component is ACHitbox && entity.HasComponent<ACFarseer>())
         {
@@ -809,7 +809,7 @@ public class ASFarseer : Artemis.System.EntitySystem
         // The footprint is cleared at the last known position, which matches what was stamped on
         // add or on the last move.
         if (far != null)
-            PatchPathfndingPatchGridForEntity(entity, far, false, lastPosition);
+            PatchPathfindingPatchGridForEntity(entity, far, false, lastPosition);
 
         ACTrigger tri = component as ACTrigger;
         if (tri != null && tri.Body != null)
@@ -885,7 +885,7 @@ public class ASFarseer : Artemis.System.EntitySystem
 
     }
 
-    private void PatchPathfndingPatchGridForEntity(Artemis.Entity e, ACFarseer far, bool isAdd, Vec2 pos)
+    private void PatchPathfindingPatchGridForEntity(Artemis.Entity e, ACFarseer far, bool isAdd, Vec2 pos)
     {
         if (gridPathfinding == null)
             return;
@@ -934,7 +934,7 @@ public class ASFarseer : Artemis.System.EntitySystem
             foreach (Artemis.Entity e in entityWorld.EntityManager.GetEntities(Aspect.One(typeof(ACFarseer))))
             {
                 ACFarseer far = e.GetComponent<ACFarseer>();
-                PatchPathfndingPatchGridForEntity(e, far, true, far.Position);
+                PatchPathfindingPatchGridForEntity(e, far, true, far.Position);
             }
         }
         profilerPathfinding.End();

@@ -138,12 +138,12 @@ public class ASMapMarkers : EntitySystem
         profiler.End();
     }
 
-    void OnMapMarkerChange(Entity entity, ACMapMarker map)
+    void OnMapMarkerChange(Entity entity, ACMapMarker marker)
     {
-        if (map != null && entity != null)
+        if (marker != null && entity != null)
         {
             if (log.IsInfoEnabled) log.InfoFormat("update marker {0}", entity.Id);
-            EventBus.Broadcast(EventBusEvent.MAP_MARKER_UPDATE, entity.Id, CreateMarkerFromComponent(entity, map, world));
+            EventBus.Broadcast(EventBusEvent.MAP_MARKER_UPDATE, entity.Id, CreateMarkerFromComponent(entity, marker, world));
         }
     }
 

@@ -66,52 +66,52 @@ public class ASMobs : EntityProcessingSystem
         }
     }
 
-    void SpawnNecessaryEntities(ACMobSpawn mob, int dimension)
+    void SpawnNecessaryEntities(ACMobSpawn spawn, int dimension)
     {
-        if (mob.SpawnedUniqueIds == null) mob.SpawnedUniqueIds = new List<long>();
+        if (spawn.SpawnedUniqueIds == null) spawn.SpawnedUniqueIds = new List<long>();
 
         // SpawnTimeout paces spawns: after each attempt TimeLastSpawn is set to now, so at most
         // one mob spawns per pass unless SpawnTimeout is zero or less.
-        while(mob.SpawnedUniqueIds.Count < mob.MaxEntities && (world.Clock.Time - mob.TimeLastSpawn) >= mob.SpawnTimeout)
+        while(spawn.SpawnedUniqueIds.Count < spawn.MaxEntities && (world.Clock.Time - spawn.TimeLastSpawn) >= spawn.SpawnTimeout)
         {
             Vec2 pos;
-            if (PositionHelper.TryToGetFreePositionRandom(fs, mob.Position, mob.SpawnRadius, 1f, 3, out pos, dimension))
+            if (PositionHelper.TryToGetFreePositionRandom(fs, spawn.Position, spawn.SpawnRadius, 1f, 3, out pos, dimension))
             {
-                if(log.IsInfoEnabled) log.InfoFormat("spawn mob for camp {0} at {1}", mob, pos);
+                if(log.IsInfoEnabled) log.InfoFormat("spawn mob for camp {0} at {1}", spawn, pos);
 
                 //spawn new mob
-                var ent = world.EntityFactory.CreateFromTemplate(world.EntityWorld, mob.MobTemplate);
-                mob.SpawnedUniqueIds.Add(ent.UniqueId);
+                var ent = world.EntityFactory.CreateFromTemplate(world.EntityWorld, spawn.MobTemplate);
+                spawn.SpawnedUniqueIds.Add(ent.UniqueId);
 
                 var ai = ent.GetComponent<ACAiControlled>();
-                ai.AreaCenter = mob.Position;
-                ai.AreaRadius = mob.MoveRadius;
+                ai.AreaCenter = spawn.Position;
+                ai.AreaRadius = spawn.MoveRadius;
 
                 PositionHelper.TeleportToPosition(ent, pos, world.TicksSinceLastRestart, fs);
 
-                mob.TimeLastSpawn = world.Clock.Time;
+                spawn.TimeLastSpawn = world.Clock.Time;
             }
             else
             {
                 // A failed placement still resets the timer, so the camp waits a full SpawnTimeout
                 // before retrying instead of looping this frame.
-                mob.TimeLastSpawn = world.Clock.Time;
+                spawn.TimeLastSpawn = world.Clock.Time;
                 break;
             }
         }
     }
 
-    void RemoveDeletedEntities(ACMobSpawn mob)
+    void RemoveDeletedEntities(ACMobSpawn spawn)
     {
-        if (mob.SpawnedUniqueIds == null) mob.SpawnedUniqueIds = new List<long>();
+        if (spawn.SpawnedUniqueIds == null) spawn.SpawnedUniqueIds = new List<long>();
 
-        for (int i = 0; i < mob.SpawnedUniqueIds.Count; i++)
+        for (int i = 0; i < spawn.SpawnedUniqueIds.Count; i++)
         {
-            var uid = mob.SpawnedUniqueIds[i];
+            var uid = spawn.SpawnedUniqueIds[i];
             if(world.EntityWorld.EntityManager.GetEntityByUniqueId(uid) == null)
             {
                 if (log.IsDebugEnabled) log.DebugFormat("purging dead entitiy with uid {0}", uid);
-                mob.SpawnedUniqueIds.RemoveAt(i);
+                spawn.SpawnedUniqueIds.RemoveAt(i);
                 // Step back so the element shifted into slot i is not skipped.
                 i--;
             }

@@ -132,14 +132,14 @@ public class ASMoveItemQueue : EntityProcessingSystem
         {
             // Speed in weight per second. For example, a step weight of 10 over a step time of 2
             // gives 5, so an item weighing 30 takes 6 seconds.
-            var weightPerTivcis = balancing.ItemMoveQueueStepWeight / balancing.ItemMoveQueueStepTime;
+            var weightPerSecond = balancing.ItemMoveQueueStepWeight / balancing.ItemMoveQueueStepTime;
 
             var weight = def.Weight;
             // A positive override replaces only the weight used for timing, not the per-step stack
             // count.
             if (def.OverrideMoveTimeWeight > 0) weight = def.OverrideMoveTimeWeight;
 
-            return weight / weightPerTivcis;
+            return weight / weightPerSecond;
         }
         else
         {

@@ -718,19 +718,19 @@ public class ASProjectileDamage : EntityProcessingSystem {
 					if (cha.Effects.Contains_NEGATE)
 					{
 						if (log.IsInfoEnabled) log.InfoFormat("negate projectile {0} at {1}", entity, explosionTriggeredBy);
-						List<SelleMex.Data.Effect> effectz = new List<SelleMex.Data.Effect>();
-						if (ASCharacterEffects.RemoveEffects(world, explosionTriggeredBy, cha, EffectType.NEGATE, 1, gameEventSystem, effectz) > 0) 
+						List<SelleMex.Data.Effect> removedNegateEffects = new List<SelleMex.Data.Effect>();
+						if (ASCharacterEffects.RemoveEffects(world, explosionTriggeredBy, cha, EffectType.NEGATE, 1, gameEventSystem, removedNegateEffects) > 0) 
 						{
-							if(!String.IsNullOrEmpty(effectz[0].OnTriggered) && effectz[0].SkillInstanceId > 0)
+							if(!String.IsNullOrEmpty(removedNegateEffects[0].OnTriggered) && removedNegateEffects[0].SkillInstanceId > 0)
 							{
-								SelleMex.Game.Skills.SkillInstance skillInstance = world.SkillInstances.FindById(effectz[0].SkillInstanceId);
+								SelleMex.Game.Skills.SkillInstance skillInstance = world.SkillInstances.FindById(removedNegateEffects[0].SkillInstanceId);
 								if(skillInstance != null)
 								{
 									// The projectile's source is stored as "negated_entity", so
 									// the triggered skill can act on whoever fired the projectile.
-									Entity negatingCharacter = world.EntityWorld.EntityManager.GetEntityByUniqueId(projectile.SourceEntityUniqueId);
-									skillInstance.Context.Set("negated_entity", SelleMex.Data.Scripting.Value.Entity(negatingCharacter));
-									world.SkillSystem.ExecuteSkillFunction( skillInstance, effectz[0].OnTriggered, explodesAt, explosionTriggeredBy ); 
+									Entity projectileSource = world.EntityWorld.EntityManager.GetEntityByUniqueId(projectile.SourceEntityUniqueId);
+									skillInstance.Context.Set("negated_entity", SelleMex.Data.Scripting.Value.Entity(projectileSource));
+									world.SkillSystem.ExecuteSkillFunction( skillInstance, removedNegateEffects[0].OnTriggered, explodesAt, explosionTriggeredBy ); 
 								}
 							}
 						}

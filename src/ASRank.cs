@@ -94,9 +94,9 @@ public class ASRank : IntervalEntityProcessingSystem {
 
             // This is the mean weight. Dividing each score by four and by this mean maps a player
             // who leads in every category to a total of 1.0.
-            var sumOfWeights = (balancing.RankingEquipmentWeight + balancing.RankingKillDeathsWeight + balancing.RankingSkillPointsWeight + balancing.RankingPlaytimeWeight) / 4;
+            var meanWeight = (balancing.RankingEquipmentWeight + balancing.RankingKillDeathsWeight + balancing.RankingSkillPointsWeight + balancing.RankingPlaytimeWeight) / 4;
 
-            if (log.IsDebugEnabled) log.DebugFormat("max | pt {0:0.00} eq {1:0.00} sp {2:0.00} kd {3:0.00} | {4:0.00}", playtimeMax, equipmentMax, skillPointsMax, killDeathsMax, sumOfWeights);
+            if (log.IsDebugEnabled) log.DebugFormat("max | pt {0:0.00} eq {1:0.00} sp {2:0.00} kd {3:0.00} | {4:0.00}", playtimeMax, equipmentMax, skillPointsMax, killDeathsMax, meanWeight);
             for (var i = 0; i < rankings.Count; ++i) {
                 var it = rankings[i];
 
@@ -108,7 +108,7 @@ public class ASRank : IntervalEntityProcessingSystem {
                 var skillPoints = it.SkillPoints / Math.Max(1, skillPointsMax) * balancing.RankingSkillPointsWeight;
                 var killdeaths = it.KillDeaths / Math.Max(1, killDeathsMax) * balancing.RankingKillDeathsWeight;
 
-                it.Total = (playtime + equipment + skillPoints + killdeaths) / 4 / sumOfWeights;
+                it.Total = (playtime + equipment + skillPoints + killdeaths) / 4 / meanWeight;
                 rankings[i] = it;
             }
             // Sorts in descending order of total, so index 0 is the best player.

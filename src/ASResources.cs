@@ -105,18 +105,18 @@ public class ASResources : EntityProcessingSystem {
                     // The map entries are looked up with the indexer, so a key missing from any
                     // map throws. That failure is logged and skips only this key.
                     try {
-                        double lastSpawnTimeMap = 0D;
+                        double lastSpawnTime = 0D;
                         // A key with no stored time starts at 0, so its first spawn happens as
                         // soon as its timeout has elapsed on the clock.
-                        res.LastSpawnTimeMap.TryGetValue(itmMapDefIdKey, out lastSpawnTimeMap);
+                        res.LastSpawnTimeMap.TryGetValue(itmMapDefIdKey, out lastSpawnTime);
 
                         ProcessSpawn(entity, res.ItemDefinitionReadableIdMap[itmMapDefIdKey], 
                             res.StacksPerTimeoutMap[itmMapDefIdKey], res.TimeoutMap[itmMapDefIdKey], res.MaxStacksMap[itmMapDefIdKey],
-                            ref lastSpawnTimeMap);
+                            ref lastSpawnTime);
                         
                         // The value was copied into a local for the ref call, so it has to be
                         // written back or the timer would never advance.
-                        res.LastSpawnTimeMap[itmMapDefIdKey] = lastSpawnTimeMap;
+                        res.LastSpawnTimeMap[itmMapDefIdKey] = lastSpawnTime;
                         
                     }
                     catch (Exception exc) {

@@ -443,7 +443,7 @@ public class ASRespectClanDonation : EntityProcessingSystem
 	/// Falls back to a lookup before Process has cached the component, so script events work on the
 	/// first update.
 	/// </summary>
-	private ACRespectClanDonation GetOrFindMainRespectClanDonaction()
+	private ACRespectClanDonation GetOrFindMainRespectClanDonation()
 	{
 		if (mainRespectClanDonation != null)
 		{
@@ -463,7 +463,7 @@ public class ASRespectClanDonation : EntityProcessingSystem
 	{
 		var crb = BlackBoard.GetClanRespectBasevals();
 		var rcdb = entity != null ? entity.GetComponent<ACRespectClanDonationBuilding>() : null;
-		var rcd = GetOrFindMainRespectClanDonaction();
+		var rcd = GetOrFindMainRespectClanDonation();
 		var balancing = EntitySystem.BlackBoard.GetBalancing();
 
 		if (rcd != null && rcdb != null && balancing != null)
@@ -502,7 +502,7 @@ public class ASRespectClanDonation : EntityProcessingSystem
 	private void ProcessBuilding(Entity entity)
 	{
 		var crb = BlackBoard.GetClanRespectBasevals();
-		var rcd = GetOrFindMainRespectClanDonaction();
+		var rcd = GetOrFindMainRespectClanDonation();
 		var rcdb = entity != null ? entity.GetComponent<ACRespectClanDonationBuilding>() : null;
 		var balancing = EntitySystem.BlackBoard.GetBalancing();
 
@@ -527,7 +527,7 @@ public class ASRespectClanDonation : EntityProcessingSystem
 
 			var itemsInTheContainer = items.EnumContainerContent(container).ToList();
 
-			var r = ACRespectClanDonation.CalcualteDonationPointsForManyItems(
+			var donationResult = ACRespectClanDonation.CalcualteDonationPointsForManyItems(
 				itemsInTheContainer,
 				crb.EnumGroups(),
 				rcd.GroupAmountDonatedMap,
@@ -536,10 +536,10 @@ public class ASRespectClanDonation : EntityProcessingSystem
 			);
 			// Points are priced against the totals donated before this container, since the group
 			// totals are only raised afterwards.
-			var donationPoints = r.Item1 * rcdb.DonationMultiplier;
+			var donationPoints = donationResult.Item1 * rcdb.DonationMultiplier;
 			rcdb.AmountLastSuccessfulDonation = donationPoints;
 
-			var donatedGroupPoints = r.Item2;
+			var donatedGroupPoints = donationResult.Item2;
 			foreach (var kv in donatedGroupPoints)
 			{
 				rcd.GroupAmountDonatedMap.Increment(kv.Key, kv.Value);
@@ -743,11 +743,11 @@ public class ASRespectClanDonation : EntityProcessingSystem
 		// this round's donations.
 		foreach (var building in base.EntityWorld.EntityManager.GetEntities(Aspect.One(typeof(ACRespectClanDonationBuilding))))
 		{
-			var crdb = building.GetComponent<ACRespectClanDonationBuilding>();
+			var rcdb = building.GetComponent<ACRespectClanDonationBuilding>();
 			var script = building.GetComponent<ACScript>();
-			if (script != null && crdb != null && !string.IsNullOrEmpty(crdb.CallbackProcessingDonationRound))
+			if (script != null && rcdb != null && !string.IsNullOrEmpty(rcdb.CallbackProcessingDonationRound))
 			{
-				world.ScriptSystem.ExecuteScriptFunctionOnEntity(building, script, script.Context, crdb.CallbackProcessingDonationRound);
+				world.ScriptSystem.ExecuteScriptFunctionOnEntity(building, script, script.Context, rcdb.CallbackProcessingDonationRound);
 			}
 		}
 
@@ -759,8 +759,8 @@ public class ASRespectClanDonation : EntityProcessingSystem
 			// respect or rank.
 			var donationSort = (
 				from it in acd.ClanIdDonationPointsMap
-				let ar = clans.FindClan(it.Key)
-				where ar != null && !ar.IsSpecialNonPlayerClan
+				let clan = clans.FindClan(it.Key)
+				where clan != null && !clan.IsSpecialNonPlayerClan
 				orderby it.Value descending
 				select it).ToList();
 
@@ -781,31 +781,31 @@ public class ASRespectClanDonation : EntityProcessingSystem
 					acd.NumberOfRoundsProcessed, pointsToDistribute, factor, donationSort.Count);
 			}
 
-			float distributedPoints = pointsToDistribute;
+			float pointsLeftToDistribute = pointsToDistribute;
 			var resultClanIdPointsMap = new Dictionary<int, float>();
 			float rank = 0;
 			foreach (var clanDonation in donationSort)
 			{
 				rank++;
-				float clanRespectPoints = System.Math.Min(distributedPoints, pointsToDistribute / rank / factor);
+				float clanRespectPoints = System.Math.Min(pointsLeftToDistribute, pointsToDistribute / rank / factor);
 				resultClanIdPointsMap.Increment(clanDonation.Key, clanRespectPoints);
 				if (log.IsDebugEnabled)
 				{
 					log.DebugFormat("phase 0: clan {0} -> {1}", clanDonation.Key, clanRespectPoints);
 				}
-				distributedPoints -= clanRespectPoints;
+				pointsLeftToDistribute -= clanRespectPoints;
 			}
 			// Uses the same two-phase split as CalculateRespectPoints; keep both in step.
-			float remainingPointsPerClan = (float)Math.Ceiling(distributedPoints / numParticipatingClans);
+			float remainingPointsPerClan = (float)Math.Ceiling(pointsLeftToDistribute / numParticipatingClans);
 			foreach (var clanDonation in donationSort)
 			{
-				float clanRespectPoints = System.Math.Min(distributedPoints, remainingPointsPerClan);
+				float clanRespectPoints = System.Math.Min(pointsLeftToDistribute, remainingPointsPerClan);
 				resultClanIdPointsMap.Increment(clanDonation.Key, clanRespectPoints);
 				if (log.IsDebugEnabled)
 				{
 					log.DebugFormat("phase 1: clan {0} -> {1}", clanDonation.Key, clanRespectPoints);
 				}
-				distributedPoints -= clanRespectPoints;
+				pointsLeftToDistribute -= clanRespectPoints;
 			}
 
 			// then set them

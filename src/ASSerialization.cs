@@ -63,17 +63,17 @@ public static class ASSerialization
     {
         // Created entities are collected first so the second pass runs only after every stored
         // entity exists.
-        LinkedList<Entity> entityStorages = new LinkedList<Entity>();
+        LinkedList<Entity> createdEntities = new LinkedList<Entity>();
         foreach (var p in storage.Entities)
         {
             CounterGroupGame.EntitySpawns.Increment();
             Entity esEntity = CreateEntityFromStorageEntity(p.Value, entityWorld);
-            entityStorages.AddLast(esEntity);
+            createdEntities.AddLast(esEntity);
         }
 
         // needs second loop to emit post deserialization for entity(s) because some serialisation opertaions needs an existing entity
         // and other components on this entity
-        foreach (var esEntity in entityStorages)
+        foreach (var esEntity in createdEntities)
             CallPostDeserializationOnEntity(esEntity, entityWorld);
     }
 

@@ -132,9 +132,9 @@ public class ASSkillSystem : EntitySystem
         // Effect-removal reactions run before the delayed calls that fall due in the same update.
         while (queuedRemoveEffects.Count > 0)
         {
-            var e = queuedRemoveEffects.Dequeue();
-            Entity entity = e.a;
-            Effect effect = e.b;
+            var queued = queuedRemoveEffects.Dequeue();
+            Entity entity = queued.a;
+            Effect effect = queued.b;
             if (effect.SkillInstanceId > 0 && world != null && world.SkillInstances != null && world.SkillInstances.SkillInstanceMap != null)
             {
                 SkillInstance skillInstance = world.SkillInstances.FindById(effect.SkillInstanceId);

@@ -403,13 +403,13 @@ public class ASSpatialIndex : EntitySystem
         // or component changes.
         foreach (var entity in ActiveEntities)
         {
-            var c1 = entity.GetComponent<ACSpatialGridDynamic>();
-            if (c1 != null)
+            var c2 = entity.GetComponent<ACSpatialGridDynamic>();
+            if (c2 != null)
             {
-                if (c1.SpatialObject != null)
+                if (c2.SpatialObject != null)
                 {
                     Vec2 pos = PositionHelper.GetPosition(entity);
-                    NotifyPositionChange(c1.SpatialObject, pos);
+                    NotifyPositionChange(c2.SpatialObject, pos);
                 }
                 else
                 {

@@ -592,17 +592,17 @@ public class ASStatistics : EntitySystem
 			{
 				foreach (var x in numbers)
 				{
-					var clanScore = x.b;
+					var score = x.b;
 					var entityId = x.a;
 
-					if (clanScore <= 0)
+					if (score <= 0)
 						continue;
 
 					result.Add(new StatisticsListEntry
 					{
 						Id = entityId,
 						Rank = rank + 1,
-						Score = (int)Mathf.Floor(clanScore),
+						Score = (int)Mathf.Floor(score),
 						Text = solveIdToNameCallback(entityId),
 					});
 
@@ -803,19 +803,19 @@ public class ASStatistics : EntitySystem
 			var clan = clans.FindClan(clanId);
 			if (clan != null && clan.MemberUniqueIds != null)
 			{
-				var character = new Dictionary<string, float>();
-				foreach (var memberUniqueC in clan.MemberUniqueIds)
+				var memberTotals = new Dictionary<string, float>();
+				foreach (var memberUid in clan.MemberUniqueIds)
 				{
 					foreach (var key in KEYS_CHAR)
 					{
-						float val = GetCharacterValueCached(memberUniqueC, key, 0);
-						if (!character.ContainsKey(key))
+						float val = GetCharacterValueCached(memberUid, key, 0);
+						if (!memberTotals.ContainsKey(key))
 						{
-							character[key] = val;
+							memberTotals[key] = val;
 						}
 						else
 						{
-							character[key] += val;
+							memberTotals[key] += val;
 						}
 					}
 				}
@@ -831,7 +831,7 @@ public class ASStatistics : EntitySystem
 					log.DebugFormat("recalc clan values for {0}", clan);
 				}
 
-				world.ScriptSystem.ExecuteScriptFunction(0, currentMainStatistics.CallbackOnClan, (int)clan.Id, (int)clan.MemberUniqueIds.Count, character, clanStats);
+				world.ScriptSystem.ExecuteScriptFunction(0, currentMainStatistics.CallbackOnClan, (int)clan.Id, (int)clan.MemberUniqueIds.Count, memberTotals, clanStats);
 			}
 			else
 			{
@@ -1009,9 +1009,9 @@ public class ASStatistics : EntitySystem
 			SetupTop10Page(x.Key, x.Value, 10, pageTimeout, (id) =>
 			{
 				//get name callback
-				var clan_ = clans.FindClan((int)id);
-				if (clan_ != null)
-					return clan_.Name;
+				var clan = clans.FindClan((int)id);
+				if (clan != null)
+					return clan.Name;
 				return "???";
 			}, id =>
 				//exists callback

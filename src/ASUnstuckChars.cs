@@ -88,17 +88,17 @@ public class ASUnstuckChars : EntitySystem {
 		ACCharacter character = entity.GetComponent<ACCharacter>();			
 		Vec2 pos = PositionHelper.GetPosition(entity);
 		
-		var asAccount = entity.GetComponent<ACAccount>();
+		var account = entity.GetComponent<ACAccount>();
 		// No zone at the position counts as outside the map.
 		if(map.GetZoneQuick(pos) == null) {
-			if(asAccount != null && asAccount.TmpIsAdmin) {
+			if(account != null && account.TmpIsAdmin) {
 				// admins can fly, no delete or respawn
 				return;
 			}
 			
 			// Characters without an account are NPCs and are deleted; player characters are
 			// respawned instead.
-			if(asAccount == null) {
+			if(account == null) {
 				if (log.IsErrorEnabled) {
 					log.ErrorFormat("delete out of map npc {0} / {1}", entity, pos);
 				}
@@ -115,7 +115,7 @@ public class ASUnstuckChars : EntitySystem {
 		
 		// Runs even right after a respawn above; UnstuckCharacter returns early when the spot is
 		// already free.
-		if(asAccount != null && balancing.IsAutomaticPlayerUnstuckActive == true ) {
+		if(account != null && balancing.IsAutomaticPlayerUnstuckActive == true ) {
 			UnstuckCharacter(entity);				
 		}			
 	}
@@ -135,17 +135,15 @@ public class ASUnstuckChars : EntitySystem {
 
 		// Does nothing when the character's sphere is already free of colliding bodies.
 		if(!asFarseer.IsPositionSphereEmpty(pos, radius, entity, fars.CollidesWithCategory, dimension)) {
-			int d = VisibilityHelper.GetDimension(entity);
-
 			// track old positions until set unstuck tried
 			Vec2? posOpt = null;
 			
 			// first simple try: check footstep positions backwards				
-			ACFootsteps fs = entity.GetComponent<ACFootsteps>();
-			if(fs != null && fs.LastPositions != null && fs.LastPositions.Count > 0) {
+			ACFootsteps footsteps = entity.GetComponent<ACFootsteps>();
+			if(footsteps != null && footsteps.LastPositions != null && footsteps.LastPositions.Count > 0) {
 				// Recent footstep positions are tried first because they are cheap and were
 				// reachable moments ago.
-				foreach(var pp in fs.LastPositions) {
+				foreach(var pp in footsteps.LastPositions) {
 					if(asFarseer.IsPositionSphereEmpty(pp, radius, entity, fars.CollidesWithCategory, dimension)) {
 						posOpt = pp;
 						break;
@@ -164,7 +162,7 @@ public class ASUnstuckChars : EntitySystem {
 					balancing.PlayerUnstuckTries, 
 					asFarseer, 
 					CollisionCategories.CharacterCollidesWithHard, 
-					d,
+					dimension,
 					balancing.PlayerUnstuckSubTries
 				);
 			}

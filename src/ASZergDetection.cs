@@ -278,26 +278,26 @@ public class ASZergDetection : EntityProcessingSystem
             return false;
         }
 
-        ACCharacter cREntityState = entity.GetComponent<ACCharacter>();
+        ACCharacter character = entity.GetComponent<ACCharacter>();
 
         if (VisibilityHelper.GetDimension(entity) > 0) // not in the same dimension
         {
             return false;
         }
 
-        if (balancing.ZergDetectionOnlyPlayers && !cREntityState.IsPlayerCharacter)
+        if (balancing.ZergDetectionOnlyPlayers && !character.IsPlayerCharacter)
         {
             return false;
         }
 
-        if (cREntityState.IsAdminInvis)
+        if (character.IsAdminInvis)
         {
             return false;
         }
 
         if (balancing.ZergDetectionOnlyVisible)
         {
-            if (cREntityState.VisibilityGroup > 0 || cREntityState.IsEffectsInvis)
+            if (character.VisibilityGroup > 0 || character.IsEffectsInvis)
             {
                 return false;
             }
@@ -314,8 +314,8 @@ public class ASZergDetection : EntityProcessingSystem
     {
         int minClusterSize = balancing.ZergDetectionMinClusterSize;
         float relativeGrabHeight = balancing.ZergDetectionRelativeGrabHeight;
-        float minRanged = balancing.ZergDetectionRelativeMinClusterSize;
-        float maxRange = balancing.ZergDetectionRelativeMaxClusterSize;
+        float minShare = balancing.ZergDetectionRelativeMinClusterSize;
+        float maxShare = balancing.ZergDetectionRelativeMaxClusterSize;
         float minInterest = balancing.ZergDetectionMinInterestRange;
         float maxInterest = balancing.ZergDetectionMaxInterestRange;
 
@@ -453,7 +453,7 @@ public class ASZergDetection : EntityProcessingSystem
                 {
                     // Maps the group's share of all counted characters from the min/max share
                     // range onto the interest radius range.
-                    float actualUrgency = GameMathHelper.MapInto(zerg.CountPercentage, minRanged, maxRange, minInterest, maxInterest);
+                    float interestRadius = GameMathHelper.MapInto(zerg.CountPercentage, minShare, maxShare, minInterest, maxInterest);
 
                     if (log.IsDebugEnabled)
                     {
@@ -462,7 +462,7 @@ public class ASZergDetection : EntityProcessingSystem
                             zerg.Position,
                             zerg.Radius,
                             100*zerg.CountPercentage,
-                            actualUrgency
+                            interestRadius
                         );
                     }
 
@@ -475,11 +475,11 @@ public class ASZergDetection : EntityProcessingSystem
                             Density = zerg.Radius * zerg.Radius / zerg.Count
                         };
 
-                        GameEvent gameEvent1 = this.gameEvent.AddType(GameEvent.GameEventType.ZERG_NOTIFICATION);
-                        gameEvent1.LocalEventPostion = zerg.Position;
-                        gameEvent1.LocalEventInterestRadius = actualUrgency; // relative range of zerg detection - not absolute
-                        gameEvent1.Position = zerg.Position; //actually not needed to be set
-                        gameEvent1.Payload = Data.Serialize(zergInfo);
+                        GameEvent zergEvent = this.gameEvent.AddType(GameEvent.GameEventType.ZERG_NOTIFICATION);
+                        zergEvent.LocalEventPostion = zerg.Position;
+                        zergEvent.LocalEventInterestRadius = interestRadius; // relative range of zerg detection - not absolute
+                        zergEvent.Position = zerg.Position; //actually not needed to be set
+                        zergEvent.Payload = Data.Serialize(zergInfo);
                     }
                 }
             }
