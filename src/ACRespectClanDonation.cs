@@ -159,13 +159,13 @@ public class ACRespectClanDonation : ComponentSerializable {
         foreach (var kv in content) {
             if(donationGroupNames.Contains(kv.Item2.ClanDonationGroup)) {
                 var stacks = kv.Item1.Stacks;
-                var baseValue = NumberDictionaryUtils.Get(baseAmountDonatedMap, kv.Item2.ClanDonationGroup, 0f);
+                var baseAmountDonated = NumberDictionaryUtils.Get(baseAmountDonatedMap, kv.Item2.ClanDonationGroup, 0f);
                 // Points already given to this group in the same call count as prior donations, so
                 // later items of the same group in one batch are worth less.
                 var amountDonated = NumberDictionaryUtils.Get(itemGroupToPoints, kv.Item2.ClanDonationGroup, 0f);
                 var groupBaseVal = NumberDictionaryUtils.Get(groupBaseValMap, kv.Item2.ClanDonationGroup, 0f);
                 var tierMultiplier = kv.Item2.ClanDonationMultiplier;
-                var points = ACRespectClanDonation.CalcualteDonationPointsForItemDef(groupBaseVal, baseValue + amountDonated, stacks, stackChunk, tierMultiplier);
+                var points = ACRespectClanDonation.CalcualteDonationPointsForItemDef(groupBaseVal, baseAmountDonated + amountDonated, stacks, stackChunk, tierMultiplier);
                 sum += points;
                 NumberDictionaryUtils.Increment(itemGroupToPoints, kv.Item2.ClanDonationGroup, points);
             }

@@ -16,7 +16,7 @@ using log4net.Config;
 		/// This creates and links a secret-stash item container only when none was loaded and the
 		/// section lacks "NoInitialItemContainer". Otherwise the stored id is left untouched.
 		/// </summary>
-		public void CreatePostProcess(EntityWorld world, Entity e, ACSecretStashOwner con, SectionData section)
+		public void CreatePostProcess(EntityWorld world, Entity e, ACSecretStashOwner stashOwner, SectionData section)
 		{
 			// An ItemContainerId above zero counts as an existing container. Zero or a negative id
 			// triggers creation.

@@ -85,9 +85,9 @@ public static class BlackBoardExtension
         return self.GetEntry<SelleMex.Counter.ITracking>("tracking");
     }
 
-    public static void SetSkillDefinitions(this BlackBoard self, SkillDefinitions skillDefintions)
+    public static void SetSkillDefinitions(this BlackBoard self, SkillDefinitions skillDefinitions)
     {
-        self.SetEntry("skillDefinitions", skillDefintions);
+        self.SetEntry("skillDefinitions", skillDefinitions);
     }
     public static SkillDefinitions GetSkillDefinitions(this BlackBoard self)
     {
@@ -212,12 +212,11 @@ public static class BlackBoardExtension
     }
 
     /// <summary>
-    /// Stores item definitions under itemDefinitions, a key separate from skillDefinitions despite
-    /// the parameter name.
+    /// Stores item definitions under itemDefinitions, a key separate from skillDefinitions.
     /// </summary>
-    public static void SetItemDefinitions(this BlackBoard self, ItemDefinitions skillDefintions)
+    public static void SetItemDefinitions(this BlackBoard self, ItemDefinitions itemDefinitions)
     {
-        self.SetEntry("itemDefinitions", skillDefintions);
+        self.SetEntry("itemDefinitions", itemDefinitions);
     }
     public static ItemDefinitions GetItemDefinitions(this BlackBoard self)
     {

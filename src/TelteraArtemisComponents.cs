@@ -359,7 +359,7 @@ public class ACFarseer : ComponentSerializable
             if (throwExceptionsOnError) throw new Exception("insave physics data");
             // Fallback spot near (300, 300), jittered by up to 10 units on each axis, so several
             // broken entities do not land on the same point.
-            var depositionPosition = new Vec2(300, 300) + new Vec2(UnityEngine.Random.value, UnityEngine.Random.value) * 10;
+            var depositionPosition = new Vec2(ASFarseer.INSANE_POSITION_FALLBACK_X, ASFarseer.INSANE_POSITION_FALLBACK_Y) + new Vec2(UnityEngine.Random.value, UnityEngine.Random.value) * 10;
             // A remembered collision-free position is preferred over the generic fallback spot.
             if (this.IsLastPositionWithoutCollisionValid)
             {
@@ -463,7 +463,7 @@ public class ACGear : ComponentSerializable
     /// Creates an equipment container only when no id was assigned yet (id 0 or below) and the
     /// section does not opt out, so loaded entities keep their existing container.
     /// </summary>
-    public void CreatePostProcess(EntityWorld world, Entity e, ACGear con, SectionData section)
+    public void CreatePostProcess(EntityWorld world, Entity e, ACGear gear, SectionData section)
     {
         if (this.ItemContainerId <= 0 && !section.Keys.ContainsKey("NoInitialItemContainer"))
         {
@@ -669,10 +669,10 @@ public class ACItemContainer : ComponentSerializable
         {
             container.WindowSubtitleOverride = str;
         }
-        var str2 = section.Keys["InitialHelp"];
-        if (!string.IsNullOrEmpty(str2))
+        var help = section.Keys["InitialHelp"];
+        if (!string.IsNullOrEmpty(help))
         {
-            container.Help = str2;
+            container.Help = help;
         }
         str = section.Keys["InitialDoesNotOpenInventory"];
         if (!string.IsNullOrEmpty(str))
@@ -723,12 +723,12 @@ public class ACItemContainer : ComponentSerializable
             {
                 var elems = tab.Split('|');
                 var name = elems[0].Trim();
-                var temp = elems[1].Trim();
+                var template = elems[1].Trim();
                 if (container.AdditionalTabs == null)
                 {
                     container.AdditionalTabs = new List<ItemContainer.AdditionalTab>();
                 }
-                container.AdditionalTabs.Add(new ItemContainer.AdditionalTab() { Name = name, Template = temp });
+                container.AdditionalTabs.Add(new ItemContainer.AdditionalTab() { Name = name, Template = template });
             }
         }
         // Interaction is reset to OPEN on every call, even when the key is absent.

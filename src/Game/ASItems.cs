@@ -274,10 +274,10 @@ namespace Game
                     new ItemContainerRuleFixed(true));
             ruleSets.Set("false",
                     new ItemContainerRuleFixed(false));
-            ItemContainerRuleSets additionaRules = EntitySystem.BlackBoard.GetAdditionaItemContainerRuleSets();
-            if (additionaRules != null)
+            ItemContainerRuleSets additionalRules = EntitySystem.BlackBoard.GetAdditionaItemContainerRuleSets();
+            if (additionalRules != null)
             {
-                ruleSets.Merge(additionaRules);
+                ruleSets.Merge(additionalRules);
             }
             
             dropOMat = new ItemDropOMat() {
@@ -386,8 +386,8 @@ namespace Game
             if (ic == null) {
                 return;
             }
-            foreach (var def in EnumContainerContent(ic)) {
-                DestroyItem(def.a);
+            foreach (var entry in EnumContainerContent(ic)) {
+                DestroyItem(entry.a);
             }
             DestroyItemContainer(ic);
         }
@@ -495,7 +495,7 @@ namespace Game
             }
             var fromRule = this.GetRuleForItemContainer(fromContainer);
             var toRule = this.GetRuleForItemContainer(toContainer);
-            var rule = fromRule.CanEntityTakeOutItem(world, entity, item, fromContainer, ref errorMessage)
+            var rulesAllowMove = fromRule.CanEntityTakeOutItem(world, entity, item, fromContainer, ref errorMessage)
                 && toRule.CanEntityPutInItem(world, entity, item, toContainer, ref errorMessage)
                     && toRule.CanContainerHoldItem(world, item, toContainer, ref errorMessage);
             // The weight limit is skipped for moves inside one container, because the total weight
@@ -508,7 +508,7 @@ namespace Game
             }
             // The rule result is only looked at after the weight check, so an overweight move is
             // refused even when the rules would allow it.
-            if (!rule) {
+            if (!rulesAllowMove) {
                 return false;
             }
             // Scripts on both containers can veto the move after all the built-in rules have
@@ -537,12 +537,12 @@ namespace Game
             }
             var additionalWeight = 0f;
             if (additionalItem != null) {
-                var additionaDef = FindItemDefinition(additionalItem.DefinitionId);
+                var additionalItemDef = FindItemDefinition(additionalItem.DefinitionId);
                 // When override stacks are given, they replace the item's own stack count in the
                 // weight check, so a partial move is weighed as only the part that moves.
-                additionalWeight = (overrideStacks ?? (additionaDef.IsStackable ?
+                additionalWeight = (overrideStacks ?? (additionalItemDef.IsStackable ?
                                         additionalItem.Stacks : 1f)) *
-                                    additionaDef.Weight;
+                                    additionalItemDef.Weight;
             }
             var contentWeight = CalculateWeightOfContainerContent(container);
             return (additionalWeight + contentWeight - container.MaxCapacityWeight)
@@ -704,15 +704,15 @@ namespace Game
             // When every available stack is moved, the item itself changes container. Otherwise
             // the source keeps the rest and a new item holding the moved amount is created at the
             // destination.
-            var moveEntity = stacksToMove >= availableStacks;
-            if (moveEntity) {
+            var movesWholeItem = stacksToMove >= availableStacks;
+            if (movesWholeItem) {
                 this.RemoveItemFromContainer(fromContainer, it);
             } else {
                 this.SetItemStacksInContainer(it, it.Stacks - stacksToMove, fromContainer);
             }
             // ... add or stack
             if (finalItem == null) {
-                if (moveEntity) {
+                if (movesWholeItem) {
                     finalItem = it;
                     this.AddItemIntoContainer(toContainer, it);
                 } else {
@@ -722,7 +722,7 @@ namespace Game
             } else {
                 this.SetItemStacksInContainer(finalItem,
                         finalItem.Stacks + stacksToMove, toContainer);
-                if (moveEntity) {
+                if (movesWholeItem) {
                     this.DestroyItem(it);
                 }
             }
@@ -880,11 +880,11 @@ namespace Game
                     cha.EquipmentChangePhysicalResistance = 0.0f;
                     gear.ArmorTier = 0;
                     gear.WeaponTier = 0;
-                    var itemContainer = GetContainer(gear);
-                    if (itemContainer != null && itemContainer.ItemIds != null) {
+                    var gearContainer = GetContainer(gear);
+                    if (gearContainer != null && gearContainer.ItemIds != null) {
                         ArmorType? armorWeared = null; 
                         WeaponType? weaponWeared = null;
-                        foreach (var itemId in itemContainer.ItemIds) {
+                        foreach (var itemId in gearContainer.ItemIds) {
                             var item = FindItem(itemId);
                             if (item != null) {
                                 var itemDef = FindItemDefinition(item.DefinitionId);
@@ -1008,9 +1008,9 @@ namespace Game
                     // this code is a bit more complicated than it should be because of client\server code
                     // and how body changes are detected there
                     if (cha.TryToReEquipOnGetup != null && cha.TryToReEquipOnGetup.Count > 0) {
-                        var itemContainer2 = GetContainer(linkedItemContainerComponent);
-                        if (itemContainer2 != null && itemContainer2.ItemIds != null) {
-                            foreach (var itemId in itemContainer2.ItemIds) {
+                        var inventoryContainer = GetContainer(linkedItemContainerComponent);
+                        if (inventoryContainer != null && inventoryContainer.ItemIds != null) {
+                            foreach (var itemId in inventoryContainer.ItemIds) {
                                 if (cha.TryToReEquipOnGetup.Contains(itemId)) {
                                     var item = FindItem(itemId);
                                     if (item != null) {
@@ -1105,8 +1105,8 @@ namespace Game
             EventBusId.Broadcast<ItemContainer, Item>(EventBusIdEvent.ITEM_CONTAINER_UPDATE_ITEM, container.Id, container, item);
         }
 
-        public void SetItemParamEntityInContainer(Item item, long enitityUniqueId, ItemContainer container) {
-            item.ParamEntityUniqueId = enitityUniqueId;
+        public void SetItemParamEntityInContainer(Item item, long entityUniqueId, ItemContainer container) {
+            item.ParamEntityUniqueId = entityUniqueId;
             _UpdateEffectsCausedByItemsOnEntity(container.EntityUniqueId);
             EventBusId.Broadcast<ItemContainer, Item>(EventBusIdEvent.ITEM_CONTAINER_UPDATE_ITEM, container.Id, container, item);
         }
@@ -1245,8 +1245,8 @@ namespace Game
                 }
             }
             if (container.MergeInventoryIntoThis && inventoryEntityUniqueId > 0) {
-                var inventoyEntity = world.EntityWorld.EntityManager.GetEntityByUniqueId(inventoryEntityUniqueId);
-                var backpack = GetContainer(inventoyEntity?.GetComponent<ACItemContainer>());
+                var inventoryEntity = world.EntityWorld.EntityManager.GetEntityByUniqueId(inventoryEntityUniqueId);
+                var backpack = GetContainer(inventoryEntity?.GetComponent<ACItemContainer>());
                 if (backpack != null && backpack.ItemIds != null) {
                     foreach(var itemId in backpack.ItemIds) {
                         var it = FindItem(itemId);
@@ -1299,9 +1299,9 @@ namespace Game
         {
             float weight = 0;
 
-            foreach(var cont in EnumContainerContent(container)) {
-                var stacks = cont.b.IsStackable ? cont.a.Stacks : 1;
-                weight += stacks * cont.b.Weight;
+            foreach(var entry in EnumContainerContent(container)) {
+                var stacks = entry.b.IsStackable ? entry.a.Stacks : 1;
+                weight += stacks * entry.b.Weight;
             }
 
             return weight;
@@ -1618,9 +1618,9 @@ namespace Game
         /// <param name="itemDef"></param>
         public int CountStacks(ItemContainer container, ItemDefinition itemDef) {
             var stacks = 0;
-            foreach (var item in EnumContainerContent(container)) {
-                if (item.b.Id == itemDef.Id) {
-                    stacks += item.b.IsStackable ? item.a.Stacks : 1;
+            foreach (var entry in EnumContainerContent(container)) {
+                if (entry.b.Id == itemDef.Id) {
+                    stacks += entry.b.IsStackable ? entry.a.Stacks : 1;
                 }
             }
             return stacks;
@@ -1760,9 +1760,9 @@ namespace Game
             } else {
                 // Every cost is checked before anything is removed, so a missing resource throws
                 // with nothing consumed.
-                foreach(var deflQty in costsDefId) {
-                    if (deflQty.Value > 0 && !this.HasContainerItemsOfType(itemContainer,
-                            this.FindItemDefinition(deflQty.Key), deflQty.Value)) {
+                foreach(var defIdQty in costsDefId) {
+                    if (defIdQty.Value > 0 && !this.HasContainerItemsOfType(itemContainer,
+                            this.FindItemDefinition(defIdQty.Key), defIdQty.Value)) {
                         throw new GameRuleException("Not enough resources.");
                     }
                 }
@@ -1925,16 +1925,16 @@ namespace Game
                 }
                 this.RemoveCostsInventoryOrContainer(e, itemContainer, resourceCost);
             } else {
-                foreach(var deflQty in resourceCost) {
-                    if (deflQty.Value > 0 && !this.HasContainerItemsOfType(itemContainer,
-                            this.FindItemDefinitionByReadableId(deflQty.Key), deflQty.Value)) {
+                foreach(var readableIdQty in resourceCost) {
+                    if (readableIdQty.Value > 0 && !this.HasContainerItemsOfType(itemContainer,
+                            this.FindItemDefinitionByReadableId(readableIdQty.Key), readableIdQty.Value)) {
                         throw new GameRuleException("You need more pigments to change your ability loadout.");
                     }
                 }
-                foreach(var defIdQty in resourceCost) {
-                    if (defIdQty.Value > 0) {
+                foreach(var readableIdQty in resourceCost) {
+                    if (readableIdQty.Value > 0) {
                         this.RemoveAndDeleteItemsOfTypeFromContainer(itemContainer,
-                                this.FindItemDefinitionByReadableId(defIdQty.Key), defIdQty.Value);
+                                this.FindItemDefinitionByReadableId(readableIdQty.Key), readableIdQty.Value);
                     }
                 }
             }

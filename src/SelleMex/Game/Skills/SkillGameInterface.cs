@@ -1313,10 +1313,10 @@ namespace SelleMex.Game.Skills
 			items.SetItemNameCreatorInContainer(item, nameCreator, container);
 		}
 
-		public void SetItemParamEntityUid(SelleMex.Data.Item.Item item, long enitityUniqueId, ItemContainer container)
+		public void SetItemParamEntityUid(SelleMex.Data.Item.Item item, long entityUniqueId, ItemContainer container)
 		{
-			if (log.IsInfoEnabled) log.InfoFormat("set item {0} param entity uid to {1}", item, enitityUniqueId);
-			items.SetItemParamEntityInContainer(item, enitityUniqueId, container);
+			if (log.IsInfoEnabled) log.InfoFormat("set item {0} param entity uid to {1}", item, entityUniqueId);
+			items.SetItemParamEntityInContainer(item, entityUniqueId, container);
 		}
 
 		public void SetItemParamString(SelleMex.Data.Item.Item item, string paramString, ItemContainer container)

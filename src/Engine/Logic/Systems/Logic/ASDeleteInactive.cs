@@ -61,7 +61,7 @@ namespace Engine.Logic.Systems.Logic
 
 		public override void Process(Entity entity)
 		{
-			var cInactive = entity.GetComponent<ACLastActive>();
+			var cLastActive = entity.GetComponent<ACLastActive>();
 			bool preventedByItem = false;
 
 			// An empty item type turns the item exemption off. The check only applies when the
@@ -73,9 +73,9 @@ namespace Engine.Logic.Systems.Logic
 				if (container != null && container.Type == ItemContainerType.INVENTORY)
 				{
 					// check if actor has item that prevents inactivity
-					foreach (var ent in items.EnumContainerContent(container))
+					foreach (var entry in items.EnumContainerContent(container))
 					{
-						if (ent.b.Type == balancing.InactivityPreventedByItemTypeInInventory)
+						if (entry.b.Type == balancing.InactivityPreventedByItemTypeInInventory)
 						{
 							preventedByItem = true;
 							break;
@@ -86,7 +86,7 @@ namespace Engine.Logic.Systems.Logic
 
 			// Offline happens once more time than the timeout has passed since the last activity;
 			// exactly equal is still active.
-			if (!preventedByItem && world.Clock.Time - cInactive.TimeOfLastActivity > balancing.InactivityTimeout)
+			if (!preventedByItem && world.Clock.Time - cLastActive.TimeOfLastActivity > balancing.InactivityTimeout)
 			{
 				ACScript cScript = entity.GetComponent<ACScript>();
 				if (cScript != null && !string.IsNullOrEmpty(cScript.CallbackOnTakingOffline))

@@ -30,7 +30,7 @@ namespace Engine.Logic.Systems.Logic
 		/// Maps each max-count key to link unique ids in order of arrival; the first entry is the
 		/// oldest and is removed first when over the limit.
 		/// </summary>
-		Dictionary<string, List<long>> mapCountMap = new Dictionary<string, List<long>>();
+		Dictionary<string, List<long>> linkUidsByMaxCountKey = new Dictionary<string, List<long>>();
 
 		public ASEffectLink()
 			: base(Aspect.One(typeof(ACEffectLink), typeof(ACEffectLinkTarget)))
@@ -64,11 +64,11 @@ namespace Engine.Logic.Systems.Logic
 				var cEffL = ent.GetComponent<ACEffectLink>();
 				if (string.IsNullOrEmpty(cEffL.MaxCountKey))
 					continue;
-				if (!mapCountMap.ContainsKey(cEffL.MaxCountKey))
+				if (!linkUidsByMaxCountKey.ContainsKey(cEffL.MaxCountKey))
 				{
-					mapCountMap[cEffL.MaxCountKey] = new List<long>();
+					linkUidsByMaxCountKey[cEffL.MaxCountKey] = new List<long>();
 				}
-				mapCountMap[cEffL.MaxCountKey].Add(ent.UniqueId);
+				linkUidsByMaxCountKey[cEffL.MaxCountKey].Add(ent.UniqueId);
 			}
 		}
 
@@ -86,15 +86,15 @@ namespace Engine.Logic.Systems.Logic
 			{
 				if (!string.IsNullOrEmpty(cEffL.MaxCountKey))
 				{
-					if (mapCountMap.ContainsKey(cEffL.MaxCountKey))
+					if (linkUidsByMaxCountKey.ContainsKey(cEffL.MaxCountKey))
 					{
-						var list = mapCountMap[cEffL.MaxCountKey];
+						var list = linkUidsByMaxCountKey[cEffL.MaxCountKey];
 						// A key whose list becomes empty is dropped, so the map only holds keys
 						// that are in use.
 						list.Remove(entity.UniqueId);
 						if (list.Count == 0)
 						{
-							mapCountMap.Remove(cEffL.MaxCountKey);
+							linkUidsByMaxCountKey.Remove(cEffL.MaxCountKey);
 						}
 					}
 				}
@@ -248,11 +248,11 @@ namespace Engine.Logic.Systems.Logic
 			{
 				if (!string.IsNullOrEmpty(cEffL.MaxCountKey))
 				{
-					if (!mapCountMap.ContainsKey(cEffL.MaxCountKey))
+					if (!linkUidsByMaxCountKey.ContainsKey(cEffL.MaxCountKey))
 					{
-						mapCountMap[cEffL.MaxCountKey] = new List<long>();
+						linkUidsByMaxCountKey[cEffL.MaxCountKey] = new List<long>();
 					}
-					var list = mapCountMap[cEffL.MaxCountKey];
+					var list = linkUidsByMaxCountKey[cEffL.MaxCountKey];
 					list.Add(entity.UniqueId);
 
 					// delete oldest connections if too many

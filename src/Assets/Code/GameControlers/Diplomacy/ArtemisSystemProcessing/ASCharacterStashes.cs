@@ -68,27 +68,27 @@ namespace Assets.Code.GameControlers.Diplomacy.ArtemisSystemProcessing
 
         private void Process(Entity entity)
         {
-            var acc = entity.GetComponent<ACCharacter>();
-            if (acc != null && acc.IsPlayerCharacter)
+            var character = entity.GetComponent<ACCharacter>();
+            if (character != null && character.IsPlayerCharacter)
             {
-                if (acc.tmpPrivateStashLocations == null)
+                if (character.tmpPrivateStashLocations == null)
                 {
-                    acc.tmpPrivateStashLocations = new List<Vec2>();
+                    character.tmpPrivateStashLocations = new List<Vec2>();
                 }
                 // Cleared on every run, so a stash that is emptied or removed drops off the list
                 // at the next interval instead of lingering.
-                acc.tmpPrivateStashLocations.Clear();
+                character.tmpPrivateStashLocations.Clear();
 
                 foreach (var stashEntity in stashes)
                 {
                     var stashComponent = stashEntity.GetComponent<ACSecretStashMulti>();
 
-                    int containerListId = 0;
+                    int itemContainerId = 0;
                     // The map is keyed by the character's unique id; a stash with no container for
                     // this character is skipped.
-                    if (stashComponent.EntityUidToItemContainerIdMap != null && stashComponent.EntityUidToItemContainerIdMap.TryGetValue(entity.UniqueId, out containerListId))
+                    if (stashComponent.EntityUidToItemContainerIdMap != null && stashComponent.EntityUidToItemContainerIdMap.TryGetValue(entity.UniqueId, out itemContainerId))
                     {
-                        var ic = items.FindItemContainer(containerListId);
+                        var ic = items.FindItemContainer(itemContainerId);
                         if (ic != null)
                         {
                             // Only stashes that still hold items are listed; an empty container
@@ -97,7 +97,7 @@ namespace Assets.Code.GameControlers.Diplomacy.ArtemisSystemProcessing
                             {
                                 // One position is added per stash, so a character with containers
                                 // in two stashes gets two entries.
-                                acc.tmpPrivateStashLocations.Add(PositionHelper.GetPosition(stashEntity));
+                                character.tmpPrivateStashLocations.Add(PositionHelper.GetPosition(stashEntity));
                             }
                         }
                     }

@@ -45,7 +45,7 @@ namespace Assets.Code.GameControlers.Diplomacy.ArtemisSystemProcessing
 
         public override void Process(Entity entity)
         {
-            var acc = entity.GetComponent<ACCharacter>();
+            var character = entity.GetComponent<ACCharacter>();
             var position = PositionHelper.GetPosition(entity);
 
             // Zero is the group used when there are no zones, no zone or ground here, or the
@@ -65,7 +65,7 @@ namespace Assets.Code.GameControlers.Diplomacy.ArtemisSystemProcessing
 
             // Written on every update, so a character leaving a ground zone falls back to zero at
             // once.
-            acc.VisibilityGroup = targetVisibilityGroup;
+            character.VisibilityGroup = targetVisibilityGroup;
         }
     }
 }
