@@ -138,18 +138,18 @@ namespace SelleMex.Game.Skills
             {
                 var soundId = ScriptEngineUtils.ToReadableString(env, 1);
                 var pos = ScriptEngineUtils.ToVec2(env, 2);
-                // Volume is 0 when argument 3 is omitted. The value is passed on as given.
-                float volume = 0.0f;
+                // The radius is 0 when argument 3 is omitted. The value is passed on as given.
+                float radius = 0.0f;
                 if (ScriptEngineUtils.IsParameterSet(env, 3))
                 {
-                    volume = ScriptEngineUtils.ToFloat(env, 3);
+                    radius = ScriptEngineUtils.ToFloat(env, 3);
                 }
-                if (log.IsDebugEnabled) log.DebugFormat("SoundAt {0} {1} {2}", soundId, pos, volume);
+                if (log.IsDebugEnabled) log.DebugFormat("SoundAt {0} {1} {2}", soundId, pos, radius);
 
                 // The skill instance hash code identifies the sound source, and 0 is used when no
                 // call is running. SoundStopAt passes the same value, so both refer to sounds by
                 // the same instance key.
-                gameInterface.SoundPlayAt(DimensionExecuteContextSkillInstance, soundId, pos, executeContextSkillInstance != null ? executeContextSkillInstance.GetHashCode() : 0, volume);
+                gameInterface.SoundPlayAt(DimensionExecuteContextSkillInstance, soundId, pos, executeContextSkillInstance != null ? executeContextSkillInstance.GetHashCode() : 0, radius);
 
                 ScriptEngineUtils.LuaPop(env, Lua.LuaGetTop(l));
 
@@ -161,14 +161,14 @@ namespace SelleMex.Game.Skills
             {
                 var soundId = ScriptEngineUtils.ToReadableString(env, 1);
                 var pos = ScriptEngineUtils.ToVec2(env, 2);
-                float volume = 0.0f;
+                float radius = 0.0f;
                 if (ScriptEngineUtils.IsParameterSet(env, 3))
                 {
-                    volume = ScriptEngineUtils.ToFloat(env, 3);
+                    radius = ScriptEngineUtils.ToFloat(env, 3);
                 }
-                if (log.IsDebugEnabled) log.DebugFormat("SoundStopAt {0} {1} {2}", soundId, pos, volume);
+                if (log.IsDebugEnabled) log.DebugFormat("SoundStopAt {0} {1} {2}", soundId, pos, radius);
 
-                gameInterface.SoundStopAt(DimensionExecuteContextSkillInstance, soundId, pos, executeContextSkillInstance != null ? executeContextSkillInstance.GetHashCode() : 0, volume);
+                gameInterface.SoundStopAt(DimensionExecuteContextSkillInstance, soundId, pos, executeContextSkillInstance != null ? executeContextSkillInstance.GetHashCode() : 0, radius);
 
                 ScriptEngineUtils.LuaPop(env, Lua.LuaGetTop(l));
 
@@ -179,22 +179,22 @@ namespace SelleMex.Game.Skills
             PushAndStoreNativeCall(env, (LuaState l) =>
             {
                 var entity = ScriptEngineUtils.ToObject<Entity>(env, 1);
-                var unitName = ScriptEngineUtils.ToReadableString(env, 2);
-                var titleText = ScriptEngineUtils.ToReadableString(env, 3);
-                var actionText = ScriptEngineUtils.ToListString(env, 4);
+                var title = ScriptEngineUtils.ToReadableString(env, 2);
+                var onAnswer = ScriptEngineUtils.ToReadableString(env, 3);
+                var options = ScriptEngineUtils.ToListString(env, 4);
                 // Status text is optional and stays null when argument 5 is omitted.
-                string statusText = null;
+                string text = null;
                 if (ScriptEngineUtils.IsParameterSet(env, 5))
                 {
-                    statusText = ScriptEngineUtils.ToReadableString(env, 5);
+                    text = ScriptEngineUtils.ToReadableString(env, 5);
                 }
-                if (log.IsDebugEnabled) log.DebugFormat("ShowPopup {0} {1} {2} {3} {4}", entity, unitName, titleText, actionText, statusText);
+                if (log.IsDebugEnabled) log.DebugFormat("ShowPopup {0} {1} {2} {3} {4}", entity, title, onAnswer, options, text);
 
                 // The popup is only shown inside a call whose caster unique id is positive.
                 // Otherwise the call silently does nothing.
                 if (executeContextSkillInstance != null && executeContextSkillInstance.CasterUniqueId > 0)
                 {
-                    gameInterface.SkillShowPopup(executeContextSkillInstance, entity, unitName, titleText, actionText, statusText);
+                    gameInterface.SkillShowPopup(executeContextSkillInstance, entity, title, onAnswer, options, text);
                 }
 
                 ScriptEngineUtils.LuaPop(env, Lua.LuaGetTop(l));
@@ -254,26 +254,25 @@ namespace SelleMex.Game.Skills
 
             PushAndStoreNativeCall(env, (LuaState l) =>
             {
-                bool currentMode = ScriptEngineUtils.ToBool(env, 1);
-                var arg1 = ScriptEngineUtils.ToFloat(env, 2);
-                var arg2 = ScriptEngineUtils.ToReadableString(env, 3);
-                var arg3 = ScriptEngineUtils.ToVec2(env, 4);
-                var arg4 = ScriptEngineUtils.ToVec2(env, 5);
-                var arg5 = ScriptEngineUtils.ToFloat(env, 6);
-                var pixelHeight = ScriptEngineUtils.ToFloat(env, 7);
+                bool isRay = ScriptEngineUtils.ToBool(env, 1);
+                var radius = ScriptEngineUtils.ToFloat(env, 2);
+                var asset = ScriptEngineUtils.ToReadableString(env, 3);
+                var src = ScriptEngineUtils.ToVec2(env, 4);
+                var dst = ScriptEngineUtils.ToVec2(env, 5);
+                var velocity = ScriptEngineUtils.ToFloat(env, 6);
+                var range = ScriptEngineUtils.ToFloat(env, 7);
 
                 // Unlike the natives above, this reads the caster without a null check and needs a
                 // running skill call.
                 var casterEntity = FindEntityByUniqueId(executeContextSkillInstance.CasterUniqueId);
-                var sfxStr = ScriptEngineUtils.ToReadableString(env, 8);
-                var skillInst = executeContextSkillInstance;
-                var attackEffectType = ScriptEngineUtils.ToInt(env, 9);
+                var onHit = ScriptEngineUtils.ToReadableString(env, 8);
+                var entityHitCount = ScriptEngineUtils.ToInt(env, 9);
 
-                if (log.IsDebugEnabled) log.DebugFormat("SpawnProjectile {0} {1} {2} {3} {4} {5} {6} {7} {8}", currentMode, arg1, arg2, arg3, arg4, arg5, pixelHeight, sfxStr, attackEffectType);
+                if (log.IsDebugEnabled) log.DebugFormat("SpawnProjectile {0} {1} {2} {3} {4} {5} {6} {7} {8}", isRay, radius, asset, src, dst, velocity, range, onHit, entityHitCount);
 
                 // The skill instance and the caster entity are handed over with the projectile, so
                 // hits can be attributed to this skill.
-                var result = gameInterface.SpawnProjectile(DimensionExecuteContextSkillInstance, currentMode, arg1, arg2, arg3, arg4, arg5, pixelHeight, casterEntity, sfxStr, skillInst, attackEffectType);
+                var result = gameInterface.SpawnProjectile(DimensionExecuteContextSkillInstance, isRay, radius, asset, src, dst, velocity, range, casterEntity, onHit, executeContextSkillInstance, entityHitCount);
 
                 ScriptEngineUtils.LuaPop(env, Lua.LuaGetTop(l));
 
@@ -286,7 +285,7 @@ namespace SelleMex.Game.Skills
             
             PushAndStoreNativeCall(env, (LuaState l) =>
             {
-                var entity = (Entity)ScriptEngineUtils.ToObject<Entity>(env, 1);
+                var entity = ScriptEngineUtils.ToObject<Entity>(env, 1);
                 var dmg = ScriptEngineUtils.ToFloat(env, 2);
                 var dmgType = DamageType.TRUE_DMG;
                 if (ScriptEngineUtils.IsParameterSet(env, 3))
@@ -317,7 +316,7 @@ namespace SelleMex.Game.Skills
 
             PushAndStoreNativeCall(env, (LuaState l) =>
             {
-                var entity = (Entity)ScriptEngineUtils.ToObject<Entity>(env, 1);
+                var entity = ScriptEngineUtils.ToObject<Entity>(env, 1);
                 var heal = ScriptEngineUtils.ToFloat(env, 2);
                 if (log.IsDebugEnabled) log.DebugFormat("Heal {0} {1}", entity, heal);
 
@@ -339,7 +338,7 @@ namespace SelleMex.Game.Skills
 
             PushAndStoreNativeCall(env, (LuaState l) =>
             {
-                var entity = (Entity)ScriptEngineUtils.ToObject<Entity>(env, 1);
+                var entity = ScriptEngineUtils.ToObject<Entity>(env, 1);
                 var energy = ScriptEngineUtils.ToFloat(env, 2);
                 if (log.IsDebugEnabled) log.DebugFormat("Energy {0} {1}", entity, energy);
 
@@ -361,7 +360,7 @@ namespace SelleMex.Game.Skills
 
             PushAndStoreNativeCall(env, (LuaState l) =>
             {
-                var entity = (Entity)ScriptEngineUtils.ToObject<Entity>(env, 1);
+                var entity = ScriptEngineUtils.ToObject<Entity>(env, 1);
                 var strength = ScriptEngineUtils.ToFloat(env, 2);
                 var secondsDuration = ScriptEngineUtils.ToFloat(env, 3);
                 if (log.IsDebugEnabled) log.DebugFormat("Slow {0} {1} {2}", entity, strength, secondsDuration);
@@ -384,7 +383,7 @@ namespace SelleMex.Game.Skills
 
             PushAndStoreNativeCall(env, (LuaState l) =>
             {
-                var entity = (Entity)ScriptEngineUtils.ToObject<Entity>(env, 1);
+                var entity = ScriptEngineUtils.ToObject<Entity>(env, 1);
                 var secondsDuration = ScriptEngineUtils.ToFloat(env, 2);
                 if (log.IsDebugEnabled) log.DebugFormat("Invulnerable {0} {1}", entity, secondsDuration);
 
@@ -405,7 +404,7 @@ namespace SelleMex.Game.Skills
 
             PushAndStoreNativeCall(env, (LuaState l) =>
             {
-                var entity = (Entity)ScriptEngineUtils.ToObject<Entity>(env, 1);
+                var entity = ScriptEngineUtils.ToObject<Entity>(env, 1);
                 var secondsDuration = ScriptEngineUtils.ToFloat(env, 2);
                 if (log.IsDebugEnabled) log.DebugFormat("Stun {0} {1}", entity, secondsDuration);
 
@@ -429,8 +428,8 @@ namespace SelleMex.Game.Skills
                 var pos = ScriptEngineUtils.ToVec2(env, 1);
                 var radius = ScriptEngineUtils.ToFloat(env, 2);
                 var maxTargets = ScriptEngineUtils.ToInt(env, 3);
-                var exhaustive = ScriptEngineUtils.ToBool(env, 4);
-                var priorityList = ScriptEngineUtils.ToReadableString(env, 5);
+                var canTargetCaster = ScriptEngineUtils.ToBool(env, 4);
+                var whereEntityGroup = ScriptEngineUtils.ToReadableString(env, 5);
                 // QUERY_COMB_ANIMATE is the default filter when argument 6 is omitted. An integer
                 // is cast directly to QueryFlags.
                 var flags = QueryFlags.QUERY_COMB_ANIMATE;
@@ -438,7 +437,7 @@ namespace SelleMex.Game.Skills
                 {
                     flags = (QueryFlags)ScriptEngineUtils.ToInt(env, 6);
                 }
-                if (log.IsDebugEnabled) log.DebugFormat("QueryEntitySphereSorted {0} {1} {2} {3} {4} {5}", pos, radius, maxTargets, exhaustive, priorityList, flags);
+                if (log.IsDebugEnabled) log.DebugFormat("QueryEntitySphereSorted {0} {1} {2} {3} {4} {5}", pos, radius, maxTargets, canTargetCaster, whereEntityGroup, flags);
 
                 // queryResult is a shared buffer for all query natives. It is cleared first and
                 // copied onto the Lua stack before this native returns, so later queries cannot
@@ -446,7 +445,7 @@ namespace SelleMex.Game.Skills
                 queryResult.Clear();
 
                 var caster = FindEntityByUniqueId(executeContextSkillInstance.CasterUniqueId);
-                gameInterface.QueryEntitySphereSorted(caster, pos, radius, queryResult, maxTargets, exhaustive, priorityList, flags);
+                gameInterface.QueryEntitySphereSorted(caster, pos, radius, queryResult, maxTargets, canTargetCaster, whereEntityGroup, flags);
 
                 ScriptEngineUtils.LuaPop(env, Lua.LuaGetTop(l));
                 ScriptEngine.PushListEnityToStack(env, queryResult);
@@ -459,9 +458,9 @@ namespace SelleMex.Game.Skills
                 var pos = ScriptEngineUtils.ToVec2(env, 1);
                 var radius = ScriptEngineUtils.ToFloat(env, 2);
                 var maxTargets = ScriptEngineUtils.ToInt(env, 3);
-                var exhaustive = ScriptEngineUtils.ToBool(env, 4);
+                var canTargetCaster = ScriptEngineUtils.ToBool(env, 4);
                 var targetOrder = ScriptEngineUtils.ToReadableString(env, 5);
-                var classPriorityList = ScriptEngineUtils.ToReadableString(env, 6);
+                var whereEntityGroup = ScriptEngineUtils.ToReadableString(env, 6);
                 var flags = QueryFlags.QUERY_COMB_ANIMATE;
                 if (ScriptEngineUtils.IsParameterSet(env, 7))
                 {
@@ -469,14 +468,14 @@ namespace SelleMex.Game.Skills
                 }
                 // The flags are not included in this debug line, although they are passed to the
                 // query.
-                if (log.IsDebugEnabled) log.DebugFormat("QueryEntitySphereSmart {0} {1} {2} {3} {4} {5}", pos, radius, maxTargets, exhaustive, targetOrder, classPriorityList);
+                if (log.IsDebugEnabled) log.DebugFormat("QueryEntitySphereSmart {0} {1} {2} {3} {4} {5}", pos, radius, maxTargets, canTargetCaster, targetOrder, whereEntityGroup);
 
                 queryResult.Clear();
 
                 var caster = FindEntityByUniqueId(executeContextSkillInstance.CasterUniqueId);
                 // A null shape filter makes this a plain sphere query. The target order string
                 // goes through the cached parser, so repeated order strings are parsed once.
-                gameInterface.QueryEntitySphereSmart(caster, pos, radius, queryResult, maxTargets, TargetHelper.ParseTargetGroupOrderStringCached(targetOrder), exhaustive, null, classPriorityList, flags);
+                gameInterface.QueryEntitySphereSmart(caster, pos, radius, queryResult, maxTargets, TargetHelper.ParseTargetGroupOrderStringCached(targetOrder), canTargetCaster, null, whereEntityGroup, flags);
 
                 ScriptEngineUtils.LuaPop(env, Lua.LuaGetTop(l));
                 ScriptEngine.PushListEnityToStack(env, queryResult);
@@ -487,28 +486,28 @@ namespace SelleMex.Game.Skills
             PushAndStoreNativeCall(env, (LuaState l) =>
             {
                 var pos = ScriptEngineUtils.ToVec2(env, 1);
-                // Argument 2 is a direction vector and argument 3 the cone angle in radians.
-                var angle = ScriptEngineUtils.ToVec2(env, 2);
-                var angleRad = ScriptEngineUtils.ToFloat(env, 3);
+                // Argument 2 is a direction vector and argument 3 the cone angle in degrees.
+                var direction = ScriptEngineUtils.ToVec2(env, 2);
+                var angleInDeg = ScriptEngineUtils.ToFloat(env, 3);
                 var radius = ScriptEngineUtils.ToFloat(env, 4);
                 var maxTargets = ScriptEngineUtils.ToInt(env, 5);
-                var exhaustive = ScriptEngineUtils.ToBool(env, 6);
+                var canTargetCaster = ScriptEngineUtils.ToBool(env, 6);
                 var targetOrder = ScriptEngineUtils.ToReadableString(env, 7);
-                var classPriorityList = ScriptEngineUtils.ToReadableString(env, 8);
+                var whereEntityGroup = ScriptEngineUtils.ToReadableString(env, 8);
                 var flags = QueryFlags.QUERY_COMB_ANIMATE;
                 if (ScriptEngineUtils.IsParameterSet(env, 9))
                 {
                     flags = (QueryFlags)ScriptEngineUtils.ToInt(env, 9);
                 }
-                if (log.IsDebugEnabled) log.DebugFormat("QueryEntityConeSmart {0} {1} {2} {3} {4} {5} {6} {7} {8}", pos, angle, angleRad, radius, maxTargets, exhaustive, targetOrder, classPriorityList, flags);
+                if (log.IsDebugEnabled) log.DebugFormat("QueryEntityConeSmart {0} {1} {2} {3} {4} {5} {6} {7} {8}", pos, direction, angleInDeg, radius, maxTargets, canTargetCaster, targetOrder, whereEntityGroup, flags);
 
                 // The search is a sphere of the given radius around pos, narrowed by the cone
                 // filter. Entities inside the radius but outside the cone are dropped.
-                var conePred = TargetHelper.CreateShapeFilterCone(pos, angle, radius, angleRad);
+                var conePred = TargetHelper.CreateShapeFilterCone(pos, direction, radius, angleInDeg);
                 queryResult.Clear();
 
                 var caster = FindEntityByUniqueId(executeContextSkillInstance.CasterUniqueId);
-                gameInterface.QueryEntitySphereSmart(caster, pos, radius, queryResult, maxTargets, TargetHelper.ParseTargetGroupOrderStringCached(targetOrder), exhaustive, conePred, classPriorityList, flags);
+                gameInterface.QueryEntitySphereSmart(caster, pos, radius, queryResult, maxTargets, TargetHelper.ParseTargetGroupOrderStringCached(targetOrder), canTargetCaster, conePred, whereEntityGroup, flags);
 
                 ScriptEngineUtils.LuaPop(env, Lua.LuaGetTop(l));
                 ScriptEngine.PushListEnityToStack(env, queryResult);
@@ -523,15 +522,15 @@ namespace SelleMex.Game.Skills
                 var fromWidth = ScriptEngineUtils.ToFloat(env, 3);
                 var toWidth = ScriptEngineUtils.ToFloat(env, 4);
                 var maxTargets = ScriptEngineUtils.ToInt(env, 5);
-                var exhaustive = ScriptEngineUtils.ToBool(env, 6);
+                var canTargetCaster = ScriptEngineUtils.ToBool(env, 6);
                 var targetOrder = ScriptEngineUtils.ToReadableString(env, 7);
-                var classPriorityList = ScriptEngineUtils.ToReadableString(env, 8);
+                var whereEntityGroup = ScriptEngineUtils.ToReadableString(env, 8);
                 var flags = QueryFlags.QUERY_COMB_ANIMATE;
                 if (ScriptEngineUtils.IsParameterSet(env, 9))
                 {
                     flags = (QueryFlags)ScriptEngineUtils.ToInt(env, 9);
                 }
-                if (log.IsDebugEnabled) log.DebugFormat("QueryEntitySymetricTrapezoidSmart {0} {1} {2} {3} {4} {5} {6} {7} {8}", from, to, fromWidth, toWidth, maxTargets, exhaustive, targetOrder, classPriorityList, flags);
+                if (log.IsDebugEnabled) log.DebugFormat("QueryEntitySymetricTrapezoidSmart {0} {1} {2} {3} {4} {5} {6} {7} {8}", from, to, fromWidth, toWidth, maxTargets, canTargetCaster, targetOrder, whereEntityGroup, flags);
 
                 // sphere.a is the center and sphere.b the radius of a circle enclosing the
                 // trapezoid. The shape filter then keeps only positions inside the trapezoid
@@ -542,7 +541,7 @@ namespace SelleMex.Game.Skills
                 queryResult.Clear();
 
                 var caster = FindEntityByUniqueId(executeContextSkillInstance.CasterUniqueId);
-                gameInterface.QueryEntitySphereSmart(caster, sphere.a, sphere.b, queryResult, maxTargets, TargetHelper.ParseTargetGroupOrderStringCached(targetOrder), exhaustive, shapeFilter, classPriorityList, flags);
+                gameInterface.QueryEntitySphereSmart(caster, sphere.a, sphere.b, queryResult, maxTargets, TargetHelper.ParseTargetGroupOrderStringCached(targetOrder), canTargetCaster, shapeFilter, whereEntityGroup, flags);
 
                 ScriptEngineUtils.LuaPop(env, Lua.LuaGetTop(l));
                 ScriptEngine.PushListEnityToStack(env, queryResult);
@@ -552,20 +551,20 @@ namespace SelleMex.Game.Skills
 
             PushAndStoreNativeCall(env, (LuaState l) =>
             {
-                var target = (Entity)ScriptEngineUtils.ToObject<Entity>(env, 1);
-                var attackEffectType = (EffectType)ScriptEngineUtils.ToInt(env, 2);
-                var durationSeconds = ScriptEngineUtils.ToFloat(env, 3);
-                var skillPoints = ScriptEngineUtils.ToFloat(env, 4);
-                // disableOnEffectCaused defaults to false and salt to 0 when omitted.
-                var disableOnEffectCaused = ScriptEngineUtils.IsParameterSet(env, 5) ? ScriptEngineUtils.ToBool(env, 5) : false;
-                var salt = ScriptEngineUtils.IsParameterSet(env, 6) ? ScriptEngineUtils.ToInt(env, 6) : 0;
-                if (log.IsDebugEnabled) log.DebugFormat("AddEffect {0} {1} {2} {3} {4} {5}", target, attackEffectType, durationSeconds, skillPoints, disableOnEffectCaused, salt);
+                var target = ScriptEngineUtils.ToObject<Entity>(env, 1);
+                var effectType = (EffectType)ScriptEngineUtils.ToInt(env, 2);
+                var factor = ScriptEngineUtils.ToFloat(env, 3);
+                var duration = ScriptEngineUtils.ToFloat(env, 4);
+                // endsOnCast defaults to false and param to 0 when omitted.
+                var endsOnCast = ScriptEngineUtils.IsParameterSet(env, 5) ? ScriptEngineUtils.ToBool(env, 5) : false;
+                var param = ScriptEngineUtils.IsParameterSet(env, 6) ? ScriptEngineUtils.ToInt(env, 6) : 0;
+                if (log.IsDebugEnabled) log.DebugFormat("AddEffect {0} {1} {2} {3} {4} {5}", target, effectType, factor, duration, endsOnCast, param);
 
                 if (target != null)
                 {
                     // A null callback name separates this from AddEffectWithCallback. Both paths
                     // share one game interface call.
-                    gameInterface.AddEffect(target, attackEffectType, durationSeconds, skillPoints, executeContextSkillInstance, null, disableOnEffectCaused, salt);
+                    gameInterface.AddEffect(target, effectType, factor, duration, executeContextSkillInstance, null, endsOnCast, param);
                 }
                 else
                 {
@@ -580,20 +579,20 @@ namespace SelleMex.Game.Skills
 
             PushAndStoreNativeCall(env, (LuaState l) =>
             {
-                var target = (Entity)ScriptEngineUtils.ToObject<Entity>(env, 1);
-                var attackEffectType = (EffectType)ScriptEngineUtils.ToInt(env, 2);
-                var durationSeconds = ScriptEngineUtils.ToFloat(env, 3);
-                var skillPoints = ScriptEngineUtils.ToFloat(env, 4);
+                var target = ScriptEngineUtils.ToObject<Entity>(env, 1);
+                var effectType = (EffectType)ScriptEngineUtils.ToInt(env, 2);
+                var factor = ScriptEngineUtils.ToFloat(env, 3);
+                var duration = ScriptEngineUtils.ToFloat(env, 4);
                 // Argument 5 is the name of a Lua function. The callback is given as a name, not
                 // as a function value.
                 var effectCausedCallbackFunctionName = ScriptEngineUtils.ToReadableString(env, 5);
-                var disableOnEffectCaused = ScriptEngineUtils.IsParameterSet(env, 6) ? ScriptEngineUtils.ToBool(env, 6) : false;
-                var salt = ScriptEngineUtils.IsParameterSet(env, 7) ? ScriptEngineUtils.ToInt(env, 7) : 0;
-                if (log.IsDebugEnabled) log.DebugFormat("AddEffectWithCallback {0} {1} {2} {3} {4} {5} {6}", target, attackEffectType, durationSeconds, skillPoints, effectCausedCallbackFunctionName, disableOnEffectCaused, salt);
+                var endsOnCast = ScriptEngineUtils.IsParameterSet(env, 6) ? ScriptEngineUtils.ToBool(env, 6) : false;
+                var param = ScriptEngineUtils.IsParameterSet(env, 7) ? ScriptEngineUtils.ToInt(env, 7) : 0;
+                if (log.IsDebugEnabled) log.DebugFormat("AddEffectWithCallback {0} {1} {2} {3} {4} {5} {6}", target, effectType, factor, duration, effectCausedCallbackFunctionName, endsOnCast, param);
 
                 if (target != null)
                 {
-                    gameInterface.AddEffect(target, attackEffectType, durationSeconds, skillPoints, executeContextSkillInstance, effectCausedCallbackFunctionName, disableOnEffectCaused, salt);
+                    gameInterface.AddEffect(target, effectType, factor, duration, executeContextSkillInstance, effectCausedCallbackFunctionName, endsOnCast, param);
                 }
                 else
                 {
@@ -608,16 +607,16 @@ namespace SelleMex.Game.Skills
 
             PushAndStoreNativeCall(env, (LuaState l) =>
             {
-                var target = (Entity)ScriptEngineUtils.ToObject<Entity>(env, 1);
-                var attackEffectType = (EffectType)ScriptEngineUtils.ToInt(env, 2);
-                if (log.IsDebugEnabled) log.DebugFormat("CountEffectsCausedBySkill {0} {1}", target, attackEffectType);
+                var target = ScriptEngineUtils.ToObject<Entity>(env, 1);
+                var effectType = (EffectType)ScriptEngineUtils.ToInt(env, 2);
+                if (log.IsDebugEnabled) log.DebugFormat("CountEffectsCausedBySkill {0} {1}", target, effectType);
 
                 var result = 0;
                 if (target != null)
                 {
                     // Only effects tied to the running skill instance are counted. A nil target
                     // yields 0.
-                    result = gameInterface.CountEffectsCausedBySkillInstance(target, executeContextSkillInstance, attackEffectType);
+                    result = gameInterface.CountEffectsCausedBySkillInstance(target, executeContextSkillInstance, effectType);
                 }
                 else
                 {
@@ -634,15 +633,15 @@ namespace SelleMex.Game.Skills
 
             PushAndStoreNativeCall(env, (LuaState l) =>
             {
-                var target = (Entity)ScriptEngineUtils.ToObject<Entity>(env, 1);
-                var attackEffectType = (EffectType)ScriptEngineUtils.ToInt(env, 2);
-                if (log.IsDebugEnabled) log.DebugFormat("CountEffects {0} {1}", target, attackEffectType);
+                var target = ScriptEngineUtils.ToObject<Entity>(env, 1);
+                var effectType = (EffectType)ScriptEngineUtils.ToInt(env, 2);
+                if (log.IsDebugEnabled) log.DebugFormat("CountEffects {0} {1}", target, effectType);
 
                 var result = 0;
                 if (target != null)
                 {
                     // This counts effects of the type from any source. A nil target yields 0.
-                    result = gameInterface.CountEffects(target, attackEffectType);
+                    result = gameInterface.CountEffects(target, effectType);
                 }
                 else
                 {
@@ -659,7 +658,7 @@ namespace SelleMex.Game.Skills
 
             PushAndStoreNativeCall(env, (LuaState l) =>
             {
-                var target = (Entity)ScriptEngineUtils.ToObject<Entity>(env, 1);
+                var target = ScriptEngineUtils.ToObject<Entity>(env, 1);
                 if (log.IsDebugEnabled) log.DebugFormat("RemoveEffectsCausedBySkill {0}", target);
 
                 var result = 0;
@@ -684,7 +683,7 @@ namespace SelleMex.Game.Skills
             PushAndStoreNativeCall(env, (LuaState l) =>
             {
                 var pos = ScriptEngineUtils.ToVec2(env, 1);
-                var attachTo = (Entity)ScriptEngineUtils.ToObject<Entity>(env, 2);
+                var attachTo = ScriptEngineUtils.ToObject<Entity>(env, 2);
                 var numCharges = ScriptEngineUtils.ToInt(env, 3);
                 var timeoutSeconds = ScriptEngineUtils.ToFloat(env, 4);
                 string functionName = ScriptEngineUtils.ToReadableString(env, 5);
@@ -724,15 +723,15 @@ namespace SelleMex.Game.Skills
             PushAndStoreNativeCall(env, (LuaState l) =>
             {
                 var pos = ScriptEngineUtils.ToVec2(env, 1);
-                var timeoutSeconds = ScriptEngineUtils.ToFloat(env, 2);
-                var radius = ScriptEngineUtils.ToFloat(env, 3);
+                var radius = ScriptEngineUtils.ToFloat(env, 2);
+                var timeout = ScriptEngineUtils.ToFloat(env, 3);
                 // Two Lua function names are passed: one for an entity entering the radius and one
-                // for expiry.
-                var functionNameOnEntity = ScriptEngineUtils.ToReadableString(env, 4);
-                var functionNameOnExpiry = ScriptEngineUtils.ToReadableString(env, 5);
-                if (log.IsDebugEnabled) log.DebugFormat("SpawnTrigger {0} {1} {2} {3} {4}", pos, timeoutSeconds, radius, functionNameOnEntity, functionNameOnExpiry);
+                // for an entity leaving it.
+                var enterCallback = ScriptEngineUtils.ToReadableString(env, 4);
+                var leaveCallback = ScriptEngineUtils.ToReadableString(env, 5);
+                if (log.IsDebugEnabled) log.DebugFormat("SpawnTrigger {0} {1} {2} {3} {4}", pos, radius, timeout, enterCallback, leaveCallback);
 
-                var trigger = gameInterface.SpawnTrigger(executeContextSkillInstance, pos, timeoutSeconds, radius, functionNameOnEntity, functionNameOnExpiry);
+                var trigger = gameInterface.SpawnTrigger(executeContextSkillInstance, pos, radius, timeout, enterCallback, leaveCallback);
 
                 ScriptEngineUtils.LuaPop(env, Lua.LuaGetTop(l));
 
@@ -780,16 +779,16 @@ namespace SelleMex.Game.Skills
 
             PushAndStoreNativeCall(env, (LuaState l) =>
             {
-                var fromEntity = (Entity)ScriptEngineUtils.ToObject<Entity>(env, 1);
-                var toEntity = (Entity)ScriptEngineUtils.ToObject<Entity>(env, 2);
-                var determineAttachEntityMethod = ScriptEngineUtils.ToInt(env, 3);
-                var determineAttachPositionMethod = ScriptEngineUtils.ToReadableString(env, 4);
-                var timeoutFunctionName = ScriptEngineUtils.ToReadableString(env, 5);
-                var timeoutSeconds = ScriptEngineUtils.ToFloat(env, 6);
-                var sfxName = ScriptEngineUtils.ToReadableString(env, 7);
-                if (log.IsDebugEnabled) log.DebugFormat("CreateLink {0} {1} {2} {3} {4} {5} {6}", fromEntity, toEntity, determineAttachEntityMethod, determineAttachPositionMethod, timeoutFunctionName, timeoutSeconds, sfxName);
+                var fromEntity = ScriptEngineUtils.ToObject<Entity>(env, 1);
+                var toEntity = ScriptEngineUtils.ToObject<Entity>(env, 2);
+                var maxCount = ScriptEngineUtils.ToInt(env, 3);
+                var linkType = ScriptEngineUtils.ToReadableString(env, 4);
+                var onBreakCallback = ScriptEngineUtils.ToReadableString(env, 5);
+                var maxDistance = ScriptEngineUtils.ToFloat(env, 6);
+                var asset = ScriptEngineUtils.ToReadableString(env, 7);
+                if (log.IsDebugEnabled) log.DebugFormat("CreateLink {0} {1} {2} {3} {4} {5} {6}", fromEntity, toEntity, maxCount, linkType, onBreakCallback, maxDistance, asset);
 
-                var linkEntity = gameInterface.CreateLink(executeContextSkillInstance, fromEntity, toEntity, determineAttachEntityMethod, determineAttachPositionMethod, timeoutFunctionName, timeoutSeconds, sfxName);
+                var linkEntity = gameInterface.CreateLink(executeContextSkillInstance, fromEntity, toEntity, maxCount, linkType, onBreakCallback, maxDistance, asset);
                 // The link entity is registered on the skill instance so that the instance is kept
                 // from cleanup while the link exists.
                 executeContextSkillInstance.AddEntityPreventingCleanup(linkEntity);
@@ -912,7 +911,7 @@ end
             // These flags record how far setup got, so the catch block only undoes steps that
             // actually ran.
             bool dimPushed = false;
-            bool ctxPushed = false;
+            bool callFinished = false;
             try
             {
                 // save global state
@@ -960,7 +959,7 @@ end
                 // handled in the catch block.
                 ScriptEngine.Call(env, functionName, targetPos, targetEntity, parameter);
 
-                ctxPushed = true;
+                callFinished = true;
                 PopDimension();
                 
                 // restore old state before call scope
@@ -972,7 +971,7 @@ end
  
                 // This runs only when setup reached the dimension push but the function did not
                 // finish, so the dimension and the Lua context are unwound once.
-                if (dimPushed && !ctxPushed)
+                if (dimPushed && !callFinished)
                 {
                     PopDimension();
                     ScriptEngine.Call(env, "PopContext");
