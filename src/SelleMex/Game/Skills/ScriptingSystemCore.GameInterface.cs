@@ -1196,15 +1196,15 @@ namespace SelleMex.Game.Skills
             PushAndStoreNativeCall(env, l =>
             {
                 var pos = ScriptEngineUtils.ToVec2(env, 1);
-                var size = ScriptEngineUtils.ToFloat(env, 2);
+                var duration = ScriptEngineUtils.ToFloat(env, 2);
                 
                 if (log.IsDebugEnabled)
                 {
-                    log.DebugFormat("PingMap {0} {1}", pos, size);
+                    log.DebugFormat("PingMap {0} {1}", pos, duration);
                 }
                 
                 // Global pings go to the current Dimension only.
-                gameInterface.PingMapGlobal(Dimension,pos, size);
+                gameInterface.PingMapGlobal(Dimension,pos, duration);
                 ScriptEngineUtils.LuaPop(env, Lua.LuaGetTop(l));
                 return 0;
             });
@@ -1214,15 +1214,15 @@ namespace SelleMex.Game.Skills
             PushAndStoreNativeCall(env, l =>
             {
                 var pos = ScriptEngineUtils.ToVec2(env, 1);
-                var size = ScriptEngineUtils.ToFloat(env, 2);
-                var liveTime = ScriptEngineUtils.ToFloat(env, 3);
+                var duration = ScriptEngineUtils.ToFloat(env, 2);
+                var radius = ScriptEngineUtils.ToFloat(env, 3);
                 
                 if (log.IsDebugEnabled)
                 {
-                    log.DebugFormat("PingMapLocal {0} {1} {2}", pos, size, liveTime);
+                    log.DebugFormat("PingMapLocal {0} {1} {2}", pos, duration, radius);
                 }
                 
-                gameInterface.PingMapLocal(Dimension, pos, size, liveTime);
+                gameInterface.PingMapLocal(Dimension, pos, duration, radius);
                 ScriptEngineUtils.LuaPop(env, Lua.LuaGetTop(l));
                 return 0;
             });
@@ -1232,15 +1232,15 @@ namespace SelleMex.Game.Skills
             PushAndStoreNativeCall(env, l =>
             {
                 var pos = ScriptEngineUtils.ToVec2(env, 1);
-                var lifetime = ScriptEngineUtils.ToFloat(env, 2);
+                var radius = ScriptEngineUtils.ToFloat(env, 2);
                 var text = ScriptEngineUtils.ToReadableString(env, 3);
                 
                 if (log.IsDebugEnabled)
                 {
-                    log.DebugFormat("SystemMsgLocal {0} {1} {2}", pos, lifetime, text);
+                    log.DebugFormat("SystemMsgLocal {0} {1} {2}", pos, radius, text);
                 }
                 
-                gameInterface.SystemMsgLocal(Dimension, pos, lifetime, text);
+                gameInterface.SystemMsgLocal(Dimension, pos, radius, text);
                 ScriptEngineUtils.LuaPop(env, Lua.LuaGetTop(l));
                 return 0;
             });
@@ -1294,27 +1294,26 @@ namespace SelleMex.Game.Skills
             PushAndStoreNativeCall(env, l =>
             {
                 var entity = ScriptEngineUtils.ToObject<Entity>(env, 1);
-                var sourceEntity = ScriptEngineUtils.ToObject<Entity>(env, 2);
+                var answeringEntity = ScriptEngineUtils.ToObject<Entity>(env, 2);
                 var title = ScriptEngineUtils.ToReadableString(env, 3);
-                var content = ScriptEngineUtils.ToReadableString(env, 4);
-                var sentences = ScriptEngineUtils.ToListString(env, 5);
-                string eventOnSelect = null;
-                // When no select event is given it stays null, and the popup is shown without a
-                // callback.
+                var onAnswer = ScriptEngineUtils.ToReadableString(env, 4);
+                var options = ScriptEngineUtils.ToListString(env, 5);
+                string text = null;
+                // When no text is given it stays null, and the popup is shown without one.
                 if (ScriptEngineUtils.IsParameterSet(env, 6))
                 {
-                    eventOnSelect = ScriptEngineUtils.ToReadableString(env, 6);
+                    text = ScriptEngineUtils.ToReadableString(env, 6);
                 }
                 
                 if (log.IsDebugEnabled)
                 {
-                    log.DebugFormat("ShowScriptPopup {0} {1} {2} {3} {4} {5}", entity, sourceEntity, title, content, sentences, eventOnSelect);
+                    log.DebugFormat("ShowScriptPopup {0} {1} {2} {3} {4} {5}", entity, answeringEntity, title, onAnswer, options, text);
                 }
                 
                 // A nil target is ignored without a warning, unlike the other popup functions.
                 if (entity != null)
                 {
-                    gameInterface.ScriptShowPopup(entity, sourceEntity, title, content, sentences, eventOnSelect);
+                    gameInterface.ScriptShowPopup(entity, answeringEntity, title, onAnswer, options, text);
                 }
                 
                 ScriptEngineUtils.LuaPop(env, Lua.LuaGetTop(l));
@@ -1367,9 +1366,9 @@ namespace SelleMex.Game.Skills
             PushAndStoreNativeCall(env, l =>
             {
                 var entity = ScriptEngineUtils.ToObject<Entity>(env, 1);
-                var key = ScriptEngineUtils.ToReadableString(env, 2);
-                // An omitted or nil text is passed on as null.
-                var text = ScriptEngineUtils.IsParameterSet(env, 3) ? ScriptEngineUtils.ToReadableString(env, 3) : null;
+                var text = ScriptEngineUtils.ToReadableString(env, 2);
+                // An omitted or nil UI template is passed on as null.
+                var uiTemplate = ScriptEngineUtils.IsParameterSet(env, 3) ? ScriptEngineUtils.ToReadableString(env, 3) : null;
                 
                 Dictionary<string, Value> dict = null;
                 // Arguments after the third are read as key/value pairs. For example,
@@ -1391,15 +1390,15 @@ namespace SelleMex.Game.Skills
                 
                 if (log.IsDebugEnabled)
                 {
-                    log.DebugFormat("SetInfoText {0} {1} {2} {3}", entity, key, text, dict);
+                    log.DebugFormat("SetInfoText {0} {1} {2} {3}", entity, text, uiTemplate, dict);
                 }
                 
                 if (entity != null)
                 {
-                    gameInterface.SetInfoText(entity, key, text, dict);
+                    gameInterface.SetInfoText(entity, text, uiTemplate, dict);
                 } else if (log.IsWarnEnabled)
                 {
-                    log.WarnFormat("can not set info text on null: {0}", key);
+                    log.WarnFormat("can not set info text on null: {0}", text);
                 }
                 
                 ScriptEngineUtils.LuaPop(env, Lua.LuaGetTop(l));
@@ -1410,28 +1409,28 @@ namespace SelleMex.Game.Skills
             // set a scheduled event that expires after a given time
             PushAndStoreNativeCall(env, l =>
             {
-                var enemy = ScriptEngineUtils.ToObject<Entity>(env, 1);
+                var receivingEntity = ScriptEngineUtils.ToObject<Entity>(env, 1);
                 var entity = ScriptEngineUtils.ToObject<Entity>(env, 2);
                 var eventName = ScriptEngineUtils.ToReadableString(env, 3);
-                var argument = ScriptEngineUtils.ToReadableString(env, 4);
-                var executeOnce = ScriptEngineUtils.ToBool(env, 5);
-                var cored = ScriptEngineUtils.ToReadableString(env, 6);
-                var onlyOnInRangeVisible = ScriptEngineUtils.ToBool(env, 7);
-                var duration = ScriptEngineUtils.ToFloat(env, 8);
+                var type = ScriptEngineUtils.ToReadableString(env, 4);
+                var hasPosition = ScriptEngineUtils.ToBool(env, 5);
+                var status = ScriptEngineUtils.ToReadableString(env, 6);
+                var isUnixTimestamp = ScriptEngineUtils.ToBool(env, 7);
+                var timestamp = ScriptEngineUtils.ToFloat(env, 8);
                 
                 if (log.IsDebugEnabled)
                 {
-                    log.DebugFormat("SetOneshotScheduledEvent {0} {1} {2} {3} {4} {5} {6} {7}", enemy, entity, eventName, argument, executeOnce, cored, onlyOnInRangeVisible, duration);
+                    log.DebugFormat("SetOneshotScheduledEvent {0} {1} {2} {3} {4} {5} {6} {7}", receivingEntity, entity, eventName, type, hasPosition, status, isUnixTimestamp, timestamp);
                 }
                 
                 if (entity != null)
                 {
-                    // The enemy may be nil. Only the entity is required before the event is
+                    // The receiving entity may be nil. Only the entity is required before the event is
                     // scheduled.
-                    gameInterface.SetOneshotScheduledEvent(enemy, entity, eventName, argument, executeOnce, cored, onlyOnInRangeVisible, duration);
+                    gameInterface.SetOneshotScheduledEvent(receivingEntity, entity, eventName, type, hasPosition, status, isUnixTimestamp, timestamp);
                 } else if (log.IsWarnEnabled)
                 {
-                    log.WarnFormat("can not set oneshot scheduled event {0} / {1} / {2} without entity", eventName, cored, argument);
+                    log.WarnFormat("can not set oneshot scheduled event {0} / {1} / {2} without entity", eventName, status, type);
                 }
                 
                 ScriptEngineUtils.LuaPop(env, Lua.LuaGetTop(l));
@@ -1444,23 +1443,23 @@ namespace SelleMex.Game.Skills
             {
                 var entity = ScriptEngineUtils.ToObject<Entity>(env, 1);
                 var eventName = ScriptEngineUtils.ToReadableString(env, 2);
-                var argument = ScriptEngineUtils.ToReadableString(env, 3);
-                var executeOnce = ScriptEngineUtils.ToBool(env, 4);
-                var cored = ScriptEngineUtils.ToReadableString(env, 5);
-                var onlyOnInRangeVisible = ScriptEngineUtils.ToBool(env, 6);
-                var delay = ScriptEngineUtils.ToFloat(env, 7);
+                var type = ScriptEngineUtils.ToReadableString(env, 3);
+                var hasPosition = ScriptEngineUtils.ToBool(env, 4);
+                var status = ScriptEngineUtils.ToReadableString(env, 5);
+                var isUnixTimestamp = ScriptEngineUtils.ToBool(env, 6);
+                var timestamp = ScriptEngineUtils.ToFloat(env, 7);
                 
                 if (log.IsDebugEnabled)
                 {
-                    log.DebugFormat("SetGlobalScheduledEvent {0} {1} {2} {3} {4} {5} {6}", entity, eventName, argument, executeOnce, cored, onlyOnInRangeVisible, delay);
+                    log.DebugFormat("SetGlobalScheduledEvent {0} {1} {2} {3} {4} {5} {6}", entity, eventName, type, hasPosition, status, isUnixTimestamp, timestamp);
                 }
                 
                 if (entity != null)
                 {
-                    gameInterface.SetGlobalScheduledEvent(entity, eventName, argument, executeOnce, cored, onlyOnInRangeVisible, delay);
+                    gameInterface.SetGlobalScheduledEvent(entity, eventName, type, hasPosition, status, isUnixTimestamp, timestamp);
                 } else if (log.IsWarnEnabled)
                 {
-                    log.WarnFormat("can not set global scheduled event {0} / {1} / {2} without entity", eventName, cored, argument);
+                    log.WarnFormat("can not set global scheduled event {0} / {1} / {2} without entity", eventName, status, type);
                 }
                 
                 ScriptEngineUtils.LuaPop(env, Lua.LuaGetTop(l));
@@ -1494,18 +1493,18 @@ namespace SelleMex.Game.Skills
             // remove oneshot scheduled event
             PushAndStoreNativeCall(env, l =>
             {
-                var enemy = ScriptEngineUtils.ToObject<Entity>(env, 1);
+                var receivingEntity = ScriptEngineUtils.ToObject<Entity>(env, 1);
                 var entity = ScriptEngineUtils.ToObject<Entity>(env, 2);
                 
                 if (log.IsDebugEnabled)
                 {
-                    log.DebugFormat("RemoveOneshotScheduledEvent {0} {1}", enemy, entity);
+                    log.DebugFormat("RemoveOneshotScheduledEvent {0} {1}", receivingEntity, entity);
                 }
                 
                 if (entity != null)
                 {
                     // As when setting the event, only the entity must be non-nil here.
-                    gameInterface.RemoveOneshotScheduledEvent(enemy, entity);
+                    gameInterface.RemoveOneshotScheduledEvent(receivingEntity, entity);
                 } else if (log.IsWarnEnabled)
                 {
                     log.WarnFormat("can not remove oneshot scheduled event without entity");
@@ -1546,23 +1545,23 @@ namespace SelleMex.Game.Skills
                 // optional, counted by position, and default to null or false.
                 int paramCount = Lua.LuaGetTop(l);
                 var entity = ScriptEngineUtils.ToObject<Entity>(env, 1);
-                var key = ScriptEngineUtils.ToReadableString(env, 2);
-                var text = ScriptEngineUtils.ToReadableString(env, 3);
-                var target = ScriptEngineUtils.ToBool(env, 4);
-                var mapIconPrefab = paramCount >= 5 ?  ScriptEngineUtils.ToReadableString(env, 5) : null;
-                var mapIconName = paramCount >= 6 ?  ScriptEngineUtils.ToReadableString(env, 6) : null;
-                var mapIconSizePrefab = paramCount >= 7 ?  ScriptEngineUtils.ToReadableString(env, 7) : null;
-                var popupPrefab = paramCount >= 8 ?  ScriptEngineUtils.ToReadableString(env, 8) : null;
-                var showArrow = paramCount >= 9 ? ScriptEngineUtils.ToBool(env, 9) : false;
+                var text = ScriptEngineUtils.ToReadableString(env, 2);
+                var image = ScriptEngineUtils.ToReadableString(env, 3);
+                var isBlinking = ScriptEngineUtils.ToBool(env, 4);
+                var textOwnerEntity = paramCount >= 5 ?  ScriptEngineUtils.ToReadableString(env, 5) : null;
+                var textOwnerClan = paramCount >= 6 ?  ScriptEngineUtils.ToReadableString(env, 6) : null;
+                var imageSuffixOwnerEntity = paramCount >= 7 ?  ScriptEngineUtils.ToReadableString(env, 7) : null;
+                var imageSuffixOwnerClan = paramCount >= 8 ?  ScriptEngineUtils.ToReadableString(env, 8) : null;
+                var isForcedInRange = paramCount >= 9 ? ScriptEngineUtils.ToBool(env, 9) : false;
                 
                 if (log.IsDebugEnabled)
                 {
-                    log.DebugFormat("SetMapMarker {0} {1} {2} {3} {4} {5} {6} {7} {8}", entity, key, text, target, mapIconPrefab, mapIconName, mapIconSizePrefab, popupPrefab, showArrow);
+                    log.DebugFormat("SetMapMarker {0} {1} {2} {3} {4} {5} {6} {7} {8}", entity, text, image, isBlinking, textOwnerEntity, textOwnerClan, imageSuffixOwnerEntity, imageSuffixOwnerClan, isForcedInRange);
                 }
                 
                 if (entity != null)
                 {
-                    gameInterface.SetMapMarker(entity, key, text, target, mapIconPrefab, mapIconName, mapIconSizePrefab, popupPrefab, showArrow);
+                    gameInterface.SetMapMarker(entity, text, image, isBlinking, textOwnerEntity, textOwnerClan, imageSuffixOwnerEntity, imageSuffixOwnerClan, isForcedInRange);
                 } else if (log.IsWarnEnabled)
                 {
                     log.WarnFormat("can not set map marker on null: {0}", entity);
@@ -1598,29 +1597,29 @@ namespace SelleMex.Game.Skills
             // set map marker locally only
             PushAndStoreNativeCall(env, l =>
             {
-                // Same scheme as SetMapMarker, with two more optional arguments. Size defaults to
-                // 100, and showArrow and clamp both default to false.
+                // Same scheme as SetMapMarker, with two more optional arguments. The range defaults
+                // to 100, and isForcedInRange and isHiddenWithinRange both default to false.
                 int paramCount = Lua.LuaGetTop(l);
                 var entity = ScriptEngineUtils.ToObject<Entity>(env, 1);
-                var key = ScriptEngineUtils.ToReadableString(env, 2);
-                var text = ScriptEngineUtils.ToReadableString(env, 3);
-                var target = ScriptEngineUtils.ToBool(env, 4);
-                var mapIconPrefab = paramCount >= 5 ?  ScriptEngineUtils.ToReadableString(env, 5) : null;
-                var mapIconName = paramCount >= 6 ?  ScriptEngineUtils.ToReadableString(env, 6) : null;
-                var mapIconSizePrefab = paramCount >= 7 ?  ScriptEngineUtils.ToReadableString(env, 7) : null;
-                var popupPrefab = paramCount >= 8 ?  ScriptEngineUtils.ToReadableString(env, 8) : null;
-                var size = paramCount >= 9 ? ScriptEngineUtils.ToFloat(env, 9) : 100.0f;
-                var showArrow = paramCount >= 10 ? ScriptEngineUtils.ToBool(env, 10) : false;
-                var clamp = paramCount >= 11 ? ScriptEngineUtils.ToBool(env, 11) : false;
+                var text = ScriptEngineUtils.ToReadableString(env, 2);
+                var image = ScriptEngineUtils.ToReadableString(env, 3);
+                var isBlinking = ScriptEngineUtils.ToBool(env, 4);
+                var textOwnerEntity = paramCount >= 5 ?  ScriptEngineUtils.ToReadableString(env, 5) : null;
+                var textOwnerClan = paramCount >= 6 ?  ScriptEngineUtils.ToReadableString(env, 6) : null;
+                var imageSuffixOwnerEntity = paramCount >= 7 ?  ScriptEngineUtils.ToReadableString(env, 7) : null;
+                var imageSuffixOwnerClan = paramCount >= 8 ?  ScriptEngineUtils.ToReadableString(env, 8) : null;
+                var range = paramCount >= 9 ? ScriptEngineUtils.ToFloat(env, 9) : 100.0f;
+                var isForcedInRange = paramCount >= 10 ? ScriptEngineUtils.ToBool(env, 10) : false;
+                var isHiddenWithinRange = paramCount >= 11 ? ScriptEngineUtils.ToBool(env, 11) : false;
                 
                 if (log.IsDebugEnabled)
                 {
-                    log.DebugFormat("SetMapMarkerLocal {0} {1} {2} {3} {4} {5} {6} {7} {8} {9} {10}", entity, key, text, target, mapIconPrefab, mapIconName, mapIconSizePrefab, popupPrefab, size, showArrow, clamp);
+                    log.DebugFormat("SetMapMarkerLocal {0} {1} {2} {3} {4} {5} {6} {7} {8} {9} {10}", entity, text, image, isBlinking, textOwnerEntity, textOwnerClan, imageSuffixOwnerEntity, imageSuffixOwnerClan, range, isForcedInRange, isHiddenWithinRange);
                 }
                 
                 if (entity != null)
                 {
-                    gameInterface.SetMapMarkerLocal(entity, key, text, target, mapIconPrefab, mapIconName, mapIconSizePrefab, popupPrefab, size, showArrow, clamp);
+                    gameInterface.SetMapMarkerLocal(entity, text, image, isBlinking, textOwnerEntity, textOwnerClan, imageSuffixOwnerEntity, imageSuffixOwnerClan, range, isForcedInRange, isHiddenWithinRange);
                 } else if (log.IsWarnEnabled)
                 {
                     log.WarnFormat("can not set local map marker on null: {0}", entity);
@@ -2989,15 +2988,15 @@ namespace SelleMex.Game.Skills
             PushAndStoreNativeCall(env, l =>
             {
                 var entity = ScriptEngineUtils.ToObject<Entity>(env, 1);
-                var owner = ScriptEngineUtils.ToInt(env, 2);
-                var target = ScriptEngineUtils.ToObject<Entity>(env, 3);
+                var clanId = ScriptEngineUtils.ToInt(env, 2);
+                var owningEntity = ScriptEngineUtils.ToObject<Entity>(env, 3);
                 
                 if (log.IsDebugEnabled)
                 {
-                    log.DebugFormat("SetOwner {0} {1} {2}", entity, owner, target);
+                    log.DebugFormat("SetOwner {0} {1} {2}", entity, clanId, owningEntity);
                 }
                 
-                gameInterface.SetOwner(entity, owner, target);
+                gameInterface.SetOwner(entity, clanId, owningEntity);
                 
                 ScriptEngineUtils.LuaPop(env, Lua.LuaGetTop(l));
                 return 0;

@@ -28,18 +28,18 @@ namespace SelleMex.Game.Skills
             // is any entity
             PushAndStoreNativeCall(env, (l) =>
             {
-                var container = ScriptEngineUtils.ToObject<Artemis.Entity>(env, 1);
+                var entity = ScriptEngineUtils.ToObject<Artemis.Entity>(env, 1);
 
                 if (log.IsDebugEnabled)
                 {
-                    log.DebugFormat("HasItemContainer {0}", container);
+                    log.DebugFormat("HasItemContainer {0}", entity);
                 }
 
                 // The stack height is read but not used; the argument stays on the stack under the
                 // pushed result.
                 LuaRegister.Lua.LuaGetTop(l);
 
-                ScriptEngineUtils.Push(env, gameInterface.HasContainer(container));
+                ScriptEngineUtils.Push(env, gameInterface.HasContainer(entity));
 
                 // One boolean result is returned to Lua.
                 return 1;
@@ -51,26 +51,26 @@ namespace SelleMex.Game.Skills
             // AddItemContainer(entity, containerType, containerName)
             PushAndStoreNativeCall(env, (l) =>
             {
-                var container = ScriptEngineUtils.ToObject<Artemis.Entity>(env, 1);
+                var entity = ScriptEngineUtils.ToObject<Artemis.Entity>(env, 1);
                 // The container type and interaction type arrive as plain Lua integers and are
                 // cast to their enums without range checks, so the numbers must match the enum
                 // values.
                 var containerType = (ItemContainerType)ScriptEngineUtils.ToInt(env, 2);
 
-                var title = ScriptEngineUtils.ToReadableString(env, 3);
+                var ruleSet = ScriptEngineUtils.ToReadableString(env, 3);
 
                 var interactionType = (SelleMex.Data.InteractionType)ScriptEngineUtils.ToInt(env, 4);
 
                 if (log.IsDebugEnabled)
                 {
-                    log.DebugFormat("AddItemContainer {0} {1} {2} {3}", container, containerType, title, interactionType);
+                    log.DebugFormat("AddItemContainer {0} {1} {2} {3}", entity, containerType, ruleSet, interactionType);
                 }
 
                 LuaRegister.Lua.LuaGetTop(l);
 
                 // The new container is pushed as an object handle; returning 1 hands it to the
                 // caller.
-                ScriptEngineUtils.PushObject(env, gameInterface.AddItemContainer(container, containerType, title, interactionType));
+                ScriptEngineUtils.PushObject(env, gameInterface.AddItemContainer(entity, containerType, ruleSet, interactionType));
                 return 1;
             })
             ;
@@ -79,15 +79,15 @@ namespace SelleMex.Game.Skills
             // remove
             PushAndStoreNativeCall(env, (l) =>
             {
-                var container = ScriptEngineUtils.ToObject<Artemis.Entity>(env, 1);
+                var entity = ScriptEngineUtils.ToObject<Artemis.Entity>(env, 1);
                 if (log.IsDebugEnabled)
                 {
-                    log.DebugFormat("RemoveItemContainer {0}", container);
+                    log.DebugFormat("RemoveItemContainer {0}", entity);
                 }
 
                 LuaRegister.Lua.LuaGetTop(l);
 
-                gameInterface.RemoveItemContainer(container);
+                gameInterface.RemoveItemContainer(entity);
                 // Nothing is returned to Lua.
                 return 0;
             })
@@ -1205,21 +1205,20 @@ namespace SelleMex.Game.Skills
             PushAndStoreNativeCall(env, (l) =>
             {
                 var item = ScriptEngineUtils.ToObject<Item>(env, 1);
-                // The integer is passed to the game call under the name deltaStacks; how it is
-                // applied is left to that call.
-                var deltaStacks = ScriptEngineUtils.ToInt(env, 2);
+                // The integer is the item's new stack count, not a change to it.
+                var stacks = ScriptEngineUtils.ToInt(env, 2);
                 var container = ScriptEngineUtils.ToObject<ItemContainer>(env, 3);
 
                 if (log.IsDebugEnabled)
                 {
-                    log.DebugFormat("SetItemStacks {0} {1} {2}", item, deltaStacks, container);
+                    log.DebugFormat("SetItemStacks {0} {1} {2}", item, stacks, container);
                 }
 
                 // Item and container are both required; the container is used so that the change
                 // reaches the right holder.
                 if (item != null && container != null)
                 {
-                    gameInterface.SetItemStacks(item, deltaStacks, container);
+                    gameInterface.SetItemStacks(item, stacks, container);
                 }
                 else
                 {
@@ -1240,18 +1239,18 @@ namespace SelleMex.Game.Skills
             PushAndStoreNativeCall(env, (l) =>
             {
                 var item = ScriptEngineUtils.ToObject<Item>(env, 1);
-                // Passed on as a delta level together with the item's container.
-                var deltaLevel = ScriptEngineUtils.ToInt(env, 2);
+                // Passed on as the item's new level together with the item's container.
+                var level = ScriptEngineUtils.ToInt(env, 2);
                 var container = ScriptEngineUtils.ToObject<ItemContainer>(env, 3);
 
                 if (log.IsDebugEnabled)
                 {
-                    log.DebugFormat("SetItemLevel {0} {1} {2}", item, deltaLevel, container);
+                    log.DebugFormat("SetItemLevel {0} {1} {2}", item, level, container);
                 }
 
                 if (item != null && container != null)
                 {
-                    gameInterface.SetItemLevel(item, deltaLevel, container);
+                    gameInterface.SetItemLevel(item, level, container);
                 }
                 else
                 {
@@ -1953,17 +1952,17 @@ namespace SelleMex.Game.Skills
             {
                 var entity = ScriptEngineUtils.ToObject<Artemis.Entity>(env, 1);
                 var skillRef = ScriptEngineUtils.ToReadableString(env, 2);
-                var cooldownOverride = ScriptEngineUtils.ToFloat(env, 3);
-                var tellClient = ScriptEngineUtils.ToBool(env, 4);
+                var cooldownInSec = ScriptEngineUtils.ToFloat(env, 3);
+                var onlyIncrease = ScriptEngineUtils.ToBool(env, 4);
 
                 if (log.IsDebugEnabled)
                 {
-                    log.DebugFormat("SetSkillCooldown {0} {1} {2} {3}", entity, skillRef, cooldownOverride, tellClient);
+                    log.DebugFormat("SetSkillCooldown {0} {1} {2} {3}", entity, skillRef, cooldownInSec, onlyIncrease);
                 }
 
-                // The cooldown value and the flag for telling the client are passed through
+                // The cooldown value and the flag for only increasing it are passed through
                 // unchanged.
-                gameInterface.SetSkillCooldown(entity, skillRef, cooldownOverride, tellClient);
+                gameInterface.SetSkillCooldown(entity, skillRef, cooldownInSec, onlyIncrease);
 
                 ScriptEngineUtils.LuaPop(env, LuaRegister.Lua.LuaGetTop(l));
 
