@@ -68,13 +68,12 @@ public class UKHermitePathAndTime<T>
             return points.Count - 1;
 
         // 二分探索で探す
-        int indexmax = 0;
-        // Here indexmax is the low bound and indexmin the high bound of the search.
-        int indexmin = points.Count - 1;
+        int low = 0;
+        int high = points.Count - 1;
 
-        while (indexmin >= indexmax)
+        while (high >= low)
         {
-            int mid = (indexmax + indexmin) / 2;
+            int mid = (low + high) / 2;
             PointInTime prev = GetClampedAtIndex(mid);
             PointInTime next = GetClampedAtIndex(mid + 1);
 
@@ -86,11 +85,11 @@ public class UKHermitePathAndTime<T>
             }
             else if (points[mid].Time < time)
             {
-                indexmax = mid + 1;
+                low = mid + 1;
             }
             else
             {
-                indexmin = mid - 1;
+                high = mid - 1;
             }
         }
         // Reached when time is below the first point.

@@ -455,7 +455,7 @@ public static class UKImageVectorization {
         Func<int, int, Color, bool> funIsPathPixel) {
 
         // Holds each path pixel's distance to the nearest non-path pixel, and 0 outside paths.
-        int[] buffer = CalculateBorderDistance(w, h, (x, y) => funIsPathPixel(x, y, pixels[y * w + x]));
+        int[] borderDistance = CalculateBorderDistance(w, h, (x, y) => funIsPathPixel(x, y, pixels[y * w + x]));
 
         int[] floodFillRegions = CalculateFloodFillRegions(pixels, w, h, config.FloodFillColorResolution, config.FloodFillAlphaCancelsColor);
 
@@ -472,7 +472,7 @@ public static class UKImageVectorization {
                             int ni = x+di;
                             int nj = y+dj;
                             if (ni >= 0 && ni < w && nj >= 0 && nj < h) {
-                                maxOver = Mathf.Max(maxOver, buffer[nj*w+ni]);
+                                maxOver = Mathf.Max(maxOver, borderDistance[nj*w+ni]);
                             }
                         }
                     }
@@ -481,7 +481,7 @@ public static class UKImageVectorization {
                 // distance is the maximum of their (2·CenterMaxCellOverSize+1) box, which is the
                 // ridge along the middle of a stroke. The box includes the pixel itself, so
                 // equality marks a local maximum.
-                if ((config.IsArea && buffer[i] == 1) || (!config.IsArea && buffer[i] >= maxOver && buffer[i] > 0)) {
+                if ((config.IsArea && borderDistance[i] == 1) || (!config.IsArea && borderDistance[i] >= maxOver && borderDistance[i] > 0)) {
                     // Cells are placed in scan order, so this counts only cells already kept in
                     // the 3×3 box, which thins the ridge. With MaxNeighbours 0, no cell is ever
                     // kept.
@@ -553,18 +553,18 @@ public static class UKImageVectorization {
 
             // Connects each line end to the nearest point of any other line when it is closer than
             // ConnectionDistance. Indices refer to the filtered, simplified lines.
-            bool pointA = dista < config.ConnectionDistance;
-            bool pointB = distb < config.ConnectionDistance;
+            bool connectStart = dista < config.ConnectionDistance;
+            bool connectEnd = distb < config.ConnectionDistance;
             // If both ends would join the same point, only the nearer end joins; on a tie, the
             // last point joins.
-            if (pointA && pointB && fa.a == fb.a && fa.b == fb.b) {
-                pointA = (dista < distb);
-                pointB = !pointA;
+            if (connectStart && connectEnd && fa.a == fb.a && fa.b == fb.b) {
+                connectStart = (dista < distb);
+                connectEnd = !connectStart;
             }
-            if (pointA) {
+            if (connectStart) {
                 connections.Add(new Connection { LineIndexA = i, PointIndexA = 0, LineIndexB = fa.a, PointIndexB = fa.b });
             }
-            if (pointB) {
+            if (connectEnd) {
                 connections.Add(new Connection { LineIndexA = i, PointIndexA = l.Count - 1, LineIndexB = fb.a, PointIndexB = fb.b });
             }
         }
@@ -590,7 +590,7 @@ public static class UKImageVectorization {
         }
 
         // Receives the distance buffer and every cell selected for tracing.
-        callbackDebugData?.Invoke(buffer, cells);
+        callbackDebugData?.Invoke(borderDistance, cells);
 
         return new UKTuple<List<List<Vector2>>, List<Connection>, List<Color>>(lines, connections, lineColors);
     }
@@ -652,13 +652,12 @@ public static class UKImageVectorization {
     private static List<CellData> ExpandCell(Color?[] cells, Vector2?[] cellNormals, int cw, int ch, int[] cellGroups, CellData cellData, int expandScanDelta, int maxLineSize, List<CellData> result) {
         CellData current = cellData;
         while (current != null) {
-            CellData minDistance = null;
+            CellData bestCell = null;
             float minDist = float.MaxValue;
             float costAcrossDist = 100f;
             float costDirDiff = 1f;
             
-            int numCells = expandScanDelta;//width+height
-            for (int i = -numCells; i <= numCells; i++) {
+            for (int i = -expandScanDelta; i <= expandScanDelta; i++) {
                 int ix = current.X + i;
                 if (ix < 0) {
                     continue;
@@ -667,7 +666,7 @@ public static class UKImageVectorization {
                 if (ix >= cw) {
                     break;
                 }
-                for (int j = -numCells; j <= numCells; j++) {
+                for (int j = -expandScanDelta; j <= expandScanDelta; j++) {
                 
                     int jy = current.Y + j;
                     if (jy < 0) {
@@ -689,14 +688,14 @@ public static class UKImageVectorization {
                         float dist = (Mathf.Max(Mathf.Abs(i), Mathf.Abs(j)) * costAcrossDist + (1f-Vector2.Dot(cellNormals[ci].Value, current.Normal))*costDirDiff);
                         if (dist < minDist) {
                             minDist = dist;
-                            minDistance = new CellData(current.X + i, current.Y + j, ci, new Vector2(current.X + i, current.Y + j), cells[ci].Value, cellNormals[ci].Value);
+                            bestCell = new CellData(current.X + i, current.Y + j, ci, new Vector2(current.X + i, current.Y + j), cells[ci].Value, cellNormals[ci].Value);
                         }
                     }
                 }
             }
 
-            if (minDistance != null) {
-                current = minDistance;
+            if (bestCell != null) {
+                current = bestCell;
                 result.Add(current);
                 cells[current.Index] = null;
                 if (result.Count >= maxLineSize) {

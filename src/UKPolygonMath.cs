@@ -432,14 +432,14 @@ public static class UKPolygonMath {
 		if(iAC != null && tri.IsCornerPoint(iAC.Value, epsilon)) iAC = null;
 		if(iBC != null && tri.IsCornerPoint(iBC.Value, epsilon)) iBC = null;
 
-		var linesNotNull = 0;
-		if(iAB != null) linesNotNull++;
-		if(iAC != null) linesNotNull++;
-		if(iBC != null) linesNotNull++;
+		var intersectionCount = 0;
+		if(iAB != null) intersectionCount++;
+		if(iAC != null) intersectionCount++;
+		if(iBC != null) intersectionCount++;
 
 		// One remaining intersection means the line passes through a corner and the opposite edge;
 		// both halves share the corner opposite the cut edge.
-		if(linesNotNull == 1) {
+		if(intersectionCount == 1) {
 			if(iAB != null) {
 				result.Add(new Polygon(new[] { tri.Get(0) , iAB.Value, tri.Get(2) }));
 				result.Add(new Polygon(new[] { tri.Get(2) , iAB.Value, tri.Get(1) })); 
@@ -452,7 +452,7 @@ public static class UKPolygonMath {
 			} else
 				Debug.LogError("BOOM, this should never happen");
 
-		} else if(linesNotNull == 2) {
+		} else if(intersectionCount == 2) {
 			if(iAB == null) {
 				result.Add(new Polygon(new[] { tri.Get(0), tri.Get(1), iBC.Value, iAC.Value }));
 				result.Add(new Polygon(new[] { iAC.Value, iBC.Value, tri.Get(2) }));
@@ -500,7 +500,6 @@ public static class UKPolygonMath {
 			new Polygon(polygon)
 			.Triangulate()
 			.Where(it => rect.Overlaps(it.Bounds))
-			.Cast<Polygon>()
 			);
 
 		// The four cuts follow the rect edges in corner order; each pass splits every piece again,
@@ -540,11 +539,9 @@ public static class UKPolygonMath {
 	}
 
 	public static List<Polygon> CollapseTriangles(IEnumerable<Triangle> tris, float epsilon, int maxSteps) {
-		var listTris = tris.Where(it=>true).ToList();
-		if(listTris.Count() <= 1) {
-			var tmpResult = new List<Polygon>();
-			tmpResult.AddRange(listTris);
-			return tmpResult;
+		var listTris = tris.ToList();
+		if(listTris.Count <= 1) {
+			return new List<Polygon>(listTris);
 		}
 
 		var result = new List<Polygon>();
@@ -578,7 +575,7 @@ public static class UKPolygonMath {
 			freeTris.Remove(mergeableTri);
 		}
 		result.Add(currentPoly);
-		result.AddRange(freeTris.Cast<Polygon>());
+		result.AddRange(freeTris);
 		
 		return result;
 	}

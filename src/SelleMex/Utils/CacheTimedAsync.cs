@@ -25,19 +25,19 @@ public class CacheTimedAsync<TKey,TVal> {
 
 	public void Patch(TKey key, TVal val) {
 		lock (this.syncRoot) {
-			UKTuple<TVal,int> pt = default(UKTuple<TVal,int>);
+			UKTuple<TVal,int> entry = default(UKTuple<TVal,int>);
 			int t = TimeUtils.UnixTimestamp();
-			if (this.map.TryGetValue(key, out pt))
-				t = pt.b;
+			if (this.map.TryGetValue(key, out entry))
+				t = entry.b;
 			this.map[key] = new UKTuple<TVal,int>(val, t);
 		}
 	}
 
 	public TVal GetCachedOrDefault(TKey key) {
 		lock (this.syncRoot) {
-			UKTuple<TVal,int> pt = default(UKTuple<TVal,int>);
-			if (this.map.TryGetValue(key, out pt)) {
-				return pt.a;	
+			UKTuple<TVal,int> entry = default(UKTuple<TVal,int>);
+			if (this.map.TryGetValue(key, out entry)) {
+				return entry.a;	
 			} else {
 				return default(TVal);
 			}
@@ -49,13 +49,13 @@ public class CacheTimedAsync<TKey,TVal> {
 		// another thread waits until Get returns.
 		lock (this.syncRoot) {
 			if (this.map.ContainsKey(key)) {
-				var pt = this.map[key];
+				var entry = this.map[key];
 				// A stale value is still returned. Its timestamp is unchanged, so every Get calls
 				// again until a Set lands.
-				if (TimeUtils.UnixTimestamp() - pt.b > this.timeout) {
+				if (TimeUtils.UnixTimestamp() - entry.b > this.timeout) {
 					this.call(key, this);
 				}
-				return pt.a;
+				return entry.a;
 			} else {
 				// Default is stored with the current time, so later Gets return it without calling
 				// until the timeout passes.
@@ -69,10 +69,10 @@ public class CacheTimedAsync<TKey,TVal> {
 	public void Renew(TKey key) {
 		lock (this.syncRoot) {
 			if (this.map.ContainsKey(key)) {
-				var pt = this.map[key];
+				var entry = this.map[key];
 				// Timestamp 0 makes the entry stale, so Gets keep calling until a new Set.
-				pt.b = 0;
-				this.map[key] = pt;
+				entry.b = 0;
+				this.map[key] = entry;
 			}
 			this.call(key, this);
 		}

@@ -32,9 +32,9 @@ namespace SelleMex.Utils {
 		/// </summary>
 		public void Invalidate(TKey key){
 			if (map.ContainsKey (key)) {
-				var val = map [key];
-				val.b = 0;
-				map [key] = val;
+				var entry = map [key];
+				entry.b = 0;
+				map [key] = entry;
 			}
 		}
 		

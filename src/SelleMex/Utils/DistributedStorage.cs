@@ -45,7 +45,7 @@ namespace SelleMex.Utils {
 		private class Data{
 			public int Id;
 			public int Version;
-			public T Playload;
+			public T Payload;
 		}
 
 		SelleMex.Services.IClusterMessageService messageService;
@@ -122,7 +122,7 @@ namespace SelleMex.Utils {
 				// Server call made while holding the lock; other threads using this storage wait
 				// for it to finish.
 				var data = api.CreateData (clusterId, type, unique);
-				dataMap [data.Id] = new Data { Id=data.Id, Version=data.Version, Playload=t };
+				dataMap [data.Id] = new Data { Id=data.Id, Version=data.Version, Payload=t };
 
 				if (messageService != null) {
 					var update = new Update ();
@@ -180,7 +180,7 @@ namespace SelleMex.Utils {
 					if (dataMap.TryGetValue (id, out data)) {
 
 						// make copy
-						T t = decode (encode (data.Playload));
+						T t = decode (encode (data.Payload));
 
 						// modify copy
 						if (change != null) {
@@ -193,7 +193,7 @@ namespace SelleMex.Utils {
 						// handled as a failed write and followed by a reload from the server.
 						if (api.SetData (clusterId, type, id, new ApiClusterSync.Data { Id = id, Type = type, Version = data.Version, Payload = doc })) {
 						
-							data.Playload = t;
+							data.Payload = t;
 							// The local version goes up by one to follow the accepted write, and
 							// this new version is what other parties receive.
 							++data.Version;
@@ -218,15 +218,15 @@ namespace SelleMex.Utils {
 							try {
 								var remote = api.GetData (clusterId, type, id);
 								data.Version = remote.Version;
-								data.Playload = decode (remote.Payload);
+								data.Payload = decode (remote.Payload);
 							} catch (Exception) {
 								// api should return empty data, but if it doesnt return null data.
 								data.Version = 1;
-								data.Playload = default(T);
+								data.Payload = default(T);
 							}
 
 							if (failed != null) {
-								failed (data.Playload);
+								failed (data.Payload);
 							}
 
 						}
@@ -251,7 +251,7 @@ namespace SelleMex.Utils {
 			lock (syncRoot) {
 				Data data = null;
 				if (dataMap.TryGetValue (id, out data)) {
-					return data.Playload;
+					return data.Payload;
 				}
 				return default(T);
 			}
@@ -272,13 +272,13 @@ namespace SelleMex.Utils {
 			lock (syncRoot) {
 				Data data = null;
 				if (dataMap.TryGetValue (id, out data) == false) {
-					data = new Data { Id = id, Version = version, Playload = t };
+					data = new Data { Id = id, Version = version, Payload = t };
 					dataMap [id] = data;
 				} else {
 					// Only strictly newer versions replace the value, so repeated or older updates
 					// are ignored.
 					if (version > data.Version) {
-						data.Playload = t;
+						data.Payload = t;
 						data.Version = version;
 					} 
 				}

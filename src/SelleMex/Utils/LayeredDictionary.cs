@@ -20,11 +20,11 @@ namespace SelleMex.Utils {
 		/// </summary>
 		public void Remove(T0 t0, T1 t1){
 			if (map.ContainsKey (t0)) {
-				var l1 = map [t0];
-				if (l1 != null) {
-					l1.Remove (t1);
+				var values = map [t0];
+				if (values != null) {
+					values.Remove (t1);
 				}
-				if (l1.Count == 0) {
+				if (values.Count == 0) {
 					map.Remove (t0);
 				}
 			}
@@ -32,17 +32,17 @@ namespace SelleMex.Utils {
 
 		public void Set(T0 t0, T1 t1) {
 			if (map.ContainsKey (t0)) {
-				var l1 = (map [t0]);
+				var values = (map [t0]);
 				// A null set stored for a key is replaced by a new one.
-				if (l1 != null) {
-					l1.Add (t1);
+				if (values != null) {
+					values.Add (t1);
 					return;
 				}
 			} 
 				
-			var hs = new HashSet<T1>();
-			map [t0] = hs;
-			hs.Add (t1);
+			var newValues = new HashSet<T1>();
+			map [t0] = newValues;
+			newValues.Add (t1);
 		}
 
 		public bool Contains(T0 t0){
@@ -51,14 +51,14 @@ namespace SelleMex.Utils {
 		
 		public bool Contains(T0 t0, T1 t1){
 
-			HashSet<T1> l1 = null;
+			HashSet<T1> values = null;
 
-			if (map.TryGetValue (t0, out l1)) {
-				if (l1 == null) {
+			if (map.TryGetValue (t0, out values)) {
+				if (values == null) {
 					return false;
 				}
 
-				return l1.Contains (t1);
+				return values.Contains (t1);
 			}
 
 			return false;

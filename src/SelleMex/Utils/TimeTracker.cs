@@ -32,11 +32,11 @@ namespace SelleMex.Utils {
             if (last.HasValue) {
                 // The interval is not checked for sign; an earlier timestamp adds a negative
                 // duration.
-                var u = timestamp - last.Value;
+                var duration = timestamp - last.Value;
                 if (durations.Count < durationMaxCount) {
-                    durations.Add(u);
+                    durations.Add(duration);
                 } else {
-                    durations[nextDurationIndex] = u;
+                    durations[nextDurationIndex] = duration;
                     // Ring buffer of the last 10 intervals; once full, the oldest slot is
                     // overwritten.
                     nextDurationIndex = (nextDurationIndex + 1) % durations.Count;

@@ -199,15 +199,15 @@ namespace SelleMex.Utils {
                 if (cache.TryGetValue(key, out ret)) {
                     return ret;
                 }
-                ret = ApplyFilters(t(key, notifyMissing, args));
+                ret = ApplyFilters(Translate(key, notifyMissing, args));
                 cache[key] = ret;
                 return ret;
             } else {
-                return ApplyFilters(t(key, notifyMissing, args));
+                return ApplyFilters(Translate(key, notifyMissing, args));
             }
         }
 
-        static string t(string key, bool notifyMissing, params object[] args) {
+        static string Translate(string key, bool notifyMissing, params object[] args) {
             if (string.IsNullOrEmpty(key)) {
                 if (log.IsDebugEnabled) {
                     log.DebugFormat("empty translation key");

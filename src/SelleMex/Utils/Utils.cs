@@ -117,7 +117,7 @@ public static class BackgroundJob {
 	/// <param name="runWithResult">Run with result.</param>
 	/// <typeparam name="T">The 1st type parameter.</typeparam>
         public static Job<T> Create<T>(string name, System.Func<T> runWithResult) {
-            var j = new Job<T>(name);
+            var job = new Job<T>(name);
 
             // Threads are foreground by default, so a running job keeps the process alive until it
             // returns.
@@ -126,13 +126,13 @@ public static class BackgroundJob {
                 // so the epoch itself does not matter.
                 long timeStart = (long)(DateTime.Now - new DateTime(1970, 1, 1)).TotalMilliseconds;
                 try {
-                    var r = runWithResult();
+                    var result = runWithResult();
                     long timeEnd = (long)(DateTime.Now - new DateTime(1970, 1, 1)).TotalMilliseconds;
-                    j.Result = r;
-                    j.DurationInMs = (int)(timeEnd - timeStart);
+                    job.Result = result;
+                    job.DurationInMs = (int)(timeEnd - timeStart);
                     // IsFinished is written last. It is volatile, so a thread that sees it true
                     // also sees Result and DurationInMs.
-                    j.IsFinished = true;
+                    job.IsFinished = true;
                 } catch (System.Exception ex) {
                     long timeEnd = (long)(DateTime.Now - new DateTime(1970, 1, 1)).TotalMilliseconds;
                     if (log.IsErrorEnabled) {
@@ -140,18 +140,18 @@ public static class BackgroundJob {
                     }
                     // Result keeps its default on failure, so readers check HasErrors before using
                     // it.
-                    j.Exception = ex;
-                    j.DurationInMs = (int)(timeEnd - timeStart);
-                    j.HasErrors = true;
+                    job.Exception = ex;
+                    job.DurationInMs = (int)(timeEnd - timeStart);
+                    job.HasErrors = true;
                     // Set after HasErrors, so a poller that sees the job finished also sees the
                     // error flag.
-                    j.IsFinished = true;
+                    job.IsFinished = true;
                 }
             });
             thread.Start();
 
             // Returned right after the thread starts. Callers poll IsFinished instead of waiting.
-            return j;
+            return job;
         }
 }
 }

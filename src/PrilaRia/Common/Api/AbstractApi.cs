@@ -16,7 +16,7 @@ namespace PrilaRia.Common.Api {
         protected String url;
         protected String apiKey;
 
-        private Random r = new Random();
+        private Random random = new Random();
 
         public AbstractApi(String url, String apiKey) {
             this.url = url;
@@ -63,7 +63,7 @@ namespace PrilaRia.Common.Api {
                 case HttpStatusCode.GatewayTimeout:
                     // Waits between 1000 and 5999 ms, e.g. 1000 + 12345 % 5000 = 3345; this blocks
                     // the calling thread.
-                    int backoffMs = 1000 + r.Next() % 5000;
+                    int backoffMs = 1000 + random.Next() % 5000;
                     if (log.IsErrorEnabled) {
                         log.ErrorFormat("timeout in request -> random backoff sleep in ms: {0}", backoffMs);
                     }

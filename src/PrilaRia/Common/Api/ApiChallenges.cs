@@ -155,7 +155,7 @@ namespace PrilaRia.Common.Api
 		public bool IsTesting = false;
 
 		/// <summary>
-		/// Runs the action at once on the calling thread; the ResoveReject helpers build on it, so
+		/// Runs the action at once on the calling thread; the ResolveReject helpers build on it, so
 		/// whatever it does decides when they settle.
 		/// </summary>
 		private void Delay (Action fun)
@@ -167,7 +167,7 @@ namespace PrilaRia.Common.Api
 		/// Resolves the deferred after the action completes or rejects it if the action throws; the
 		/// exception is logged and not rethrown, so callers only see the rejection.
 		/// </summary>
-		private Deferred ResoveReject (Deferred d, Action fun)
+		private Deferred ResolveReject (Deferred d, Action fun)
 		{
 			Delay (() => 
 				{
@@ -189,7 +189,7 @@ namespace PrilaRia.Common.Api
 		/// Generic variant that resolves with the function's result; any exception rejects the
 		/// deferred without a value.
 		/// </summary>
-		private Deferred<T> ResoveReject<T> (Deferred<T> d, Func<T> fun)
+		private Deferred<T> ResolveReject<T> (Deferred<T> d, Func<T> fun)
 		{
 			Delay (() => 
 				{
@@ -291,17 +291,17 @@ namespace PrilaRia.Common.Api
 						{
 							// Every listed key must be present; a single missing field throws, and
 							// the catch turns the whole call into a rejection.
-							JSONObject items = JSONObject.Parse(response.Content);
+							JSONObject json = JSONObject.Parse(response.Content);
 							d.Resolve(new Status() 
 								{ 
-									Id = items["id"].Str,
-									Name = items["name"].Str,
-									Title = items["title"].Str,
-									Level = (int) items["level"].Number,
-									Xp = (int) items["xp"].Number,
-									Color = new ColorInfo() { R = (byte) items["r"].Number, G = (byte) items["g"].Number, B = (byte) items["b"].Number },
-									Image = items["image"].Str,
-									ActiveEntryIds = items["active_entry_ids"].Array.Select(it => it.Str).ToList()
+									Id = json["id"].Str,
+									Name = json["name"].Str,
+									Title = json["title"].Str,
+									Level = (int) json["level"].Number,
+									Xp = (int) json["xp"].Number,
+									Color = new ColorInfo() { R = (byte) json["r"].Number, G = (byte) json["g"].Number, B = (byte) json["b"].Number },
+									Image = json["image"].Str,
+									ActiveEntryIds = json["active_entry_ids"].Array.Select(it => it.Str).ToList()
 								});
 						}
 						catch (Exception e) 
@@ -455,19 +455,19 @@ namespace PrilaRia.Common.Api
 			} else
 			{
 				var client = PrepareClient();
-				var request = PrepareRequest(string.Format("/getCustomizeInfos"), Method.GET, sessionId);
+				var request = PrepareRequest("/getCustomizeInfos", Method.GET, sessionId);
 				ApiStats.TrackRequestWithPromise(client, request, d);
 				client.ExecuteAsync(request, response => 
 					{
 						try
 						{
-							JSONObject items = JSONObject.Parse(response.Content);
+							JSONObject json = JSONObject.Parse(response.Content);
 							// Every entry must carry "r", "g" and "b" here, so entries parsed from
 							// the server always have a ColorInfo, unlike the test data where most
 							// entries leave Color null.
 							d.Resolve(new CustomizeInfo() { 
-								Width = (int) items["width"].Number, Height = (int) items["height"].Number, 
-								Layers = items["layers"].Array
+								Width = (int) json["width"].Number, Height = (int) json["height"].Number, 
+								Layers = json["layers"].Array
 									.Select(it => it.Obj)
 									.Select(layer => new CustomizeLayer() { 
 									Id = layer["id"].Str,
@@ -528,13 +528,13 @@ namespace PrilaRia.Common.Api
 					{
 						try
 						{
-							JSONObject items = JSONObject.Parse(response.Content);
+							JSONObject json = JSONObject.Parse(response.Content);
 							// Uses the GetNumber and GetString accessors rather than indexers like
 							// the other parsers; the two styles may treat a missing key
 							// differently, so keep them as they are unless both paths are checked.
 							d.Resolve(new RewardChanges() { 
-								XpOld = (int) items.GetNumber("xp_old"), XpNew = (int) items.GetNumber("xp_new"), LevelOld = (int) items.GetNumber("level_old"), LevelNew = (int) items.GetNumber("level_new"),
-								Rewards = items.GetArray("rewards").Select(it => it.Obj).Select(it2 => new Reward() { Id = it2.GetString("id"), Name = it2.GetString("name"), Type = it2.GetString("type"), Text = it2.GetString("text"), Image = it2.GetString("image")}).ToList()
+								XpOld = (int) json.GetNumber("xp_old"), XpNew = (int) json.GetNumber("xp_new"), LevelOld = (int) json.GetNumber("level_old"), LevelNew = (int) json.GetNumber("level_new"),
+								Rewards = json.GetArray("rewards").Select(it => it.Obj).Select(it2 => new Reward() { Id = it2.GetString("id"), Name = it2.GetString("name"), Type = it2.GetString("type"), Text = it2.GetString("text"), Image = it2.GetString("image")}).ToList()
 							}); 
 						}
 						catch (Exception e) 

@@ -16,7 +16,7 @@ namespace PrilaRia.Common.Api {
     }
 
     public Deferred<ApiLeaderboardSync.NumberEntry> GetOne(string clusterId, int page, long uniq) {
-      var Deferred = new Deferred<ApiLeaderboardSync.NumberEntry>();
+      var deferred = new Deferred<ApiLeaderboardSync.NumberEntry>();
       var t = new System.Threading.Thread(() => {
         try {
           var res = api.GetOne(clusterId, page, uniq);
@@ -26,43 +26,43 @@ namespace PrilaRia.Common.Api {
             try {
               // The sync call returns null on failure instead of throwing, so consumers can be
               // resolved with null and must check for it.
-              Deferred.Resolve(res);
+              deferred.Resolve(res);
             } catch {
-              Deferred.Reject();
+              deferred.Reject();
             }
           });
         } catch {
           UKUnityThread.Run(() => {
-            Deferred.Reject();
+            deferred.Reject();
           });
         }
       });
       t.Start();
 
-      return Deferred;
+      return deferred;
     }
 
     public Deferred<List<ApiLeaderboardSync.NumberEntry>> GetListDesc(string clusterId, int page, int offset, int count) {
-      var Deferred = new Deferred<List<ApiLeaderboardSync.NumberEntry>>();
+      var deferred = new Deferred<List<ApiLeaderboardSync.NumberEntry>>();
       var t = new System.Threading.Thread(() => {
         try {
           var res = api.GetListDesc(clusterId, page, offset, count);
           UKUnityThread.Run(() => {
             try {
-              Deferred.Resolve(res);
+              deferred.Resolve(res);
             } catch {
-              Deferred.Reject();
+              deferred.Reject();
             }
           });
         } catch {
           UKUnityThread.Run(() => {
-            Deferred.Reject();
+            deferred.Reject();
           });
         }
       });
       t.Start();
 
-      return Deferred;
+      return deferred;
     }
   }
 }

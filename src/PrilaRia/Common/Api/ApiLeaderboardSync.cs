@@ -51,8 +51,8 @@ namespace PrilaRia.Common.Api {
         }
         var res = new List<NumberEntry>();
 
-        var ret = JSONArray.Parse(response.Content);
-        foreach (var it in ret) {
+        var json = JSONArray.Parse(response.Content);
+        foreach (var it in json) {
           var cur = new NumberEntry();
           var obj = it.Obj;
           // GetNumber yields a double. It is truncated to int for Position and narrowed to float

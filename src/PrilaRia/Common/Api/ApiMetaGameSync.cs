@@ -32,7 +32,7 @@ namespace PrilaRia.Common.Api {
     }
     protected RestSharp.RestClient PrepareClient() {
       return new RestSharp.RestClient(this.url) {
-        Timeout = 60000 // default timeout 60s
+        Timeout = AbstractApi.TimeoutInMs // default timeout 60s
       };
     }
     /// <summary>

@@ -16,7 +16,7 @@ namespace PrilaRia.Common.Api {
     }
 
     public Deferred<List<ApiServersSync.Server>> GetServers() {
-      var Deferred = new Deferred<List<ApiServersSync.Server>>();
+      var deferred = new Deferred<List<ApiServersSync.Server>>();
       // A new thread for each call. Results and failures are both marshalled back through
       // UKUnityThread.Run.
       var t = new System.Threading.Thread(() => {
@@ -24,20 +24,20 @@ namespace PrilaRia.Common.Api {
           var res = this.api.GetServers();
           UKUnityThread.Run(() => {
             try {
-              Deferred.Resolve(res);
+              deferred.Resolve(res);
             } catch {
-              Deferred.Reject();
+              deferred.Reject();
             }
           });
         } catch {
           UKUnityThread.Run(() => {
-            Deferred.Reject();
+            deferred.Reject();
           });
         }
       });
       t.Start();
 
-      return Deferred;
+      return deferred;
     }
   }
 }

@@ -74,7 +74,7 @@ namespace PrilaRia.Common.Api
         protected RestClient PrepareClient()
         {
             // Timeout is in milliseconds, so 60000 allows one minute per call.
-            return new RestClient(url) {Timeout = 60000};
+            return new RestClient(url) {Timeout = AbstractApi.TimeoutInMs};
         }
 
         /// <summary>
@@ -94,11 +94,11 @@ namespace PrilaRia.Common.Api
                 throw new Exception(string.Format("get servers failed: status code {0}", response.StatusCode));
             List<Server> retVal = new List<Server>();
 
-            JSONArray array = JSONArray.Parse(response.Content);
-            for (int i = 0; i < array.Length; ++i)
+            JSONArray serversJson = JSONArray.Parse(response.Content);
+            for (int i = 0; i < serversJson.Length; ++i)
             {
                 Server srv = new Server();
-                JSONObject obj = array[i].Obj;
+                JSONObject obj = serversJson[i].Obj;
                 int ccu24Avg = 0;
                 // Missing or unparsable 24h stats become -1, which keeps "unknown" apart from a
                 // real zero.
