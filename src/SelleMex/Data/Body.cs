@@ -247,7 +247,7 @@ namespace SelleMex.Data
 		/// </summary>
 		public float MeshScale
 		{
-			get { return 1f + (float)_MeshScale / 100f; }
+			get { return 1f + _MeshScale / 100f; }
 			set { _MeshScale = (int)((value - 1f) * 100f); }
 		}
 

@@ -31,20 +31,20 @@ namespace SelleMex.Data
 		{
 			get
 			{
-				float num = Max - Min;
-				float num2 = Value - Min;
+				float range = Max - Min;
+				float offset = Value - Min;
 				// A zero-width range reports 0 rather than dividing by zero.
-				if (num == 0f)
+				if (range == 0f)
 				{
 					return 0f;
 				}
-				return Mathf.Clamp01(num2 / num);
+				return Mathf.Clamp01(offset / range);
 			}
 			set
 			{
-				float num = Max - Min;
+				float range = Max - Min;
 				// The input is clamped to 0..1 first, so 0.5 on range 10..20 gives 15.
-				Value = Min + num * Mathf.Clamp01(value);
+				Value = Min + range * Mathf.Clamp01(value);
 			}
 		}
 

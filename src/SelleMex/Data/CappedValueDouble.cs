@@ -29,20 +29,20 @@ namespace SelleMex.Data
 		{
 			get
 			{
-				double num = Max - Min;
-				double num2 = Value - Min;
+				double range = Max - Min;
+				double offset = Value - Min;
 				// A zero-width range returns 0 and avoids NaN.
-				if (num == 0.0)
+				if (range == 0.0)
 				{
 					return 0.0;
 				}
-				return GameMathHelper.Clamp(num2 / num, 0.0, 1.0);
+				return GameMathHelper.Clamp(offset / range, 0.0, 1.0);
 			}
 			set
 			{
-				double num = Max - Min;
+				double range = Max - Min;
 				// Setting 0.25 on range 0..8 gives 2. Inputs outside 0..1 are clamped.
-				Value = Min + num * GameMathHelper.Clamp(value, 0.0, 1.0);
+				Value = Min + range * GameMathHelper.Clamp(value, 0.0, 1.0);
 			}
 		}
 

@@ -28,21 +28,21 @@ namespace SelleMex.Data
 		{
 			get
 			{
-				int num = Max - Min;
-				int num2 = Value - Min;
+				int range = Max - Min;
+				int offset = Value - Min;
 				// An empty range reports 0 instead of dividing by zero.
-				if (num == 0)
+				if (range == 0)
 				{
 					return 0f;
 				}
-				return Mathf.Clamp01((float)num2 / (float)num);
+				return Mathf.Clamp01((float)offset / (float)range);
 			}
 			set
 			{
-				int num = Max - Min;
+				int range = Max - Min;
 				// The result rounds to a whole number. For example 0.5 on range 0..3 gives 1.5,
 				// which rounds to 2.
-				Value = Min + Mathf.RoundToInt(num * Mathf.Clamp01(value));
+				Value = Min + Mathf.RoundToInt(range * Mathf.Clamp01(value));
 			}
 		}
 

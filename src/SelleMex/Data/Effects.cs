@@ -60,7 +60,7 @@ namespace SelleMex.Data
         {
             if (List == null) List = new List<Effect>();
 
-            var newState = new Effect
+            var effect = new Effect
             {
                 Type = type,
                 ActiveUntilTime = untilTime,
@@ -72,7 +72,7 @@ namespace SelleMex.Data
             };
 
 
-            List.Add(newState);
+            List.Add(effect);
 
             UpdateNextUntilTimeAndContainsFlags();
         }
@@ -84,7 +84,7 @@ namespace SelleMex.Data
         public void RemoveInactiveEffects(Entity entity, double currentTime, List<Effect> removedEffects)
         {
             if (List == null) return;
-            int removeCalls = 0;
+            int removedCount = 0;
             for (int index = 0; index < List.Count; index++)
             {
                 var e = List[index];
@@ -97,11 +97,11 @@ namespace SelleMex.Data
                     index--;
                     if (removedEffects != null)
                         removedEffects.Add(e);
-                    removeCalls ++;
+                    removedCount ++;
                 }
             }
 
-            if (removeCalls > 0)
+            if (removedCount > 0)
             {
                 UpdateNextUntilTimeAndContainsFlags();
             }
@@ -113,7 +113,7 @@ namespace SelleMex.Data
         /// </summary>
         public int RemoveEffectsWhere(Entity entity, Predicate<Effect> predicate, List<Effect> resultRemovedEffects)
         {
-            int removeCalls = 0;
+            int removedCount = 0;
             if (List != null)
             {
                 for (int index = 0; index < List.Count; index++)
@@ -126,17 +126,17 @@ namespace SelleMex.Data
                             resultRemovedEffects.Add(e);
                         List.RemoveAt(index);
                         index--;
-                        removeCalls++;
+                        removedCount++;
                     }
                 }
             }
 
-            if (removeCalls > 0)
+            if (removedCount > 0)
             {
                 UpdateNextUntilTimeAndContainsFlags();
             }
 
-            return removeCalls;
+            return removedCount;
         }
         
         /// <summary>
@@ -234,7 +234,7 @@ namespace SelleMex.Data
         /// </summary>
         public int RemoveEffects(Entity entity, Func<Effect, bool> removeTrueCondition, int count, List<Effect> resultRemovedEffects = null)
         {
-            int removeCalls = 0;
+            int removedCount = 0;
             if (List != null)
             {
                 for (int index = 0; index < List.Count; index++)
@@ -247,18 +247,18 @@ namespace SelleMex.Data
                             resultRemovedEffects.Add(e);
                         List.RemoveAt(index);
                         index--;
-                        removeCalls++;
+                        removedCount++;
                         count--;
                     }
                 }
 
                 
             }
-            if (removeCalls > 0)
+            if (removedCount > 0)
             {
                 UpdateNextUntilTimeAndContainsFlags();
             }
-            return removeCalls;
+            return removedCount;
         }
 
         public int RemoveEffects(Entity entity, EffectType type, int count, List<Effect> resultRemovedEffects = null)

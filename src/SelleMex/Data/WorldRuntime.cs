@@ -86,13 +86,13 @@ namespace SelleMex.Data
 			bool stop = false;
 			if (visitOnline)
 			{
-				foreach (Entity ntty in EntityWorld.EntityManager.ActiveEntities)
+				foreach (Entity entity in EntityWorld.EntityManager.ActiveEntities)
 				{
-					if (ntty != null)
+					if (entity != null)
 					{
 						// The short-circuit means that once stop is set, the callback is never
 						// called again.
-						stop = stop || callback(true, ntty.UniqueId, ntty.Components);
+						stop = stop || callback(true, entity.UniqueId, entity.Components);
 					}
 					if (stop)
 						return;
@@ -202,10 +202,10 @@ namespace SelleMex.Data
 					var e = EntityWorld.EntityManager.GetOneEntityWith<ACClanDatabase>();
 					if (e != null)
 					{
-						var cd = e.GetComponent<ACClanDatabase>();
-						if (cd.ClanMap != null)
+						var clanDatabase = e.GetComponent<ACClanDatabase>();
+						if (clanDatabase.ClanMap != null)
 						{
-							foreach (var pair in cd.ClanMap)
+							foreach (var pair in clanDatabase.ClanMap)
 							{
 								if (pair.Value != null && pair.Value.Name == name)
 								{

@@ -9,11 +9,11 @@ namespace SelleMex.Data.Core
 		public static int WriteInt(int manyBits, int bits, int shift, int val)
 		{
 			// mask of the affected area
-			int previous = (((1 << bits) - 1) << shift);
+			int fieldMask = (((1 << bits) - 1) << shift);
 			// mask off any other bits in val that we do not want to write
 			int masked = val & ((1 << bits) - 1);
 			// overwrite old data, keep other data
-			return manyBits = (manyBits & ~previous) | (masked << shift);
+			return (manyBits & ~fieldMask) | (masked << shift);
 		}
 
 		/// <summary>

@@ -52,9 +52,9 @@ namespace SelleMex.Data.Core {
         /// <summary>
         /// Scales first, then rotates by the negated angle, so a positive value turns clockwise.
         /// </summary>
-        public static Vec2[] RotateAndScale(float rotationInDefCW, Vec2 scale, IEnumerable<Vec2> simplePolygon) {
+        public static Vec2[] RotateAndScale(float rotationInDegCW, Vec2 scale, IEnumerable<Vec2> simplePolygon) {
             return simplePolygon
-                .Select(it => it.Scale(scale.X, scale.Y).RotateDeg(-rotationInDefCW))
+                .Select(it => it.Scale(scale.X, scale.Y).RotateDeg(-rotationInDegCW))
                 .ToArray();
         }
 

@@ -24,7 +24,7 @@ namespace SelleMex.Data.Core {
         }
 
         public float Magnitude {
-            get { return (float)System.Math.Sqrt((double)(X * X + Y * Y)); }
+            get { return (float)System.Math.Sqrt(X * X + Y * Y); }
         }
 
         public float SqMagnitude {

@@ -11,8 +11,8 @@ namespace SelleMex.Data.Item {
 
         public ItemContainerRuleCanNotTakeOut() : base() {}
 
-        public ItemContainerRuleCanNotTakeOut(params string[] onlyItemTypes) : base() {
-            ItemTypes = onlyItemTypes;
+        public ItemContainerRuleCanNotTakeOut(params string[] deniedItemTypes) : base() {
+            ItemTypes = deniedItemTypes;
         }
         
         public bool CanEntityOpen(WorldRuntime world, Entity entity, ItemContainer container) {

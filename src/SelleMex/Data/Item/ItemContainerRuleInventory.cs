@@ -21,8 +21,8 @@ namespace SelleMex.Data.Item {
         }
         
         public bool CanEntityOpen(WorldRuntime world, Entity entity, ItemContainer container) {
-            string erroneousMessage = null;
-            return CanAccess(world, entity, container, ref erroneousMessage);
+            string errorMessage = null;
+            return CanAccess(world, entity, container, ref errorMessage);
         }
         
         public bool CanEntityTakeOutItem(WorldRuntime world, Entity entity, Item item, ItemContainer container, ref string errorMessage) {
@@ -38,8 +38,8 @@ namespace SelleMex.Data.Item {
         }
 
         public bool CanEntityUseItems(WorldRuntime world, Artemis.Entity entity, ItemContainer container) {
-            string erroneousMessage = null;
-            return CanAccess(world, entity, container, ref erroneousMessage);
+            string errorMessage = null;
+            return CanAccess(world, entity, container, ref errorMessage);
         }
 
         public void Init(string text) {

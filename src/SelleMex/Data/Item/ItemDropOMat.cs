@@ -79,10 +79,10 @@ namespace SelleMex.Data.Item
 							log.WarnFormat("area not found: {0} @ {1}", textWithOptionalParams, position);
 						break;
 					}
-					foreach (var drops in ItemDropAreas.Areas[area.Name].DropOMatEntries) {
+					foreach (var dropEntry in ItemDropAreas.Areas[area.Name].DropOMatEntries) {
 						// Recursive: each area entry is drawn as its own query, with its amount
 						// multiplied by the caller's amount, e.g. 2 times 5 gives 10.
-						result.AddRange(Draw(position, drops.DropOMatQuery, drops.Amount*amount));
+						result.AddRange(Draw(position, dropEntry.DropOMatQuery, dropEntry.Amount*amount));
 					}
 					return result;
 				}

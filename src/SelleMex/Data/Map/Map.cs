@@ -128,9 +128,9 @@ namespace SelleMex.Data.Map {
                     pathCache[path.Name] = path;
                 }
             }
-            MapPath path2 = null;
-            pathCache.TryGetValue (name, out path2);
-            return path2;
+            MapPath result = null;
+            pathCache.TryGetValue (name, out result);
+            return result;
         }
 
         public MapGraph FindGraphByName (string name) {
@@ -146,9 +146,9 @@ namespace SelleMex.Data.Map {
                     graphCache[graph.Name] = graph;
                 }
             }
-            MapGraph graph2 = null;
-            graphCache.TryGetValue (name, out graph2);
-            return graph2;
+            MapGraph result = null;
+            graphCache.TryGetValue (name, out result);
+            return result;
         }
 
         /// <summary>
@@ -180,9 +180,9 @@ namespace SelleMex.Data.Map {
                     areaCache[area.Name] = area;
                 }
             }
-            MapArea area2 = null;
-            areaCache.TryGetValue (name, out area2);
-            return area2;
+            MapArea result = null;
+            areaCache.TryGetValue (name, out result);
+            return result;
         }
 
         // find any area of some type which contains pos inside
@@ -397,23 +397,23 @@ namespace SelleMex.Data.Map {
             cameFrom[start] = start;
             costSoFar[start] = 0;
             while (openSet.Count > 0) {
-                var c = openSet.Dequeue();
-                if (c.Idx == goal) {
+                var currentLocation = openSet.Dequeue();
+                if (currentLocation.Idx == goal) {
                     break;
                 }
-                var cV = Vertices[c.Idx];
-                foreach (var idxEdge in cV.OutEdgeIdxs) {
+                var currentVertex = Vertices[currentLocation.Idx];
+                foreach (var idxEdge in currentVertex.OutEdgeIdxs) {
                     var e = Edges[idxEdge];
-                    var idxNext = (c.Idx == e.SrcVertexIdx) ? e.DstVertexIdx : e.SrcVertexIdx;
+                    var idxNext = (currentLocation.Idx == e.SrcVertexIdx) ? e.DstVertexIdx : e.SrcVertexIdx;
                     var stepCost = (int)e.GetEdgeCost();
-                    var newCost = costSoFar[c.Idx] + stepCost;
+                    var newCost = costSoFar[currentLocation.Idx] + stepCost;
                     // Stale queue entries are not skipped on dequeue; re-expanding them only
                     // repeats relaxations that can no longer improve anything.
                     if (!costSoFar.ContainsKey(idxNext) || (newCost < costSoFar[idxNext])) {
                         costSoFar[idxNext] = newCost;
                         var priority = newCost + heuristic(idxNext, goal);
                         openSet.Enqueue(new Location(idxNext), priority);
-                        cameFrom[idxNext] = c.Idx;
+                        cameFrom[idxNext] = currentLocation.Idx;
                     }
                 }
             }

@@ -105,18 +105,18 @@ namespace SelleMex.Data.Map
             var point = Vec2.Zero;
             for (var i = 0; i < Points.Count; i++)
             {
-                var point1 = startingPointIndex + i;
-                var vec1 = GetPointByIndex(point1);
+                var pointIndex = startingPointIndex + i;
+                var vec1 = GetPointByIndex(pointIndex);
                 // The edge runs from point i to point i+1 through GetPointByIndex. On a looping
                 // path the last edge closes back to point 0. On an open path the index is clamped,
                 // so the last "edge" has zero length and counts as a point distance.
-                var vec2 = GetPointByIndex(point1 + 1);
+                var vec2 = GetPointByIndex(pointIndex + 1);
                 var testdist = MinPointEdgeDistance(pos, vec1, vec2);
                 if (testdist < dist)
                 {
                     dist = testdist;
-                    index = point1;
-                    point = GetPointByIndex(point1);
+                    index = pointIndex;
+                    point = GetPointByIndex(pointIndex);
                 }
                 else
                 {
@@ -182,20 +182,19 @@ namespace SelleMex.Data.Map
         {
             if (Points == null || Points.Count == 0) return Vec2.Zero;
             if (Points.Count == 1) return Points[0];
-            var index2 = index;
             if (!IsLooping)
             {
-                return Points[Mathf.Clamp(index2, 0, Points.Count - 1)];
+                return Points[Mathf.Clamp(index, 0, Points.Count - 1)];
             }
 
 
             // Negative indices are moved up into range first, because C# % keeps the sign of the
             // dividend.
-            while (index2 < 0)
+            while (index < 0)
             {
-                index2 += Points.Count;
+                index += Points.Count;
             }
-            return Points[index2 % Points.Count];
+            return Points[index % Points.Count];
         }
     }
 

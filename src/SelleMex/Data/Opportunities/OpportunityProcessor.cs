@@ -38,14 +38,14 @@ namespace SelleMex.Data.Opportunities {
                 if (condition.StartsWith ("has_armor_")) {
                     // ToUpper runs before Remove; the prefix length is unchanged by it, so
                     // removing that many characters still leaves just the type name.
-                    var t = condition.ToUpper().Remove (0, "has_armor_".Length);
-                    var at = (ArmorType)Enum.Parse (typeof(ArmorType), t);
-                    return (playerBody != null) && (playerBody.Armor.Type == at);
+                    var typeName = condition.ToUpper().Remove (0, "has_armor_".Length);
+                    var armorType = (ArmorType)Enum.Parse (typeof(ArmorType), typeName);
+                    return (playerBody != null) && (playerBody.Armor.Type == armorType);
                 }
                 if (condition.StartsWith ("has_weapon_")) {
-                    var t = condition.ToUpper().Remove (0, "has_weapon_".Length);
-                    var at = (WeaponType)Enum.Parse (typeof(WeaponType), t);
-                    return (playerBody != null) && (playerBody.Weapon.Type == at);
+                    var typeName = condition.ToUpper().Remove (0, "has_weapon_".Length);
+                    var weaponType = (WeaponType)Enum.Parse (typeof(WeaponType), typeName);
+                    return (playerBody != null) && (playerBody.Weapon.Type == weaponType);
                 }
                 return false;
             } catch (Exception e) {

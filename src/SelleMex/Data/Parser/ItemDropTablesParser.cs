@@ -26,7 +26,7 @@ namespace SelleMex.Data.Parser
                     // read data
                     var id = row.GetString("Id");
                     var itemReadableId = row.GetString("Item");
-                    var itemAmountMin = row.GetInt("Amount");
+                    var amount = row.GetInt("Amount");
                     var weight = row.GetInt("Weight");
                     // Rows with no id, or with a weight of zero or below, are skipped without
                     // logging.
@@ -34,7 +34,7 @@ namespace SelleMex.Data.Parser
                     {
                         if (log.IsDebugEnabled)
                         {
-                            log.DebugFormat("id={0} item={1} amount={2} weight={3}", id, itemReadableId, itemAmountMin, weight);
+                            log.DebugFormat("id={0} item={1} amount={2} weight={3}", id, itemReadableId, amount, weight);
                         }
                         if (string.IsNullOrEmpty(itemReadableId))
                         {
@@ -48,7 +48,7 @@ namespace SelleMex.Data.Parser
                             {
                                 // The Amount column is passed along with the resolved item
                                 // definition id, not the readable id.
-                                r.GetOrCreateTable(id).AddItem(weight, itemDef.Id, itemAmountMin);
+                                r.GetOrCreateTable(id).AddItem(weight, itemDef.Id, amount);
                             }
                             else
                             {

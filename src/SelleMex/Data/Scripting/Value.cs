@@ -342,7 +342,6 @@ namespace SelleMex.Data.Scripting {
             if (Values == null) {
                 return null;
             }
-            Value r = null;
             // A positional lookup is used when keys are missing or fewer than the values.
             if (Keys == null || Keys.Length < Values.Length) {
                 // positional lookup
@@ -361,7 +360,7 @@ namespace SelleMex.Data.Scripting {
                     }
                 }
             }
-            return r;
+            return null;
         }
 
         /// <summary>
