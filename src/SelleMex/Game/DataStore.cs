@@ -18,9 +18,9 @@ namespace SelleMex.Game {
             return context + "." + name;
         }
         public Value Get(WorldRuntime world, Artemis.Entity e, int clanId, string context, string name) {
-            ProviderCall ret;
-            if (providerMap.TryGetValue(Key(context, name), out ret)) {
-                return ret(world, e, clanId);
+            ProviderCall provider;
+            if (providerMap.TryGetValue(Key(context, name), out provider)) {
+                return provider(world, e, clanId);
             } else {
                 // An unknown key throws instead of returning a default.
                 throw new GameExceptions(string.Format("data storage key {0}.{1} not found", context, name));

@@ -45,15 +45,15 @@ namespace SelleMex.Game {
             }
             var listeners = default(EventListeners);
             if (eventTable.TryGetValue(messageName, out listeners)) {
-                var os = listeners.ListenerMap;
+                var listenerMap = listeners.ListenerMap;
                 // An empty map only logs; the broadcast still runs its normal path.
-                if (os.Count == 0) {
+                if (listenerMap.Count == 0) {
                     if (log.IsDebugEnabled) {
                         log.DebugFormat("MESSENGER send message {0} () without recipient", messageName);
                     }
                 }
                 numberOfRunningBroadcasts++;
-                foreach (var pair in new List<KeyValuePair<Delegate, ListenerInfo>>(os)) {
+                foreach (var pair in new List<KeyValuePair<Delegate, ListenerInfo>>(listenerMap)) {
                     // Listeners of another delegate type registered under this event are skipped
                     // without an error.
                     var callback = pair.Value.Listener as EventBusCallback;
@@ -81,14 +81,14 @@ namespace SelleMex.Game {
             }
             var listeners = default(EventListeners);
             if (eventTable.TryGetValue(messageName, out listeners)) {
-                var os = listeners.ListenerMap;
-                if (os.Count == 0) {
+                var listenerMap = listeners.ListenerMap;
+                if (listenerMap.Count == 0) {
                     if (log.IsDebugEnabled) {
                         log.DebugFormat("MESSENGER send message {0} ({1})  without recipient", messageName, p0);
                     }
                 }
                 numberOfRunningBroadcasts++;
-                foreach (var pair in new List<KeyValuePair<Delegate, ListenerInfo>>(os)) {
+                foreach (var pair in new List<KeyValuePair<Delegate, ListenerInfo>>(listenerMap)) {
                     var callback = pair.Value.Listener as EventBusCallback<T0>;
                     if (callback != null) {
                         try {
@@ -112,14 +112,14 @@ namespace SelleMex.Game {
             }
             var listeners = default(EventListeners);
             if (eventTable.TryGetValue(messageName, out listeners)) {
-                var os = listeners.ListenerMap;
-                if (os.Count == 0) {
+                var listenerMap = listeners.ListenerMap;
+                if (listenerMap.Count == 0) {
                     if (log.IsDebugEnabled) {
                         log.DebugFormat("MESSENGER send message {0} ({1}, {2}) without recipient", messageName, p0, p1);
                     }
                 }
                 numberOfRunningBroadcasts++;
-                foreach (var pair in new List<KeyValuePair<Delegate, ListenerInfo>>(os)) {
+                foreach (var pair in new List<KeyValuePair<Delegate, ListenerInfo>>(listenerMap)) {
                     var callback = pair.Value.Listener as EventBusCallback<T0, T1>;
                     if (callback != null) {
                         try {
@@ -142,14 +142,14 @@ namespace SelleMex.Game {
             }
             var listeners = default(EventListeners);
             if (eventTable.TryGetValue(messageName, out listeners)) {
-                var os = listeners.ListenerMap;
-                if (os.Count == 0) {
+                var listenerMap = listeners.ListenerMap;
+                if (listenerMap.Count == 0) {
                     if (log.IsDebugEnabled) {
                         log.DebugFormat("MESSENGER send message {0} ({1}, {2}, {3}) without recipient", messageName, p0, p1, p2);
                     }
                 }
                 numberOfRunningBroadcasts++;
-                foreach (var pair in new List<KeyValuePair<Delegate, ListenerInfo>>(os)) {
+                foreach (var pair in new List<KeyValuePair<Delegate, ListenerInfo>>(listenerMap)) {
                     var callback = pair.Value.Listener as EventBusCallback<T0, T1, T2>;
                     if (callback != null) {
                         try {
@@ -204,15 +204,15 @@ namespace SelleMex.Game {
                 log.DebugFormat("MESSENGER remove listener {0} at {1}", handler, messageName);
             }
             if (eventTable.ContainsKey(messageName)) {
-                var ltList = eventTable[messageName];
-                if (ltList.ListenerMap.ContainsKey(handler)) {
+                var listeners = eventTable[messageName];
+                if (listeners.ListenerMap.ContainsKey(handler)) {
                     // Removal is deferred while any broadcast runs, even on another event, and is
                     // applied after the next broadcast.
                     if (numberOfRunningBroadcasts == 0) {
-                        ltList.ListenerMap.Remove(handler);
+                        listeners.ListenerMap.Remove(handler);
                     } else {
                         delayedRemoves.Enqueue(delegate {
-                            ltList.ListenerMap.Remove(handler);
+                            listeners.ListenerMap.Remove(handler);
                         });
                     }
                 }

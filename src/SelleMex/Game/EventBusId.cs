@@ -222,9 +222,9 @@ namespace SelleMex.Game
         {
             // Both lookup levels must hit; a missing message name or a missing id gives null, not
             // an empty set.
-            if (eventTableId.TryGetValue(messageName, out var dict) && dict.TryGetValue(id, out var delate))
+            if (eventTableId.TryGetValue(messageName, out var dict) && dict.TryGetValue(id, out var idListeners))
             {
-                return delate;
+                return idListeners;
             }
             return null;
         }

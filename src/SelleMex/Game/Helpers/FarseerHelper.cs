@@ -155,8 +155,8 @@ namespace SelleMex.Game.Helpers
                         // Update the hit pos by using the radius and the sideoffset for an estimation
                         float x1 = radius;
                         float x2 = sideOffset.Magnitude;
-                        float sideCoiderDist = curHitDist - ((float)Math.Sqrt(x1 * x1 + x2 * x2));
-                        hitInfo.Position = start + start.To(end).NormalizeOrZero * sideCoiderDist;
+                        float estimatedHitDist = curHitDist - ((float)Math.Sqrt(x1 * x1 + x2 * x2));
+                        hitInfo.Position = start + start.To(end).NormalizeOrZero * estimatedHitDist;
                     }
                 }
             }
@@ -257,7 +257,7 @@ namespace SelleMex.Game.Helpers
                 if(gridCollision != null) {
                     int x;
                     int y;
-                    var intersection = gridCollision.MyRaycast(
+                    var intersection = gridCollision.Raycast(
                         start,
                         end,
                         StaticGridThresholdFromCollidesWith(collidesWith),

@@ -44,18 +44,18 @@ namespace SelleMex.Game.Helpers
 		{
 			var rnd = UnityEngine.Random.value;
 			var theta = (float)UnityEngine.Random.value * 2.0f * (float)Math.PI;
-			var cost = (float)Math.Cos(theta);
-			var sint = (float)Math.Sin(theta);
+			var cosTheta = (float)Math.Cos(theta);
+			var sinTheta = (float)Math.Sin(theta);
 			var r = rnd * radius;
-			return new Vec2(cost * r, sint * r);
+			return new Vec2(cosTheta * r, sinTheta * r);
 		}
 
 		public static Vec2 OnRandomSphere(float radius)
 		{
 			var theta = (float)UnityEngine.Random.value * 2.0f * (float)Math.PI;
-			var cost = (float)Math.Cos(theta);
-			var sint = (float)Math.Sin(theta);
-			return new Vec2(cost * radius, sint * radius);
+			var cosTheta = (float)Math.Cos(theta);
+			var sinTheta = (float)Math.Sin(theta);
+			return new Vec2(cosTheta * radius, sinTheta * radius);
 		}
 		
 		public static float Clamp(float v, float min, float max)

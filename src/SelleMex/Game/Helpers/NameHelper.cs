@@ -39,9 +39,9 @@ namespace SelleMex.Game.Helpers
 				{
 					foreach (var c in estg.Components)
 					{
-						var d = c as ACName;
-						if (d != null)
-							return d.Name;
+						var nameComp = c as ACName;
+						if (nameComp != null)
+							return nameComp.Name;
 					}
 				}
 			}

@@ -536,7 +536,7 @@ namespace SelleMex.Game.Helpers
 
             // check skill band (possible some skills are not allowed to be here for whatever reason)
 
-            var by = BlackBoardExtension.GetSkillDefinitions(EntitySystem.BlackBoard);
+            var skillDefinitions = BlackBoardExtension.GetSkillDefinitions(EntitySystem.BlackBoard);
 
             for (var i = 0; i < skillIds.Length; i++)
             {
@@ -544,7 +544,7 @@ namespace SelleMex.Game.Helpers
                 {
                     // The check is against the current occupant of slot i, asking whether it could
                     // take that definition as if the slot were empty.
-                    if (!belt.Skills[i].CanTakeByIfEmpty(by.FindById(skillIds[i])))
+                    if (!belt.Skills[i].CanTakeByIfEmpty(skillDefinitions.FindById(skillIds[i])))
                     {
                         return false;
                     }

@@ -121,7 +121,7 @@ namespace SelleMex.Game.Helpers
             TryToAddOrphanSkills(entity, cha, balancing);
         }
 
-        public static void TryToSetSkillPoints(SkillDefinitions skillDefs, int trainerLavel, Entity e, ACCharacter cha, ACExperience exp, Dictionary<int, int> skillIdPointMap, double gameTime, Balancing balancing)
+        public static void TryToSetSkillPoints(SkillDefinitions skillDefs, int trainerLevel, Entity e, ACCharacter cha, ACExperience exp, Dictionary<int, int> skillIdPointMap, double gameTime, Balancing balancing)
         {
             if (cha.SkillBelt == null || cha.SkillBelt.Skills == null)
             {
@@ -191,14 +191,14 @@ namespace SelleMex.Game.Helpers
                 }
             }
 
-            int count = 0;
+            int requestedPoints = 0;
             // Sum of all points requested across skills; it must not exceed the character's
             // available points.
             foreach (KeyValuePair<int, int> skill in skillIdPointMap)
             { 
-                count += skill.Value;
+                requestedPoints += skill.Value;
             }
-            if (count > exp.SkillPointsAvailable)
+            if (requestedPoints > exp.SkillPointsAvailable)
             {
                 if (log.IsWarnEnabled)
                 {

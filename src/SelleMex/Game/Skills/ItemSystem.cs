@@ -44,7 +44,7 @@ namespace SelleMex.Game.Skills
 
 			// Timing includes failed calls, because the catch below does not return before the
 			// time is reported.
-			var time1 = runningStopwatch.ElapsedMilliseconds;
+			var startMillis = runningStopwatch.ElapsedMilliseconds;
 			try {
 				// variables for current item function:
 				// actingEntity , entity caller
@@ -66,7 +66,7 @@ namespace SelleMex.Game.Skills
 				// Errors are logged and swallowed, so callers never learn that the call failed.
 				log.ErrorFormat("Exception during item call ({1}): {0} / {2}", e.Message, functionName, e.StackTrace);
 			}
-			var dt = this.runningStopwatch.ElapsedMilliseconds - time1;
+			var dt = this.runningStopwatch.ElapsedMilliseconds - startMillis;
 			NotifyCallExecutionTime("items", functionName, dt);
 			if (log.IsDebugEnabled)
 				log.DebugFormat("ExecuteItemFunction {0} dt {1} ms", functionName, dt);

@@ -316,9 +316,9 @@ namespace SelleMex.Game.Skills
 			RunAnyCodeAndLeaveResultOnStack(env, lua, false);
 			if (Lua.LuaGetTop(env.Ptr) == 0)
 				throw new Exception(string.Format("missing bool return value: {0}", lua));
-			var boolRes = ScriptEngineUtils.ToListInt(env, 1);
+			var intList = ScriptEngineUtils.ToListInt(env, 1);
 			ScriptEngineUtils.LuaPop(env, 1);
-			return boolRes;
+			return intList;
 		}
 
 		public static bool RunAnyCodeWithBoolResult(Environment env, string lua)
@@ -370,8 +370,8 @@ namespace SelleMex.Game.Skills
 				try {
 					// A non-zero status leaves the error message at index 1. One result is
 					// requested, so on success the value sits there too.
-					var retcount = Lua.LuaNetPCall(env.Ptr, args.Length, 1, 0);
-					if (retcount > 0) {
+					var status = Lua.LuaNetPCall(env.Ptr, args.Length, 1, 0);
+					if (status > 0) {
 						LogFunctionCallError(env, functionName, args);
 						ScriptEngineUtils.BalanceStack(env);
 						return false;
@@ -420,8 +420,8 @@ namespace SelleMex.Game.Skills
 					ScriptEngineUtils.PushAny(env, args[i]);
 				
 				try {
-					var retcount = Lua.LuaNetPCall(env.Ptr, args.Length, 1, 0);
-					if (retcount > 0) {
+					var status = Lua.LuaNetPCall(env.Ptr, args.Length, 1, 0);
+					if (status > 0) {
 						LogFunctionCallError(env, functionName, args);
 						ScriptEngineUtils.BalanceStack(env);
 						return 0;
@@ -446,9 +446,9 @@ namespace SelleMex.Game.Skills
 					ScriptEngineUtils.PushAny(env, args[i]);
 				
 				try {
-					int retcount;
+					int status;
 					// No results are requested, so a successful call leaves nothing to balance.
-					if ((retcount = Lua.LuaNetPCall(env.Ptr, args.Length, 0, 0)) > 0) {
+					if ((status = Lua.LuaNetPCall(env.Ptr, args.Length, 0, 0)) > 0) {
 						LogFunctionCallError(env, functionName, args);
 						ScriptEngineUtils.BalanceStack(env);
 						return;
@@ -470,15 +470,15 @@ namespace SelleMex.Game.Skills
 		public static void PushListEnityToStack(ScriptEngine.Environment env, List<Entity> entities)
 		{
 			ScriptEngineUtils.LuaNewTable(env);
-			int o = 1;
+			int luaIndex = 1;
 			if (entities != null)
 			{
 				foreach (var e in entities)
 				{
-					Lua.LuaPushNumber(env.Ptr, o);
+					Lua.LuaPushNumber(env.Ptr, luaIndex);
 					PushEntityPosTableToStack(env, e);
 					Lua.LuaSetTable(env.Ptr, -3);
-					++o;
+					++luaIndex;
 				}
 			}
 		}

@@ -70,15 +70,15 @@ namespace SelleMex.Game.Skills
                 return default(T);
             }
 
-            int it = Lua.LuaType(env.Ptr, idx);
-            if (it == (int)LuaType.Nil)
+            int luaType = Lua.LuaType(env.Ptr, idx);
+            if (luaType == (int)LuaType.Nil)
             {
                 return default(T);
             }
 
             // Only light userdata created by CreateTmpHandle can be resolved; full userdata and
             // every other type are logged and yield default(T).
-            if (it != (int)LuaType.LightUserData)
+            if (luaType != (int)LuaType.LightUserData)
             {
                 if (log.IsErrorEnabled)
                 {
@@ -161,8 +161,8 @@ namespace SelleMex.Game.Skills
                 return false;
             }
 
-            int it = Lua.LuaType(env.Ptr, idx);
-            switch (it)
+            int luaType = Lua.LuaType(env.Ptr, idx);
+            switch (luaType)
             {
                 case (int)LuaType.Nil:
                     return false;
@@ -190,14 +190,14 @@ namespace SelleMex.Game.Skills
                 return l;
             }
 
-            int it = Lua.LuaType(env.Ptr, idx);
+            int luaType = Lua.LuaType(env.Ptr, idx);
             // Nil yields null while an out-of-range index yields an empty list, so callers must
             // handle both.
-            if (it == (int)LuaType.Nil)
+            if (luaType == (int)LuaType.Nil)
             {
                 return null;
             }
-            if (it == (int)LuaType.Table)
+            if (luaType == (int)LuaType.Table)
             {
                 Lua.LuaPushNil(env.Ptr);
                 // lua_next pops the key and pushes the next key/value pair; popping just the value
@@ -223,8 +223,8 @@ namespace SelleMex.Game.Skills
                 return new List<string>();
             }
 
-            int it = Lua.LuaType(env.Ptr, idx);
-            switch (it)
+            int luaType = Lua.LuaType(env.Ptr, idx);
+            switch (luaType)
             {
                 case (int)LuaType.Boolean:
                     return new List<string>() { ToBool(env, idx).ToString() };
@@ -251,8 +251,8 @@ namespace SelleMex.Game.Skills
                 return l;
             }
 
-            int it = Lua.LuaType(env.Ptr, idx);
-            if (it == (int)LuaType.Nil)
+            int luaType = Lua.LuaType(env.Ptr, idx);
+            if (luaType == (int)LuaType.Nil)
             {
                 return null;
             }
@@ -674,8 +674,8 @@ namespace SelleMex.Game.Skills
                 return null;
             }
 
-            int it = Lua.LuaType(env.Ptr, idx);
-            switch (it)
+            int luaType = Lua.LuaType(env.Ptr, idx);
+            switch (luaType)
             {
                 case (int)LuaType.Nil:
                     return null;
@@ -871,9 +871,9 @@ namespace SelleMex.Game.Skills
             {
                 // After a failed load or call the Lua error message is on top of the stack; it is
                 // read from there and left on the stack.
-                int status = Lua.LuaGetTop(env.Ptr);
+                int top = Lua.LuaGetTop(env.Ptr);
                 // The new exception carries only the message text, not the inner exception.
-                throw new Exception(status > 0 ? ToReadableString(env, status) : "no message on stack, " + e.Message);
+                throw new Exception(top > 0 ? ToReadableString(env, top) : "no message on stack, " + e.Message);
             }
         }
 

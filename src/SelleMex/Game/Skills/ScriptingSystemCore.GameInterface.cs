@@ -152,7 +152,7 @@ namespace SelleMex.Game.Skills
             PushAndStoreNativeCall(env, l =>
             {
                 var entity = ScriptEngineUtils.ToObject<Entity>(env, 1);
-                var rawPhysDmg = ScriptEngineUtils.ToFloat(env, 2);
+                var rawDamage = ScriptEngineUtils.ToFloat(env, 2);
                 // Without a third argument the damage is TRUE_DMG. When a third argument is given,
                 // it is cast to DamageType as a raw int with no range check.
                 var dmgType = DamageType.TRUE_DMG;
@@ -162,14 +162,14 @@ namespace SelleMex.Game.Skills
                 }
                 if (log.IsDebugEnabled)
                 {
-                    log.DebugFormat("DamageRaw {0} {1} {2}", entity, rawPhysDmg, dmgType);
+                    log.DebugFormat("DamageRaw {0} {1} {2}", entity, rawDamage, dmgType);
                 }
                 
                 if (entity != null)
                 {
                     // The damage source is null and the last argument is 0, so damage from a
                     // script has no attacker entity.
-                    gameInterface.Damage(entity, rawPhysDmg, null, dmgType, 0);
+                    gameInterface.Damage(entity, rawDamage, null, dmgType, 0);
                 } else if (log.IsWarnEnabled)
                 {
                     log.Warn("ignoring Damage with nil entity");
@@ -551,10 +551,10 @@ namespace SelleMex.Game.Skills
                 // This truncates the timestamp to midnight of the same day. For example, a time at
                 // 10:30 on some day yields the timestamp for 00:00 of that day, which is 630
                 // minutes, or 37800 seconds, earlier.
-                var unixTime = TimeUtils.UnixTimeStampToDateTime(time);
+                var date = TimeUtils.UnixTimeStampToDateTime(time);
                 // The new DateTime keeps only year, month and day, which drops the time of day.
-                unixTime = new DateTime(unixTime.Year, unixTime.Month, unixTime.Day);
-                var todUnixTime = TimeUtils.UnixTimestamp(unixTime);
+                date = new DateTime(date.Year, date.Month, date.Day);
+                var todUnixTime = TimeUtils.UnixTimestamp(date);
                 
                 if (log.IsDebugEnabled)
                 {
@@ -1055,16 +1055,16 @@ namespace SelleMex.Game.Skills
             PushAndStoreNativeCall(env, l =>
             {
                 var entity = ScriptEngineUtils.ToObject<Entity>(env, 1);
-                var clandId = ScriptEngineUtils.ToInt(env, 2);
+                var clanId = ScriptEngineUtils.ToInt(env, 2);
                 var right = (Data.Clan.Clan.ClanRight) ScriptEngineUtils.ToInt(env, 3);
                 
                 if (log.IsDebugEnabled)
                 {
-                    log.DebugFormat("HasClanPermission {0} {1} {2}", entity, clandId, right);
+                    log.DebugFormat("HasClanPermission {0} {1} {2}", entity, clanId, right);
                 }
                 
                 // For a nil entity the result is false, and the clan permission check is skipped.
-                var result = entity != null && gameInterface.HasClanPermission(entity.UniqueId, clandId, right);
+                var result = entity != null && gameInterface.HasClanPermission(entity.UniqueId, clanId, right);
                 ScriptEngineUtils.LuaPop(env, Lua.LuaGetTop(l));
                 ScriptEngineUtils.Push(env, result);
                 return 1;
@@ -2139,18 +2139,18 @@ namespace SelleMex.Game.Skills
 
                 // ACCharacter is checked first. Entities that have only an ACHealth component fall
                 // back to it. Both paths return current and max health as two values.
-                var cH = character?.GetComponent<ACHealth>();
-                var cC = character?.GetComponent<ACCharacter>();
-                if(cC!=null)
+                var health = character?.GetComponent<ACHealth>();
+                var cha = character?.GetComponent<ACCharacter>();
+                if(cha!=null)
                 {
-                    ScriptEngineUtils.Push(env, cC.HealthCurrent);
-                    ScriptEngineUtils.Push(env, cC.HealthMax);
+                    ScriptEngineUtils.Push(env, cha.HealthCurrent);
+                    ScriptEngineUtils.Push(env, cha.HealthMax);
                     return 2;
                 }
-                if(cH!=null)
+                if(health!=null)
                 {
-                    ScriptEngineUtils.Push(env, cH.HealthCurrent);
-                    ScriptEngineUtils.Push(env, cH.HealthMax);
+                    ScriptEngineUtils.Push(env, health.HealthCurrent);
+                    ScriptEngineUtils.Push(env, health.HealthMax);
                     return 2;
                 }
                 if (log.IsWarnEnabled)
@@ -3346,18 +3346,18 @@ namespace SelleMex.Game.Skills
             // ignore paths with altitude diff greather than maxAltitudeDiff
             PushAndStoreNativeCall(env, l =>
             {
-                var mapPathType = ScriptEngineUtils.ToReadableString(env, 1);
+                var pathType = ScriptEngineUtils.ToReadableString(env, 1);
                 var pos = ScriptEngineUtils.ToVec2OrZero(env, 2);
                 var maxAltitudeDiff = ScriptEngineUtils.ToFloat(env, 3);
                 
                 if (log.IsDebugEnabled)
                 {
-                    log.DebugFormat("FindPathOfTypeBelowPosition {0} {1} {2}", mapPathType, pos, maxAltitudeDiff);
+                    log.DebugFormat("FindPathOfTypeBelowPosition {0} {1} {2}", pathType, pos, maxAltitudeDiff);
                 }
                 
                 ScriptEngineUtils.LuaPop(env, Lua.LuaGetTop(l));
 
-                var path = gameInterface.GetMap().FindPathOfTypeBelowPosition(mapPathType, pos, maxAltitudeDiff);
+                var path = gameInterface.GetMap().FindPathOfTypeBelowPosition(pathType, pos, maxAltitudeDiff);
                 if (path != null)
                 {
                     // Only the name of the path is returned, not the path itself.
@@ -3371,17 +3371,17 @@ namespace SelleMex.Game.Skills
             // find an area by type that is below a given position (2d distance)
             PushAndStoreNativeCall(env, l =>
             {
-                var mapPathType = ScriptEngineUtils.ToReadableString(env, 1);
+                var areaType = ScriptEngineUtils.ToReadableString(env, 1);
                 var pos = ScriptEngineUtils.ToVec2OrZero(env, 2);
                 
                 if (log.IsDebugEnabled)
                 {
-                    log.DebugFormat("FindAreaOfTypeBelowPosition {0} {1}", mapPathType, pos);
+                    log.DebugFormat("FindAreaOfTypeBelowPosition {0} {1}", areaType, pos);
                 }
                 
                 ScriptEngineUtils.LuaPop(env, Lua.LuaGetTop(l));
 
-                var area = gameInterface.GetMap().FindAreaByTypeThatContainsPoint(mapPathType, pos);
+                var area = gameInterface.GetMap().FindAreaByTypeThatContainsPoint(areaType, pos);
                 if (area != null)
                 {
                     ScriptEngineUtils.Push(env, area.Name);
@@ -3531,19 +3531,17 @@ namespace SelleMex.Game.Skills
                     log.DebugFormat("CountEffectsWithParam {0} {1}", target, parameter);
                 }
                 
-                // The variable is named removeCount, but it holds the count of matching effects,
-                // and nothing is removed.
-                var removeCount = 0;
+                var effectCount = 0;
                 if (target != null)
                 {
-                    removeCount = gameInterface.CountEffectsWithParam(target, parameter);
+                    effectCount = gameInterface.CountEffectsWithParam(target, parameter);
                 } else if (log.IsWarnEnabled)
                 {
                     log.Warn("ignoring CountEffectsWithParam with nil entity");
                 }
                 
                 ScriptEngineUtils.LuaPop(env, Lua.LuaGetTop(l));
-                ScriptEngineUtils.Push(env, removeCount);
+                ScriptEngineUtils.Push(env, effectCount);
 
                 return 1;
             });

@@ -34,10 +34,10 @@ namespace SelleMex.Game.Skills
 
             // Only public instance fields of SkillDefinition are read; properties and private
             // fields never reach the script table.
-            FieldInfo[] r = typeof(SkillDefinition).GetFields();
+            FieldInfo[] fields = typeof(SkillDefinition).GetFields();
 
             Dictionary<string,object> table = new Dictionary<string, object>();
-            foreach (FieldInfo fi in r)
+            foreach (FieldInfo fi in fields)
             {
                 if (log.IsDebugEnabled)
                     log.DebugFormat("set {0} to {1}", fi.Name, fi.GetValue(skillDef));

@@ -253,11 +253,11 @@ namespace SelleMex.Game.Skills
 
                 // The result is pushed with PushAny, so whatever type the drop call returns is
                 // converted generically.
-                var myData = gameInterface.DropOMatItemsIntoContainer(dropOMatDefinition, dropTableLevel, pos, container);
+                var droppedCount = gameInterface.DropOMatItemsIntoContainer(dropOMatDefinition, dropTableLevel, pos, container);
 
                 ScriptEngineUtils.LuaPop(env, LuaRegister.Lua.LuaGetTop(l));
 
-                ScriptEngineUtils.PushAny(env, myData);
+                ScriptEngineUtils.PushAny(env, droppedCount);
 
                 return 1;
             })
@@ -1865,12 +1865,12 @@ namespace SelleMex.Game.Skills
 
                 // Zero is pushed when the inputs are missing, so callers can treat the result as a
                 // count.
-                var num = 0;
+                var destroyedCount = 0;
 
                 if (container != null && itemDefIniId != null)
                 {
                     // Returns the number destroyed, which can be less than the requested amount.
-                    num = gameInterface.DestroyItemsOfDefinitionFromContainer(container, itemDefMap[itemDefIniId], amount);
+                    destroyedCount = gameInterface.DestroyItemsOfDefinitionFromContainer(container, itemDefMap[itemDefIniId], amount);
                 }
                 else
                 {
@@ -1882,7 +1882,7 @@ namespace SelleMex.Game.Skills
 
                 ScriptEngineUtils.LuaPop(env, LuaRegister.Lua.LuaGetTop(l));
 
-                ScriptEngineUtils.Push(env, num);
+                ScriptEngineUtils.Push(env, destroyedCount);
 
                 return 1;
 
@@ -1904,13 +1904,13 @@ namespace SelleMex.Game.Skills
                     log.DebugFormat("DestroyItemsOfTypeInContainer {0} {1} {2}", itemDefType, amount, container);
                 }
 
-                var num = 0;
+                var destroyedCount = 0;
 
                 if (container != null && itemDefType != null)
                 {
                     // Destruction by type string instead of by definition; the count destroyed is
                     // returned.
-                    num = gameInterface.DestroyItemsOfTypeFromContainer(container, itemDefType, amount);
+                    destroyedCount = gameInterface.DestroyItemsOfTypeFromContainer(container, itemDefType, amount);
                 }
                 else
                 {
@@ -1922,7 +1922,7 @@ namespace SelleMex.Game.Skills
 
                 ScriptEngineUtils.LuaPop(env, LuaRegister.Lua.LuaGetTop(l));
 
-                ScriptEngineUtils.Push(env, num);
+                ScriptEngineUtils.Push(env, destroyedCount);
 
                 return 1;
             })

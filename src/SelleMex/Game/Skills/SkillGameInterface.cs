@@ -517,11 +517,11 @@ namespace SelleMex.Game.Skills
 			{
 				Vec2 posA = PositionHelper.GetPosition(e);
 				Vec2 posB = posA + direction;
-				var acc = e.GetComponent<ACFarseer>();
-				if (acc != null)
+				var farseer = e.GetComponent<ACFarseer>();
+				if (farseer != null)
 				{
 					var hitInfo = default(FarseerHelper.RayCastHitInfo);
-					bool collided = this.fs.SphereCast(VisibilityHelper.GetDimension(e), posA, posB, acc.Radius + this.balancing.PullPushSphereRadiusAdd, e, CollisionCategories.CharacterCollidesWithHard, ref hitInfo);
+					bool collided = this.fs.SphereCast(VisibilityHelper.GetDimension(e), posA, posB, farseer.Radius + this.balancing.PullPushSphereRadiusAdd, e, CollisionCategories.CharacterCollidesWithHard, ref hitInfo);
 					Vec2 pos = posB;
 					if (collided)
 					{
@@ -637,14 +637,14 @@ namespace SelleMex.Game.Skills
 		public int RemoveEffects(Entity e, EffectType effect, int count)
 		{
 			var ac = e.GetComponent<ACCharacter>();
-			int num = 0;
+			int removedCount = 0;
 			if (ac != null)
 			{
 				if (log.IsInfoEnabled) log.InfoFormat("remove effects {0} from {1} count {2}", effect, e, count);
-				num = ASCharacterEffects.RemoveEffects(world, e, ac, effect, count, this.gameEvent);
+				removedCount = ASCharacterEffects.RemoveEffects(world, e, ac, effect, count, this.gameEvent);
 				ASCharacterEffects.TryToBreakInvisibility(world, e, ac, gameEvent);
 			}
-			return num;
+			return removedCount;
 		}
 
 		public void DebugSphere(Vec2 pos, float radius, float r, float g, float b, float a)
@@ -747,8 +747,8 @@ namespace SelleMex.Game.Skills
 		{
 			var posTo = pos;
 			var posFrom = PositionHelper.GetPosition(e);
-			var dist = posTo.SqDistTo(posFrom);
-			if (dist > float.Epsilon)
+			var sqDist = posTo.SqDistTo(posFrom);
+			if (sqDist > float.Epsilon)
 			{
 				if (PositionHelper.IsFarseerStatic(e))
 				{
@@ -1126,63 +1126,63 @@ namespace SelleMex.Game.Skills
 		public int RemoveEffectsWithParam(Entity e, int param)
 		{
 			var ac = e.GetComponent<ACCharacter>();
-			int num = 0;
+			int removedCount = 0;
 			if (ac != null)
 			{
 				if (log.IsInfoEnabled) log.InfoFormat("remove effects from {0} with param {1}", e, param);
-				num = ASCharacterEffects.RemoveEffectsWithParam(world, e, ac, param, this.gameEvent);
+				removedCount = ASCharacterEffects.RemoveEffectsWithParam(world, e, ac, param, this.gameEvent);
 				ASCharacterEffects.TryToBreakInvisibility(world, e, ac, gameEvent);
 			}
-			return num;
+			return removedCount;
 		}
 
 		public int RemoveEffectsCausedBySkill(Entity e, SkillInstance skillInstance)
 		{
 			var ac = e.GetComponent<ACCharacter>();
-			int num = 0;
+			int removedCount = 0;
 			if (ac != null)
 			{
 				if (log.IsInfoEnabled) log.InfoFormat("remove effects from {0} caused by {1}", e, skillInstance);
-				num = ASCharacterEffects.RemoveEffectsCausedBySkill(this.world, e, ac, skillInstance, this.gameEvent);
+				removedCount = ASCharacterEffects.RemoveEffectsCausedBySkill(this.world, e, ac, skillInstance, this.gameEvent);
 				ASCharacterEffects.TryToBreakInvisibility(world, e, ac, gameEvent);
 			}
-			return num;
+			return removedCount;
 		}
 
 		public int CountEffectsWithParam(Entity entity, int param)
 		{
 			var ac = entity.GetComponent<ACCharacter>();
-			int num = 0;
+			int effectCount = 0;
 			if (ac != null)
 			{
 				if (log.IsInfoEnabled) log.InfoFormat("count effects on {0} wiht param {1}", entity, param);
-				num = ASCharacterEffects.CountEffectsWithParam(world, entity, ac, param);
+				effectCount = ASCharacterEffects.CountEffectsWithParam(world, entity, ac, param);
 			}
-			return num;
+			return effectCount;
 		}
 
 		public int CountEffectsCausedBySkillInstance(Entity e, SkillInstance skillInstance, EffectType effect)
 		{
 			var ac = e.GetComponent<ACCharacter>();
-			int num = 0;
+			int effectCount = 0;
 			if (ac != null)
 			{
 				if (log.IsInfoEnabled) log.InfoFormat("count effects on {0} caused by {1} of type {2}", e, skillInstance, effect);
-				num = ASCharacterEffects.CountEffectsCausedBySkillInstance(world, e, ac, skillInstance, effect);
+				effectCount = ASCharacterEffects.CountEffectsCausedBySkillInstance(world, e, ac, skillInstance, effect);
 			}
-			return num;
+			return effectCount;
 		}
 
 		public int CountEffects(Entity e, EffectType effect)
 		{
 			var ac = e.GetComponent<ACCharacter>();
-			int num = 0;
+			int effectCount = 0;
 			if (ac != null)
 			{
 				if (log.IsInfoEnabled) log.InfoFormat("count effects on {0} of type {1}", e, effect);
-				num = ASCharacterEffects.CountEffects(world, e, ac, effect);
+				effectCount = ASCharacterEffects.CountEffects(world, e, ac, effect);
 			}
-			return num;
+			return effectCount;
 		}
 
 		public void AnimationSetFullBodyOverrideState(Entity e, string stateName)
@@ -1460,14 +1460,14 @@ namespace SelleMex.Game.Skills
 
 		public void TriggerMoveItemOnClient(Entity entity, SelleMex.Data.Item.Item srcItem, ItemContainer srcContainer, ItemContainer dstContainer, SelleMex.Data.Item.Item dstItem)
 		{
-			ItemMoveCommand foo = new ItemMoveCommand
+			ItemMoveCommand moveCommand = new ItemMoveCommand
 			{
 				SrcItemId = srcItem != null ? srcItem.Id : 0,
 				SrcContainerId = srcContainer != null ? srcContainer.Id : 0,
 				DstItemId = dstItem != null ? dstItem.Id : 0,
 				DstContainerId = dstContainer != null ? dstContainer.Id : 0
 			};
-			EventBus.Broadcast(EventBusEvent.GAMESERVICE_TRIGGER_ITEM_MOVE_ON_CLIENT, entity, foo);
+			EventBus.Broadcast(EventBusEvent.GAMESERVICE_TRIGGER_ITEM_MOVE_ON_CLIENT, entity, moveCommand);
 		}
 
 		public bool OpenContainerAtEntity(Entity interactorEntity, ItemContainer container)
@@ -1500,22 +1500,22 @@ namespace SelleMex.Game.Skills
 		public Dictionary<string, int> GetContainerContent(ItemContainer container)
 		{
 			Dictionary<string, int> d = null;
-			foreach(var tupel in items.EnumContainerContent(container))
+			foreach(var itemAndDef in items.EnumContainerContent(container))
 			{
 				if (d == null)
 				{
 				 	d = new Dictionary<string, int>();
 				}
 
-				int stacks = tupel.b.IsStackable ? tupel.a.Stacks : 1;
+				int stacks = itemAndDef.b.IsStackable ? itemAndDef.a.Stacks : 1;
 				
-				if (d.ContainsKey(tupel.b.ReadableId))
+				if (d.ContainsKey(itemAndDef.b.ReadableId))
 				{
-					d[tupel.b.ReadableId] = stacks + d[tupel.b.ReadableId];
+					d[itemAndDef.b.ReadableId] = stacks + d[itemAndDef.b.ReadableId];
 				}
 				else
 				{
-					d[tupel.b.ReadableId] = stacks;
+					d[itemAndDef.b.ReadableId] = stacks;
 				}
 			}
 			return d;
@@ -2153,7 +2153,7 @@ namespace SelleMex.Game.Skills
 
 			// The caster is expected to carry ACCharacter. Its PreferredTargetEntityId is read for
 			// every candidate that is a character.
-			var casterResult = caster.GetComponent<ACCharacter>();
+			var casterCha = caster.GetComponent<ACCharacter>();
 			
 			// spatialIndexResult is one buffer per instance, shared by all sphere queries. It is
 			// cleared first, so nested or concurrent sphere queries on the same instance would
@@ -2182,7 +2182,7 @@ namespace SelleMex.Game.Skills
 										var otherChar = it.GetComponent<ACCharacter>();
 										// This part is 100 only when the candidate is the
 										// caster's preferred target, and 0 otherwise.
-										float preferredPrio = (otherChar != null && it.Id == casterResult.PreferredTargetEntityId) ? TARGET_PRIO_SCALE : 0f;
+										float preferredPrio = (otherChar != null && it.Id == casterCha.PreferredTargetEntityId) ? TARGET_PRIO_SCALE : 0f;
 										// Distance falls linearly from 100 at the centre to 0 at
 										// the rim. At half the radius it is 100 - 0.5*100 = 50. A
 										// zero radius gives 0, which also avoids dividing by zero.
@@ -2452,10 +2452,10 @@ namespace SelleMex.Game.Skills
 		
 		public Entity GetEntityByEntityUid(string entityUid)
 		{
-			long num = 0;
-			if(long.TryParse(entityUid, out num))
+			long uid = 0;
+			if(long.TryParse(entityUid, out uid))
 			{
-				return this.world.EntityWorld.EntityManager.GetEntityByUniqueId(num);
+				return this.world.EntityWorld.EntityManager.GetEntityByUniqueId(uid);
 			}
 			return null;
 		}
@@ -2535,11 +2535,11 @@ namespace SelleMex.Game.Skills
 			int containerId = 0;
 			if (ss.EntityUidToItemContainerIdMap != null && ss.EntityUidToItemContainerIdMap.TryGetValue(interactorEntity.UniqueId, out containerId))
 			{
-				var bestContainer = items.FindItemContainer(containerId);
-				if (bestContainer != null)
+				var container = items.FindItemContainer(containerId);
+				if (container != null)
 				{
-					bestContainer.EntityUniqueId = stashEntity.UniqueId;
-					return bestContainer;
+					container.EntityUniqueId = stashEntity.UniqueId;
+					return container;
 				}
 				else
 				{
@@ -2549,15 +2549,15 @@ namespace SelleMex.Game.Skills
 			}
 			else
 			{
-				var bestContainer = items.CreateItemContainer(ItemContainerType.SECRET_STASH, interactorEntity);
-				bestContainer.RuleSet = ss.DefaultItemContainerRuleSet;
-				bestContainer.EntityUniqueId = stashEntity.UniqueId;
+				var container = items.CreateItemContainer(ItemContainerType.SECRET_STASH, interactorEntity);
+				container.RuleSet = ss.DefaultItemContainerRuleSet;
+				container.EntityUniqueId = stashEntity.UniqueId;
 				if (ss.EntityUidToItemContainerIdMap == null)
 				{
 					ss.EntityUidToItemContainerIdMap = new Dictionary<long, int>();
 				}
-				ss.EntityUidToItemContainerIdMap[interactorEntity.UniqueId] = bestContainer.Id;
-				return bestContainer;
+				ss.EntityUidToItemContainerIdMap[interactorEntity.UniqueId] = container.Id;
+				return container;
 			}
 		}
 
@@ -2598,9 +2598,9 @@ namespace SelleMex.Game.Skills
 				float dist = GameMathHelper.MapInto(i, 0f, maxTries, 0f, searchRadius);
 				
 				float dirX = UnityEngine.Random.Range(-1f, 1f);
-				float dirZ = UnityEngine.Random.Range(-1f, 1f);
+				float dirY = UnityEngine.Random.Range(-1f, 1f);
 				// A zero random direction normalizes to zero, so that try tests pos itself.
-				Vec2 posTest = pos + (new Vec2(dirX, dirZ).NormalizeOrZero * dist);
+				Vec2 posTest = pos + (new Vec2(dirX, dirY).NormalizeOrZero * dist);
 				if (fs.IsPositionSphereEmpty(posTest, radius, null, CollisionCategories.CharacterCollidesWithHard, dimension))
 				{
 					return posTest;

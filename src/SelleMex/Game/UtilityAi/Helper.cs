@@ -62,11 +62,11 @@ namespace SelleMex.Game.UtilityAi
             {
                 // Weaker targets give more jitter: strength 1.0 maps to 0 and strength 0.2 maps
                 // 0.8 into the range 0 to 5, giving 4.
-                var oppstrenth = GameMathHelper.MapInto(1 - RankToStrengthCustom(GetRank(world, sgi, targetEntity)), 0, 1, 0, 5);
+                var castJitter = GameMathHelper.MapInto(1 - RankToStrengthCustom(GetRank(world, sgi, targetEntity)), 0, 1, 0, 5);
 
                 // This assumes the entity has an ACAiControlled component; only ACUtilityAi is
                 // checked above.
-                entity.GetComponent<ACAiControlled>().CastJitter = oppstrenth;
+                entity.GetComponent<ACAiControlled>().CastJitter = castJitter;
                 aiComp.AttackTargetEntity = targetEntity;
                 AiSetMovement_InRange(entity, targetEntity, aiComp.CombatRange);
             }
@@ -342,8 +342,8 @@ namespace SelleMex.Game.UtilityAi
             var farCmp = entity.GetComponent<ACFarseer>();
             if (charComp != null && farCmp != null)
             {
-                var pos = charComp.SkillBelt.FindIndexOfId(skillId);
-                return world.EntityWorld.SystemManager.GetSystem<ASCharacterCast>().CanCast(entity, farCmp, charComp, pos);
+                var slotIndex = charComp.SkillBelt.FindIndexOfId(skillId);
+                return world.EntityWorld.SystemManager.GetSystem<ASCharacterCast>().CanCast(entity, farCmp, charComp, slotIndex);
             }
             return false;
         }

@@ -8,7 +8,7 @@ namespace SelleMex.Game.UtilityAi
 {
     public class ScorerCanCastByName : ASUtilityAi.Scorer
     {
-        private string tag = "";
+        private string skillName = "";
         private bool isDisabler = false;
         private float points = 50f;
 
@@ -22,9 +22,9 @@ namespace SelleMex.Game.UtilityAi
                 return 0;
             }
 
-            // The field named tag is matched against skill names. Unlike the tag scorer, a success
-            // returns the raw points without passing them through the linear curve.
-            if (Helper.CanCastByName(world, sgi, e, aiComp.PrioSkillIds, tag))
+            // The JSON key "tag" names the skill. Unlike the tag scorer, a success returns the raw
+            // points without passing them through the linear curve.
+            if (Helper.CanCastByName(world, sgi, e, aiComp.PrioSkillIds, skillName))
             {
                 return points;
             }
@@ -37,7 +37,7 @@ namespace SelleMex.Game.UtilityAi
             base.Init(s);
             Boomlagoon.JSON.JSONObject jsonObj = Boomlagoon.JSON.JSONObject.Parse(s);
             // "tag", "points" and "isDisabler" must all be present in the JSON.
-            tag = jsonObj.GetValue("tag").Str;
+            skillName = jsonObj.GetValue("tag").Str;
             points = (float)jsonObj.GetValue("points").Number;
             isDisabler = jsonObj.GetValue("isDisabler").Boolean;
         }
