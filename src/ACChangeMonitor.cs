@@ -490,9 +490,7 @@ public class ACCharacter : ComponentSerializable
     /// </summary>
     public float GetTimeUntilAfterCastSlowDownEnds(SelleMex.Data.WorldClock clock) {
         // Negative once the slow-down has ended; callers get no clamp to 0.
-        double returnValue = AfterCastSlowDownUntil - clock.Time;
-
-        return (float)returnValue;
+        return (float)(AfterCastSlowDownUntil - clock.Time);
     }
 
     /// <summary>
@@ -506,9 +504,7 @@ public class ACCharacter : ComponentSerializable
         } else if (IsDeterminationImmunityActive) {
             // The result goes negative once DeterminationImmunityUntil has passed while the flag
             // is still set.
-            double returnValue = DeterminationImmunityUntil - clock.Time;
-
-            return (float)returnValue;
+            return (float)(DeterminationImmunityUntil - clock.Time);
         } else {
             return 0f;
         }

@@ -139,7 +139,7 @@ public class ACRespectClanDonation : ComponentSerializable {
         // The divisor shrinks slowly: four nested square roots give the 16th root. Example: base
         // 16, donated 1 gives 16/16^(1/16)≈16/1.19≈13.5. The Max keeps the divisor at least 1, so
         // points never exceed baseValue*tierMultiplier.
-        float sumDonated = additionalAmountDonated + (float)baseAmountDonated;
+        float sumDonated = additionalAmountDonated + baseAmountDonated;
         // 2020/03/23 balance change: reorder the apply of the sqrt multiple times to make the whole amount shrink/reduce slower.
         return baseValue / Mathf.Max(1f, Mathf.Sqrt(Mathf.Sqrt(Mathf.Sqrt(Mathf.Sqrt(sumDonated * baseValue))))) * tierMultiplier;
     }

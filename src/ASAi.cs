@@ -71,9 +71,9 @@ public class ASAi : GameTimeIntervalEntityProcessingSystem
         world = Artemis.System.EntitySystem.BlackBoard.GetWorld();
         map = Artemis.System.EntitySystem.BlackBoard.GetMap();
         balancing = Artemis.System.EntitySystem.BlackBoard.GetBalancing();
-        asCast = world.EntityWorld.SystemManager.GetSystem<ASCharacterCast>() as ASCharacterCast;
-        asFarseer = world.EntityWorld.SystemManager.GetSystem<ASFarseer>() as ASFarseer;
-        asWatcherNearby = world.EntityWorld.SystemManager.GetSystem<ASWatcherNearby>() as ASWatcherNearby;
+        asCast = world.EntityWorld.SystemManager.GetSystem<ASCharacterCast>();
+        asFarseer = world.EntityWorld.SystemManager.GetSystem<ASFarseer>();
+        asWatcherNearby = world.EntityWorld.SystemManager.GetSystem<ASWatcherNearby>();
     }
 
     protected override void End()

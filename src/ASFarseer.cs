@@ -890,9 +890,9 @@ public class ASFarseer : Artemis.System.EntitySystem
         if (gridPathfinding == null)
             return;
 
-        // 1000 marks a dynamic static blocker in the patch layer, and 0 clears it. Adding and
+        // Blocked marks a dynamic static blocker in the patch layer, and 0 clears it. Adding and
         // removing must use the same shape and position, or stale cells are left behind.
-        int val = isAdd ? 1000 : 0;
+        int val = isAdd ? GridPathfinding.Blocked : 0;
 
         // Only static entities that collide with characters as hard blockers affect pathfinding.
         // Moving or soft entities never patch the grid.

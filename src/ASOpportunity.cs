@@ -17,7 +17,7 @@ public class ASOpportunity : EntityProcessingSystem
 	private static readonly ILog log = LogManager.GetLogger(typeof(ASOpportunity));
 	
 	ASGameEvent gameEventSystem;
-	Assets.Code.Common.Profiler profiler = new Assets.Code.Common.Profiler((int)SystemLayer.System, "ASOpportunity", BlackBoard.GetTracking());
+	Assets.Code.Common.Profiler profiler = new Assets.Code.Common.Profiler(SystemLayer.System, "ASOpportunity", BlackBoard.GetTracking());
 	
 	public ASOpportunity ()
 		: base (Aspect.All(typeof(ACCharacter)))

@@ -22,7 +22,7 @@ public class ASParty : EntityProcessingSystem
 	private static readonly ILog log = LogManager.GetLogger(typeof(ASParty));
 	private const int IntervalInSeconds = 60;
 	
-	private Profiler profiler = new Profiler((int)SystemLayer.System, "ASParty", BlackBoard.GetTracking());
+	private Profiler profiler = new Profiler(SystemLayer.System, "ASParty", BlackBoard.GetTracking());
 	private WorldRuntime world;
 	private Balancing balancing;
 	private ASGameEvent gameEvent;

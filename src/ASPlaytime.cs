@@ -17,7 +17,7 @@ public class ASPlaytime : IntervalEntityProcessingSystem
 	private static readonly ILog log = LogManager.GetLogger(typeof(ASPlaytime));
 	private const int IntervalInSeconds = 60;
 	
-	private Profiler profiler = new Profiler((int)SystemLayer.System, "ASPlaytime", BlackBoard.GetTracking());
+	private Profiler profiler = new Profiler(SystemLayer.System, "ASPlaytime", BlackBoard.GetTracking());
 	
 	
 	public ASPlaytime ()

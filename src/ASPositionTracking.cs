@@ -22,7 +22,7 @@ public class ASPositionTracking : EntityProcessingSystem
 	ASGameEvent gameEventSystem;
 	Balancing balancing;
 	WorldRuntime world;
-	Profiler profiler = new Profiler((int)SystemLayer.System, "ASPositionTracking", BlackBoard.GetTracking());
+	Profiler profiler = new Profiler(SystemLayer.System, "ASPositionTracking", BlackBoard.GetTracking());
 	Queue<Entity> entityTodos = new Queue<Entity>();
 	
 	double lastUpdateGameTime;

@@ -183,8 +183,8 @@ public class ASRank : IntervalEntityProcessingSystem {
             spSpent = cha.SkillBelt.Skills.Sum(it => it.SkillPointsSpent);
         }
         
-        var kills = (float)statistics.GetCharacterValueCached(entityUid, "kills", 0.0f);
-        var deaths = (float)statistics.GetCharacterValueCached(entityUid, "deaths", 0.0f);
+        var kills = statistics.GetCharacterValueCached(entityUid, "kills", 0.0f);
+        var deaths = statistics.GetCharacterValueCached(entityUid, "deaths", 0.0f);
 
         rankings.Add(new Entry {
             EntityUid = entityUid,

@@ -60,7 +60,7 @@ public class ASResources : EntityProcessingSystem {
                 if (containerStackFree > 0) {
                     // Spawning never goes beyond the free room. For example, 5 per timeout with 2
                     // free spawns 2.
-                    var toSpawnStackCount = Math.Min(stacksPerTimeout, (int)containerStackFree);
+                    var toSpawnStackCount = Math.Min(stacksPerTimeout, containerStackFree);
                     if (log.IsDebugEnabled) log.DebugFormat("spawn {0} x {1} into {2}", toSpawnStackCount, itemDef, entity);
 
                     // Non-stackable items and containers without this item get a new item.

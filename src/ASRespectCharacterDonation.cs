@@ -51,7 +51,7 @@ public class ASRespectCharacterDonation : EntityProcessingSystem
 	{
 		if (log.IsDebugEnabled)
 		{
-			log.Debug((object)"ASRespectCharacterDonation");
+			log.Debug("ASRespectCharacterDonation");
 		}
 		world = BlackBoard.GetWorld();
 		clans = entityWorld.SystemManager.GetSystem<ASClans>();

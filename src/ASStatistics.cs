@@ -405,7 +405,7 @@ public class ASStatistics : EntitySystem
 
 			//build pages
 			var clanName = "???";
-			var clan = clans.FindClan((int)clanId);
+			var clan = clans.FindClan(clanId);
 			if (clan != null)
 			{
 				clanName = clan.Name;
@@ -823,7 +823,7 @@ public class ASStatistics : EntitySystem
 				var clanStats = new Dictionary<string, float>();
 				foreach (string key in KEYS_CLAN)
 				{
-					clanStats[key] = GetClanValueCached((int)clan.Id, key, 0);
+					clanStats[key] = GetClanValueCached(clan.Id, key, 0);
 				}
 
 				if (log.IsDebugEnabled)
@@ -831,7 +831,7 @@ public class ASStatistics : EntitySystem
 					log.DebugFormat("recalc clan values for {0}", clan);
 				}
 
-				world.ScriptSystem.ExecuteScriptFunction(0, currentMainStatistics.CallbackOnClan, (int)clan.Id, (int)clan.MemberUniqueIds.Count, memberTotals, clanStats);
+				world.ScriptSystem.ExecuteScriptFunction(0, currentMainStatistics.CallbackOnClan, clan.Id, clan.MemberUniqueIds.Count, memberTotals, clanStats);
 			}
 			else
 			{
@@ -867,7 +867,7 @@ public class ASStatistics : EntitySystem
 					log.DebugFormat("recalc character values for {0}", character);
 				}
 
-				world.ScriptSystem.ExecuteScriptFunction(0, currentMainStatistics.CallbackOnCharacter, (Entity)character, charIdString, dict);
+				world.ScriptSystem.ExecuteScriptFunction(0, currentMainStatistics.CallbackOnCharacter, character, charIdString, dict);
 			}
 			else
 			{

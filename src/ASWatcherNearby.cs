@@ -64,7 +64,7 @@ public class ASWatcherNearby : EntityProcessingSystem {
 	public override void Process(Entity entity) {
 		Vec2 pos = PositionHelper.GetPosition(entity);
 
-		ActivateCells(pos, (float)balancing.WatcherRadius);
+		ActivateCells(pos, balancing.WatcherRadius);
 	}
 	
 	protected override void End() {

@@ -38,7 +38,7 @@ public class ATCharacter : IEntityTemplate
             CollidesWithCategory = CollisionCategories.CharacterCollidesWithSoft
         });
 
-        entity.AddComponent((ACCharacter)
+        entity.AddComponent(
                                 new ACCharacter()
                                     {
                                         HealthCurrent = 300f,
@@ -68,7 +68,7 @@ public class ATCharacter : IEntityTemplate
                                     }
             );
 
-        entity.AddComponent((ACHitbox)
+        entity.AddComponent(
             new ACHitbox()
                 {
                     // Two hit circles of radius 0.5, one at the feet and one 1 unit up.
@@ -81,30 +81,30 @@ public class ATCharacter : IEntityTemplate
             );
 
         // A placeholder name to be replaced after the entity is built.
-        entity.AddComponent((ACName) new ACName() { Name = "???" });
+        entity.AddComponent(new ACName() { Name = "???" });
 
-        entity.AddComponent((ACLastActive)new ACLastActive());
+        entity.AddComponent(new ACLastActive());
 
-        entity.AddComponent((ACMovementStepped)new ACMovementStepped());
-        entity.AddComponent((ACSpatialGridDynamic)new ACSpatialGridDynamic());
-        entity.AddComponent((ACFootsteps)new ACFootsteps() { Type = 0, Distance = 1f, Duration = 60f });
+        entity.AddComponent(new ACMovementStepped());
+        entity.AddComponent(new ACSpatialGridDynamic());
+        entity.AddComponent(new ACFootsteps() { Type = 0, Distance = 1f, Duration = 60f });
 
         // Container id 0 is shared by inventory and gear until real ids are assigned.
-        entity.AddComponent((ACItemContainer) new ACItemContainer() { ItemContainerId = 0 });
-        entity.AddComponent((ACGear) new ACGear() { ItemContainerId = 0 });
+        entity.AddComponent(new ACItemContainer() { ItemContainerId = 0 });
+        entity.AddComponent(new ACGear() { ItemContainerId = 0 });
 
-        entity.AddComponent((ACExperience)
+        entity.AddComponent(
             new ACExperience()
                 {
                     Level = 1,
                     SkillPointsAvailable = 4
                 }
             );
-        entity.AddComponent((ACOwner)new ACOwner());
+        entity.AddComponent(new ACOwner());
 
-        entity.AddComponent((ACChangeMonitor)new ACChangeMonitor());
+        entity.AddComponent(new ACChangeMonitor());
 
-        entity.AddComponent((ACMoveItemQueue)new ACMoveItemQueue());
+        entity.AddComponent(new ACMoveItemQueue());
 
         return entity;
     }

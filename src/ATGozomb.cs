@@ -67,7 +67,7 @@ public class ATGozomb : IEntityTemplate
 
         entityWorld.LabelManager.Add("mob", entity);
         
-        entity.AddComponent((ACFarseer)new ACFarseer()
+        entity.AddComponent(new ACFarseer()
         {
             InitialIgnoreCollisionWithEntity = 0, // Zero means ignore collison nowhere
             InitialMass = 1000f,
@@ -80,7 +80,7 @@ public class ATGozomb : IEntityTemplate
 
         entity.AddComponent<ACNoStatisticsTracking>(new ACNoStatisticsTracking());
 
-        entity.AddComponent((ACCharacter)
+        entity.AddComponent(
             new ACCharacter()
             {
                 // Double the player's health and less than half its speed, with no usable energy
@@ -113,7 +113,7 @@ public class ATGozomb : IEntityTemplate
             }
         );
 
-        entity.AddComponent((ACHitbox)
+        entity.AddComponent(
             new ACHitbox()
             {
                 Radiuss = new List<float>() {0.5f, 0.5f},
@@ -124,15 +124,15 @@ public class ATGozomb : IEntityTemplate
             }
         );
 
-        entity.AddComponent((ACName) new ACName() { Name = GenerateRandomName() });
+        entity.AddComponent(new ACName() { Name = GenerateRandomName() });
 
-        entity.AddComponent((ACMovementDirectional) new ACMovementDirectional());
+        entity.AddComponent(new ACMovementDirectional());
 
-        entity.AddComponent((ACSpatialGridDynamic) new ACSpatialGridDynamic());
-        entity.AddComponent((ACFootsteps) new ACFootsteps() { Type = 0, Distance = 1f, Duration = 60f });
+        entity.AddComponent(new ACSpatialGridDynamic());
+        entity.AddComponent(new ACFootsteps() { Type = 0, Distance = 1f, Duration = 60f });
 
-        entity.AddComponent((ACItemContainer) new ACItemContainer() {ItemContainerId = 0});
-        entity.AddComponent((ACGear) new ACGear {ItemContainerId = 0});
+        entity.AddComponent(new ACItemContainer() {ItemContainerId = 0});
+        entity.AddComponent(new ACGear {ItemContainerId = 0});
 
         entity.AddComponent<ACAiControlled>(new ACAiControlled());
 

@@ -296,7 +296,7 @@ public class ACMovementStepped : ComponentSerializable {
 
   public override string ToString() {
     return string.Format("ACMovementStepped[acc={0} reltick={1}]",
-                         (object)AccumulatedMovement,
+                         AccumulatedMovement,
                          RelativeTickLastProcessed);
   }
 }

@@ -70,7 +70,7 @@ namespace Assets.Code.Systems
 		public GameEvent AddDeliveredOnlyToOne(GameEvent.GameEventType type, Entity e)
 		{
 			Vec2 pos = e.GetPosition (); 
-			var ev = Add(new GameEvent()
+			return Add(new GameEvent()
 				{
 					Type = type,
 					EntityId = e.Id, 
@@ -78,38 +78,34 @@ namespace Assets.Code.Systems
 					Position = pos, 
 					OnlyDeliverToEntityId = e.Id,
 				});
-			return ev;
 		}
 
 		public GameEvent AddEntityCentered(GameEvent.GameEventType type, Entity e)
 		{
 			Vec2 pos = e.GetPosition (); 
-			var ev = Add(new GameEvent()
+			return Add(new GameEvent()
 				{
 					Type = type,
 					EntityId = e.Id, 
 					LocalEventPostion = pos,
 					Position = pos, 
 				});
-			return ev;
 		}
 
 		public GameEvent AddType(GameEvent.GameEventType type)
 		{
-			var ev = Add(new GameEvent()
+			return Add(new GameEvent()
 				{
 					Type = type,
 				});
-			return ev;
 		}
 		public GameEvent AddDeliveredOnlyToClanId(GameEvent.GameEventType type, int clanId)
 		{
-			var ev = Add(new GameEvent()
+			return Add(new GameEvent()
 				{
 					Type = type,
 					OnlyDeliverToClanId = clanId,
 				});
-			return ev;
 		}
 
 		/// <summary>
@@ -118,30 +114,28 @@ namespace Assets.Code.Systems
 		/// </summary>
 		public GameEvent AddDeliveredOnlyToClanIdOthersOnly(GameEvent.GameEventType type, int clanId, Entity self)
 		{
-			var ev = Add(new GameEvent()
+			return Add(new GameEvent()
 				{
 					Type = type,
 					OnlyDeliverToClanId = clanId,
 					NoDeliveryToEntityIdOfClanOrParty = self == null ? 0 : self.Id,
 				});
-			return ev;
 		}
 
 		public GameEvent AddDeliveredOnlyToPartyId(GameEvent.GameEventType type, int partyId, Entity self = null)
 		{
-			var ev = Add(new GameEvent()
+			return Add(new GameEvent()
 				{
 					Type = type,
 					OnlyDeliverToPartyId = partyId,
 					NoDeliveryToEntityIdOfClanOrParty = self == null ? 0 : self.Id,
 				});
-			return ev;
 		}
 
 		public GameEvent AddEntityCenteredToClanId(GameEvent.GameEventType type, Entity e, int clanId)
 		{
 			Vec2 pos = e.GetPosition (); 
-			var ev = Add(new GameEvent()
+			return Add(new GameEvent()
 				{
 					Type = type,
 					EntityId = e.Id, 
@@ -149,7 +143,6 @@ namespace Assets.Code.Systems
 					Position = pos, 
 					OnlyDeliverToClanId = clanId
 				});
-			return ev;
 		}
 
 		/// <summary>

@@ -43,7 +43,7 @@ namespace SelleMex.Game.Helpers
 		public static Vec2 InsideRandomSphere(float radius)
 		{
 			var rnd = UnityEngine.Random.value;
-			var theta = (float)UnityEngine.Random.value * 2.0f * (float)Math.PI;
+			var theta = UnityEngine.Random.value * 2.0f * (float)Math.PI;
 			var cosTheta = (float)Math.Cos(theta);
 			var sinTheta = (float)Math.Sin(theta);
 			var r = rnd * radius;
@@ -52,7 +52,7 @@ namespace SelleMex.Game.Helpers
 
 		public static Vec2 OnRandomSphere(float radius)
 		{
-			var theta = (float)UnityEngine.Random.value * 2.0f * (float)Math.PI;
+			var theta = UnityEngine.Random.value * 2.0f * (float)Math.PI;
 			var cosTheta = (float)Math.Cos(theta);
 			var sinTheta = (float)Math.Sin(theta);
 			return new Vec2(cosTheta * radius, sinTheta * radius);

@@ -183,7 +183,7 @@ namespace SelleMex.Game.Skills
 					return null;
 				--intp;
 				if (intp >= 0 && intp < objectsByIndex.Count)
-					return objectsByIndex[(int)intp];
+					return objectsByIndex[intp];
 				return null;
 			}
 
@@ -213,7 +213,7 @@ namespace SelleMex.Game.Skills
 
 			PushAndStoreNativeCall(env, (LuaState l) => {
 				Debugger.Break();
-				ScriptEngineUtils.LuaPop(env, Lua.LuaGetTop((IntPtr)l));
+				ScriptEngineUtils.LuaPop(env, Lua.LuaGetTop(l));
 				return 0;
 			});
 			Lua.LuaNetSetGlobal(env.Ptr, "breakpoint");
@@ -222,10 +222,10 @@ namespace SelleMex.Game.Skills
 			// and carries on instead of raising.
 			PushAndStoreNativeCall(env, (LuaState l) => {
 				var parameters = new List<string>();
-				for (int i=1; i<=Lua.LuaGetTop((IntPtr)l); ++i) {
+				for (int i=1; i<=Lua.LuaGetTop(l); ++i) {
 					parameters.Add(ScriptEngineUtils.ToReadableString(env, i));
 				}
-				ScriptEngineUtils.LuaPop(env, Lua.LuaGetTop((IntPtr)l));
+				ScriptEngineUtils.LuaPop(env, Lua.LuaGetTop(l));
 				if (log.IsErrorEnabled)
 					log.Error(CallStackIntoLuaToString() + parameters.ContentToString());
 				return 0;
@@ -234,10 +234,10 @@ namespace SelleMex.Game.Skills
 
 			PushAndStoreNativeCall(env, (LuaState l) => {
 				var parameters = new List<string>();
-				for (int i=1; i<=Lua.LuaGetTop((IntPtr)l); ++i) {
+				for (int i=1; i<=Lua.LuaGetTop(l); ++i) {
 					parameters.Add(ScriptEngineUtils.ToReadableString(env, i));
 				}
-				ScriptEngineUtils.LuaPop(env, Lua.LuaGetTop((IntPtr)l));
+				ScriptEngineUtils.LuaPop(env, Lua.LuaGetTop(l));
 				if (log.IsWarnEnabled)
 					log.Warn(CallStackIntoLuaToString() + parameters.ContentToString());
 				return 0;
@@ -246,10 +246,10 @@ namespace SelleMex.Game.Skills
 
 			PushAndStoreNativeCall(env, (LuaState l) => {
 				var parameters = new List<string>();
-				for (int i=1; i<=Lua.LuaGetTop((IntPtr)l); ++i) {
+				for (int i=1; i<=Lua.LuaGetTop(l); ++i) {
 					parameters.Add(ScriptEngineUtils.ToReadableString(env, i));
 				}
-				ScriptEngineUtils.LuaPop(env, Lua.LuaGetTop((IntPtr)l));
+				ScriptEngineUtils.LuaPop(env, Lua.LuaGetTop(l));
 				if (log.IsInfoEnabled)
 					log.Info(CallStackIntoLuaToString() + parameters.ContentToString());
 				return 0;

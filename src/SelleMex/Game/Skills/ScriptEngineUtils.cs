@@ -861,7 +861,7 @@ namespace SelleMex.Game.Skills
 
                 // Passing -1 as the result count keeps every value the chunk returns on the stack;
                 // the caller has to remove them.
-                status = Lua.LuaNetPCall(env.Ptr, 0, -1, 0);
+                status = Lua.LuaNetPCall(env.Ptr, 0, ScriptEngineDefines.LUA_MULTRET, 0);
                 if (0 != status)
                 {
                     throw new Exception("failed to load string: " + lua);

@@ -3524,7 +3524,7 @@ namespace SelleMex.Game.Skills
             PushAndStoreNativeCall(env, l =>
             {
                 var target = ScriptEngineUtils.ToObject<Entity>(env, 1);
-                var parameter = (int) ScriptEngineUtils.ToInt(env, 2);
+                var parameter = ScriptEngineUtils.ToInt(env, 2);
 
                 if (log.IsDebugEnabled)
                 {
@@ -3551,7 +3551,7 @@ namespace SelleMex.Game.Skills
             PushAndStoreNativeCall(env, l =>
             {
                 var target = ScriptEngineUtils.ToObject<Entity>(env, 1);
-                var parameter = (int) ScriptEngineUtils.ToInt(env, 2);
+                var parameter = ScriptEngineUtils.ToInt(env, 2);
 
                 if (log.IsDebugEnabled)
                 {

@@ -786,12 +786,12 @@ namespace SelleMex.Game.Skills
 				{
 					if (fromType == typeof(float)) val = (int)((float)val);
 					if (fromType == typeof(double)) val = (int)((double)val);
-					if (fromType == typeof(string)) val = (int)int.Parse((string)val);
+					if (fromType == typeof(string)) val = int.Parse((string)val);
 				}
 				else if (toType == typeof(float))
 				{
 					if (fromType == typeof(double)) val = (float)((double)val);
-					if (fromType == typeof(string)) val = (float)float.Parse((string)val);
+					if (fromType == typeof(string)) val = float.Parse((string)val);
 				}
 				else if (toType == typeof(double))
 				{
@@ -914,12 +914,12 @@ namespace SelleMex.Game.Skills
 					{
 						if (fromType == typeof(float)) val = (int)((float)val);
 						if (fromType == typeof(double)) val = (int)((double)val);
-						if (fromType == typeof(string)) val = (int)int.Parse((string)val);
+						if (fromType == typeof(string)) val = int.Parse((string)val);
 					}
 					else if (toType == typeof(float))
 					{
 						if (fromType == typeof(double)) val = (float)((double)val);
-						if (fromType == typeof(string)) val = (float)float.Parse((string)val);
+						if (fromType == typeof(string)) val = float.Parse((string)val);
 					}
 					else if (toType == typeof(double))
 					{
@@ -1830,7 +1830,7 @@ namespace SelleMex.Game.Skills
 			{
 				world.EntityWorld.SystemManager.GetSystem<ASCharacterCast>().StopAllChannelings(entity, ac);
 				SkillBarSetup setup = new SkillBarSetup();
-				setup.Clear(13);
+				setup.Clear(Balancing.SkillBarSize);
 				setup.Armor = ac.Armor.Value;
 				setup.Weapon = ac.Weapon.Value;
 				for(int i = 0; i < skillIds.Count; ++i)
