@@ -32,7 +32,7 @@ namespace SelleMex.Game
         /// <summary>
         /// Delayed add and remove operations.
         /// </summary>
-        private static Queue<Action> delayedRemoves = new Queue<Action>();
+        private static Queue<Action> delayedChanges = new Queue<Action>();
 
         #region Broadcast
 
@@ -100,7 +100,7 @@ namespace SelleMex.Game
 
                 // Changes queued by callbacks are applied here once no broadcast is running,
                 // whether or not any listener was found.
-                RunDelayedRemoves();
+                RunDelayedChanges();
             }
         }
         /// <summary>
@@ -154,7 +154,7 @@ namespace SelleMex.Game
                     numberOfRunningBroadcasts--;
                 }
 
-                RunDelayedRemoves();
+                RunDelayedChanges();
             }
         }
 
@@ -210,7 +210,7 @@ namespace SelleMex.Game
                     numberOfRunningBroadcasts--;
                 }
 
-                RunDelayedRemoves();
+                RunDelayedChanges();
             }
         }
 
@@ -283,22 +283,22 @@ namespace SelleMex.Game
                     numberOfRunningBroadcasts--;
                 }
 
-                RunDelayedRemoves();
+                RunDelayedChanges();
             }
         }
 
         /// <summary>
-        /// Runs the delayed remove operations.
+        /// Runs the delayed add and remove operations.
         /// </summary>
-        private static void RunDelayedRemoves()
+        private static void RunDelayedChanges()
         {
             lock (syncRoot)
             {
                 // Actions are applied in the order they were queued, only once no broadcast is
                 // running; each changes the set it captured when it was queued.
-                while (numberOfRunningBroadcasts == 0 && delayedRemoves.Count > 0)
+                while (numberOfRunningBroadcasts == 0 && delayedChanges.Count > 0)
                 {
-                    Action action = delayedRemoves.Dequeue();
+                    Action action = delayedChanges.Dequeue();
                     action();
                 }
             }
@@ -343,7 +343,7 @@ namespace SelleMex.Game
                 }
                 else
                 {
-                    delayedRemoves.Enqueue(delegate
+                    delayedChanges.Enqueue(delegate
                     {
                         delegateList.Add(handler);
                     });
@@ -447,7 +447,7 @@ namespace SelleMex.Game
                     {
                         // The lambda captures this exact set, so a Cleanup before the queue runs
                         // makes the removal act on a set that is no longer in the table.
-                        delayedRemoves.Enqueue(delegate
+                        delayedChanges.Enqueue(delegate
                         {
                             listeners.Remove(handler);
                         });
