@@ -31,6 +31,14 @@ namespace PrilaRia.Common.Api {
             return StringUtil.UrlEncode(id.Replace(".", "").Replace("/", "").Replace("\\", ""));
         }
 
+        /// <summary>
+        /// Escapes a name typed by a player as one path segment, dots included, so that it cannot
+        /// add or climb path segments but still reaches the server unchanged.
+        /// </summary>
+        internal static string EscapePathSegment(string name) {
+            return System.Uri.EscapeDataString(name).Replace(".", "%2E");
+        }
+
         protected RestRequest PrepareRequest(string url, Method method, string sessionId = null) {
             if (log.IsInfoEnabled) {
                 log.InfoFormat("request {0} | {1}", url, method);

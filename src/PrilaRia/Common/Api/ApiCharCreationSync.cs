@@ -39,7 +39,7 @@ namespace PrilaRia.Common.Api
             }
             RestClient c = PrepareClient();
             // The name is escaped as a single path segment; the server id goes in unencoded.
-            var request = PrepareRequest("/can/server/" + serverId + "/name/" + System.Uri.EscapeDataString(name).Replace(".", "%2E"), Method.GET, sessionId);
+            var request = PrepareRequest("/can/server/" + serverId + "/name/" + EscapePathSegment(name), Method.GET, sessionId);
             var response = c.Execute(request);
             // Only the exact body true, with or without quotes, counts as available. Any other
             // body or error response gives false.

@@ -62,7 +62,7 @@ namespace PrilaRia.Common.Api {
       }
       var client = this.PrepareClient();
       // clanName is escaped as a single path segment before it is placed into the path.
-      var req = this.PrepareRequest(string.Format("/canUseClanName/{0}/{1}", accountId, System.Uri.EscapeDataString(clanName).Replace(".", "%2E")), RestSharp.Method.GET);
+      var req = this.PrepareRequest(string.Format("/canUseClanName/{0}/{1}", accountId, AbstractApi.EscapePathSegment(clanName)), RestSharp.Method.GET);
       RestSharp.IRestResponse response = client.Execute(req);
       try {
         // Only exactly "OK", case-sensitive, counts as allowed. Any exception, including a null
