@@ -912,9 +912,9 @@ public class ASClans : EntitySystem {
 	}
 
     /// <summary>
-    /// If the clan can no longer be found, the owner's ClanId is reset and the leave succeeds
-    /// anyway. FindClan returns null on a plain cache miss, so this also happens for a clan that
-    /// has not loaded yet.
+    /// A clan that is not cached (FindClan returns null on a plain cache miss, for example after a
+    /// restart) is left in storage all the same. If it can no longer be found there either, the
+    /// owner's ClanId is reset and the leave succeeds anyway.
     /// </summary>
     public Promise PromLeaveClan(Entity e, ACOwner own)
 	{
@@ -928,11 +928,13 @@ public class ASClans : EntitySystem {
             {
 				_PromRemoveFromClan(clan, e.UniqueId, true).Done(() => { d.Resolve(); }).Fail(() => { d.Reject(); });
 			} else {
- 				if (log.IsWarnEnabled) log.WarnFormat("entity {0} leaves nonexisting clan {1}", e, own.ClanId);
-				// self repair
-				own.ClanId = 0;
-				BodyChangeHelper.Notify(world.EntityWorld, e.UniqueId);
-                d.Resolve();
+ 				if (log.IsWarnEnabled) log.WarnFormat("entity {0} leaves uncached clan {1}", e, own.ClanId);
+				_PromRemoveFromClan(new Clan { Id = own.ClanId }, e.UniqueId, true).Always(() => {
+					// self repair
+					own.ClanId = 0;
+					BodyChangeHelper.Notify(world.EntityWorld, e.UniqueId);
+	                d.Resolve();
+				});
             }
         }
 		return PromExecuteForeground(d);
@@ -1235,12 +1237,6 @@ public class ASClans : EntitySystem {
 						            bool newValue = !c.IsRecruiter(memberUniqueId);
                                     // toggle right
 						            c.SetIsRecruiter(memberUniqueId, newValue);
-						            // The announcement is raised from the background mutator and
-						            // again on success in the foreground. The mutator may also run
-						            // more than once if storage retries it.
-						            if (newValue) // became recruiter -> announce to clan
-							            gameEvent.AddDeliveredOnlyToClanId(GameEventType.SYSMSG_TO_ENTITY, c.Id)
-								            .Text = Tr._("clan_new_recruite_sysmsg", NameHelper.GetName(world, memberUniqueId, "???"));
                                 }
                             break;
 
@@ -1251,9 +1247,6 @@ public class ASClans : EntitySystem {
 						            bool newValue = !c.IsManager(memberUniqueId);
                                     // toggle right
 						            c.SetIsManager(memberUniqueId, newValue);
-						            if (newValue) // became manager -> announce to clan
-							            gameEvent.AddDeliveredOnlyToClanId(GameEventType.SYSMSG_TO_ENTITY, c.Id)
-								            .Text = Tr._("clan_new_manager_sysmsg", NameHelper.GetName(world, memberUniqueId, "???"));
 						        }
                             break;
                         }

@@ -223,7 +223,7 @@ public class ASFarseer : Artemis.System.EntitySystem
             LoadStaticMapIntoGrid(gridCollision, map, ref staticCountSphere, ref staticCountConvexHull);
         }
 
-        if (balancing.FarseerStaticCollisionGridSmooth)
+        if (balancing.FarseerStaticCollisionAsGrid && balancing.FarseerStaticCollisionGridSmooth)
         {
             gridCollision.Smooth();
         }

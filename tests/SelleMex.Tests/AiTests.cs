@@ -146,6 +146,11 @@ public class AiTests
         Assert.Same(jailor, healer.GetComponent<ACUtilityAi>().HealingTargetEntity);
         Assert.Contains(healer.Id + " You need healing...", said);
         Assert.Contains(events, e => e.Type == GameEvent.GameEventType.START_SKILL && e.EntityId == healer.Id && e.SkillId == 2);
+
+        // a castable skill found by name scores on the same curve as the other scorers
+        var byName = new ScorerCanCastByName();
+        byName.Init("{\"maxValue\": 100, \"steepness\": 1, \"tag\": \"Bite\", \"points\": 50, \"isDisabler\": false}");
+        Assert.Equal(0.5f, byName.GetScore(host.World, new SelleMex.Game.Skills.SkillGameInterface(host.World, host.Map), tester));
     }
 
     [Fact]

@@ -358,6 +358,13 @@ InitialContentItemIds = stone[Stacks=30], spear, banner
         Assert.Equal(7, Stacks(dojo, "pigment"));
         Assert.Equal(WeaponType.SPEAR, cha.Weapon);
         Assert.Equal(2, cha.SkillBelt.Skills[0].Id);
+        // points set directly are held to the master's level 3 as well
+        var exp = student.GetComponent<ACExperience>();
+        exp.SkillPointsAvailable = 10;
+        int trainerLevel = SkillPointsHelper.GetTrainerLevelFromTrainer(items.EnumContainerContent(dojo));
+        foreach (int points in new[] { 3, 5 })
+            SkillPointsHelper.TryToSetSkillPoints(skills, trainerLevel, student, cha, exp, new Dictionary<int, int> { { 2, points } }, 1e6, Artemis.System.EntitySystem.BlackBoard.GetBalancing());
+        Assert.Equal(3, cha.SkillBelt.Skills[0].SkillPointsSpent);
 
         items.TryToForgetSkill(student, cha, dojo, 2);
         Assert.Null(cha.SkillBelt.GetKnownSkillLevel(2));

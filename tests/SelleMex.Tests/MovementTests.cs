@@ -116,6 +116,10 @@ public class MovementTests
         player.Delete();
         host.Tick();
         Assert.Empty(fs.Query(pos, 2, 0));
+
+        // without the static grid the walls are bodies, and grid smoothing (on by default) is skipped
+        fs = Farseer(Start("FarseerStaticCollisionAsGrid = false\nFarseerIgnoreStaticCollision = false\n"));
+        Assert.True(fs.RayCast(0, new Vec2(20, 35), new Vec2(40, 35), null, Hard, ref hit));
     }
 
     [Fact]

@@ -159,6 +159,9 @@ function volley_enter(pos, who) Say(caster, 'enter') end
         Run(host, 3);
         Assert.Equal(new[] { "enter", "tick" }, said);
         Assert.Contains(host.World.EntityWorld.EntityManager.ActiveEntities, e => e.HasComponent<ACTicker>());
+        var trigger = host.World.EntityWorld.EntityManager.ActiveEntities.Single(e => e.HasComponent<ACTrigger>());
+        PositionHelper.TeleportToPosition(trigger, new Vec2(23, 25), 0, host.World.EntityWorld.SystemManager.GetSystem<ASFarseer>(), false, true);
+        Assert.Equal(new Vec2(23, 25), PositionHelper.GetPosition(trigger));
         var events = Run(host, 12);
         // the projectile hit b, the ticker called back 3 times and is gone, InvokeLater ran
         Assert.Equal(new[] { "enter", "tick", "tick", "later", "tick", "hit" }, said);

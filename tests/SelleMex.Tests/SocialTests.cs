@@ -145,6 +145,8 @@ public class SocialTests : IClassFixture<BackendFixture>, IClassFixture<BrokerFi
         Assert.Equal("hello", clans.FindClan(id).MessageOfTheDay);
 
         Settle(host, clans.PromKick(a, a.GetComponent<ACOwner>(), b.UniqueId), true, events);
+        // Cid leaves while the clan is not in the local cache, as after a restart
+        host.World.EntityWorld.EntityManager.ActiveEntities.Select(e => e.GetComponent<ACClanDatabase>()).Single(db => db != null).ClanMap.Remove(id);
         Settle(host, clans.PromLeaveClan(c, c.GetComponent<ACOwner>()), true, events);
         Assert.Equal((0, 0), (b.GetComponent<ACOwner>().ClanId, c.GetComponent<ACOwner>().ClanId));
         Assert.Equal(new[] { a.UniqueId }, Stored(id).MemberUniqueIds);
@@ -153,11 +155,15 @@ public class SocialTests : IClassFixture<BackendFixture>, IClassFixture<BrokerFi
         Assert.Null(clans.FindClanByName("Foxes"));
         Tick(host, 20, events);
         Assert.Null(Stored(id));
+        // leaving a clan that is gone from storage too resets the member all the same
+        b.GetComponent<ACOwner>().ClanId = id;
+        Settle(host, clans.PromLeaveClan(b, b.GetComponent<ACOwner>()), true, events);
+        Assert.Equal(0, b.GetComponent<ACOwner>().ClanId);
 
         var texts = events.Select(e => e.Type + " " + e.Text + e.Name).ToList();
         Assert.Contains("CLAN_INVITE Wolves", texts);
         Assert.Contains("SYSMSG_TO_ENTITY Cid is the new clan leader.", texts);
-        Assert.Contains("SYSMSG_TO_ENTITY clan_new_recruite_sysmsg", texts);
+        Assert.Single(texts, t => t == "SYSMSG_TO_ENTITY clan_new_recruite_sysmsg");
         Assert.Contains("SYSMSG_TO_ENTITY clan_kick_sysmsg", texts);
         Assert.Contains("SYSMSG_TO_ENTITY clan_disband_sysmsg", texts);
     }

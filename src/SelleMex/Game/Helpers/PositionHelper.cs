@@ -324,6 +324,13 @@ namespace SelleMex.Game.Helpers
                 mobSpawn.Position = position;
             }
 
+            var trigger = entity.GetComponent<ACTrigger>();
+            if (trigger != null)
+            {
+                trigger.InitialPosition = position;
+                trigger.Position = position;
+            }
+
             var posi = entity.GetComponent<ACPosition>();
             if (posi != null)
             {

@@ -149,11 +149,12 @@ namespace SelleMex.Game.Helpers
             }
 
             // Validation finishes over the whole map before anything is written; a single invalid
-            // skill rejects the request.
+            // skill, or one given more points than the trainer level and the per-skill maximum
+            // allow, rejects the request.
             foreach (KeyValuePair<int, int> skill in skillIdPointMap)
             {
                 SkillDefinition skillDef = skillDefs.FindById(skill.Key);
-                if (skillDef == null || skill.Value < 0 || !IsSkillValidForCharacter(cha, skillDef))
+                if (skillDef == null || skill.Value < 0 || skill.Value > System.Math.Min(trainerLevel, balancing.MaxSkillPointsPerSkill) || !IsSkillValidForCharacter(cha, skillDef))
                 {
                     if (log.IsWarnEnabled)
                     {

@@ -198,8 +198,7 @@ namespace SelleMex.Game.UtilityAi
             {
                 aiComp.CastType = ACAiControlled.AiCastType.AI_CAST_INRANGE_ONE;
                 aiComp.CastTargetEntityUniqueId = targetEntity?.UniqueId ?? 0;
-                // The null-conditional above covers only the id; the position read still needs a
-                // non-null target.
+                // GetPosition is an extension that reads a null target as the origin.
                 aiComp.CastTargetPosition = targetEntity.GetPosition();
                 aiComp.CastRange = range;
                 aiComp.CastPrioSkillIds = prioSkillIds;

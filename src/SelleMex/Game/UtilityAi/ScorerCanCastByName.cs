@@ -22,11 +22,10 @@ namespace SelleMex.Game.UtilityAi
                 return 0;
             }
 
-            // The JSON key "tag" names the skill. Unlike the tag scorer, a success returns the raw
-            // points without passing them through the linear curve.
+            // The JSON key "tag" names the skill.
             if (Helper.CanCastByName(world, sgi, e, aiComp.PrioSkillIds, skillName))
             {
-                return points;
+                return GetScoreLinear(points);
             }
 
             return ReturnDisabler(isDisabler);
