@@ -358,10 +358,12 @@ public class ASClans : EntitySystem {
 			}
 		}
 
-        // A loaded database may carry a null ClanMap, and every other method dereferences it
-        // without checking.
+        // A loaded database may carry a null ClanMap or ClanIdNameMap (an empty map is saved as
+        // nothing), and every other method dereferences them without checking.
         if (db.ClanMap == null)
             db.ClanMap = new Dictionary<int, Clan>();
+        if (db.ClanIdNameMap == null)
+            db.ClanIdNameMap = new Dictionary<int, string>();
 
         api = EntitySystem.BlackBoard.GetServerClusterApi();
         cluster = EntitySystem.BlackBoard.GetServerCluster();
@@ -497,12 +499,14 @@ public class ASClans : EntitySystem {
     }
 
     /// <summary>
-    /// Replaces the cached clan and its name, and drops the name-to-uid cache entry for the new
-    /// name and the member-info cache for the id. The entry for the clan's previous name is not
-    /// invalidated here.
+    /// Replaces the cached clan and its name, and drops the name-to-uid cache entries for the
+    /// previous and the new name and the member-info cache for the id.
     /// </summary>
     void SetClanData(Clan c)
 	{
+        string previousName;
+        if (world.CacheClanNameToUniqueId != null && db.ClanIdNameMap.TryGetValue(c.Id, out previousName))
+            world.CacheClanNameToUniqueId.Invalidate(previousName);
         if (world.CacheClanNameToUniqueId != null)
             world.CacheClanNameToUniqueId.Invalidate(c.Name);
         timedObjectCacheMemberInfo.Invalidate(c.Id);
@@ -718,7 +722,8 @@ public class ASClans : EntitySystem {
 					(clan) => {
 						if (clan.MemberUniqueIds == null)
 							clan.MemberUniqueIds = new List<long>();
-						clan.MemberUniqueIds.Add(e.UniqueId);
+						if (!clan.MemberUniqueIds.Contains(e.UniqueId))
+							clan.MemberUniqueIds.Add(e.UniqueId);
 						// vote for leader
 						clan.SetLeaderVote(e.UniqueId, (clan.LeaderUniqueId > 0) ? clan.LeaderUniqueId : e.UniqueId);
 						CalculatePossibleNewLeader(clan, out newLeaderUid);
@@ -892,9 +897,10 @@ public class ASClans : EntitySystem {
 							DestroyClan(c);
 						}
 		                try {
-		                    // Clears the removed member's ClanId only if the entity can be found.
-		                    // A member who cannot be found is logged and skipped.
-		                    world.FindEntityComponent<ACOwner>(true, true, memberUniqueId).ClanId = 0;
+		                    // Clears the removed member's ClanId only if the entity can be found and
+		                    // belongs to this clan. A member who cannot be found is logged and skipped.
+		                    var owner = world.FindEntityComponent<ACOwner>(true, true, memberUniqueId);
+		                    if (owner.ClanId == c.Id) owner.ClanId = 0;
 		                    BodyChangeHelper.Notify(world.EntityWorld, memberUniqueId);
 		                } catch {
 		                   	if (log.IsWarnEnabled) log.WarnFormat("could not find entity while kicking player from clan -> ignoring");

@@ -139,7 +139,9 @@ public class SocialTests : IClassFixture<BackendFixture>, IClassFixture<BrokerFi
         Assert.Equal(a.UniqueId, clans.FindClan(id).LeaderUniqueId);
         Settle(host, clans.PromSetMotd(a, a.GetComponent<ACOwner>(), "hello"), true, events);
         Settle(host, clans.PromSetAlliances(a, a.GetComponent<ACOwner>(), new ClanAlliance { AllianceFriendClanIds = new List<int> { 7 } }), true, events);
+        Assert.Equal(id, host.World.CacheClanNameToUniqueId.Get("Wolves"));
         Settle(host, clans.PromRenameClan(clans.FindClan(id), "Foxes"), true, events);
+        Assert.Null(host.World.CacheClanNameToUniqueId.Get("Wolves"));
         var stored = Stored(id);
         Assert.Equal(("Foxes", "hello", 7), (stored.Name, stored.MessageOfTheDay, stored.AllianceFriendClanIds.Single()));
         Assert.Equal("hello", clans.FindClan(id).MessageOfTheDay);
@@ -172,15 +174,28 @@ public class SocialTests : IClassFixture<BackendFixture>, IClassFixture<BrokerFi
     public void ClanKickFailsOnAWriteConflictAndAMemberWithoutVoteReadsNone()
     {
         var host = Start();
+        // the clan database comes back from a save with its maps empty
+        host.Save();
+        host.Stop();
+        host = new ServerHost(Path.GetDirectoryName(host.SaveFile), host.SaveFile);
         var clans = host.World.EntityWorld.SystemManager.GetSystem<ASClans>();
         var a = Player(host, "Ann");
         var b = Player(host, "Bob");
         host.Tick();
         Settle(host, clans.PromCreateAndJoinClan(a, "Hawks"));
         int id = a.GetComponent<ACOwner>().ClanId;
+        // a join sent twice lists the member once
+        var again = clans.PromJoinClan(b, b.GetComponent<ACOwner>(), clans.FindClan(id));
         Settle(host, clans.PromJoinClan(b, b.GetComponent<ACOwner>(), clans.FindClan(id)));
+        Settle(host, again);
+        Assert.Equal(new[] { a.UniqueId, b.UniqueId }, Stored(id).MemberUniqueIds);
 
         Settle(host, clans._PromForceClanLeader(a, clans.FindClan(id), a.UniqueId));
+        // kicking someone of another clan leaves them in theirs
+        var x = Player(host, "Xan");
+        Settle(host, clans.PromCreateAndJoinClan(x, "Owls"));
+        Settle(host, clans.PromKick(a, a.GetComponent<ACOwner>(), x.UniqueId));
+        Assert.NotEqual(0, x.GetComponent<ACOwner>().ClanId);
         var info = new ClanInfo();
         clans.ExtendClanInfoWithMemberInfos(info, clans.FindClan(id), b.UniqueId, null);
         Assert.Equal(0, info.VotedForMemberUniqueId);
