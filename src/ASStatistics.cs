@@ -377,16 +377,22 @@ public class ASStatistics : EntitySystem
 
 		storage.GetWithOffset(statsType, id).Done(pair =>
 		{
-			deferred.Resolve(new StatisticsListEntry
+			fiberForeground.Enqueue(() =>
 			{
-				Id = id,
-				Text = selfName,
-				Score = (int)Mathf.Floor(pair.a),
-				Rank = pair.b + 1,
+				deferred.Resolve(new StatisticsListEntry
+				{
+					Id = id,
+					Text = selfName,
+					Score = (int)Mathf.Floor(pair.a),
+					Rank = pair.b + 1,
+				});
 			});
 		}).Fail(() =>
 		{
-			deferred.Reject();
+			fiberForeground.Enqueue(() =>
+			{
+				deferred.Reject();
+			});
 		});
 
 		return deferred;
@@ -552,9 +558,8 @@ public class ASStatistics : EntitySystem
 			}
 			else
 			{
-				// The character path uses When. Its Fail handler reports null for the whole
-				// result, unlike the clan path, which tolerates rejected lookups.
-				Promises.Deferred.When(selfPromises).Done(() =>
+				// As on the clan path, a failed Self lookup only leaves that page's Self empty.
+				Promises.Deferred.WhenResolvedOrRejected(selfPromises).Done(() =>
 				{
 					result(statsAllResult);
 				})
@@ -1150,12 +1155,13 @@ public class ASStatistics : EntitySystem
 			{
 				log.Info("send top10 top3 challenges");
 			}
-			top10ChallengesNecessary = false;
-
 			TrackChallengesClan("Respect", "top3_clan", "top10_clan");
 			TrackChallengesClan("Elegance", "top3_elegance", "top10_elegance");
 			TrackChallengesClan("Efficiency", "top3_efficiency", "top10_efficiency");
 			TrackChallengesCharacter("Respect (Solo)", "top3_solo", "top10_solo");
+			// Cleared after the pages are read, since reading a stale page recomputes it and sets
+			// the flag again within this same refresh.
+			top10ChallengesNecessary = false;
 		}
 	}
 

@@ -380,19 +380,33 @@ public class SocialTests : IClassFixture<BackendFixture>, IClassFixture<BrokerFi
 
         // the top-10 pages are cached for whole seconds of wall time
         SelleMex.Data.Statistics.StatisticsAll all = null;
+        int thread = 0;
         for (int i = 0; i < 100 && (all == null || all.Pages["Respect (Solo)"].Entries.Count == 0 || all.Pages["Respect"].Entries.Count == 0); i++)
         {
             all = null;
-            stats.GetStatsAllForCharacterAndClan(a.UniqueId, clanId, r => all = r);
+            stats.GetStatsAllForCharacterAndClan(a.UniqueId, clanId, r => (all, thread) = (r, Environment.CurrentManagedThreadId));
             for (int k = 0; k < 50 && all == null; k++) Tick(host, 1);
             Thread.Sleep(100);
         }
         host.Tick();
         Assert.Equal("Ann=14 self 1", Page(all, "Respect (Solo)"));
         Assert.Equal("Owls=11 self 1", Page(all, "Respect"));
+        Assert.Equal(Environment.CurrentManagedThreadId, thread);
         Assert.Contains("top3_solo", counters);
         Assert.Contains("top10_solo", counters);
         Assert.Contains("top10_clan", counters);
+
+        // a player without a score of his own gets the pages too, and one view of the expired
+        // character pages hands each counter out once
+        var b = Player(host, "Bob");
+        Thread.Sleep(1100);
+        counters.Clear();
+        all = null;
+        stats.GetStatsAllForCharacter(b.UniqueId, r => all = r);
+        for (int k = 0; k < 50 && all == null; k++) Tick(host, 1);
+        Tick(host, 3);
+        Assert.Equal("Ann=14 self ", Page(all, "Respect (Solo)"));
+        Assert.Single(counters, c => c == "top3_solo");
     }
 
     static string Page(SelleMex.Data.Statistics.StatisticsAll all, string key)
