@@ -248,6 +248,8 @@ public class ASFarseer : Artemis.System.EntitySystem
                     log.DebugFormat("add initial component {0} from {1}", far, e);
 
                 SetupEntityBody(e, far);
+                // the baseline for grid resolution, as for a body added later
+                far.PositionAfterLastResolveStatic = far.Position;
             }
         }
 

@@ -11,6 +11,8 @@ public class GridPathfindingTests
         var grid = new GridPathfinding(new Rect2(0, 0, 20, 20), 20, 20, 10);
         var wall = new[] { new Vec2(-0.5f, -10), new Vec2(0.5f, -10), new Vec2(0.5f, 6), new Vec2(-0.5f, 6) };
         grid.SetGridPolygon(new Vec2(10, 10), 0, Vec2.One, wall, true);
+        // a road drawn across the wall afterwards leaves it closed
+        grid.SetGridLine(new Vec2(0, 5), new Vec2(20, 5), 1, false);
 
         var path = grid.AStarSearch(new Vec2(5, 5), new Vec2(15, 5));
 

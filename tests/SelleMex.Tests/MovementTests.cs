@@ -117,6 +117,14 @@ public class MovementTests
         host.Tick();
         Assert.Empty(fs.Query(pos, 2, 0));
 
+        // a character beside the wall stays there when the world resumes from a save
+        var beside = Spawn(host, "Character", new Vec2(33.3f, 25));
+        host.Tick();
+        host.Save();
+        host = new ServerHost(Path.GetDirectoryName(host.SaveFile), host.SaveFile);
+        host.Tick();
+        Assert.True(host.World.EntityWorld.EntityManager.GetEntityByUniqueId(beside.UniqueId).GetPosition().DistTo(new Vec2(33.3f, 25)) < 0.5f);
+
         // without the static grid the walls are bodies, and grid smoothing (on by default) is skipped
         fs = Farseer(Start("FarseerStaticCollisionAsGrid = false\nFarseerIgnoreStaticCollision = false\n"));
         Assert.True(fs.RayCast(0, new Vec2(20, 35), new Vec2(40, 35), null, Hard, ref hit));

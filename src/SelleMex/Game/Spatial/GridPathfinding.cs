@@ -7,7 +7,8 @@ namespace SelleMex.Game.Spatial {
     /// Cost grid for A* over the map. The base layer holds the static map: a default cost per
     /// cell, roads drawn cheaper and static obstacles set to Blocked. The patch layer holds
     /// static entities placed at runtime (1000 to block, 0 to clear). The cost of a cell is the
-    /// higher of both layers; Blocked or more is impassable. All setters overwrite cell values.
+    /// higher of both layers; Blocked or more is impassable. A line (a road) leaves blocked cells
+    /// blocked; the other setters overwrite cell values.
     /// </summary>
     public class GridPathfinding {
         public const int Blocked = 1000;
@@ -31,7 +32,7 @@ namespace SelleMex.Game.Spatial {
 
         public void SetGridLine(Vec2 from, Vec2 to, int value, bool patch) {
             int[] layer = Layer(patch);
-            grid.Walk(from, to, (x, y, t) => { layer[y * grid.W + x] = value; return false; });
+            grid.Walk(from, to, (x, y, t) => { if (layer[y * grid.W + x] < Blocked) layer[y * grid.W + x] = value; return false; });
         }
 
         public void SetGridSphere(Vec2 pos, float scale, float radius) {
