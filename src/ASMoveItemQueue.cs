@@ -250,7 +250,8 @@ public class ASMoveItemQueue : EntityProcessingSystem
                             miq.ActiveUntil = 0;
                             SendMoveItemFailedEvent(entity, miq);
                         }
-                        else
+                        // a script told of the step may have cancelled the queue
+                        else if (miq.ActiveAction.HasValue)
                         {
                             // ActiveUntil is advanced from its old value, not from now, so steps
                             // keep a steady rhythm even when a frame runs late.

@@ -379,7 +379,9 @@ InitialContentItemIds = stone[Stacks=30], spear, banner
             "templates/ClanBox.ini", "[ACItemContainer]\nInitialRuleSet = actor_has_clan_in_distance\nInitialContentItemIds = stone\n" + Body,
             "templates/Heap.ini", "[ACItemContainer]\nInitialContentItemIds = stone[Stacks=25]\n" + Body,
             "templates/Shelf.ini", "[ACItemContainer]\nInitialRuleSet = read_only\nInitialContentItemIds = stone\n" + Body,
-            "templates/Vault.ini", "[ACItemContainer]\nInitialRuleSet = clan_leader_or_access_items\nInitialContentItemIds = stone\n[ACOwner]\nClanId = 7\n" + Body);
+            "templates/Vault.ini", "[ACItemContainer]\nInitialRuleSet = clan_leader_or_access_items\nInitialContentItemIds = stone\n[ACOwner]\nClanId = 7\n" + Body,
+            "templates/Trap.ini", "[ACItemContainer]\nInitialContentItemIds = stone[Stacks=25]\n[ACScript]\nCallbackOnMoveItem = trap_moved\n" + Body,
+            "scripts.lua", "function trap_moved(e, from, fromc, to, toc, src, dst, final, stacks, mover) InterruptCast(mover) end\n");
         var carrier = Make("Carrier", 30);
         var member = Make("Member", 30.2f);
         ItemContainer locker = Inv(Make("Locker", 30.4f)), clanBox = Inv(Make("ClanBox", 30.3f)), heap = Inv(Make("Heap", 30.1f));
@@ -419,6 +421,14 @@ InitialContentItemIds = stone[Stacks=30], spear, banner
         Assert.Single(Inv(carrier).ItemIds);
         Assert.Equal(10, Stacks(heap, "stone"));
         Assert.Null(miq.ActiveAction);
+
+        // a trap's script interrupts the mover during the first step, which ends the move there
+        var trap = Inv(Make("Trap", 30.5f));
+        var memberQueue = member.GetComponent<ACMoveItemQueue>();
+        host.World.EntityWorld.SystemManager.GetSystem<ASMoveItemQueue>().QueueMoveAction(member, memberQueue, Find(trap, "stone"), trap, Inv(member), null);
+        Run(20);
+        Assert.Equal(15, Stacks(trap, "stone"));
+        Assert.Null(memberQueue.ActiveAction);
     }
 
     [Fact]
