@@ -892,9 +892,10 @@ public class ASFarseer : Artemis.System.EntitySystem
         if (gridPathfinding == null)
             return;
 
-        // Blocked marks a dynamic static blocker in the patch layer, and 0 clears it. Adding and
-        // removing must use the same shape and position, or stale cells are left behind.
-        int val = isAdd ? GridPathfinding.Blocked : 0;
+        // Blocked adds a dynamic static blocker to the patch layer, and -Blocked takes it away
+        // again. Adding and removing must use the same shape and position, or stale cells are left
+        // behind.
+        int val = isAdd ? GridPathfinding.Blocked : -GridPathfinding.Blocked;
 
         // Only static entities that collide with characters as hard blockers affect pathfinding.
         // Moving or soft entities never patch the grid.

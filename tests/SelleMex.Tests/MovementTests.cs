@@ -281,5 +281,12 @@ public class MovementTests
         rock.Delete();
         host.Tick();
         Assert.Equal(2, fs.AStarSearch(new Vec2(6, 10), new Vec2(18, 10)).Count);
+
+        // of two overlapping rocks, the one left keeps the cells they shared blocked
+        var first = Spawn(host, "Rock", new Vec2(10, 10));
+        Spawn(host, "Rock", new Vec2(12, 10));
+        first.Delete();
+        host.Tick();
+        Assert.Contains(fs.AStarSearch(new Vec2(11, 1), new Vec2(11, 19)), q => q.X < 10 || q.X > 14);
     }
 }

@@ -6,9 +6,10 @@ namespace SelleMex.Game.Spatial {
     /// <summary>
     /// Cost grid for A* over the map. The base layer holds the static map: a default cost per
     /// cell, roads drawn cheaper and static obstacles set to Blocked. The patch layer holds
-    /// static entities placed at runtime (1000 to block, 0 to clear). The cost of a cell is the
-    /// higher of both layers; Blocked or more is impassable. A line (a road) leaves blocked cells
-    /// blocked; the other setters overwrite cell values.
+    /// static entities placed at runtime, added up (Blocked to block, -Blocked to clear, never
+    /// below 0), so a cell shared by two stays blocked until both are gone. The cost of a cell is
+    /// the higher of both layers; Blocked or more is impassable. A line (a road) leaves blocked
+    /// cells blocked; the other setters overwrite base cell values.
     /// </summary>
     public class GridPathfinding {
         public const int Blocked = 1000;
@@ -41,7 +42,7 @@ namespace SelleMex.Game.Spatial {
 
         public void SetGridSphere(Vec2 pos, float scale, float radius, int value, bool patch) {
             int[] layer = Layer(patch);
-            grid.Sphere(pos, radius * scale, i => layer[i] = value);
+            grid.Sphere(pos, radius * scale, i => layer[i] = patch ? Math.Max(0, layer[i] + value) : value);
         }
 
         public void SetGridPolygon(Vec2 pos, float rotation, Vec2 scale, Vec2[] hull, bool isHullConvex) {
@@ -50,7 +51,7 @@ namespace SelleMex.Game.Spatial {
 
         public void SetGridPolygon(Vec2 pos, float rotation, Vec2 scale, Vec2[] hull, bool isHullConvex, int value, bool patch) {
             int[] layer = Layer(patch);
-            grid.Polygon(pos, rotation, scale, hull, isHullConvex, i => layer[i] = value);
+            grid.Polygon(pos, rotation, scale, hull, isHullConvex, i => layer[i] = patch ? Math.Max(0, layer[i] + value) : value);
         }
 
         /// <summary>
