@@ -504,11 +504,13 @@ public class ASClans : EntitySystem {
     /// </summary>
     void SetClanData(Clan c)
 	{
-        string previousName;
-        if (world.CacheClanNameToUniqueId != null && db.ClanIdNameMap.TryGetValue(c.Id, out previousName))
-            world.CacheClanNameToUniqueId.Invalidate(previousName);
         if (world.CacheClanNameToUniqueId != null)
+        {
+            string previousName;
+            if (db.ClanIdNameMap.TryGetValue(c.Id, out previousName))
+                world.CacheClanNameToUniqueId.Invalidate(previousName);
             world.CacheClanNameToUniqueId.Invalidate(c.Name);
+        }
         timedObjectCacheMemberInfo.Invalidate(c.Id);
         db.ClanMap[c.Id] = c;
         db.ClanIdNameMap[c.Id] = c.Name;

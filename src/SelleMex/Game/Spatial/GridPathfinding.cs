@@ -33,7 +33,11 @@ namespace SelleMex.Game.Spatial {
 
         public void SetGridLine(Vec2 from, Vec2 to, int value, bool patch) {
             int[] layer = Layer(patch);
-            grid.Walk(from, to, (x, y, t) => { if (layer[y * grid.W + x] < Blocked) layer[y * grid.W + x] = value; return false; });
+            grid.Walk(from, to, (x, y, t) => {
+                int i = y * grid.W + x;
+                if (layer[i] < Blocked) layer[i] = value;
+                return false;
+            });
         }
 
         public void SetGridSphere(Vec2 pos, float scale, float radius) {
